@@ -1,0 +1,8 @@
+namespace UnifiedSDK.Tunnel.Model.Common.Networking.Ip
+{
+    internal enum FilterEnum
+    {
+        All,
+        Usable
+    }
+}

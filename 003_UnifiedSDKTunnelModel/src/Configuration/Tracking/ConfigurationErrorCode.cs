@@ -1,0 +1,9 @@
+namespace UnifiedSDK.Tunnel.Model.Configuration.Tracking
+{
+    public enum ConfigurationErrorCode
+    {
+        Success,
+        ServerError,
+        ClientError
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using UnifiedSDK.Core.Model.Enums;
+
+namespace UnifiedSDK.Tunnel.Model.Exceptions;
+
+[Serializable]
+public class OpenVpnTunnelException : TunnelException
+{
+    /// <summary>
+    /// The process id may be null, for example when no VPN process was started.
+    /// </summary>
+    public OpenVpnTunnelException(OperationalError error, string message, string connectionLog, int? vpnProcessId)
+        : base(error, message, Protocol.OpenVPN, connectionLog)
+    {
+        this.VpnProcessId = vpnProcessId;
+    }
+
+    public OpenVpnTunnelException(OperationalError error, string message, string connectionLog, int? vpnProcessId, Exception innerException)
+        : base(error, message, Protocol.OpenVPN, connectionLog, innerException)
+    {
+        this.VpnProcessId = vpnProcessId;
+    }
+
+    public int? VpnProcessId { get; }
+}

@@ -1,0 +1,19 @@
+using System;
+using UnifiedSDK.Core.Model.Enums;
+
+namespace UnifiedSDK.Tunnel.Model.Exceptions
+{
+    [Serializable]
+    public class PersonalBridgeException : TunnelException
+    {
+        public PersonalBridgeException(OperationalError error, string message, string connectionLog, Exception innerException)
+            : base(error, message, Protocol.PersonalBridge, connectionLog, innerException)
+        {
+        }
+
+        public PersonalBridgeException(OperationalError error, string message, string connectionLog)
+            : base(error, message, Protocol.PersonalBridge, connectionLog)
+        {
+        }
+    }
+}

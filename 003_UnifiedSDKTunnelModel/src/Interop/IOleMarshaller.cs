@@ -1,0 +1,10 @@
+using System;
+
+namespace UnifiedSDK.Tunnel.Model.Interop
+{
+    interface IOleMarshaller
+    {
+        void Register(Type interfaceType);
+        void Unregister();
+    }
+}

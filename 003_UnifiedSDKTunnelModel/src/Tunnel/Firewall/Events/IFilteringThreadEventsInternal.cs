@@ -1,0 +1,11 @@
+namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Events
+{
+    /// <summary>
+    /// Driver-side triggers for the thread events.
+    /// </summary>
+    internal interface IFilteringThreadEventsInternal
+    {
+        void OnThreadStart();
+        void OnThreadEnd();
+    }
+}

@@ -1,0 +1,17 @@
+namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Rules;
+
+/// <summary>
+/// A common interface for all rule converters.
+/// </summary>
+/// <typeparam name="TRule">
+/// The converted rule type.
+/// </typeparam>
+internal interface IFilteringRuleConverter<out TRule>
+{
+    /// <summary>
+    /// Converts a rule.
+    /// </summary>
+    /// <param name="rule">The rule.</param>
+    /// <returns>Converted rules.</returns>
+    IEnumerable<TRule> Convert(FilteringRule rule);
+}

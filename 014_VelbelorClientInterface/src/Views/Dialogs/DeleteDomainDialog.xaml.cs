@@ -1,0 +1,25 @@
+using System.Windows.Controls;
+using Velbelor.Client.Interface.ViewModels.Dialogs;
+using Unity;
+
+namespace Velbelor.Client.Interface.Views.Dialogs
+{
+    public partial class DeleteDomainDialog : UserControl
+    {
+        public DeleteDomainDialog()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Unity injects the view model, which becomes the DataContext that the dialog's bindings
+        /// resolve against.
+        /// </summary>
+        [Dependency]
+        internal DeleteDomainDialogViewModel ViewModel
+        {
+            get => (DeleteDomainDialogViewModel)DataContext;
+            set => DataContext = value;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace UnifiedSDK.ServiceDiscovery
+{
+    public enum ConfigurationSectionError
+    {
+        /// <summary>
+        /// None is the default value, so an unset error field reads as no error.
+        /// </summary>
+        None,
+        NotFound,
+        InternalError,
+        Unknown
+    }
+}

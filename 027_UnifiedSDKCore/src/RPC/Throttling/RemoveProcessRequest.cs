@@ -1,0 +1,15 @@
+using System;
+using System.Xml.Serialization;
+
+namespace UnifiedSDK.Core.RPC.Throttling
+{
+	/// <summary>
+	/// Names the process whose limit is removed.
+	/// </summary>
+	[Serializable]
+	[XmlRoot("RemoveProcess")]
+	public class RemoveProcessRequest
+	{
+		public string Process { get; set; }
+	}
+}

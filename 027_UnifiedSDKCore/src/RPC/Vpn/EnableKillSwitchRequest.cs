@@ -1,0 +1,14 @@
+using System;
+using System.Xml.Serialization;
+
+namespace UnifiedSDK.Core.RPC.Vpn
+{
+    /// <summary>
+    /// Empty request; the XML root element name alone selects the operation.
+    /// </summary>
+    [Serializable]
+    [XmlRoot("EnableKillSwitch")]
+    public class EnableKillSwitchRequest
+    {
+    }
+}
