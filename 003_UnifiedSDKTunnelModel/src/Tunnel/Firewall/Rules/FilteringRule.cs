@@ -47,8 +47,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Rules
         internal FilteringRuleDirection Direction { get; set; }
         internal int ProcessId { get; set; }
         internal string? ProcessName { get; set; }
-        internal IPNetworkPrefix? LocalNetworkPrefix { get; set; }
-        internal IPNetworkPrefix? RemoteNetworkPrefix { get; set; }
+        internal IPNetworkPrefix LocalNetworkPrefix { get; set; }
+        internal IPNetworkPrefix RemoteNetworkPrefix { get; set; }
         internal FilteringFlags FilteringFlags { get; set; }
 
         /// <summary>
