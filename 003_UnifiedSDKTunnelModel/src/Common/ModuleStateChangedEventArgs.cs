@@ -1,5 +1,4 @@
 using System;
-using UnifiedSDK.Tunnel.Model.StateMachine;
 
 namespace UnifiedSDK.Tunnel.Model.Common;
 

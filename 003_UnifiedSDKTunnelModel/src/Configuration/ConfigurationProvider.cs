@@ -10,7 +10,6 @@ using UnifiedSDK.Core.RPC.Configuration;
 using UnifiedSDK.ServiceDiscovery;
 using UnifiedSDK.Tunnel.Model.Exceptions;
 using UnifiedSDK.Tunnel.Model.Reporting.Model;
-using UnifiedSDK.Utilities;
 
 namespace UnifiedSDK.Tunnel.Model.Configuration
 {

@@ -5,7 +5,7 @@ namespace UnifiedSDK.Tunnel.Model
     /// <summary>
     /// A list view over a JSON array, as both ConfigArray&lt;T&gt; (remote configuration and Hydra configuration) give it.
     /// </summary>
-    internal interface IConfigArray<T> : IEnumerable<T>
+    public interface IConfigArray<T> : IEnumerable<T>
     {
         int Count { get; }
 

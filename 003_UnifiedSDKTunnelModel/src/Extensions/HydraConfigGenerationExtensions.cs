@@ -1,8 +1,6 @@
 using Microsoft.Extensions.Logging;
-using UnifiedSDK.Core.AppStorage;
 using UnifiedSDK.Core.Model;
 using UnifiedSDK.Tunnel.Model.Common;
-using UnifiedSDK.Tunnel.Model.Configuration;
 using UnifiedSDK.Tunnel.Model.Tunnel;
 using UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config;
 using UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config.Section;

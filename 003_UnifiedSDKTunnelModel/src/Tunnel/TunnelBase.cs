@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using UnifiedSDK.Core.Model;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Core.RPC.Events;
+using Socket = System.Net.Sockets.Socket;
 using UnifiedSDK.Tunnel.Model.Common;
 using UnifiedSDK.Tunnel.Model.Common.Networking;
 using UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Common;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using UnifiedSDK.Tunnel.Model.Common.Models;
 using UnifiedSDK.Tunnel.Model.Extensions;
 
 using UnifiedSDK.Tunnel.Model.Interop;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnifiedSDK.ServiceDiscovery;
 using UnifiedSDK.Tunnel.Model.Reporting;
 using UnifiedSDK.Tunnel.Model.Reporting.Model;
-using UnifiedSDK.Utilities;
 
 namespace UnifiedSDK.Tunnel.Model.Configuration.Tracking;
 

@@ -19,6 +19,7 @@ using Foundation.ExtProc.Hydra.ComTypes;
 using Microsoft.Extensions.Logging;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Core.RPC.Events;
+using Socket = System.Net.Sockets.Socket;
 using UnifiedSDK.Tunnel.Model.Common;
 using UnifiedSDK.Tunnel.Model.Common.Networking;
 using UnifiedSDK.Tunnel.Model.Exceptions;

@@ -1,9 +1,12 @@
+extern alias IPNetwork2Lib;
+
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
 using UnifiedSDK.Tunnel.Model.Common.Networking.Ip;
 using UnifiedSDK.Tunnel.Model.Extensions;
-using IPAddressCollection = UnifiedSDK.Tunnel.Model.Common.Networking.Ip.IPAddressCollection;
+using IPNetwork2 = IPNetwork2Lib::System.Net.IPNetwork2;
+using IPNetworkCollection = IPNetwork2Lib::System.Net.IPNetworkCollection;
 
 namespace UnifiedSDK.Tunnel.Model.Common.Networking.IP;
 

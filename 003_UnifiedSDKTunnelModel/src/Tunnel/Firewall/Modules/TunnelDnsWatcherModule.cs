@@ -4,10 +4,8 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using UnifiedSDK.Core.Model.Enums;
-using UnifiedSDK.Provider;
 using UnifiedSDK.Tunnel.Model.Common;
 using UnifiedSDK.Tunnel.Model.Common.Networking.Dns;
-using UnifiedSDK.Tunnel.Model.Common.Networking.Udp;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Events;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Rules;
 
@@ -57,7 +55,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
         /// Recording the state first matters because OnEnable reads lastState to decide whether to
         /// subscribe to UDP packets.
         /// </summary>
-        public override void Update(OperationalState state, Model.Firewall firewall)
+        public override void Update(OperationalState state, Firewall firewall)
         {
             lastState = state;
             // Watching needs both the tunnel on and NetFilter enabled; otherwise the rule is still

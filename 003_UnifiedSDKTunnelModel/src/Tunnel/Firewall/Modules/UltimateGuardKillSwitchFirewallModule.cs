@@ -39,7 +39,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
         /// Updates module's states with respect to an external condition.
         /// </summary>
         /// <param name="state">Desired state.</param>
-        public override void Update(OperationalState state, Model.Firewall firewall)
+        public override void Update(OperationalState state, Firewall firewall)
         {
         }
 

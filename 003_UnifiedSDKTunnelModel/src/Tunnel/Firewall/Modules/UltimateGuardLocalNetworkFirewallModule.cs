@@ -4,6 +4,7 @@ using UnifiedSDK.Tunnel.Model.Common;
 using UnifiedSDK.Tunnel.Model.Extensions;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Rules;
 using UnifiedSDK.Tunnel.Model.Wfp;
+using RuleAction = UnifiedSDK.Tunnel.Model.Common.RuleAction;
 
 namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
 {
@@ -58,7 +59,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
         /// Updates module state with respect to an external condition.
         /// </summary>
         /// <param name="state">Desired state.</param>
-        public override void Update(OperationalState state, Model.Firewall firewall)
+        public override void Update(OperationalState state, Firewall firewall)
         {
             // Only the state is stored here; enabling or disabling is left to the caller or to the
             // Action setter.

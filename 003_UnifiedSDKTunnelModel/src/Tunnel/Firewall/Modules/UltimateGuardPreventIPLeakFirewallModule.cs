@@ -50,7 +50,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
         /// Updates module state with respect to an external condition.
         /// </summary>
         /// <param name="state">Desired state.</param>
-        public override void Update(OperationalState state, Model.Firewall firewall)
+        public override void Update(OperationalState state, Firewall firewall)
         {
             tunnelState = state;
         }

@@ -13,15 +13,12 @@ using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Tunnel.Model.Common;
 using UnifiedSDK.Tunnel.Model.Common.Networking;
 using UnifiedSDK.Tunnel.Model.Common.Networking.Dns;
-using UnifiedSDK.Tunnel.Model.Common.Networking.Extensions;
 using UnifiedSDK.Tunnel.Model.Common.Networking.Routing;
 using UnifiedSDK.Tunnel.Model.Common.SplitTunneling;
 using UnifiedSDK.Tunnel.Model.Common.SplitTunneling.BypassDomain;
 using UnifiedSDK.Tunnel.Model.Extensions;
 using UnifiedSDK.Tunnel.Model.Interop;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Events;
-using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Interfaces;
-using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Common;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Rules;
 using UnifiedSDK.Tunnel.Model.Wfp;
 
@@ -55,7 +52,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
 
         private TunnelProvider TunnelProvider => this.tunnelProvider ??= serviceProvider.GetRequiredService<TunnelProvider>();
 
-        public override void Update(OperationalState state, Rules.Firewall firewall)
+        public override void Update(OperationalState state, Firewall firewall)
         {
             this.lastState = state;
 
