@@ -58,6 +58,16 @@ namespace UnifiedSDK.Core
         /// so the text can be decoded as UTF-8, which is what XmlSerializer writes to a stream by
         /// default.
         /// </summary>
+        /// <summary>
+        /// Removes the characters a file name may not contain, so the text can name a file.
+        /// </summary>
+        public static string RemoveIllegalCharacters(this string fileName)
+        {
+            return IllegalInFileName.Replace(fileName, string.Empty);
+        }
+
+        private static readonly System.Text.RegularExpressions.Regex IllegalInFileName = new System.Text.RegularExpressions.Regex(@"[\\/:*?""<>|]");
+
         private static string ObjToXML(object item)
         {
             if (item == null)

@@ -59,8 +59,8 @@ namespace UnifiedSDK.Core.RPC
         public event EventHandler<SocketEventArgs> HydraSocketCreated;
         public event EventHandler<SocketEventArgs> HydraSocketClosed;
         public event EventHandler<DnsQueryEventArgs> DomainQueried;
-        public event EventHandler<FireshieldErrorEventArgs> FireshieldErrorOccurred;
-        public event EventHandler<FireshieldActionEventArgs> FireshieldActionReceived;
+        public event EventHandler<HydraUnsafeBlockedResourceEventArgs> HydraUnsafeBlockedResource;
+        public event EventHandler<HydraFireshieldDomainBlockedEventArgs> HydraFireshieldDomainBlocked;
 
         public void Dispose()
         {
@@ -258,18 +258,18 @@ namespace UnifiedSDK.Core.RPC
                     this.DomainQueried?.Invoke(this, new DnsQueryEventArgs(res.DomainQueried));
                 }
 
-                if (res.FireshieldErrorOccurred != null)
+                if (res.HydraUnsafeBlockedResource != null)
                 {
-                    this.FireshieldErrorOccurred?.Invoke(
+                    this.HydraUnsafeBlockedResource?.Invoke(
                         this,
-                        new FireshieldErrorEventArgs(res.FireshieldErrorOccurred));
+                        new HydraUnsafeBlockedResourceEventArgs(res.HydraUnsafeBlockedResource));
                 }
 
-                if (res.FireshieldActionReceived != null)
+                if (res.HydraFireshieldDomainBlocked != null)
                 {
-                    this.FireshieldActionReceived?.Invoke(
+                    this.HydraFireshieldDomainBlocked?.Invoke(
                         this,
-                        new FireshieldActionEventArgs(res.FireshieldActionReceived));
+                        new HydraFireshieldDomainBlockedEventArgs(res.HydraFireshieldDomainBlocked));
                 }
             }
             catch (Exception ex)

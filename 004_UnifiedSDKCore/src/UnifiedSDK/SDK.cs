@@ -172,16 +172,16 @@ namespace UnifiedSDK
             remove { events.DomainQueried -= value; }
         }
 
-        public event EventHandler<FireshieldErrorEventArgs> FireshieldErrorOccurred
+        public event EventHandler<HydraUnsafeBlockedResourceEventArgs> HydraUnsafeBlockedResource
         {
-            add { events.FireshieldErrorOccurred += value; }
-            remove { events.FireshieldErrorOccurred -= value; }
+            add { events.HydraUnsafeBlockedResource += value; }
+            remove { events.HydraUnsafeBlockedResource -= value; }
         }
 
-        public event EventHandler<FireshieldActionEventArgs> FireshieldActionReceived
+        public event EventHandler<HydraFireshieldDomainBlockedEventArgs> HydraFireshieldDomainBlocked
         {
-            add { events.FireshieldActionReceived += value; }
-            remove { events.FireshieldActionReceived -= value; }
+            add { events.HydraFireshieldDomainBlocked += value; }
+            remove { events.HydraFireshieldDomainBlocked -= value; }
         }
         #endregion Events
 

@@ -44,5 +44,20 @@ namespace UnifiedSDK.Core.Properties
                 resourceCulture = value;
             }
         }
+
+        /// <summary>
+        /// The default fireshield configuration, embedded from Properties/Fireshield.json.
+        /// </summary>
+        internal static string Fireshield_json
+        {
+            get
+            {
+                using (var stream = typeof(Resources).Assembly.GetManifestResourceStream("UnifiedSDK.Core.Properties.Fireshield.json"))
+                using (var reader = new global::System.IO.StreamReader(stream))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+        }
     }
 }

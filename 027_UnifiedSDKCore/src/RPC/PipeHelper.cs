@@ -1,3 +1,4 @@
+using System;
 using System.IO.Pipes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -28,7 +29,10 @@ namespace UnifiedSDK.Core.RPC
         /// </summary>
         public override string Read()
         {
-            base.Stream.WaitForPipeDrain();
+            if (OperatingSystem.IsWindows())
+            {
+                base.Stream.WaitForPipeDrain();
+            }
 
             return base.Read();
         }
@@ -39,14 +43,20 @@ namespace UnifiedSDK.Core.RPC
         /// </summary>
         public override Task<string> ReadAsync(CancellationToken? token, int? timeout = null)
         {
-            base.Stream.WaitForPipeDrain();
+            if (OperatingSystem.IsWindows())
+            {
+                base.Stream.WaitForPipeDrain();
+            }
 
             return base.ReadAsync(token, timeout);
         }
 
         public void WaitForPipeDrain()
         {
-            base.Stream.WaitForPipeDrain();
+            if (OperatingSystem.IsWindows())
+            {
+                base.Stream.WaitForPipeDrain();
+            }
         }
     }
 }

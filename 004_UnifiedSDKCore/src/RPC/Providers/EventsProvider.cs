@@ -108,21 +108,21 @@ namespace UnifiedSDK.Core.RPC.Providers
         }
 
         /// <summary>
-        /// Occurs when there was a firewall error.
+        /// Occurs when fireshield blocked an unsafe resource.
         /// </summary>
-        public event EventHandler<EventArgs.FireshieldErrorEventArgs> FireshieldErrorOccurred
+        public event EventHandler<EventArgs.HydraUnsafeBlockedResourceEventArgs> HydraUnsafeBlockedResource
         {
-            add { this.eventClient.FireshieldErrorOccurred += value; }
-            remove { this.eventClient.FireshieldErrorOccurred -= value; }
+            add { this.eventClient.HydraUnsafeBlockedResource += value; }
+            remove { this.eventClient.HydraUnsafeBlockedResource -= value; }
         }
 
         /// <summary>
-        /// Occurs when a firewall action is received.
+        /// Occurs when the count of domains fireshield blocked changes.
         /// </summary>
-        public event EventHandler<EventArgs.FireshieldActionEventArgs> FireshieldActionReceived
+        public event EventHandler<EventArgs.HydraFireshieldDomainBlockedEventArgs> HydraFireshieldDomainBlocked
         {
-            add { this.eventClient.FireshieldActionReceived += value; }
-            remove { this.eventClient.FireshieldActionReceived -= value; }
+            add { this.eventClient.HydraFireshieldDomainBlocked += value; }
+            remove { this.eventClient.HydraFireshieldDomainBlocked -= value; }
         }
 
         #endregion

@@ -142,9 +142,7 @@ namespace UnifiedSDK.Core.Model.Configuration
 
         public override string ToString()
         {
-            // The separator string comes from a lookup by number and is placed between key and
-            // value.
-            return Key + zXirxr2EBHsb2QfSMm.vL4iSbXrnKa9u9iMKX.WvlHoVup1d(6766) + Value;
+            return Key + "=" + Value;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using UnifiedSDK.Core.Model.Enums;
-using UnifiedSDK.Core.Serializer;
 
 namespace UnifiedSDK.Core.RPC.Fireshield
 {

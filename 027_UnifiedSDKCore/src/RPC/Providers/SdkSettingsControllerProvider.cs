@@ -5,6 +5,7 @@ namespace UnifiedSDK.Core.RPC.Providers
     using UnifiedSDK.Core.RPC.SdkSettings;
     using System;
     using System.Threading.Tasks;
+    using LogLevel = UnifiedSDK.Core.Model.Enums.LogLevel;
 
     /// <summary>
     /// Wraps each settings call in a RootRequest whose SdkSettings holds exactly one populated

@@ -42,7 +42,7 @@ namespace UnifiedSDK.Core.RPC.Vpn
         /// Gets or sets if access to local networks is allowed, blocked or custom..
         /// This setting requires EnableKillSwitch set to true.
         /// </summary>
-        public RuleAction LocalNetworks { get; set; } = RuleAction.Allow;
+        public RuleAction LocalNetworks { get; set; } = RuleAction.Permit;
 
         /// <summary>
         /// Gets or sets if PreventIPLeak is enabled.
@@ -99,7 +99,7 @@ namespace UnifiedSDK.Core.RPC.Vpn
         /// <summary>
         /// Creates a response from a method response.
         /// </summary>
-        public StartVpnSessionResponse(MethodResponse response) : base(response, ServiceError.None)
+        public StartVpnSessionResponse(MethodResponse response) : base(response, Model.Enums.ServiceError.None)
         {
         }
 
@@ -114,7 +114,7 @@ namespace UnifiedSDK.Core.RPC.Vpn
             // XmlSerializer also needs that public parameterless constructor to rebuild the
             // response when it deserializes. The constructor that takes a MethodResponse always
             // passes ServiceError.None to the base, whatever the wrapped response holds.
-            // LocalNetworks starts as Allow and BroadcastDiscovery starts as Block. These
+            // LocalNetworks starts as Permit and BroadcastDiscovery starts as Block. These
             // initializers run before deserialization fills in values, so a message that omits
             // either element keeps these defaults and does not fall back to the enum's zero value.
             // WaitConnected, EnablePreventIPLeak and EnableRouteViaVpn are nullable, so null can

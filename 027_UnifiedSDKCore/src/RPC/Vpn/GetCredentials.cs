@@ -1,0 +1,60 @@
+using System;
+using System.Xml.Serialization;
+using UnifiedSDK.Core.Model;
+using UnifiedSDK.Core.Model.Enums;
+
+namespace UnifiedSDK.Core.RPC.Vpn
+{
+    /// <summary>
+    /// VpnNode is abstract; the XML serializer learns its concrete kinds here.
+    /// </summary>
+    [Serializable]
+    [XmlRoot("GetCredentials")]
+    [XmlInclude(typeof(VpnCustomLocation))]
+    [XmlInclude(typeof(OptimalLocationNode))]
+    public class GetCredentialsRequest
+    {
+        public string AccessToken { get; set; }
+
+        public Protocol Protocol { get; set; }
+
+        public VpnNode VpnNode { get; set; }
+
+        public bool WithCertificate { get; set; }
+
+        public DnsServer CustomDns { get; set; }
+
+        public string UserDns { get; set; }
+
+        /// <summary>
+        /// Name of the custom profile.
+        /// </summary>
+        public string Profile { get; set; }
+
+        public FireshieldConfiguration FireshieldConfiguration { get; set; }
+
+        public bool IsDebug { get; set; }
+
+        public string DebugCountry { get; set; }
+
+        public string DebugRegion { get; set; }
+
+        public string DebugState { get; set; }
+
+        public bool HydraRoutes { get; set; }
+    }
+
+    [Serializable]
+    public class GetCredentialsResponse : BackendResponse
+    {
+        public GetCredentialsResponse()
+        {
+        }
+
+        public GetCredentialsResponse(MethodResponse response) : base(response)
+        {
+        }
+
+        public Credentials Credentials { get; set; }
+    }
+}
