@@ -1,0 +1,10 @@
+namespace Foundation.Composition
+{
+    /// <summary>
+    /// A module that adds its services to the composition.
+    /// </summary>
+    public interface ICompositionComponent
+    {
+        void Register(ICompositionRegistrar registrar);
+    }
+}

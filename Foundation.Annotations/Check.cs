@@ -1,0 +1,28 @@
+// Written for the callers in the Foundation parts (no file held it): argument checks that return the
+// checked value, so they can be used inside expressions and as extensions.
+using System;
+
+namespace Foundation.Annotations
+{
+    internal static class Check
+    {
+        [NotNull]
+        public static T NotNull<T>([CanBeNull] this T value, [NotNull] string name)
+        {
+            if (value is null)
+            {
+                throw new ArgumentNullException(name);
+            }
+
+            return value;
+        }
+
+        public static void NotEmpty([CanBeNull] string value, [NotNull] string name)
+        {
+            if (NotNull(value, name).Length == 0)
+            {
+                throw new ArgumentException("Value cannot be empty.", name);
+            }
+        }
+    }
+}
