@@ -13,13 +13,13 @@ namespace UnifiedSDK.Core.RPC.Throttling
   public sealed class ThrottlingResponse : IItem
   {
     [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
-    public List<MethodResponse> RemoveProcess { get; set; } = new List<MethodResponse>();
+    public List<MethodResponse> RemoveProcesses { get; set; } = new List<MethodResponse>();
 
     [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
     public MethodResponse RemoveAllProcesses { get; set; }
 
     [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
-    public List<MethodResponse> ClearSpeedLimits { get; set; } = new List<MethodResponse>();
+    public List<MethodResponse> ClearSpeedLimit { get; set; } = new List<MethodResponse>();
 
     [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
     public List<MethodResponse> RemoveSpeedLimit { get; set; } = new List<MethodResponse>();
@@ -50,30 +50,30 @@ namespace UnifiedSDK.Core.RPC.Throttling
     {
       switch (name)
       {
-        case nameof(RemoveProcess):
+        case nameof(RemoveProcesses):
           if (value is MethodResponse)
           {
-            RemoveProcess.Add(value as MethodResponse);
+            RemoveProcesses.Add(value as MethodResponse);
           }
           else
           {
             // Any other value type makes the "as" cast yield null, and ToList then throws. Callers
             // must pass a MethodResponse or an IEnumerable of them.
-            RemoveProcess = (value as IEnumerable<MethodResponse>).ToList();
+            RemoveProcesses = (value as IEnumerable<MethodResponse>).ToList();
           }
           break;
         // The single-valued members are overwritten, not accumulated. A wrong type stores null.
         case nameof(RemoveAllProcesses):
           RemoveAllProcesses = value as MethodResponse;
           break;
-        case nameof(ClearSpeedLimits):
+        case nameof(ClearSpeedLimit):
           if (value is MethodResponse)
           {
-            ClearSpeedLimits.Add(value as MethodResponse);
+            ClearSpeedLimit.Add(value as MethodResponse);
           }
           else
           {
-            ClearSpeedLimits = (value as IEnumerable<MethodResponse>).ToList();
+            ClearSpeedLimit = (value as IEnumerable<MethodResponse>).ToList();
           }
           break;
         case nameof(RemoveSpeedLimit):

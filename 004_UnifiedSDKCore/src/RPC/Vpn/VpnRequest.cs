@@ -26,6 +26,9 @@ namespace UnifiedSDK.Core.RPC.Vpn
     public GetApplicationConfigRequest GetApplicationConfig { get; set; }
 
     [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+    public GetRemoteConfigRequest GetRemoteConfig { get; set; }
+
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
     public GetLocationsRequest GetLocations { get; set; }
 
     [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]

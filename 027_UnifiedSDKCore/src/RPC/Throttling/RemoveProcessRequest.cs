@@ -7,7 +7,7 @@ namespace UnifiedSDK.Core.RPC.Throttling
 	/// Names the process whose limit is removed.
 	/// </summary>
 	[Serializable]
-	[XmlRoot("RemoveProcess")]
+	[XmlRoot("RemoveProcesses")]
 	public class RemoveProcessRequest
 	{
 		public string Process { get; set; }

@@ -40,7 +40,7 @@ namespace UnifiedSDK.Core.RPC.Throttling
         /// </summary>
         [XmlElement(Order = 0)]
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore, Order = 0)]
-        public List<RemoveProcessRequest> RemoveProcess
+        public List<RemoveProcessRequest> RemoveProcesses
         {
             get { return this.removeprocess; }
             set { this.removeprocess = value; }
@@ -62,7 +62,7 @@ namespace UnifiedSDK.Core.RPC.Throttling
         /// </summary>
         [XmlElement(Order = 2)]
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore, Order = 2)]
-        public List<ClearSpeedLimitRequest> ClearSpeedLimits
+        public List<ClearSpeedLimitRequest> ClearSpeedLimit
         {
             get { return this.clearspeedlimits; }
             set { this.clearspeedlimits = value; }

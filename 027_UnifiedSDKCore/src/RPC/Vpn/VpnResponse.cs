@@ -12,7 +12,7 @@ namespace UnifiedSDK.Core.RPC.Vpn
 	public sealed class VpnResponse: IItem
 	{
 		/// <summary>
-		/// Fourteen slots; each has a matching name in Assign and a JsonProperty, so adding an
+		/// Fifteen slots; each has a matching name in Assign and a JsonProperty, so adding an
 		/// operation needs all three.
 		/// </summary>
 		private InitializeResponse initialize;
@@ -20,6 +20,7 @@ namespace UnifiedSDK.Core.RPC.Vpn
 		private LoginResponse login;
 		private LogoutResponse logout;
 		private GetApplicationConfigResponse getApplicationConfig;
+		private GetRemoteConfigResponse getRemoteConfig;
 		private GetLocationsResponse getLocations;
 		private StartVpnResponse startVpn;
 		private StopVpnResponse stopVpn;
@@ -56,6 +57,10 @@ namespace UnifiedSDK.Core.RPC.Vpn
 			}
 			if (name is "GetApplicationConfig") {
 				this.GetApplicationConfig = value as GetApplicationConfigResponse;
+				return;
+			}
+			if (name is "GetRemoteConfig") {
+				this.GetRemoteConfig = value as GetRemoteConfigResponse;
 				return;
 			}
 			if (name is "GetLocations") {
@@ -133,6 +138,12 @@ namespace UnifiedSDK.Core.RPC.Vpn
 		public GetApplicationConfigResponse @GetApplicationConfig {
 			get { return this.getApplicationConfig; }
 			set { this.getApplicationConfig = value; }
+		}
+
+		[JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+		public GetRemoteConfigResponse @GetRemoteConfig {
+			get { return this.getRemoteConfig; }
+			set { this.getRemoteConfig = value; }
 		}
 
 		[JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
