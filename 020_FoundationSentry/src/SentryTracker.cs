@@ -13,8 +13,6 @@ using Foundation.Annotations;
 using Foundation.Common.Data;
 using Foundation.Common.Extensions;
 using Foundation.Common.IO;
-using Foundation.Environment.Device;
-using Foundation.Environment.Properties;
 using Foundation.Sentry.Model;
 using Newtonsoft.Json;
 using NLog;

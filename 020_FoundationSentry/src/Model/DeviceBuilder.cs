@@ -41,7 +41,7 @@ namespace Foundation.Sentry.Model
 		private static string GetOsBuild()
 		{
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'RegistryKey.GetValue(string)' is unsupported on: 'ios', 'maccatalyst', 'tvos'
-			using RegistryKey? key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion") ?? Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\WinSAT");
+			using RegistryKey? key = OperatingSystem.IsWindows() ? Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion") ?? Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\WinSAT") : null;
 			object? value1 = key?.GetValue("BuildGUID");
 			// BuildGUID decides the format: present gives the build-lab string, absent gives the
 			// adapter/pending-test string.
