@@ -40,6 +40,18 @@ namespace UnifiedSDK.Core.Model.Enums
         /// <summary>
         /// WireGuard
         /// </summary>
-        Wireguard
+        Wireguard,
+
+        /// <summary>
+        /// The protocols the service fetches credentials for through the remote configuration.
+        /// </summary>
+        ChameleonAutomatic,
+        ChameleonUdp,
+        ChameleonTcp,
+        Obfsproxy,
+        Quic,
+        TcpTunnel80,
+        TcpTunnel443,
+        UdpTunnel
     }
 }

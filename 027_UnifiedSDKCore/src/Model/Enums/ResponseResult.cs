@@ -130,6 +130,18 @@ namespace UnifiedSDK.Core.Model.Enums
         /// <summary>
         /// Last member, so new codes should be appended after it to keep existing values stable.
         /// </summary>
-        TooManyRequests
+        TooManyRequests,
+        /// <summary>
+        /// The service cannot carry out the call (for example an unsupported protocol).
+        /// </summary>
+        NotSupported,
+        /// <summary>
+        /// A start was refused because the VPN is connecting or connected.
+        /// </summary>
+        VPNInProcessOrAlreadyConnected,
+        /// <summary>
+        /// The service's procedure returned no result.
+        /// </summary>
+        IsNull
     }
 }
