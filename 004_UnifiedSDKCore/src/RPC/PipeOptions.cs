@@ -116,7 +116,7 @@ namespace UnifiedSDK.Core.RPC
         /// </summary>
         private static string GetDynamicPipeName(string registryPath, string valueName)
         {
-            var value = Registry.GetValue(registryPath, valueName, null);
+            var value = OperatingSystem.IsWindows() ? Registry.GetValue(registryPath, valueName, null) : null;
             if (value != null)
             {
                 return value.ToString();

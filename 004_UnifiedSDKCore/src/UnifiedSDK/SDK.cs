@@ -10,6 +10,7 @@ using UnifiedSDK.Core.Model.EventArgs;
 
 using UnifiedSDK.Core.RPC;
 using UnifiedSDK.Core.RPC.Bypass;
+using UnifiedSDK.Core.RPC.Fireshield;
 using UnifiedSDK.Core.RPC.Firewall;
 using UnifiedSDK.Core.RPC.Providers;
 using UnifiedSDK.Core.RPC.RouteViaVpn;
@@ -596,6 +597,56 @@ namespace UnifiedSDK
 
         public async Task<bool> GetKillSwitchStateAsync()
             => await provider.Firewall.GetKillSwitchStateAsync().ConfigureAwait(false);
+
+        #region Fireshield
+        public MethodResponse EnableFireshield()
+            => EnableFireshieldAsync().GetAwaiter().GetResult();
+
+        public async Task<MethodResponse> EnableFireshieldAsync()
+            => await provider.Fireshield.EnableFireshieldAsync().ConfigureAwait(false);
+
+        public MethodResponse DisableFireshield()
+            => DisableFireshieldAsync().GetAwaiter().GetResult();
+
+        public async Task<MethodResponse> DisableFireshieldAsync()
+            => await provider.Fireshield.DisableFireshieldAsync().ConfigureAwait(false);
+
+        public GetCurrentFireshieldConfigResponse GetCurrentFireshieldConfig()
+            => GetCurrentFireshieldConfigAsync().GetAwaiter().GetResult();
+
+        public async Task<GetCurrentFireshieldConfigResponse> GetCurrentFireshieldConfigAsync()
+            => await provider.Fireshield.GetCurrentFireshieldConfigAsync().ConfigureAwait(false);
+
+        public MethodResponse ApplyCustomFireshieldConfig(ApplyCustomFireshieldConfigRequest request)
+            => ApplyCustomFireshieldConfigAsync(request).GetAwaiter().GetResult();
+
+        public async Task<MethodResponse> ApplyCustomFireshieldConfigAsync(ApplyCustomFireshieldConfigRequest request)
+            => await provider.Fireshield.ApplyCustomFireshieldConfigAsync(request).ConfigureAwait(false);
+
+        public MethodResponse BuildFireshieldConfig(BuildFireshieldConfigRequest request)
+            => BuildFireshieldConfigAsync(request).GetAwaiter().GetResult();
+
+        public async Task<MethodResponse> BuildFireshieldConfigAsync(BuildFireshieldConfigRequest request)
+            => await provider.Fireshield.BuildFireshieldConfigAsync(request).ConfigureAwait(false);
+
+        public MethodResponse CreateCategoriesFile(CreateCategoriesFileRequest request)
+            => CreateCategoriesFileAsync(request).GetAwaiter().GetResult();
+
+        public async Task<MethodResponse> CreateCategoriesFileAsync(CreateCategoriesFileRequest request)
+            => await provider.Fireshield.CreateCategoriesFileAsync(request).ConfigureAwait(false);
+
+        public MethodResponse CreateCategoryRulesFile(CreateCategoryRulesFileRequest request)
+            => CreateCategoryRulesFileAsync(request).GetAwaiter().GetResult();
+
+        public async Task<MethodResponse> CreateCategoryRulesFileAsync(CreateCategoryRulesFileRequest request)
+            => await provider.Fireshield.CreateCategoryRulesFileAsync(request).ConfigureAwait(false);
+
+        public MethodResponse DeleteFireshieldConfig()
+            => DeleteFireshieldConfigAsync().GetAwaiter().GetResult();
+
+        public async Task<MethodResponse> DeleteFireshieldConfigAsync()
+            => await provider.Fireshield.DeleteFireshieldConfigAsync().ConfigureAwait(false);
+        #endregion Fireshield
 
         public GetCurrentLogLevelResponse GetCurrentLogLevel()
             => GetCurrentLogLevelAsync().GetAwaiter().GetResult();
