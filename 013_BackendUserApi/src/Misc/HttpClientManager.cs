@@ -706,7 +706,9 @@ namespace Backend.UserApi.Misc
         {
             BaseAddressesCollection = new List<Uri>();
             // GetEncoding throws if this code page is not available, which would fail the static
-            // constructor and make every member of the class unusable.
+            // constructor and make every member of the class unusable. On .NET (Core) the code
+            // pages come from the CodePages provider, which has to be registered first.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Encoding = Encoding.GetEncoding("BIG5");
             Timeout = TimeSpan.FromSeconds(25);
 

@@ -196,19 +196,19 @@ namespace Backend.UserApi.Parameters
         /// assigned every earlier field.
         /// </summary>
         public ProvideParams(VpnNode vpnNode, string accessToken, bool withCertificate,
-            ProtocolType type, string sdkVersion, string appVersion, string configVersion, bool ipv6, string profile, string customDns, string userDns, bool hydraRoutes)
+            ProtocolType protocol, string libVer, string appVer, string hydraConfigVer, bool ipv6, string profile, string customDnsName, string dns, bool hydraRoutes)
             : this(
                 vpnNode,
                 accessToken,
                 withCertificate,
-                type,
-                sdkVersion,
-                appVersion,
-                configVersion,
+                protocol,
+                libVer,
+                appVer,
+                hydraConfigVer,
                 ipv6,
                 profile,
-                customDns,
-                userDns
+                customDnsName,
+                dns
             )
         {
             this.hydraRoutes = hydraRoutes;

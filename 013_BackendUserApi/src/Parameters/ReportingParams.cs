@@ -11,6 +11,10 @@ namespace Backend.UserApi.Parameters
 	public class ReportingParams
 	{
 		[StringifyIncluded]
+		[ParamName("event_id")]
+		public string EventId => eventId;
+
+		[StringifyIncluded]
 		[ParamName("request_uri")]
 		public Uri RequestUri => requestUri;
 
@@ -20,15 +24,22 @@ namespace Backend.UserApi.Parameters
 		/// </summary>
 		[StringifyIncluded]
 		[ParamName("content")]
-		public StreamContent Content => content;
+		public HttpContent Content => content;
 
+		private readonly string eventId;
 		private readonly Uri requestUri;
-		private readonly StreamContent content;
+		private readonly HttpContent content;
 
-		public ReportingParams(Uri requestUri, StreamContent content)
+		public ReportingParams(Uri requestUri, HttpContent content)
 		{
 			this.requestUri = requestUri;
 			this.content = content;
+		}
+
+		public ReportingParams(string eventId, Uri requestUri, HttpContent content)
+			: this(requestUri, content)
+		{
+			this.eventId = eventId;
 		}
 
 		public override string ToString() => this.AttributesToString();

@@ -11,6 +11,7 @@ namespace Backend.UserApi.Parameters
 	public class WireguardConnectParams
 	{
 		public Uri Server => server;
+		public string AccessToken => accessToken;
 		public string PublicKey => publicKey;
 		public string UserName => userName;
 		public string Password => password;
@@ -22,6 +23,7 @@ namespace Backend.UserApi.Parameters
 		internal static WireguardConnectResponseMapper ResponseMapper => new();
 
 		private readonly Uri server;
+		private readonly string accessToken;
 		private readonly string publicKey;
 		private readonly string userName;
 		private readonly string password;
@@ -39,6 +41,16 @@ namespace Backend.UserApi.Parameters
 			this.userName = userName;
 			password = pswd;
 			this.personalBridgeNodes = personalBridgeNodes;
+		}
+
+		/// <summary>
+		/// The access token is sent along in the body; null leaves it out.
+		/// </summary>
+		public WireguardConnectParams(Uri server, string accessToken, string userName, string pswd, string publicKey,
+			ReadOnlyCollection<Uri> personalBridgeNodes)
+			: this(server, userName, pswd, publicKey, personalBridgeNodes)
+		{
+			this.accessToken = accessToken;
 		}
 	}
 }

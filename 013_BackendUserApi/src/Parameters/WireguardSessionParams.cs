@@ -10,6 +10,7 @@ namespace Backend.UserApi.Parameters
 	public class WireguardSessionParams
 	{
 		public Uri Server => server;
+		public string AccessToken => accessToken;
 		public string SessionId => sessionId;
 		public string UserName => userName;
 		public string Password => password;
@@ -17,6 +18,7 @@ namespace Backend.UserApi.Parameters
 		internal static WireguardUpdateResponseMapper ResponseMapper => new();
 
 		readonly Uri server;
+		readonly string accessToken;
 		readonly string sessionId;
 		readonly string userName;
 		readonly string password;
@@ -30,6 +32,12 @@ namespace Backend.UserApi.Parameters
 			this.userName = userName;
 			password = pswd;
 			this.sessionId = sessionId;
+		}
+
+		public WireguardSessionParams(Uri server, string accessToken, string userName, string pswd, string sessionId)
+			: this(server, userName, pswd, sessionId)
+		{
+			this.accessToken = accessToken;
 		}
 	}
 }

@@ -24,7 +24,7 @@ namespace Backend.UserApi.Proxies
     /// against HttpClientManager.CurrentBaseUri, while WireGuard calls post to the server named in
     /// their parameters.
     /// </summary>
-    internal static class BackendServiceProxy
+    internal static partial class BackendServiceProxy
     {
         #region Private Properties
 

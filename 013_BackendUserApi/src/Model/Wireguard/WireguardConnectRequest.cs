@@ -18,6 +18,12 @@ namespace Backend.UserApi.Model.Wireguard
 		internal string Password { get; set; }
 
 		/// <summary>
+		/// Sent only when connecting to the node directly; left out of the body when null.
+		/// </summary>
+		[DataMember(Name = "access_token", EmitDefaultValue = false)]
+		internal string AccessToken { get; set; }
+
+		/// <summary>
 		/// When the array is null it is left out of the body instead of being sent as null.
 		/// </summary>
 		[DataMember(Name = "next_hops", EmitDefaultValue = false)]
