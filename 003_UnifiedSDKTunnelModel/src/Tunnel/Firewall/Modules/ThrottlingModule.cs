@@ -637,7 +637,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                 // delete and per-connection assignment.
                 var id = 0u;
                 var status = NFAPI.nf_addFlowCtl(ref data, ref id);
-                if (status != NF_STATUS.SUCCESS)
+                if (status != NF_STATUS.NF_STATUS_SUCCESS)
                 {
                     throw new NetFilterSdkException($"nf_modifyFlowCtl failed with status: {status}");
                 }
@@ -655,7 +655,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                     outLimit = limit.Out,
                 };
                 var status = NFAPI.nf_modifyFlowCtl(limit.ControlHandlerId, ref data);
-                if (status != NF_STATUS.SUCCESS)
+                if (status != NF_STATUS.NF_STATUS_SUCCESS)
                 {
                     throw new NetFilterSdkException($"nf_modifyFlowCtl failed with status: {status}");
                 }
@@ -671,7 +671,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
             if (netfilter.IsLoaded)
             {
                 var status = NFAPI.nf_deleteFlowCtl(limit.ControlHandlerId);
-                if (status != NF_STATUS.SUCCESS)
+                if (status != NF_STATUS.NF_STATUS_SUCCESS)
                 {
                     throw new NetFilterSdkException($"nf_deleteFlowCtl failed with status: {status}");
                 }

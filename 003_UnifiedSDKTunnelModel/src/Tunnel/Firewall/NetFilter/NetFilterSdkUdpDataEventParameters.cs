@@ -25,7 +25,7 @@ IUdpDataEventParameters
 	{
 		// Defaults to Post, so a handler that leaves Action alone lets the datagram through.
 		Action = PacketAction.Post;
-		RemoteEndPoint = remoteAddress.CreateFromIntPtr();
+		RemoteEndPoint = IPEndPointExtensions.CreateFromIntPtr(remoteAddress);
 		Data = buffer.ToReadOnlyMemory(length);
 	}
 }

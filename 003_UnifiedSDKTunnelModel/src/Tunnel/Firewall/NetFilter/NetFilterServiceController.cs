@@ -19,6 +19,7 @@ public static class NetFilterServiceController
 	public static bool StartService(string driverName)
 	{
 		Check.NotEmpty(driverName, "driverName");
+		if (!OperatingSystem.IsWindows()) return NetFilterDriver.Start(driverName);
 		using ServiceController serviceController = new ServiceController(driverName);
 		StopServiceIfPossible(driverName, serviceController);
 		serviceController.Start();
@@ -29,6 +30,7 @@ public static class NetFilterServiceController
 	public static void StopService(string driverName)
 	{
 		Check.NotEmpty(driverName, "driverName");
+		if (!OperatingSystem.IsWindows()) { NetFilterDriver.Stop(driverName); return; }
 		using ServiceController serviceController = new ServiceController(driverName);
 		StopServiceIfPossible(driverName, serviceController);
 	}
@@ -41,6 +43,7 @@ public static class NetFilterServiceController
 	{
 		try
 		{
+			if (!OperatingSystem.IsWindows()) return NetFilterDriver.IsRunning(driverName);
 			ServiceController? serviceController = ServiceController.GetDevices().SingleOrDefault((ServiceController controller) => controller.ServiceName == driverName);
 			bool result;
 			if (serviceController == null)
