@@ -138,7 +138,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
 
                 // Clears any earlier error for listeners before the new attempt reports
                 // Connecting.
-                InvokeErrorOccurred(new ErrorOccurredEventArgs(OperationalError.NoError));
+                InvokeErrorOccurred(new ErrorOccurredEventArgs(OperationalError.NoError, null));
                 InvokeStateChanged(new StateChangedEventArgs(OperationalState.Connecting, (int)NetworkInterfaceIndex.Unknown));
 
                 logger.LogDebug($"[{nameof(StartVpn)}] Starting tunnel");
@@ -162,10 +162,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
 
                 // The remote template is combined with the client parameters and the cached
                 // backend patch. A missing cached provide configuration passes a null patch.
-                hydraConfig = parameters.ToHydraConfig(config: this.config,
-                    hydraConfiguration: new(configs["sdk_hydra_template"].Configuration),
+                hydraConfig = parameters.ToHydraConfig(serviceConfig: this.config,
+                    config: new(configs["sdk_hydra_template"].Configuration),
                     fireshield: fireshield,
-                    hydraPatch: backend.GetCachedHydraProvideConfiguration()?.ConfigPatch,
+                    provideConfigPatch: backend.GetCachedHydraProvideConfiguration()?.ConfigPatch,
                     logger: logger);
                 logger.LogDebug("Applied patches to the HydraConfiguration");
 

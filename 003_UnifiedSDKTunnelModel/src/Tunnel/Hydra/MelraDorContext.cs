@@ -76,7 +76,7 @@ internal sealed class MelraDorContext
     /// Returns null when the type library is registered; callers must dispose any result after the
     /// call.
     /// </summary>
-    internal IDisposable? ActivateForRpcCall(bool fullTypeLibAutomation)
+    internal IDisposable? ActivateForRpcCall(bool fullTypeLibAutomation = true)
     {
         if (ProxyStubApartmentActivatorFactory is null && ActCtxThreadActivatorFactory is null)
         {

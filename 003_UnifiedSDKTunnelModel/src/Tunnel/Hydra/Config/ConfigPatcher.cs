@@ -185,7 +185,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
         {
             try
             {
-                var fireshieldConfiguration = fireshield.GetFireshieldConfig(downloadCategories: true);
+                var fireshieldConfiguration = fireshield.GetFireshieldConfig(fillConfig: true);
                 if(string.IsNullOrEmpty(fireshieldConfiguration))
                 {
                     return config;

@@ -24,7 +24,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
         {
             Enabled = false;
             Services = new ConfigArray<string>();
-            AlertPage = new AlertPage();
+            AlertPage = new Section.AlertPage();
             Categories = new ConfigArray<FireshieldCategoriesSection>();
             Domains = new FireshieldDomainsSection();
         }
@@ -43,9 +43,9 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
             set { Source[SERVICES] = ToJson(value); }
         }
 
-        public AlertPage AlertPage
+        public Section.AlertPage AlertPage
         {
-            get { return GetObject<AlertPage>(ALERTPAGE); }
+            get { return GetObject<Section.AlertPage>(ALERTPAGE); }
             set { Source[ALERTPAGE] = value?.Source; }
         }
 

@@ -1,0 +1,186 @@
+// Stand-in for hydra.exe's tunnel manager (the ITunnelManager object hydra.exe registers in the
+// Running Object Table under "<executable name>:<process id>"), in process. Keeps the tunnel's
+// configuration, device and state, and calls the assigned ITunnelController back the way hydra.exe
+// does: NotifyState Connecting then Connected and AuditTraffic after Start, NotifyFin and
+// NotifyExit on Quit.
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace Foundation.ExtProc.Hydra.ComTypes;
+
+internal sealed class TunnelManager : ITunnelManager
+{
+    private static int lastAdapterIndex;
+
+    private readonly object sync = new();
+    private readonly StringBuilder connectionLog = new();
+    private readonly Dictionary<uint, Socket> protectedSockets = new();
+    private ITunnelController? controller;
+    private string? configuration;
+    private NETWORK_DEVICE_INFO? device;
+    private Guid sessionId;
+    private uint lastSocketHandle;
+
+    internal TunnelState State { get; private set; } = TunnelState.TunnelIdle;
+    internal string? LocalAddress { get; private set; }
+    internal string? RemoteAddress { get; private set; }
+    internal string? SubnetMask { get; private set; }
+    internal string? IsolatedStoragePath { get; private set; }
+    internal string? PemCertificate { get; private set; }
+    internal string? AdapterName { get; private set; }
+    internal bool AuditOutstandingSockets { get; private set; }
+    internal bool AuditTraffic { get; private set; }
+    internal bool Dhcp { get; private set; }
+    internal bool FireshieldDomainBlocked { get; private set; }
+    internal int? ExitCode { get; private set; }
+
+    public void AssignController(ITunnelController controller) => this.controller = controller;
+
+    public void AssignConfiguration(string configuration)
+    {
+        JObject.Parse(configuration);
+        this.configuration = configuration;
+    }
+
+    public void AssignInterfaceConfiguration(string localAddress, string remoteAddress, string subnetMask) =>
+        (LocalAddress, RemoteAddress, SubnetMask) = (localAddress, remoteAddress, subnetMask);
+
+    public void AssignIsolatedStoragePath(string path) => IsolatedStoragePath = path;
+
+    public void AssignPemCertificate(string certificate) => PemCertificate = certificate;
+
+    public void EnableAuditOutstandingSockets(bool enable) => AuditOutstandingSockets = enable;
+
+    public void EnableAuditTraffic(bool enable) => AuditTraffic = enable;
+
+    public void EnableDhcp(bool enable) => Dhcp = enable;
+
+    public void EnableFireshieldDomainBlocked(bool enable) => FireshieldDomainBlocked = enable;
+
+    public void SetWinTunAdapterName(string name) => AdapterName = name;
+
+    public NETWORK_DEVICE_INFO InitNetworkDevice(NetDeviceType type, string[] hints)
+    {
+        if (configuration == null || LocalAddress == null)
+        {
+            throw new InvalidOperationException("The configuration and the interface configuration are not assigned.");
+        }
+        lock (sync)
+        {
+            device ??= new NETWORK_DEVICE_INFO { VirtualAdapterIndex = (uint)Interlocked.Increment(ref lastAdapterIndex) };
+            Log($"device {type} '{AdapterName}' index {device.Value.VirtualAdapterIndex} {LocalAddress}/{SubnetMask}");
+            return device.Value;
+        }
+    }
+
+    public void Start()
+    {
+        var controller = this.controller ?? throw new InvalidOperationException("No controller assigned.");
+        lock (sync)
+        {
+            if (State is TunnelState.TunnelConnecting or TunnelState.TunnelConnected)
+            {
+                throw new InvalidOperationException("The tunnel is already started.");
+            }
+            sessionId = Guid.NewGuid();
+        }
+        // hydra.exe reports from its own threads once Start has returned.
+        Task.Run(() =>
+        {
+            if (configuration == null || device == null)
+            {
+                Log("start failed: no configuration or network device");
+                controller.NotifyError(TunnelError.Config);
+                return;
+            }
+            SetState(controller, TunnelState.TunnelConnecting);
+            if (ConnectedServer() == null)
+            {
+                Log("start failed: no server in the configuration");
+                controller.NotifyError(TunnelError.Config);
+                return;
+            }
+            SetState(controller, TunnelState.TunnelConnected);
+            if (AuditTraffic)
+            {
+                controller.AuditTraffic(new TRAFFIC_COUNTERS());
+            }
+        });
+    }
+
+    public void Quit(int error)
+    {
+        var controller = this.controller;
+        lock (sync)
+        {
+            if (ExitCode != null)
+            {
+                return;
+            }
+            ExitCode = error;
+            device = null;
+        }
+        Log($"quit {error}");
+        if (controller != null)
+        {
+            SetState(controller, TunnelState.TunnelDisconnected);
+            controller.NotifyFin();
+            controller.NotifyExit(error);
+        }
+    }
+
+    public Guid QuerySessionId() => sessionId;
+
+    public string QueryConnectedServerInfo() => State == TunnelState.TunnelConnected ? ConnectedServer()?.ToString() ?? string.Empty : string.Empty;
+
+    public string QueryConnectionLog()
+    {
+        lock (sync) return connectionLog.ToString();
+    }
+
+    public string DebugGetConfiguration() => configuration ?? string.Empty;
+
+    public string GetVersionString() => typeof(TunnelManager).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? string.Empty;
+
+    public PROTECTED_SOCKET_INFO CreateProtectedSocket(int processId)
+    {
+        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        var protocolInfo = socket.DuplicateAndClose(processId).ProtocolInformation;
+        lock (sync)
+        {
+            protectedSockets[++lastSocketHandle] = socket;
+            return new PROTECTED_SOCKET_INFO { ProtocolInfo = protocolInfo, Handle = lastSocketHandle };
+        }
+    }
+
+    public void ReleaseProtectedSocket(uint handle)
+    {
+        lock (sync)
+        {
+            if (protectedSockets.Remove(handle, out var socket))
+            {
+                socket.Dispose();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The first server descriptor of the default route, the one this tunnel connects to.
+    /// </summary>
+    private JObject? ConnectedServer() =>
+        configuration == null ? null : JObject.Parse(configuration).SelectTokens("sd.routes.default.sections[*].servers[*]").OfType<JObject>().FirstOrDefault();
+
+    private void SetState(ITunnelController controller, TunnelState state)
+    {
+        State = state;
+        Log($"state {state}");
+        controller.NotifyState(state);
+    }
+
+    private void Log(string line)
+    {
+        lock (sync) connectionLog.AppendLine($"{DateTime.UtcNow:O} {line}");
+    }
+}
