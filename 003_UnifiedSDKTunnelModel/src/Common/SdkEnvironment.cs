@@ -16,9 +16,9 @@ namespace UnifiedSDK.Tunnel.Model.Common
         {
             // Build 9600 itself is rejected too, since the test is less-or-equal; a build that
             // cannot be read counts as 0 and is also rejected.
-            if (protocol == Protocol.IPSec && GetOsBuildNumber() <= MinIPsecSupportedOsVersion)
+            if (protocol == Protocol.IPsec && GetOsBuildNumber() <= MinIPsecSupportedOsVersion)
             {
-                throw new PlatformNotSupportedException($"Protocol {Protocol.IPSec} is not supported for the current operating system.");
+                throw new PlatformNotSupportedException($"Protocol {Protocol.IPsec} is not supported for the current operating system.");
             }
         }
 

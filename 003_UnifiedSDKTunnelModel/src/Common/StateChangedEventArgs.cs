@@ -8,7 +8,7 @@ namespace UnifiedSDK.Tunnel.Model.Common
     /// </summary>
     public class StateChangedEventArgs : EventArgs
     {
-        internal StateChangedEventArgs(OperationalState state, int virtualAdapterIndex, OperationalError error = OperationalError.Unknown, string? message = null)
+        internal StateChangedEventArgs(OperationalState state, int virtualAdapterIndex, OperationalError error = OperationalError.None, string? message = null)
         {
             State = state;
             Error = error;

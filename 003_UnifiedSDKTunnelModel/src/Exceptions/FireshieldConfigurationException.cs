@@ -24,5 +24,5 @@ public class FireshieldConfigurationException : Exception
     /// <summary>
     /// This always maps to the Fireshield configuration error code, whichever constructor was used.
     /// </summary>
-    public OperationalError Error => OperationalError.SB_E_FIRESHIELD_CONFIGURATION_ERROR;
+    public OperationalError Error => OperationalError.InvalidFireshieldConfiguration;
 }

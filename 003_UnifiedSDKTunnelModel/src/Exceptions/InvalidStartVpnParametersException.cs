@@ -24,5 +24,5 @@ public class InvalidStartVpnParametersException : Exception
     /// <summary>
     /// This always reports the invalid start-parameters error, whatever the message says.
     /// </summary>
-    public OperationalError Error => OperationalError.SB_E_INVALID_START_VPN_PARAMETERS;
+    public OperationalError Error => OperationalError.InvalidConfiguration;
 }

@@ -10,13 +10,13 @@ public class OpenVpnTunnelException : TunnelException
     /// The process id may be null, for example when no VPN process was started.
     /// </summary>
     public OpenVpnTunnelException(OperationalError error, string message, string connectionLog, int? vpnProcessId)
-        : base(error, message, Protocol.OpenVPN, connectionLog)
+        : base(error, message, Protocol.OpenVpn, connectionLog)
     {
         this.VpnProcessId = vpnProcessId;
     }
 
     public OpenVpnTunnelException(OperationalError error, string message, string connectionLog, int? vpnProcessId, Exception innerException)
-        : base(error, message, Protocol.OpenVPN, connectionLog, innerException)
+        : base(error, message, Protocol.OpenVpn, connectionLog, innerException)
     {
         this.VpnProcessId = vpnProcessId;
     }

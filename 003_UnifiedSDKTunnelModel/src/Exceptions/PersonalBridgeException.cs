@@ -7,12 +7,12 @@ namespace UnifiedSDK.Tunnel.Model.Exceptions
     public class PersonalBridgeException : TunnelException
     {
         public PersonalBridgeException(OperationalError error, string message, string connectionLog, Exception innerException)
-            : base(error, message, Protocol.PersonalBridge, connectionLog, innerException)
+            : base(error, message, Protocol.Wireguard, connectionLog, innerException)
         {
         }
 
         public PersonalBridgeException(OperationalError error, string message, string connectionLog)
-            : base(error, message, Protocol.PersonalBridge, connectionLog)
+            : base(error, message, Protocol.Wireguard, connectionLog)
         {
         }
     }

@@ -21,5 +21,5 @@ public class WfpSessionException : Exception
     {
     }
 
-    public OperationalError Error => OperationalError.SB_E_WFP_SESSION_ERROR;
+    public OperationalError Error => OperationalError.WfpSessionCreationFailed;
 }

@@ -75,9 +75,9 @@ public static class SdkExtensions
             UnifiedSDK.Core.Model.Enums.LogLevel.Error => Microsoft.Extensions.Logging.LogLevel.Error,
             UnifiedSDK.Core.Model.Enums.LogLevel.Trace => Microsoft.Extensions.Logging.LogLevel.Trace,
             UnifiedSDK.Core.Model.Enums.LogLevel.Debug => Microsoft.Extensions.Logging.LogLevel.Debug,
-            UnifiedSDK.Core.Model.Enums.LogLevel.Info => Microsoft.Extensions.Logging.LogLevel.Information,
+            UnifiedSDK.Core.Model.Enums.LogLevel.Information => Microsoft.Extensions.Logging.LogLevel.Information,
             UnifiedSDK.Core.Model.Enums.LogLevel.Warning => Microsoft.Extensions.Logging.LogLevel.Warning,
-            UnifiedSDK.Core.Model.Enums.LogLevel.Fatal => Microsoft.Extensions.Logging.LogLevel.Critical,
+            UnifiedSDK.Core.Model.Enums.LogLevel.Critical => Microsoft.Extensions.Logging.LogLevel.Critical,
             UnifiedSDK.Core.Model.Enums.LogLevel.None => Microsoft.Extensions.Logging.LogLevel.None,
             _ => (Microsoft.Extensions.Logging.LogLevel)logLevel
         };
@@ -93,9 +93,9 @@ public static class SdkExtensions
             UnifiedSDK.Core.Model.Enums.LogLevel.Error => NLog.LogLevel.Error,
             UnifiedSDK.Core.Model.Enums.LogLevel.Trace => NLog.LogLevel.Trace,
             UnifiedSDK.Core.Model.Enums.LogLevel.Debug => NLog.LogLevel.Debug,
-            UnifiedSDK.Core.Model.Enums.LogLevel.Info => NLog.LogLevel.Info,
+            UnifiedSDK.Core.Model.Enums.LogLevel.Information => NLog.LogLevel.Info,
             UnifiedSDK.Core.Model.Enums.LogLevel.Warning => NLog.LogLevel.Warn,
-            UnifiedSDK.Core.Model.Enums.LogLevel.Fatal => NLog.LogLevel.Fatal,
+            UnifiedSDK.Core.Model.Enums.LogLevel.Critical => NLog.LogLevel.Fatal,
             UnifiedSDK.Core.Model.Enums.LogLevel.None => NLog.LogLevel.Off,
             _ => NLog.LogLevel.Off
         };
@@ -128,7 +128,7 @@ public static class SdkExtensions
             CoreProtocol.Unknown =>
                 throw new ArgumentException("Unknown protocol", nameof(protocol)),
 
-            CoreProtocol.HydraUdp =>
+            CoreProtocol.Hydra =>
                 ProtocolType.HydraTcp,
             CoreProtocol.HydraTcp =>
                 ProtocolType.HydraTcp,
@@ -619,7 +619,7 @@ public static class SdkExtensions
         // throwing.
         return protocol switch
         {
-            { Type: var type } when type == ProtocolType.Hydra.Type => CoreProtocol.HydraUdp,
+            { Type: var type } when type == ProtocolType.Hydra.Type => CoreProtocol.Hydra,
             { Type: var type } when type == ProtocolType.HydraTcp.Type => CoreProtocol.HydraTcp,
             { Type: var type } when type == ProtocolType.IPsec.Type => CoreProtocol.IPsec,
             { Type: var type } when type == ProtocolType.OpenVpn.Type => CoreProtocol.OpenVpn,
@@ -672,7 +672,7 @@ public static class SdkExtensions
             case IStartHydraTunnelParameters:
                 // The protocol must match the parameter interface. The interface case decides the
                 // branch, and the protocol is only checked against it.
-                if (parameters.Protocol is not (CoreProtocol.HydraTcp or CoreProtocol.HydraUdp))
+                if (parameters.Protocol is not (CoreProtocol.HydraTcp or CoreProtocol.Hydra))
                 {
                     throw new InvalidStartVpnParametersException(
                         $"Protocol '{parameters.Protocol}' is not compatible with configuration '{nameof(IStartHydraTunnelParameters)}'");

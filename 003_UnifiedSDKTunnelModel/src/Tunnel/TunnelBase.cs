@@ -88,7 +88,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         /// <summary>
         /// Any state other than Idle and Done counts as running, including transitional states.
         /// </summary>
-        public bool IsRunning => this.TunnelState is not OperationalState.Idle and not OperationalState.Done;
+        public bool IsRunning => this.TunnelState is not OperationalState.TunnelIdle and not OperationalState.TunnelDisconnected;
 
         public OperationalError TunnelError { get; private set; }
 
@@ -115,7 +115,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                 var tunnelState = this.OnUpdateTunnelState();
 
                 // The adapter index is valid only while connected, so any other state clears it.
-                if (tunnelState.State != OperationalState.Connected)
+                if (tunnelState.State != OperationalState.TunnelConnected)
                     this.TunnelAdapterIndex = (int)NetworkInterfaceIndex.Unknown;
 
                 // ErrorOccurred is raised only when the error value changes, so a repeated error
@@ -170,7 +170,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
 
             // A quiet return to Idle without an error is not announced, so subscribers are not
             // told about a normal stop through this path.
-            if (this.TunnelState != OperationalState.Idle && e.State == OperationalState.Idle && this.TunnelError == OperationalError.None)
+            if (this.TunnelState != OperationalState.TunnelIdle && e.State == OperationalState.TunnelIdle && this.TunnelError == OperationalError.None)
                 return;
 
             // Subscribers see the new state through TunnelState because the internal handler runs
@@ -182,7 +182,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         {
             // Repeated states are dropped. Once an error is set, only a move to Idle may still be
             // reported.
-            if (state == this.TunnelState || (this.TunnelError != OperationalError.None && state != OperationalState.Idle))
+            if (state == this.TunnelState || (this.TunnelError != OperationalError.None && state != OperationalState.TunnelIdle))
                 return;
 
             this.TunnelState = state;

@@ -55,7 +55,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             if (this.TunnelState == e.State) return;
 
             // do not report new states after error
-            if (this.TunnelError != OperationalError.NoError && e.State is not OperationalState.Disconnected)
+            if (this.TunnelError != OperationalError.None && e.State is not OperationalState.TunnelDisconnected)
                 return;
 
             this.TunnelState = e.State;
@@ -70,7 +70,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         /// and lifts the suppression of other states.
         /// </summary>
         internal void ResetError()
-            => SetError(this, OperationalError.NoError, null);
+            => SetError(this, OperationalError.None, null);
 
         internal void SetError(object sender, OperationalError error, string? message)
             => SetError(sender, new ErrorOccurredEventArgs(error, message));
@@ -84,7 +84,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             this.TunnelErrorMessage = e.Message;
             if (duplicateError) return;
 
-            if (e.Error != OperationalError.NoError)
+            if (e.Error != OperationalError.None)
             {
                 logger.LogError($"Error notification: {e.Error}; {e.Message}");
                 this.backgroundQueue.Add(() => this.ErrorOccurred?.Invoke(sender, e), nameof(ErrorOccurred));
@@ -93,7 +93,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             // Every new error, including a reset to NoError, forces Disconnected. After a real
             // error this is the only state SetState still accepts, and the current error is passed
             // through in the event args.
-            SetState(sender, OperationalState.Disconnected, (int)NetworkInterfaceIndex.Unknown, this.TunnelErrorMessage);
+            SetState(sender, OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown, this.TunnelErrorMessage);
         }
 
         internal void InvokeFin(object sender)

@@ -159,8 +159,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         public void ResetState()
         {
             this.NotificationProxy.ResetError();
-            this.NotificationProxy.SetState(this, OperationalState.DISCONNECTED, (int)NetworkInterfaceIndex.Unknown, null);
-            this.TunnelStateChanged(this, new StateChangedEventArgs(OperationalState.DISCONNECTED, (int)NetworkInterfaceIndex.Unknown, default(OperationalError), default(string)));
+            this.NotificationProxy.SetState(this, OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown, null);
+            this.TunnelStateChanged(this, new StateChangedEventArgs(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown, default(OperationalError), default(string)));
         }
 
         public ISessionInfo StartTunnel(IStartTunnelParameters parameters, CancellationToken token)
@@ -221,7 +221,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                     TunnelStateChanged(sender, e);
                     switch (e.State)
                     {
-                        case OperationalState.CONNECTED:
+                        case OperationalState.TunnelConnected:
                             // TaskCompletionSource throws if it is completed twice. Later
                             // CONNECTED, DISCONNECTED or error events after the first result are
                             // ignored by these empty catches.
@@ -235,14 +235,14 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                             }
 
                             break;
-                        case OperationalState.DISCONNECTED:
+                        case OperationalState.TunnelDisconnected:
                             try
                             {
                                 logger.LogDebug($"{e.State}");
                                 // Throwing and catching builds a TunnelException with a stack
                                 // trace before storing it in tcs. A DISCONNECTED before CONNECTED
                                 // fails the start.
-                                throw new TunnelException(OperationalError.TunnelProcessFailed, "Tunnel is DISCONNECTED instead CONNECTED.", this.protocol, Tunnel.GetConnectionLog());
+                                throw new TunnelException(OperationalError.TunnelProcessStartFailed, "Tunnel is DISCONNECTED instead CONNECTED.", this.protocol, Tunnel.GetConnectionLog());
                             }
                             catch (Exception ex)
                             {
@@ -265,7 +265,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                     try
                     {
                         // An error event with OK does not fail the start.
-                        if (e.Error != OperationalError.OK)
+                        if (e.Error != OperationalError.None)
                         {
                             throw new TunnelException(e.Error, $"Error during connection. {e.Message}".TrimEnd(), this.protocol, Tunnel.GetConnectionLog());
                         }
@@ -323,15 +323,15 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                             else
                             {
                                 string message = $"Connection canceled by timeout.";
-                                await Tunnel.StopVpn(OperationalError.ConnectionCanceledByTimeout, message).ConfigureAwait(false);
-                                throw new TunnelException(OperationalError.ConnectionCanceledByTimeout, message, protocol, Tunnel.GetConnectionLog());
+                                await Tunnel.StopVpn(OperationalError.ConnectionTimeout, message).ConfigureAwait(false);
+                                throw new TunnelException(OperationalError.ConnectionTimeout, message, protocol, Tunnel.GetConnectionLog());
                             }
                         }
 
                         // A CONNECTED without a tunnel adapter index is treated as a failure.
                         if (TunnelNetworkInterface == NetworkInterfaceIndex.Unknown)
                         {
-                            throw new TunnelException(OperationalError.CannotIndetifyTunnelNetworkInterface, "Cannot indetify tunnel network interface index.", protocol, Tunnel.GetConnectionLog());
+                            throw new TunnelException(OperationalError.InvalidTunnelNetworkIndefaceIndex, "Cannot indetify tunnel network interface index.", protocol, Tunnel.GetConnectionLog());
                         }
                     }
                     catch (OperationCanceledException)
@@ -345,8 +345,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                         else
                         {
                             string message = $"Connection canceled by timeout.";
-                            await Tunnel.StopVpn(OperationalError.ConnectionCanceledByTimeout, message).ConfigureAwait(false);
-                            throw new TunnelException(OperationalError.ConnectionCanceledByTimeout, message, protocol, Tunnel.GetConnectionLog());
+                            await Tunnel.StopVpn(OperationalError.ConnectionTimeout, message).ConfigureAwait(false);
+                            throw new TunnelException(OperationalError.ConnectionTimeout, message, protocol, Tunnel.GetConnectionLog());
                         }
                     }
                 }
@@ -397,7 +397,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             {
                 // Cancellation and timeout keep their own codes. Every other TunnelException is
                 // reported as TunnelProcessFailed, but the original exception is rethrown.
-                bool trackError = ex.Error == OperationalError.ConnectionCanceled || ex.Error == OperationalError.ConnectionCanceledByTimeout;
+                bool trackError = ex.Error == OperationalError.ConnectionCanceled || ex.Error == OperationalError.ConnectionTimeout;
                 if (trackError)
                 {
                     this.TrackEndOfConnectionAttempt(ex.Error, ex.Message, ex.ConnectionLog);
@@ -406,7 +406,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                     throw;
                 }
 
-                const OperationalError error = OperationalError.TunnelProcessFailed;
+                const OperationalError error = OperationalError.TunnelProcessStartFailed;
                 string errorMessage = ex.GetUnhandledExceptionErrorMessage(ErrorMessageStartVpnFailed);
 
                 this.TrackEndOfConnectionAttempt(error, errorMessage, ex.ConnectionLog);
@@ -428,7 +428,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                 }
                 else
                 {
-                    error = OperationalError.TunnelProcessFailed;
+                    error = OperationalError.TunnelProcessStartFailed;
                     errorMessage = ex.GetUnhandledExceptionErrorMessage(ErrorMessageStartVpnFailed);
                 }
 
@@ -440,7 +440,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             }
             catch (PlatformNotSupportedException ex)
             {
-                OperationalError error = OperationalError.Unsupported;
+                OperationalError error = OperationalError.PlatformNotSupported;
                 string errorMessage = ex.Message;
                 this.TrackEndOfConnectionAttempt(error, errorMessage, null);
                 TunnelErrorOccurred(this, new ErrorOccurredEventArgs(error, errorMessage));
@@ -449,7 +449,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             }
             catch (Exception ex)
             {
-                OperationalError error = OperationalError.TunnelProcessFailed;
+                OperationalError error = OperationalError.TunnelProcessStartFailed;
                 string errorMessage = ex.GetUnhandledExceptionErrorMessage(ErrorMessageStartVpnFailed);
                 string? connectionLog = Tunnel?.GetConnectionLog();
 
@@ -461,7 +461,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             {
                 // The tunnel object is kept only when no error was recorded. After any recorded
                 // error it is detached and disposed, so the next start creates a fresh one.
-                if (NotificationProxy.TunnelError != OperationalError.OK &&
+                if (NotificationProxy.TunnelError != OperationalError.None &&
                     Tunnel != null)
                 {
                     UnsubscribeTunnelEvents(Tunnel);
@@ -505,21 +505,21 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
 
             // No live state while the last known state was neither DISCONNECTED nor ERROR means
             // the tunnel vanished silently. That is reported as GenericFailure.
-            if (stateOrNull == null && lastState is not (OperationalState.DISCONNECTED or OperationalState.ERROR))
+            if (stateOrNull == null && lastState is not (OperationalState.TunnelDisconnected or OperationalState.Error))
             {
-                NotificationProxy.SetError(this, OperationalError.GenericFailure, "Tunnel unexpectedly stopped without notifications.");
-                return new StateChangedEventArgs(OperationalState.DISCONNECTED, (int)NetworkInterfaceIndex.Unknown, OperationalError.GenericFailure, "Tunnel unexpectedly stopped without notifications.");
+                NotificationProxy.SetError(this, OperationalError.TunnelBroken, "Tunnel unexpectedly stopped without notifications.");
+                return new StateChangedEventArgs(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown, OperationalError.TunnelBroken, "Tunnel unexpectedly stopped without notifications.");
             }
 
             if (stateOrNull == null)
             {
-                OperationalState state = OperationalState.DISCONNECTED;
-                if (lastState == OperationalState.ERROR)
+                OperationalState state = OperationalState.TunnelDisconnected;
+                if (lastState == OperationalState.Error)
                 {
                     state = lastState;
                 }
 
-                return new StateChangedEventArgs(state, (int)NetworkInterfaceIndex.Unknown, OperationalError.OK, null);
+                return new StateChangedEventArgs(state, (int)NetworkInterfaceIndex.Unknown, OperationalError.None, null);
             }
 
             return stateOrNull;
@@ -645,7 +645,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             logger.LogDebug("Started background check for primary network interface change.");
             Task.Run(async () =>
             {
-                const OperationalError error = OperationalError.NetworkAdapterChanged;
+                const OperationalError error = OperationalError.PrimaryNetworkInterfaceChanged;
                 const string errorMessage = "Primary network interface changed.";
 
                 NetworkInterfaceCatalog.TryGetPrimaryNetworkInterfaceIndex(TunnelNetworkInterface, out NetworkInterfaceIndex primaryNetworkInterface);
@@ -668,9 +668,9 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         {
             return protocol switch
             {
-                Protocol.Hydra or Protocol.Stealth => SdkProvider.GetRequiredService<HydraTunnel>(),
-                Protocol.OpenVPN or Protocol.OpenVPNTCP or Protocol.OpenVPNUDP => SdkProvider.GetRequiredService<OpenVpnTunnel>(),
-                Protocol.WireguardUDP => SdkProvider.GetRequiredService<WireguardTunnel>(),
+                Protocol.Hydra or Protocol.HydraTcp => SdkProvider.GetRequiredService<HydraTunnel>(),
+                Protocol.OpenVpn or Protocol.OpenVpnTcp or Protocol.OpenVpnUdp => SdkProvider.GetRequiredService<OpenVpnTunnel>(),
+                Protocol.Wireguard => SdkProvider.GetRequiredService<WireguardTunnel>(),
                 Protocol.IPsec => SdkProvider.GetRequiredService<IPsecTunnel>(),
                 _ => throw new NotSupportedException($"Protocol {this.protocol} is not supported."),
             };
@@ -678,7 +678,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
 
         private Task StopTunnelInternalAsync(bool keepKillSwitchEnabled)
         {
-            return StopTunnelInternalAsync(keepKillSwitchEnabled, OperationalError.OK, default);
+            return StopTunnelInternalAsync(keepKillSwitchEnabled, OperationalError.None, default);
         }
         private Task StopTunnelInternalAsync(OperationalError error, string errorMessage)
         {
@@ -709,7 +709,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                     TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
                     void OnCompleted(object? sender, StateChangedEventArgs e)
                     {
-                        if (e.State is OperationalState.DISCONNECTED or OperationalState.ERROR)
+                        if (e.State is OperationalState.TunnelDisconnected or OperationalState.Error)
                         {
                             tcs.TrySetResult(true);
                         }
@@ -733,8 +733,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                     // still live.
                     switch (this.NotificationProxy.TunnelState)
                     {
-                        case OperationalState.DISCONNECTED:
-                        case OperationalState.ERROR:
+                        case OperationalState.TunnelDisconnected:
+                        case OperationalState.Error:
                             break;
                         default:
                             await tcs.Task.ConfigureAwait(false);
@@ -753,11 +753,11 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                     logger.LogDebug($"Tunnel stopped. Current state: {NotificationProxy.TunnelState}");
                     // If StopVpn never led to a terminal state, one is synthesized. A plain stop
                     // reports ERROR with OK, and a stop with a reason reports that error.
-                    if (NotificationProxy.TunnelState is not (OperationalState.ERROR or OperationalState.DISCONNECTED))
+                    if (NotificationProxy.TunnelState is not (OperationalState.Error or OperationalState.TunnelDisconnected))
                     {
-                        if (error == OperationalError.OK)
+                        if (error == OperationalError.None)
                         {
-                            this.TunnelStateChanged(this, new StateChangedEventArgs(OperationalState.ERROR, (int)NetworkInterfaceIndex.Unknown, OperationalError.OK, default));
+                            this.TunnelStateChanged(this, new StateChangedEventArgs(OperationalState.Error, (int)NetworkInterfaceIndex.Unknown, OperationalError.None, default));
                         }
                         else
                         {
@@ -781,7 +781,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             catch (Exception ex)
             {
                 logger.LogError(ex, "Stop tunnel failed");
-                TunnelErrorOccurred(this, new ErrorOccurredEventArgs(OperationalError.StopTunnelFailed, ex.GetUnhandledExceptionErrorMessage(default)));
+                TunnelErrorOccurred(this, new ErrorOccurredEventArgs(OperationalError.StopVpnFailed, ex.GetUnhandledExceptionErrorMessage(default)));
                 ExceptionDispatchInfo.Capture(ex).Throw();
                 throw;
             }
@@ -888,7 +888,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
 
                     try
                     {
-                        if (!NotificationProxy.TunnelState.Equals(OperationalState.CONNECTED) || Tunnel == null)
+                        if (!NotificationProxy.TunnelState.Equals(OperationalState.TunnelConnected) || Tunnel == null)
                         {
                             return;
                         }
@@ -907,7 +907,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                                 {
                                     logger.LogError($"Tunnel network interface changed. Expected tunnel network interface index is '{TunnelNetworkInterface}'. Current tunnel network interface index is '{currentNetworkInterface}'.");
 
-                                    const OperationalError error = OperationalError.TunnelNetworkInterfaceChanged;
+                                    const OperationalError error = OperationalError.TrafficLeak;
                                     const string errorMessage = "Traffic is going outside the tunnel.";
                                     await StopTunnelInternalAsync(error, errorMessage).ConfigureAwait(false);
 
@@ -946,7 +946,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                         {
                             if (tunnel != null)
                             {
-                                const OperationalError error = OperationalError.TunnelHasNoTraffic;
+                                const OperationalError error = OperationalError.TunnelBroken;
                                 const string errorMessage = "Traffic is not going through the tunnel.";
                                 logger.LogError($"No successful ping during the last 30 seconds: stopping the tunnel.");
                                 await StopTunnelInternalAsync(error, errorMessage).ConfigureAwait(false);
@@ -966,7 +966,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             }
             catch (Exception ex)
             {
-                if (NotificationProxy.TunnelState == OperationalState.CONNECTED)
+                if (NotificationProxy.TunnelState == OperationalState.TunnelConnected)
                 {
                     logger.LogError(ex, "Something goes wrong while tunnel state checking.");
                 }
@@ -1051,17 +1051,17 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
 
         private void TunnelExited(object? sender, ProcessExitEventArgs e)
         {
-            OperationalError error = OperationalError.TunnelProcessExited;
+            OperationalError error = OperationalError.TunnelExited;
             string errorMessage = $"Tunnel app exited with code {e.ExitCode}";
             tunnelStopwatch?.Stop();
             // An exit within 10 seconds of CONNECTED, with no prior error, is reported as
             // TunnelProcessExitedUnexpectedly.
             if (tunnelStopwatch is { } stopwatch &&
                 stopwatch.Elapsed < quickDisconnectTimeout &&
-                NotificationProxy.TunnelError == OperationalError.OK)
+                NotificationProxy.TunnelError == OperationalError.None)
             {
                 logger.LogError($"Tunnel has unexpectedly exited with code {e.ExitCode} in {stopwatch.ElapsedMilliseconds} msec.");
-                error = OperationalError.TunnelProcessExitedUnexpectedly;
+                error = OperationalError.DisconnectedAfterStart;
                 errorMessage = "Tunnel has unexpectedly exited.";
             }
 
@@ -1104,7 +1104,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
 
             lastError = e;
 
-            if (lastError.Error == OperationalError.OK)
+            if (lastError.Error == OperationalError.None)
             {
                 return;
             }
@@ -1117,7 +1117,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             // handling uses the replaced error.
             lastError = CheckInternetConnectionOnError(e);
             error = lastError.Error;
-            bool isTrafficLeak = error == OperationalError.TunnelHasNoTraffic || error == OperationalError.TunnelNetworkInterfaceChanged;
+            bool isTrafficLeak = error == OperationalError.TunnelBroken || error == OperationalError.TrafficLeak;
             // TunnelHasNoTraffic and TunnelNetworkInterfaceChanged are reported to the host only
             // after 10 seconds, through errorOccurredDelayTimer. All other errors are reported
             // immediately.
@@ -1136,7 +1136,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             // recorded directly on the proxy.
             if (tunnelStopwatch is { } stopwatch &&
                 stopwatch.Elapsed < quickDisconnectTimeout &&
-                NotificationProxy.TunnelError == OperationalError.OK)
+                NotificationProxy.TunnelError == OperationalError.None)
             {
                 logger.LogError($"Tunnel error has unexpectedly handled in {stopwatch.ElapsedMilliseconds} msec.");
                 NotificationProxy.SetError(sender, lastError.Error, "Tunnel error has unexpectedly happened.");
@@ -1163,9 +1163,9 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                 this.currentConnectionAttemptId = null;
             }
 
-            if (lastError.Error != OperationalError.OK)
+            if (lastError.Error != OperationalError.None)
             {
-                TunnelStateChanged(sender, new StateChangedEventArgs(OperationalState.DISCONNECTED, (int)NetworkInterfaceIndex.Unknown, lastError.Error, lastError.Message));
+                TunnelStateChanged(sender, new StateChangedEventArgs(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown, lastError.Error, lastError.Message));
             }
         }
 
@@ -1372,7 +1372,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
 
             switch (e.State)
             {
-                case OperationalState.CONNECTED:
+                case OperationalState.TunnelConnected:
                     backendProvider.UseCustomHttpClientHandler = false;
                     tunnelStopwatch = new Stopwatch();
                     tunnelStopwatch.Start();
@@ -1382,8 +1382,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                     // disconnect.
                     AddConnectionInfoToCrashStorage();
                     break;
-                case OperationalState.ERROR:
-                case OperationalState.DISCONNECTED:
+                case OperationalState.Error:
+                case OperationalState.TunnelDisconnected:
                     NetworkChange.NetworkAddressChanged -= this.NetworkAddressChanged;
                     tunnelStopwatch?.Stop();
                     // A DISCONNECTED or ERROR arriving less than 10 seconds after CONNECTED, with
@@ -1392,10 +1392,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                     // reports DISCONNECTED, but lastState already holds that value.
                     if (tunnelStopwatch is { } stopwatch &&
                         stopwatch.Elapsed < quickDisconnectTimeout &&
-                        NotificationProxy.TunnelError == OperationalError.OK)
+                        NotificationProxy.TunnelError == OperationalError.None)
                     {
                         logger.LogError($"Tunnel has unexpectedly disconnected in {stopwatch.ElapsedMilliseconds} msec.");
-                        TunnelErrorOccurred(this, new ErrorOccurredEventArgs(OperationalError.TunnelProcessUnexpectedlyDisconnected, "Tunnel has unexpectedly disconnected."));
+                        TunnelErrorOccurred(this, new ErrorOccurredEventArgs(OperationalError.DisconnectedAfterStart, "Tunnel has unexpectedly disconnected."));
                         return;
                     }
 
@@ -1403,7 +1403,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                     // On disconnect, all kill-switch server exceptions added for this connection
                     // are removed.
                     this.Firewall.KillswitchModule.RemoveAllPermitAddresses();
-                    if (e.State == OperationalState.ERROR)
+                    if (e.State == OperationalState.Error)
                     {
                         StopTunnelStateChecking();
                     }
@@ -1417,7 +1417,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             this.Firewall.UpdateRulesOnTunnelStateChange(e.State, this.Tunnel, RouteViaVpnEnabled);
 
             // CONNECTED
-            if (e.State == OperationalState.CONNECTED)
+            if (e.State == OperationalState.TunnelConnected)
             {
                 // Traffic and route checks run only when RouteViaVpnEnabled is false.
                 if (!RouteViaVpnEnabled)
@@ -1430,7 +1430,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                 NetworkChange.NetworkAddressChanged += this.NetworkAddressChanged;
             }
 
-            if (e.State != OperationalState.CONNECTING)
+            if (e.State != OperationalState.TunnelConnecting)
             {
                 // Refreshes the DNS cache in the background after every state change except
                 // CONNECTING.
@@ -1461,7 +1461,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                 case Protocol.IPsec:
                     crashStorage.IPsec.TryAdd(Tunnel?.AdapterName);
                     break;
-                case Protocol.WireguardUDP:
+                case Protocol.Wireguard:
                     crashStorage.Services.TryAdd(Tunnel?.VpnServiceName);
                     break;
             }
@@ -1479,7 +1479,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                 case Protocol.IPsec:
                     crashStorage.IPsec.Connections.Clear();
                     break;
-                case Protocol.WireguardUDP:
+                case Protocol.Wireguard:
                     crashStorage.Services.Services.Clear();
                     break;
             }

@@ -51,7 +51,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
 
         #region State vars.
         private volatile bool disposedValue;
-        private Core.Model.Enums.Protocol protocol = Core.Model.Enums.Protocol.Tcp;
+        private Core.Model.Enums.Protocol protocol = Core.Model.Enums.Protocol.HydraTcp;
 
         private ProvidedServer connectedServer;
         private HydraConfiguration hydraConfig;
@@ -138,8 +138,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
 
                 // Clears any earlier error for listeners before the new attempt reports
                 // Connecting.
-                InvokeErrorOccurred(new ErrorOccurredEventArgs(OperationalError.NoError, null));
-                InvokeStateChanged(new StateChangedEventArgs(OperationalState.Connecting, (int)NetworkInterfaceIndex.Unknown));
+                InvokeErrorOccurred(new ErrorOccurredEventArgs(OperationalError.None, null));
+                InvokeStateChanged(new StateChangedEventArgs(OperationalState.TunnelConnecting, (int)NetworkInterfaceIndex.Unknown));
 
                 logger.LogDebug($"[{nameof(StartVpn)}] Starting tunnel");
 
@@ -197,7 +197,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
         /// <summary>
         /// Stop Hydra VPN tunnel asynchronously.
         /// </summary>
-        public override Task StopVpn() => StopVpn(OperationalError.NoError, null);
+        public override Task StopVpn() => StopVpn(OperationalError.None, null);
         public override async Task StopVpn(OperationalError error, string errorMessage)
         {
             try
@@ -212,17 +212,17 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
                 // error followed by Disconnected.
                 if (melrador.IsClosedOrInvalid)
                 {
-                    if (error != OperationalError.NoError)
+                    if (error != OperationalError.None)
                     {
                         InvokeErrorOccurred(new ErrorOccurredEventArgs(error, errorMessage));
-                        InvokeStateChanged(new StateChangedEventArgs(OperationalState.Disconnected, (int)NetworkInterfaceIndex.Unknown, error, errorMessage));
+                        InvokeStateChanged(new StateChangedEventArgs(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown, error, errorMessage));
                     }
                     return;
                 }
 
                 // This error gets up to 3 seconds for a more specific ErrorOccurred to arrive and
                 // replace it. The wait blocks the calling thread.
-                if (error == OperationalError.HydraQuarantineLocationIsNotAbsolute)
+                if (error == OperationalError.InvalidConfiguration)
                 {
                     // wait a short time for a more detailed error to arrive.
                     var tcs = new TaskCompletionSource<ErrorOccurredEventArgs>();
@@ -243,10 +243,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
 
                 logger.LogDebug($"[{nameof(StopVpn)}] Tunnel disconnected");
 
-                if (error != OperationalError.NoError)
+                if (error != OperationalError.None)
                 {
                     InvokeErrorOccurred(new ErrorOccurredEventArgs(error, errorMessage));
-                    InvokeStateChanged(new StateChangedEventArgs(OperationalState.Disconnected, (int)NetworkInterfaceIndex.Unknown, error, errorMessage));
+                    InvokeStateChanged(new StateChangedEventArgs(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown, error, errorMessage));
                 }
             }
             catch (Exception e)
@@ -333,12 +333,12 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
                 // A missing or exited process counts as a drop only if the tunnel was Connected,
                 // or was Connecting with a process already started. That case reports
                 // HydraStartFailed when Connecting and HydraError when Connected.
-                if (TunnelState == OperationalState.Connected ||
-                    TunnelState == OperationalState.Connecting && melrador.Process != null)
+                if (TunnelState == OperationalState.TunnelConnected ||
+                    TunnelState == OperationalState.TunnelConnecting && melrador.Process != null)
                 {
-                    state = new StateChangedEventArgs(OperationalState.Disconnected,
+                    state = new StateChangedEventArgs(OperationalState.TunnelDisconnected,
                         (int)NetworkInterfaceIndex.Unknown,
-                        TunnelState == OperationalState.Connecting ? OperationalError.HydraStartFailed : OperationalError.HydraError,
+                        TunnelState == OperationalState.TunnelConnecting ? OperationalError.TunnelProcessStartFailed : OperationalError.TunnelBroken,
                         HydraErrorExitMsg);
                 }
             }
@@ -457,7 +457,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
 
             // A fin from the engine is treated as a crash and reported after the delay, unless a
             // later event replaces it.
-            TryToRaiseInvokeErrorTimer(new ErrorOccurredEventArgs(OperationalError.HydraUnexpectedlyExited, HydraCrashMsg));
+            TryToRaiseInvokeErrorTimer(new ErrorOccurredEventArgs(OperationalError.TunnelExited, HydraCrashMsg));
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
                 // The state is recorded even for NoError. That replaces any earlier error but
                 // leaves an already armed timer running.
                 invokeErrorState = state;
-                if (state.Error != OperationalError.NoError)
+                if (state.Error != OperationalError.None)
                 {
                     invokeErrorTimer.Change(invokeErrorDelay, Timeout.InfiniteTimeSpan);
                 }
@@ -503,7 +503,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
         private void MelradorStateChanged(object sender, StateChangedEventArgs e)
         {
             // bridge and connected event.
-            if (e.State == OperationalState.Connected)
+            if (e.State == OperationalState.TunnelConnected)
                 GetConnectedServer();
 
             InvokeStateChanged(e);
@@ -530,7 +530,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             if (serverInfo == null)
             {
                 logger.LogError($"[{nameof(GetConnectedServer)}] {nameof(melrador.QueryConnectedServerInfo)} returned bad server information '{serverInfo}'");
-                throw new TunnelException(OperationalError.HydraInternalError, ErrorGetConnectedServerInfo, protocol, GetConnectionLog());
+                throw new TunnelException(OperationalError.Internal, ErrorGetConnectedServerInfo, protocol, GetConnectionLog());
             }
 
             ServerDescriptorSection connectedIps;
@@ -546,7 +546,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             if (connectedIps.Ips == null || connectedIps.Ips.Count == 0)
             {
                 logger.LogError($"[{nameof(GetConnectedServer)}] {nameof(melrador.QueryConnectedServerInfo)} returned bad server information '{serverInfo}'");
-                throw new TunnelException(OperationalError.HydraInternalError, ErrorGetConnectedServerInfo, protocol, GetConnectionLog());
+                throw new TunnelException(OperationalError.Internal, ErrorGetConnectedServerInfo, protocol, GetConnectionLog());
             }
 
             List<ServerDescriptorSection> servers = new List<ServerDescriptorSection>();
@@ -576,7 +576,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             if (servers.Count != 1)
             {
                 logger.LogError($"[{nameof(GetConnectedServer)}] found {servers.Count} connected servers");
-                throw new TunnelException(OperationalError.HydraInternalError, ErrorGetConnectedServerInfo, protocol, GetConnectionLog());
+                throw new TunnelException(OperationalError.Internal, ErrorGetConnectedServerInfo, protocol, GetConnectionLog());
             }
 
             // desired server
@@ -590,9 +590,9 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
         {
             // A delayed error is raised only if the tunnel is still Connected when the timer
             // fires.
-            if (TunnelState == OperationalState.Connected)
+            if (TunnelState == OperationalState.TunnelConnected)
             {
-                InvokeErrorOccurred(invokeErrorState ?? new ErrorOccurredEventArgs(OperationalError.HydraUnexpectedlyExited, HydraCrashMsg));
+                InvokeErrorOccurred(invokeErrorState ?? new ErrorOccurredEventArgs(OperationalError.TunnelExited, HydraCrashMsg));
             }
         }
         #endregion

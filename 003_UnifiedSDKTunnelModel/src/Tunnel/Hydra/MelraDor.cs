@@ -83,8 +83,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
                 // A zero state reported while a state is already known and no error is set is
                 // treated as cleanup and not forwarded, so subscribers never see a reset to the
                 // initial state after the tunnel was running.
-                if (TunnelState != OperationalState.Unknown && state == 0 &&
-                    TunnelError == OperationalError.Success)
+                if (TunnelState != OperationalState.TunnelIdle && state == 0 &&
+                    TunnelError == OperationalError.None)
                 {
                     // Ignore: state cleanup^
                     return;
@@ -92,7 +92,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
 
                 // Once an error has been recorded, later state changes are suppressed; the error
                 // stays the last word until TunnelError is reset.
-                if (TunnelError == OperationalError.Success)
+                if (TunnelError == OperationalError.None)
                 {
                     StateChanged?.Invoke(this, new StateChangedEventArgs(state.ToCore(),
                         tunnelAdapterIndex));
@@ -109,7 +109,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             {
                 logger.LogError(exception, "Failed process connection state changed");
                 ErrorOccurred?.Invoke(this,
-                    new ErrorOccurredEventArgs(OperationalError.UnknownError, "Tunnel broken."));
+                    new ErrorOccurredEventArgs(OperationalError.TunnelBroken, "Tunnel broken."));
             }
         }
 

@@ -86,7 +86,7 @@ internal sealed class IPsecTunnel : TunnelBase
 		try
 		{
 			InvokeErrorOccurred(OperationalError.None);
-			InvokeStateChanged(OperationalState.Connecting);
+			InvokeStateChanged(OperationalState.TunnelConnecting);
 
 			logger.LogDebug("[StartVpn] Starting tunnel");
 
@@ -134,7 +134,7 @@ internal sealed class IPsecTunnel : TunnelBase
 			// the next attempt.
 			entryCatalog?.RemoveEntry();
 			logger.LogError(e, "[StartVpn] failed");
-			InvokeErrorOccurred(OperationalError.ConnectError, e.Message);
+			InvokeErrorOccurred(OperationalError.Connect, e.Message);
 			throw;
 		}
 	}
@@ -187,7 +187,7 @@ internal sealed class IPsecTunnel : TunnelBase
 				await ras.HangUp().ConfigureAwait(false);
 				if (error == OperationalError.None)
 				{
-					InvokeStateChanged(OperationalState.Disconnected);
+					InvokeStateChanged(OperationalState.TunnelDisconnected);
 
 					logger.LogDebug("[StopVpn] Tunnel disconnected");
 				}
@@ -201,7 +201,7 @@ internal sealed class IPsecTunnel : TunnelBase
 			}
 			catch (Exception e)
 			{
-				throw new TunnelException(OperationalError.DisconnectError, e.Message, Model.Enums.Protocol.Ike, GetConnectionLog());
+				throw new TunnelException(OperationalError.StopVpnFailed, e.Message, Protocol.IPsec, GetConnectionLog());
 			}
 		}
 		else
@@ -239,7 +239,7 @@ internal sealed class IPsecTunnel : TunnelBase
 			{
 				process?.WaitForExit();
 
-				StopVpn(OperationalError.ForceStop, $"Force stop").GetAwaiter().GetResult();
+				StopVpn(OperationalError.StoppedAfterStart, $"Force stop").GetAwaiter().GetResult();
 			}
 		}
 		catch (Exception e)
@@ -311,14 +311,14 @@ internal sealed class IPsecTunnel : TunnelBase
 		// Connecting stays healthy for up to ConnectingTimeout (5 s) after the state changes, even
 		// with no handle; after that a RAS connection must be found in the active list for
 		// connectedServer.
-		var connecting = LastState?.State == OperationalState.Connecting && LastStateChanged.Elapsed < ConnectingTimeout
+		var connecting = LastState?.State == OperationalState.TunnelConnecting && LastStateChanged.Elapsed < ConnectingTimeout
 						 || connectionHandle is not null && ConnectionCatalog.TryFindConnection(connectionHandle) is not null;
 		if (IsRunning && !connecting)
 		{
 			// The error depends on how far the tunnel got: a failure while still connecting is
 			// reported as PingFailed, and losing an established tunnel is reported as
 			// ConnectionLost.
-			state = new StateChangedEventArgs(OperationalState.Error, errorCode: TunnelState == OperationalState.Connecting ? OperationalError.PingFailed : OperationalError.ConnectionLost, errorMessage: IPsecErrorExitMsg);
+			state = new StateChangedEventArgs(OperationalState.Error, errorCode: TunnelState == OperationalState.TunnelConnecting ? OperationalError.DisconnectedBeforeConnected : OperationalError.TunnelBroken, errorMessage: IPsecErrorExitMsg);
 		}
 
 		return state;
@@ -328,23 +328,23 @@ internal sealed class IPsecTunnel : TunnelBase
 	{
 		if (string.IsNullOrEmpty(parameters.Credentials.UserName))
 		{
-			throw new TunnelException(OperationalError.InvalidParameters, $"{nameof(parameters.Credentials.UserName)} is null or empty.", Model.Enums.Protocol.Ike);
+			throw new TunnelException(OperationalError.InvalidConfiguration, $"{nameof(parameters.Credentials.UserName)} is null or empty.", Protocol.IPsec);
 		}
 
 		if (string.IsNullOrEmpty(parameters.Credentials.UserPassword))
 		{
-			throw new TunnelException(OperationalError.InvalidParameters, $"{nameof(parameters.Credentials.UserPassword)} is null or empty.", Model.Enums.Protocol.Ike);
+			throw new TunnelException(OperationalError.InvalidConfiguration, $"{nameof(parameters.Credentials.UserPassword)} is null or empty.", Protocol.IPsec);
 		}
 
 		if (parameters.Credentials.Servers == null)
 		{
-			throw new TunnelException(OperationalError.InvalidParameters, $"{nameof(parameters.Credentials.Servers)} is null.", Model.Enums.Protocol.Ike);
+			throw new TunnelException(OperationalError.InvalidConfiguration, $"{nameof(parameters.Credentials.Servers)} is null.", Protocol.IPsec);
 		}
 
 		// Servers was checked for null just above, so Count is safe here.
 		if (parameters.Credentials.Servers!.Count == 0)
 		{
-			throw new TunnelException(OperationalError.InvalidParameters, $"{nameof(parameters.Credentials.Servers)} is empty.", Model.Enums.Protocol.Ike);
+			throw new TunnelException(OperationalError.InvalidConfiguration, $"{nameof(parameters.Credentials.Servers)} is empty.", Protocol.IPsec);
 		}
 	}
 
@@ -361,7 +361,7 @@ internal sealed class IPsecTunnel : TunnelBase
 		var server = parameters.Credentials.Servers!.First();
 		if (string.IsNullOrEmpty(server.Address))
 		{
-			throw new TunnelException(OperationalError.InvalidParameters, $"Server '{server.Name}' has null or empty address.", Model.Enums.Protocol.Ike);
+			throw new TunnelException(OperationalError.InvalidConfiguration, $"Server '{server.Name}' has null or empty address.", Protocol.IPsec);
 		}
 
 		return server;
@@ -400,7 +400,7 @@ internal sealed class IPsecTunnel : TunnelBase
 			virtualAdapterIndex = networkInterfaceIndex ?? NetworkInterfaceIndex.Unknown;
 
 			logger.LogDebug("[StartVpn] Tunnel connected");
-			InvokeStateChanged(OperationalState.Connected, (int)virtualAdapterIndex);
+			InvokeStateChanged(OperationalState.TunnelConnected, (int)virtualAdapterIndex);
 
 			sessionInfo.SessionId = connection.CorrelationId;
 			sessionInfo.Endpoint = connection.RemoteEndPoint;
@@ -450,7 +450,7 @@ internal sealed class IPsecTunnel : TunnelBase
 			// The handle is stored in the field before the adapter lookup. A later StopVpn can
 			// then hang up the connection even if the lookup below fails.
 			connectionHandle = this.connectionHandle = await ConnectInternal(entry!, new NetworkCredential(userName, password), cts.Token).ConfigureAwait(false);
-			connection = ConnectionCatalog.TryFindConnection(connectionHandle) ?? throw new TunnelException(OperationalError.StartTunnel, "Can not find connection in active connections list.", Model.Enums.Protocol.Ike, GetConnectionLog());
+			connection = ConnectionCatalog.TryFindConnection(connectionHandle) ?? throw new TunnelException(OperationalError.StartVpnFailed, "Can not find connection in active connections list.", Protocol.IPsec, GetConnectionLog());
 			networkInterfaceIndex = NetworkInterfaceCatalog.GetAllNetworkInterfaces().FirstOrDefault(p => p.Name == AdapterName)?.GetIndex();
 
 			// The lookup matches the interface by AdapterName, so the entry name and the adapter
@@ -469,7 +469,7 @@ internal sealed class IPsecTunnel : TunnelBase
 				}
 				catch { }
 
-				throw new TunnelException(OperationalError.StartTunnel, $"Can not find VPN adapter '{AdapterName}'.", Model.Enums.Protocol.Ike, GetConnectionLog());
+				throw new TunnelException(OperationalError.StartVpnFailed, $"Can not find VPN adapter '{AdapterName}'.", Protocol.IPsec, GetConnectionLog());
 			}
 		}
 		finally
@@ -523,7 +523,7 @@ internal sealed class IPsecTunnel : TunnelBase
 
 		// This runs on a wait callback thread, so it blocks on StopVpn synchronously. StopVpn
 		// disposes this same handler before hanging up.
-		StopVpn(OperationalError.Disconnected, "Tunnel unexpectedly disconnected.").GetAwaiter().GetResult();
+		StopVpn(OperationalError.DisconnectedAfterStart, "Tunnel unexpectedly disconnected.").GetAwaiter().GetResult();
 	}
 
 	private async Task<ConnectionHandle> ConnectInternal(Entry entry, NetworkCredential credential, CancellationToken cancellationToken)
@@ -609,7 +609,7 @@ internal sealed class IPsecTunnel : TunnelBase
 	{
 		logger.LogError(e.Value, nameof(HandleRasDialerError));
 
-		StopVpn(OperationalError.Disconnected, e.Value.Message).GetAwaiter().GetResult();
+		StopVpn(OperationalError.DisconnectedAfterStart, e.Value.Message).GetAwaiter().GetResult();
 	}
 
 	private void HandleDialStateChanged(object? sender, RasDialStateEventArgs e)
@@ -633,7 +633,7 @@ internal sealed class IPsecTunnel : TunnelBase
 		// Ras disconnects automatically
 		if (ras == null)
 		{
-			StopVpn(OperationalError.Disconnected, "Tunnel unexpectedly closed.").GetAwaiter().GetResult();
+			StopVpn(OperationalError.DisconnectedAfterStart, "Tunnel unexpectedly closed.").GetAwaiter().GetResult();
 			return;
 		}
 

@@ -122,13 +122,13 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
                 {
                     // The process started but has already exited or could not be bound to the job.
                     // VpnProcess may still be set here.
-                    throw new OpenVpnTunnelException(OperationalError.OpenVpnProcessLaunchFailed, "OpenVPN process start failed.", vpnProcessId: VpnProcess?.Id);
+                    throw new OpenVpnTunnelException(OperationalError.TunnelProcessStartFailed, "OpenVPN process start failed.", vpnProcessId: VpnProcess?.Id);
                 }
             }
             catch (Exception ex)
             {
                 logger.LogError(ex, "Cannot start VPN process " + vpnExecutablePath);
-                throw new OpenVpnTunnelException(OperationalError.OpenVpnProcessLaunchFailed, "OpenVPN process start failed.", vpnProcessId: VpnProcess?.Id, innerException: ex);
+                throw new OpenVpnTunnelException(OperationalError.TunnelProcessStartFailed, "OpenVPN process start failed.", vpnProcessId: VpnProcess?.Id, innerException: ex);
             }
         }
 

@@ -109,8 +109,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
             }
 
             token.ThrowIfCancellationRequested();
-            InvokeErrorOccurred(OperationalError.NoError, null);
-            InvokeStateChanged(OperationalState.OpStateStarting, (int)NetworkInterfaceIndex.Unknown, OperationalError.NoError, null);
+            InvokeErrorOccurred(OperationalError.None, null);
+            InvokeStateChanged(OperationalState.TunnelConnecting, (int)NetworkInterfaceIndex.Unknown, OperationalError.None, null);
 
             this.enableRingLogger = parameters.EnableLogging;
             this.configPath = string.IsNullOrEmpty(parameters.AdapterName)
@@ -172,8 +172,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
 
                 if (connectResult == null || connectParameters == null)
                 {
-                    throw new TunnelException(OperationalError.TunnelConnectingError,
-                        "Cannot send a CONNECT message", Protocol.WireGuard);
+                    throw new TunnelException(OperationalError.Connect,
+                        "Cannot send a CONNECT message", Protocol.Wireguard);
                 }
 
                 // A response that arrives but did not succeed goes to ProcessBackendError, which
@@ -253,23 +253,23 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
                 {
                     var parts = line.Split('=');
                     if (parts.Length < 2)
-                        throw new TunnelException(OperationalError.TunnelConfigurationError,
-                            "Configuration has empty Address property.", Protocol.WireGuard);
+                        throw new TunnelException(OperationalError.InvalidConfiguration,
+                            "Configuration has empty Address property.", Protocol.Wireguard);
                     internalIp = parts[1].Split('/')[0].Trim();
                     if (!IPAddress.TryParse(internalIp, out _))
-                        throw new TunnelException(OperationalError.TunnelConfigurationError,
-                            $"Configuration has invalid Address property '{internalIp}'.", Protocol.WireGuard);
+                        throw new TunnelException(OperationalError.InvalidConfiguration,
+                            $"Configuration has invalid Address property '{internalIp}'.", Protocol.Wireguard);
                 }
                 else if (line.StartsWith("Endpoint", StringComparison.Ordinal))
                 {
                     var parts = line.Split('=');
                     if (parts.Length < 2)
-                        throw new TunnelException(OperationalError.TunnelConfigurationError,
-                            "Configuration has empty Endpoint property.", Protocol.WireGuard);
+                        throw new TunnelException(OperationalError.InvalidConfiguration,
+                            "Configuration has empty Endpoint property.", Protocol.Wireguard);
                     endpointIp = parts[1].Split(':')[0].Trim();
                     if (!IPAddress.TryParse(endpointIp, out _))
-                        throw new TunnelException(OperationalError.TunnelConfigurationError,
-                            $"Configuration has invalid Endpoint property '{endpointIp}'.", Protocol.WireGuard);
+                        throw new TunnelException(OperationalError.InvalidConfiguration,
+                            $"Configuration has invalid Endpoint property '{endpointIp}'.", Protocol.Wireguard);
                 }
 
                 // Stops at the first pair found. Later Address or Endpoint lines are ignored.
@@ -278,11 +278,11 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
             }
 
             if (internalIp == null)
-                throw new TunnelException(OperationalError.TunnelConfigurationError,
-                    "Configuration has no Address property.", Protocol.WireGuard);
+                throw new TunnelException(OperationalError.InvalidConfiguration,
+                    "Configuration has no Address property.", Protocol.Wireguard);
             if (endpointIp == null)
-                throw new TunnelException(OperationalError.TunnelConfigurationError,
-                    "Configuration has no Endpoint property.", Protocol.WireGuard);
+                throw new TunnelException(OperationalError.InvalidConfiguration,
+                    "Configuration has no Endpoint property.", Protocol.Wireguard);
 
             return (internalIp, endpointIp);
         }
@@ -290,7 +290,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
 
         public override Task StopVpn()
         {
-            return StopVpn(OperationalError.NoError, null);
+            return StopVpn(OperationalError.None, null);
         }
 
         public override Task StopVpn(OperationalError error, string? errorMessage)
@@ -358,23 +358,23 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
                         }
                         remoteEndpointIp = null;
 
-                        if (error == OperationalError.NoError)
+                        if (error == OperationalError.None)
                         {
-                            InvokeStateChanged(OperationalState.OpStateStopped, (int)NetworkInterfaceIndex.Unknown,
-                                OperationalError.NoError, null);
+                            InvokeStateChanged(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown,
+                                OperationalError.None, null);
                             logger.LogDebug("[StopVpn] Tunnel disconnected");
                         }
                         else
                         {
                             InvokeErrorOccurred(error, errorMessage);
-                            InvokeStateChanged(OperationalState.OpStateUnknown, (int)NetworkInterfaceIndex.Unknown, error, errorMessage);
+                            InvokeStateChanged(OperationalState.Error, (int)NetworkInterfaceIndex.Unknown, error, errorMessage);
                             logger.LogError($"[StopVpn] Tunnel disconnected with error: {error}");
                         }
                     }
                     else
                     {
-                        InvokeStateChanged(OperationalState.OpStateStopped, (int)NetworkInterfaceIndex.Unknown,
-                            OperationalError.NoError, null);
+                        InvokeStateChanged(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown,
+                            OperationalError.None, null);
                     }
                 }
                 catch (Exception ex)
@@ -557,8 +557,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
 
                 if (this.IsRunning && state.HasValue && (state == ServiceControllerStatus.Stopped || state == ServiceControllerStatus.StopPending))
                 {
-                    stateArgs = new StateChangedEventArgs(OperationalState.OpStateUnknown, (int)NetworkInterfaceIndex.Unknown,
-                        this.TunnelState == OperationalState.OpStateStarting ? OperationalError.TimeoutError : OperationalError.TunnelServiceError, WireguardErrorExitMsg);
+                    stateArgs = new StateChangedEventArgs(OperationalState.Error, (int)NetworkInterfaceIndex.Unknown,
+                        this.TunnelState == OperationalState.TunnelConnecting ? OperationalError.ConnectionTimeout : OperationalError.TunnelExited, WireguardErrorExitMsg);
                 }
             }
 
@@ -603,8 +603,8 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
             var filtered = servers.Where(s => s.Address == address).ToList();
             if (filtered.Count != 1)
             {
-                throw new TunnelException(OperationalError.TunnelConnectingError,
-                    ErrorGetConnectedServerInfo, Protocol.WireGuard);
+                throw new TunnelException(OperationalError.Connect,
+                    ErrorGetConnectedServerInfo, Protocol.Wireguard);
             }
             return filtered.First();
         }
@@ -632,7 +632,7 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
         {
             if (string.IsNullOrEmpty(parameters.AccessToken))
             {
-                throw new TunnelException(OperationalError.TunnelConfigurationError, "Access token is not provided", Protocol.WireGuard);
+                throw new TunnelException(OperationalError.InvalidConfiguration, "Access token is not provided", Protocol.Wireguard);
             }
 
             // One CONNECT request goes to every server at the same time, all with the same public
@@ -780,14 +780,14 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
                             return;
                         case ResponseResult.TrafficExceededError:
                             logger.LogError($"WireguardWatch returned error {result}. Stopping WireguardWatchLongPolling and tunnel.");
-                            InvokeErrorOccurred(OperationalError.TrafficExceedError, TrafficExceedErrorMessage);
-                            StopVpn(OperationalError.TrafficExceedError, TrafficExceedErrorMessage).GetAwaiter().GetResult();
+                            InvokeErrorOccurred(OperationalError.DcnBlockedBw, TrafficExceedErrorMessage);
+                            StopVpn(OperationalError.DcnBlockedBw, TrafficExceedErrorMessage).GetAwaiter().GetResult();
 
                             return;
                         default:
                             logger.LogError($"WireguardWatch returned error {result}. Stopping WireguardWatchLongPolling and tunnel.");
                             OperationalError operationalError = CheckForTrafficExceedError(result);
-                            string errorMessage = operationalError == OperationalError.TrafficExceedError
+                            string errorMessage = operationalError == OperationalError.DcnBlockedBw
                                 ? TrafficExceedErrorMessage
                                 : $"Tunnel closed due to {result} error.";
                             InvokeErrorOccurred(operationalError, errorMessage);
@@ -805,7 +805,7 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
         /// </summary>
         private OperationalError CheckForTrafficExceedError(ResponseResult watchResult)
         {
-            OperationalError result = OperationalError.TunnelError;
+            OperationalError result = OperationalError.TunnelBroken;
 
             // If backend is null, there is no chance for traffic exceed error
             // If accessToken is null - there is no way to validate it
@@ -827,7 +827,7 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
                     // Currently, there is no good check for traffic exceed, but
                     // when we receive -1 in TrafficRemaining, most likely
                     // we cannot access the server because it is out of traffic
-                    result = response.TrafficRemaining <= 0L ? OperationalError.TrafficExceedError : OperationalError.TunnelError;
+                    result = response.TrafficRemaining <= 0L ? OperationalError.DcnBlockedBw : OperationalError.TunnelBroken;
                 }
             }
             catch (Exception ex)
@@ -934,7 +934,7 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
                 logger.LogDebug("[ReadAdapterData] Wireguard service does not exist.");
                 if (isConnected)
                 {
-                    StopVpn(OperationalError.HostUnreachableError, $"Service '{shortName}' is stopped.").GetAwaiter().GetResult();
+                    StopVpn(OperationalError.Connect, $"Service '{shortName}' is stopped.").GetAwaiter().GetResult();
                     return;
                 }
                 else
@@ -958,7 +958,7 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
                         // The interface id is copied before StopVpn resets it to -1. If the
                         // adapter is still up after the stop, it is disabled through WMI.
                         int netIfId = this.netInterfaceId;
-                        StopVpn(OperationalError.HostUnreachableError, $"Service '{shortName}' is stopped.").GetAwaiter()
+                        StopVpn(OperationalError.Connect, $"Service '{shortName}' is stopped.").GetAwaiter()
                             .GetResult();
                         if (netIfId != -1 && NetworkInterfaceCatalog.TryGetNetworkInterface((NetworkInterfaceIndex)netIfId, out var ni) && ni != null && ni.OperationalStatus == OperationalStatus.Up)
                         {
@@ -1029,11 +1029,11 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
             this.logger.LogDebug("[CheckTunnelConnected] Started.");
 
             // Try to connect within 30 seconds.
-            if (TunnelState != OperationalState.OpStateStarted && tunnelStateStopwatch.Elapsed > TimeSpan.FromSeconds(30))
+            if (TunnelState != OperationalState.TunnelConnected && tunnelStateStopwatch.Elapsed > TimeSpan.FromSeconds(30))
             {
                 if (enableRingLogger)
                     ProcessRingLogger();
-                StopVpn(OperationalError.HostUnreachableError, "Connection timeout.").GetAwaiter()
+                StopVpn(OperationalError.Connect, "Connection timeout.").GetAwaiter()
                     .GetResult();
                 return;
             }
@@ -1047,8 +1047,8 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
                 logger.LogDebug("[CheckTunnelConnected] Tunnel connected");
                 netInterfaceId = ni!.Index;
 
-                InvokeStateChanged(OperationalState.OpStateStarted, this.netInterfaceId,
-                    OperationalError.NoError,
+                InvokeStateChanged(OperationalState.TunnelConnected, this.netInterfaceId,
+                    OperationalError.None,
                     null);
                 tunnelStateStopwatch.Stop();
                 if (!routeViaVpnEnabled)
@@ -1082,18 +1082,18 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
                         var nodeErrorData = JsonHelper.DeserializeObject<NodeError>(connectResult.Metadata.RawError);
                         OperationalError error = nodeErrorData!.Result?.ToUpperInvariant() switch
                         {
-                            "BAD_REQUEST" => OperationalError.BadRequest,
-                            "FORBIDDEN" => OperationalError.Forbidden,
-                            "INTERNAL_SERVER_ERROR" => OperationalError.InternalServerError,
-                            "NEXT_HOP_UNAVAILABLE" => OperationalError.NextHopUnavailable,
-                            "NOT_AN_EXIT_NODE" => OperationalError.NotAnExitNode,
-                            "TOO_MANY_HOPS" => OperationalError.TooManyHops,
-                            "HOP_NOT_ALLOWED" => OperationalError.HopNotAllowed,
-                            "SESSION_NOT_FOUND" => OperationalError.SessionNotFound,
-                            _ => OperationalError.GenericError,
+                            "BAD_REQUEST" => OperationalError.PersonalBridgeBadRequest,
+                            "FORBIDDEN" => OperationalError.PersonalBridgeForbidden,
+                            "INTERNAL_SERVER_ERROR" => OperationalError.PersonalBridgeInternalServerError,
+                            "NEXT_HOP_UNAVAILABLE" => OperationalError.PersonalBridgeNextHopUnavailable,
+                            "NOT_AN_EXIT_NODE" => OperationalError.PersonalBridgeNotAnExitNode,
+                            "TOO_MANY_HOPS" => OperationalError.PersonalBridgeTooManyHops,
+                            "HOP_NOT_ALLOWED" => OperationalError.PersonalBridgeHopNotAllowed,
+                            "SESSION_NOT_FOUND" => OperationalError.PersonalBridgeSessionNotFound,
+                            _ => OperationalError.PersonalBridgeUnknownError,
                         };
 
-                        string errorMessage = error != OperationalError.GenericError ? nodeErrorData.Error : connectResult.Metadata.RawError;
+                        string errorMessage = error != OperationalError.PersonalBridgeUnknownError ? nodeErrorData.Error : connectResult.Metadata.RawError;
 
                         throw new PersonalBridgeException(error, errorMessage ?? "Cannot send a CONNECT message");
                     }
@@ -1104,14 +1104,14 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
                     catch (Exception ex)
                     {
                         this.logger.LogError(ex, $"Cannot send a CONNECT message to the VPNLite server with response {connectResult.Metadata.StatusCode} '{connectResult.Metadata.RawError}'.");
-                        throw new PersonalBridgeException(OperationalError.GenericError, connectResult.Metadata?.RawError ?? "Cannot send a CONNECT message");
+                        throw new PersonalBridgeException(OperationalError.PersonalBridgeUnknownError, connectResult.Metadata?.RawError ?? "Cannot send a CONNECT message");
                     }
                 }
 
-                throw new PersonalBridgeException(OperationalError.GenericError, "Cannot send a CONNECT message");
+                throw new PersonalBridgeException(OperationalError.PersonalBridgeUnknownError, "Cannot send a CONNECT message");
             }
-            throw new TunnelException(OperationalError.TunnelConnectingError,
-                connectResult.Metadata?.RawError ?? "Cannot send a CONNECT message", Protocol.WireGuard);
+            throw new TunnelException(OperationalError.Connect,
+                connectResult.Metadata?.RawError ?? "Cannot send a CONNECT message", Protocol.Wireguard);
         }
     }
 }

@@ -288,7 +288,7 @@ public sealed class BackendProvider : IDisposable
         MarkSuccessfulBackendOperation();
         // Only Chameleon protocols return a Hydra config worth caching. For other protocols the
         // cache is left untouched.
-        if (protocol is UnifiedSDK.Core.Model.Enums.Protocol.Chameleon or UnifiedSDK.Core.Model.Enums.Protocol.ChameleonUdp)
+        if (protocol is UnifiedSDK.Core.Model.Enums.Protocol.ChameleonAutomatic or UnifiedSDK.Core.Model.Enums.Protocol.ChameleonUdp)
         {
             backendConfigurationProvider.UpdateHydraProvideConfiguration(BackendAddress.ToString(), SdkProvider.CarrierId, response.Config);
         }
@@ -346,7 +346,7 @@ public sealed class BackendProvider : IDisposable
 
         // The cached config is overwritten by whatever the response carries for the current
         // backend address and carrier.
-        if (request.Protocol is UnifiedSDK.Core.Model.Enums.Protocol.Chameleon or UnifiedSDK.Core.Model.Enums.Protocol.ChameleonUdp)
+        if (request.Protocol is UnifiedSDK.Core.Model.Enums.Protocol.ChameleonAutomatic or UnifiedSDK.Core.Model.Enums.Protocol.ChameleonUdp)
         {
             backendConfigurationProvider.UpdateHydraProvideConfiguration(BackendAddress.ToString(), SdkProvider.CarrierId, response.Config);
         }

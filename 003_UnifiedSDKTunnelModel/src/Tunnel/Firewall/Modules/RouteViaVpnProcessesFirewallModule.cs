@@ -45,7 +45,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
 
             // In any other state nothing is added or removed here; the rule lists keep their last
             // contents until a list change rebuilds them.
-            if (IsEnabled && state == OperationalState.On)
+            if (IsEnabled && state == OperationalState.TunnelConnected)
             {
                 NetworkInterfaceIndex tunnelIf = serviceProvider.GetRequiredService<TunnelProvider>().TunnelNetworkInterface;
 
@@ -65,7 +65,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
 
             processes = processes.Where(p => !string.IsNullOrEmpty(p));
 
-            if (lastState == OperationalState.On)
+            if (lastState == OperationalState.TunnelConnected)
             {
                 NetworkInterfaceIndex tunnelIf = serviceProvider.GetRequiredService<TunnelProvider>().TunnelNetworkInterface;
 
@@ -93,7 +93,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
 
         protected override void OnEnable()
         {
-            if (lastState == OperationalState.On)
+            if (lastState == OperationalState.TunnelConnected)
             {
                 NetworkInterfaceIndex tunnelIf = serviceProvider.GetRequiredService<TunnelProvider>().TunnelNetworkInterface;
 
@@ -119,7 +119,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
         {
             FilteringRules.Clear();
 
-            if (lastState == OperationalState.On && routeViaVpnProcesses.Count > 0)
+            if (lastState == OperationalState.TunnelConnected && routeViaVpnProcesses.Count > 0)
             {
                 FilteringRules.AddRange(routeViaVpnProcesses.Select(processName => Context.CreateFilteringRule(
                         MODULENAME,
@@ -138,7 +138,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
         {
             BindingRules.Clear();
 
-            if (lastState == OperationalState.On && routeViaVpnProcesses.Count > 0)
+            if (lastState == OperationalState.TunnelConnected && routeViaVpnProcesses.Count > 0)
             {
                 int tunnelIfIndex = serviceProvider.GetRequiredService<TunnelProvider>().TunnelNetworkInterfaceIndex;
                 if (!NetworkInterfaceCatalog.TryGetNetworkInterface((NetworkInterfaceIndex)tunnelIfIndex, out var tunnelInterface))

@@ -308,8 +308,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
         {
             switch (state)
             {
-                case OperationalState.Unknown:
-                case OperationalState.Inactive:
+                case OperationalState.TunnelIdle:
+                case OperationalState.TunnelDisconnected:
                     {
                         Disable();
                         // The tunnel path is cleared so a later tunnel registers its own process

@@ -60,7 +60,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
             lastState = state;
             // Watching needs both the tunnel on and NetFilter enabled; otherwise the rule is still
             // synced, then watching stops and the module stops listening for filtering changes.
-            if (state == OperationalState.On && SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
+            if (state == OperationalState.TunnelConnected && SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
             {
                 Enable();
                 UpdateDnsFilteringRule();
@@ -80,7 +80,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
         protected override void OnEnable()
         {
             // The null check keeps a repeated enable from adding the Receive handler twice.
-            if (lastState == OperationalState.On && udpEvents == null)
+            if (lastState == OperationalState.TunnelConnected && udpEvents == null)
             {
                 // The cast yields null if the context object is not an IUdpEvents, and the next
                 // line would then throw.

@@ -39,7 +39,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                     }
                     // Enabling from the setter happens only while the tunnel is On, which Update
                     // records.
-                    if (!IsEnabled && tunnelState == OperationalState.On)
+                    if (!IsEnabled && tunnelState == OperationalState.TunnelConnected)
                     {
                         Enable();
                     }

@@ -29,7 +29,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                 {
                     Disable();
                 }
-                else if (value && !IsEnabled && tunnelState == OperationalState.On)
+                else if (value && !IsEnabled && tunnelState == OperationalState.TunnelConnected)
                 {
                     Enable();
                 }

@@ -65,30 +65,30 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn.DataHandlers
                 // The error is raised before the state update, so listeners see the cause first.
                 if (error.Equals(TlsError, StringComparison.OrdinalIgnoreCase))
                 {
-                    Source.SetError(OperationalError.VpnCoreCryptoInitFailed, $"OpenVpn error '{error}'");
+                    Source.SetError(OperationalError.ServerAuth, $"OpenVpn error '{error}'");
                 }
                 else if (error.Equals(RemoteExitError, StringComparison.OrdinalIgnoreCase))
                 {
-                    Source.SetError(OperationalError.VpnServerIsDown, $"OpenVpn error '{error}'");
+                    Source.SetError(OperationalError.DcnSrvSwitch, $"OpenVpn error '{error}'");
                 }
 
                 if (state.Equals(ConnectedState, StringComparison.OrdinalIgnoreCase))
                 {
                     Source.SetConnectedServer(serverIp);
-                    Source.SetState(OperationalState.Connected, interfaceIndex);
+                    Source.SetState(OperationalState.TunnelConnected, interfaceIndex);
                 }
                 else if (state.Equals(ExitingState, StringComparison.OrdinalIgnoreCase))
                 {
-                    Source.SetState(OperationalState.Disconnecting, interfaceIndex);
+                    Source.SetState(OperationalState.TunnelDisconnected, interfaceIndex);
                 }
                 else if (state.Equals(ReconnectingState, StringComparison.OrdinalIgnoreCase))
                 {
-                    Source.SetState(OperationalState.Reconnecting, interfaceIndex);
+                    Source.SetState(OperationalState.TunnelConnecting, interfaceIndex);
                 }
                 else // unexpected state
                 {
                     // Unknown states such as WAIT or AUTH are reported as Reconnecting.
-                    Source.SetState(OperationalState.Reconnecting, interfaceIndex);
+                    Source.SetState(OperationalState.TunnelConnecting, interfaceIndex);
                 }
             }
             catch (Exception ex)

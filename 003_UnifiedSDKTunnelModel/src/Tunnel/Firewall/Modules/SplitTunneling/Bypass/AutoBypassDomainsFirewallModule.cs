@@ -64,7 +64,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
         {
             lastState = state;
 
-            if (state == OperationalState.Active && SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
+            if (state == OperationalState.TunnelConnected && SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
             {
                 // Flushing the cache forces fresh lookups, so bypass domains resolved before
                 // activation still pass through the DNS event handler.
@@ -88,7 +88,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
 
             InvalidateDomains(domains.Where(p => !string.IsNullOrEmpty(p)));
 
-            if (lastState != OperationalState.Active)
+            if (lastState != OperationalState.TunnelConnected)
             {
                 return;
             }
@@ -147,7 +147,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
         {
             // Enabling while inactive does nothing, and a later Update with the Active state calls
             // Enable again.
-            if (lastState != OperationalState.Active)
+            if (lastState != OperationalState.TunnelConnected)
             {
                 return;
             }

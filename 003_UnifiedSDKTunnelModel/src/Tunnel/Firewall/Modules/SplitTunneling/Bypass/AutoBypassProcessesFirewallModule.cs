@@ -32,7 +32,7 @@ internal sealed class AutoBypassProcessesFirewallModule : FirewallModuleBase, IB
         // state, even when this call turns the module off.
         this.lastState = state;
 
-        if (state == OperationalState.CONNECTED && SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
+        if (state == OperationalState.TunnelConnected && SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
         {
             // With an empty list, a connected tunnel does not enable the module.
             if (this.bypassProcesses.Count > 0)
@@ -83,7 +83,7 @@ internal sealed class AutoBypassProcessesFirewallModule : FirewallModuleBase, IB
 
         // The state saved by Update lets a list change while connected switch the module on or off
         // right away, without waiting for the next state change.
-        if (this.lastState == OperationalState.CONNECTED)
+        if (this.lastState == OperationalState.TunnelConnected)
         {
             if (processes.Any() && !String.IsNullOrEmpty(processes.First()))
             {

@@ -58,7 +58,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
 
             // Active work needs all three: connected, enabled by OnEnable, and NetFilter on.
             // Otherwise, an enabled module drops its subscription, routes and rules.
-            if (state == OperationalState.Connected && this.IsRequired && SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
+            if (state == OperationalState.TunnelConnected && this.IsRequired && SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
             {
                 SubscribeUdpEvents();
                 this.InvalidateRoutes();
@@ -105,7 +105,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
             // here, if the last state was Connected.
             this.IsRequired = true;
 
-            if (this.lastState == OperationalState.Connected)
+            if (this.lastState == OperationalState.TunnelConnected)
             {
                 SubscribeUdpEvents();
             }

@@ -51,7 +51,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
 
             // Permits are created only when the module is enabled and the state is Running; any
             // other combination removes them.
-            if (state == UnifiedSDK.Core.Model.Enums.OperationalState.Running && IsEnabled)
+            if (state == UnifiedSDK.Core.Model.Enums.OperationalState.TunnelConnected && IsEnabled)
             {
                 CreatePermitRules();
             }
@@ -101,7 +101,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
         {
             // Enabling before the first Running update only arms the module; the next Update to
             // Running creates the permits.
-            if (lastState == UnifiedSDK.Core.Model.Enums.OperationalState.Running)
+            if (lastState == UnifiedSDK.Core.Model.Enums.OperationalState.TunnelConnected)
             {
                 CreatePermitRules();
             }
@@ -147,7 +147,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
         {
             FilteringRules.Clear();
 
-            if (lastState == UnifiedSDK.Core.Model.Enums.OperationalState.Running && bypassProcesses.Count > 0)
+            if (lastState == UnifiedSDK.Core.Model.Enums.OperationalState.TunnelConnected && bypassProcesses.Count > 0)
             {
                 FilteringRules.AddRange(bypassProcesses.Select(processName => {
                     return Context.CreateFilteringRule(MODULENAME, $"Permit process bypass for {processName}")
@@ -163,7 +163,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
         {
             BindingRules.Clear();
 
-            if (lastState == UnifiedSDK.Core.Model.Enums.OperationalState.Running && bypassProcesses.Count > 0)
+            if (lastState == UnifiedSDK.Core.Model.Enums.OperationalState.TunnelConnected && bypassProcesses.Count > 0)
             {
                 var nif = serviceProvider.GetRequiredService<TunnelProvider>().PrimaryNetworkInterface;
                 // If the primary interface is not found, no binding rules are added, and only the
