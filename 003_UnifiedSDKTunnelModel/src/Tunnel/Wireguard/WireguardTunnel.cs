@@ -26,7 +26,7 @@ using UnifiedSDK.Tunnel.Model.Common.Storages;
 using UnifiedSDK.Tunnel.Model.Exceptions;
 using UnifiedSDK.Tunnel.Model.Extensions;
 using UnifiedSDK.Tunnel.Model.Interop;
-using UnifiedSDK.Tunnel.Model.Interop.Win32;
+using static UnifiedSDK.Tunnel.Model.Tunnel.Wireguard.Interop.Win32;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall;
 using UnifiedSDK.Tunnel.Model.Tunnel.Vpn;
 using UnifiedSDK.Tunnel.Model.Tunnel.Wireguard;
@@ -327,7 +327,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
                     logger.LogDebug("[StopVpn] Stop and Remove wireguard service.");
                     // Missing-service errors are ignored, so stopping twice or stopping after a
                     // failed start is tolerated.
-                    Service.Remove(this.serviceConfiguration!, ignoreNotFound: true);
+                    Service.Remove(this.serviceConfiguration!, waitForStop: true);
                     // Exited is raised on a separate task so handlers cannot block or re-enter
                     // teardown.
                     Task.Run(() => InvokeExited((int)error));

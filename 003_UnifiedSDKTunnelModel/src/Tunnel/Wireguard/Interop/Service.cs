@@ -8,7 +8,7 @@ using static UnifiedSDK.Tunnel.Model.Tunnel.Wireguard.Interop.Win32;
 
 namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard.Interop
 {
-	class Service
+	partial class Service
 	{
 		internal const string LongName = "WireGuard tunnel";
 
