@@ -136,7 +136,7 @@ internal static class Disposable
     /// <summary>
     /// Returns false for null or non-disposable values, otherwise disposes and returns true.
     /// </summary>
-    internal static bool TryDispose<T>(T obj)
+    internal static bool TryDispose<T>(this T obj)
     {
         if (obj is not IDisposable disposable)
         {

@@ -61,5 +61,14 @@ namespace UnifiedSDK.Tunnel.Model.WfpInterop
             // The memory is already released here, so the finalizer has nothing left to do.
             GC.SuppressFinalize(this);
         }
+
+        private void Dispose(bool disposing)
+        {
+            if (!disposedValue)
+            {
+                UnsafeNativeMethods.FwpmFreeMemory0(ref handle);
+                disposedValue = true;
+            }
+        }
     }
 }

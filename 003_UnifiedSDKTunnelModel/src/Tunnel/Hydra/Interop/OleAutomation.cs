@@ -75,12 +75,14 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Interop
                 {
                     // The moniker is released before the table, because the finally blocks are
                     // nested in reverse order of acquisition.
-                    Marshal.ReleaseComObject(monikerHandle);
+                    if (OperatingSystem.IsWindows())
+                        Marshal.ReleaseComObject(monikerHandle);
                 }
             }
             finally
             {
-                Marshal.ReleaseComObject(rotHandle);
+                if (OperatingSystem.IsWindows())
+                    Marshal.ReleaseComObject(rotHandle);
             }
         }
     }
