@@ -1,6 +1,7 @@
-// Stand-in for the Service Control Manager API (advapi32.dll): OpenSCManager, OpenService,
-// QueryServiceStatus, ControlService, DeleteService and CloseServiceHandle over an in-memory service
-// database (name -> state) and handle table, as the SCM keeps them.
+// Stand-in for the Service Control Manager API (advapi32.dll): OpenSCManager, CreateService,
+// OpenService, StartService, QueryServiceStatus, ControlService, DeleteService and CloseServiceHandle
+// over an in-memory service database (name -> registration and state) and handle table, as the SCM
+// keeps them.
 using System.Runtime.InteropServices;
 using static UnifiedSDK.Tunnel.Model.Tunnel.Wireguard.Interop.Win32;
 
@@ -8,12 +9,18 @@ namespace UnifiedSDK.Tunnel.Model.Interop;
 
 internal static partial class UnsafeNativeMethods
 {
+    private const int ErrorServiceAlreadyRunning = 1056;
     private const int ErrorServiceDoesNotExist = 1060;
+    private const int ErrorServiceExists = 1073;
     private const int ErrorServiceNotActive = 1062;
     private const int ErrorServiceMarkedForDelete = 1072;
 
     private sealed class ScmService
     {
+        internal string DisplayName { get; init; } = string.Empty;
+
+        internal string BinaryPathName { get; init; } = string.Empty;
+
         internal ServiceState State { get; set; } = ServiceState.Stopped;
 
         internal bool MarkedForDelete { get; set; }
@@ -33,6 +40,38 @@ internal static partial class UnsafeNativeMethods
             var handle = (IntPtr)(++nextScmHandle);
             ScmHandles.Add(handle, null);
             return handle;
+        }
+    }
+
+    internal static IntPtr CreateService(IntPtr hSCManager, string serviceName, string displayName, ServiceAccessRights desiredAccess, ServiceType serviceType, ServiceStartType startType, ServiceError errorControl, string binaryPathName, string? loadOrderGroup, IntPtr tagId, string? dependencies, string? serviceStartName, string? password)
+    {
+        lock (ScmSync)
+        {
+            if (!ScmHandles.TryGetValue(hSCManager, out var manager) || manager != null)
+                return Fail(Win32Error.ERROR_INVALID_HANDLE);
+            if (ScmServices.TryGetValue(serviceName, out var existing))
+                return Fail(existing.MarkedForDelete ? ErrorServiceMarkedForDelete : ErrorServiceExists);
+            ScmServices.Add(serviceName, new ScmService { DisplayName = displayName, BinaryPathName = binaryPathName });
+            var handle = (IntPtr)(++nextScmHandle);
+            ScmHandles.Add(handle, serviceName);
+            return handle;
+        }
+    }
+
+    internal static bool StartService(IntPtr hService, int numServiceArgs, string[]? serviceArgVectors)
+    {
+        lock (ScmSync)
+        {
+            if (GetService(hService) is not { } service)
+                return false;
+            if (service.State == ServiceState.Running)
+            {
+                Marshal.SetLastPInvokeError(ErrorServiceAlreadyRunning);
+                return false;
+            }
+
+            service.State = ServiceState.Running;
+            return true;
         }
     }
 
