@@ -176,7 +176,7 @@ namespace UnifiedSDK.Tunnel.Model.Configuration
             }
             catch (Exception exception)
             {
-              resultConfig.ErrorCode = ConfigErrorCode.InvalidBackendResponse;
+              resultConfig.ErrorCode = ConfigErrorCode.InternalError;
               resultConfig.ErrorMessage = "GetConfig error: " + exception.GetType().Name + ", " + exception.Message;
               resultStatus = ConfigFetchResultType.Error;
             }
@@ -280,9 +280,9 @@ namespace UnifiedSDK.Tunnel.Model.Configuration
       return error switch
       {
         ConfigurationSectionError.None => ConfigErrorCode.None,
-        ConfigurationSectionError.VersionNotFound => ConfigErrorCode.VersionNotFound,
-        ConfigurationSectionError.Other => ConfigErrorCode.Undefined,
-        ConfigurationSectionError.InvalidBackendResponse => ConfigErrorCode.InvalidBackendResponse,
+        ConfigurationSectionError.VersionNotFound => ConfigErrorCode.NotFound,
+        ConfigurationSectionError.Other => ConfigErrorCode.Unknown,
+        ConfigurationSectionError.InvalidBackendResponse => ConfigErrorCode.InternalError,
         _ => throw new InvalidOperationException()
       };
     }

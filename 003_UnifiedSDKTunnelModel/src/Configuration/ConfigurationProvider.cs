@@ -176,7 +176,7 @@ namespace UnifiedSDK.Tunnel.Model.Configuration
             {
                 if (!requestedConfigsByNames.TryGetValue(resultConfig.Name, out Config requestedConfig))
                     throw new InvalidOperationException("Cannot find the config name in the request: " + resultConfig.Name);
-                if (resultConfig.ErrorCode != ConfigErrorCode.Success && requestedConfig.ErrorCode == ConfigErrorCode.Success && requestedConfig.Value != null)
+                if (resultConfig.ErrorCode != ConfigErrorCode.None && requestedConfig.ErrorCode == ConfigErrorCode.None && requestedConfig.Value != null)
                     yield return requestedConfig;
                 else
                     yield return resultConfig;
@@ -244,7 +244,7 @@ namespace UnifiedSDK.Tunnel.Model.Configuration
             catch (Exception ex)
             {
                 logger.LogError(ex, "Exception while requesting configs from backend.");
-                return requestedConfigs.Select(x => new Config { Name = x.Name, Metadata = x.Metadata, ErrorCode = ConfigErrorCode.ServerError, ErrorMessage = ex.GetType().Name + ": " + ex.Message });
+                return requestedConfigs.Select(x => new Config { Name = x.Name, Metadata = x.Metadata, ErrorCode = ConfigErrorCode.InternalError, ErrorMessage = ex.GetType().Name + ": " + ex.Message });
             }
 
             // The TTL is only updated after a successful fetch, and every later expiry check uses

@@ -21,5 +21,13 @@ public class OpenVpnTunnelException : TunnelException
         this.VpnProcessId = vpnProcessId;
     }
 
+    /// <summary>
+    /// For failures before any connection log exists.
+    /// </summary>
+    public OpenVpnTunnelException(OperationalError error, string message, int? vpnProcessId, Exception innerException = null)
+        : this(error, message, null, vpnProcessId, innerException)
+    {
+    }
+
     public int? VpnProcessId { get; }
 }

@@ -747,4 +747,12 @@ public static class SdkExtensions
                     $"Unsupported parameters of type {parameters.GetType().Name}. {parameters.GetType().Name} should implement one of the next interfaces: {nameof(IStartHydraTunnelParameters)}, {nameof(IStartIPsecTunnelParameters)}, {nameof(IStartOpenVpnTunnelParameters)}, {nameof(IStartWireguardTunnelParameters)}");
         }
     }
+
+    /// <summary>
+    /// Indented JSON of a request or response, for the debug log.
+    /// </summary>
+    internal static string SerializeObjectIndented<T>(this T data)
+    {
+        return JsonHelper.SerializeObjectIndented(data);
+    }
 }

@@ -25,6 +25,7 @@ using UnifiedSDK.Tunnel.Model.Common.Networking.Ping;
 using UnifiedSDK.Tunnel.Model.Reporting.Model;
 using UnifiedSDK.Core.RPC.Events;
 using Socket = System.Net.Sockets.Socket;
+using RuleAction = UnifiedSDK.Tunnel.Model.Common.RuleAction;
 using System.Net;
 using UnifiedSDK.Tunnel.Model.Common.Networking;
 using Backend.UserApi.Misc;

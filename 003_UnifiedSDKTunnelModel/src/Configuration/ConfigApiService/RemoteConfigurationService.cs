@@ -163,7 +163,7 @@ namespace UnifiedSDK.Tunnel.Model.Configuration.ConfigApiService
 
                 // Any non-success result returns defaults for all requested names, not partial
                 // data.
-                if (response.Result != ResponseResult.Success)
+                if (response.Result != ResponseResult.Ok)
                 {
                     logger.LogWarning($"Failed to fetch remote configuration. Result: {response.Result}, message: {response.Message}");
                     return GetDefaultRemoteConfiguration(configNames);
@@ -206,7 +206,7 @@ namespace UnifiedSDK.Tunnel.Model.Configuration.ConfigApiService
                 return null;
             }
 
-            if (result.ErrorCode != ConfigErrorCode.Success)
+            if (result.ErrorCode != ConfigErrorCode.None)
             {
                 logger.LogWarning($"{configurationName} fetch error. Error code: {result.ErrorCode}, message: {result.ErrorMessage}");
                 return null;

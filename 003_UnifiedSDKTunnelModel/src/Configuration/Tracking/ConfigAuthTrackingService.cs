@@ -64,7 +64,7 @@ internal sealed class ConfigAuthTrackingService
     {
         return eventType switch
         {
-            TrackingEventType.Authentication => "auth",
+            TrackingEventType.Auth => "auth",
             _ => throw new InvalidOperationException()
         };
     }
@@ -101,7 +101,7 @@ internal sealed class ConfigAuthTrackingService
                     trackingData.ConfigurationEvent.Endpoint = metadata.RequestUri.LocalPath;
             }
             trackingData.ConfigurationEvent.Duration = (long)metadata.Duration.TotalMilliseconds;
-            trackingData.ConfigurationEvent.ErrorCode = (int)ConfigurationErrorCode.BackendError;
+            trackingData.ConfigurationEvent.ErrorCode = (int)ConfigurationErrorCode.ServerError;
             CollectProperties(metadata, trackingData);
         }
 
@@ -109,7 +109,7 @@ internal sealed class ConfigAuthTrackingService
         // BackendError, and the outer exception's metadata is applied after the inner one so it
         // wins.
         trackingData.ConfigurationEvent.StatusCode = 0;
-        trackingData.ConfigurationEvent.ErrorCode = (int)ConfigurationErrorCode.ContentProcessingFailure;
+        trackingData.ConfigurationEvent.ErrorCode = (int)ConfigurationErrorCode.ClientError;
         trackingData.ConfigurationEvent.ErrorMessage = GetExceptionMessage(exception);
 
         if (exception.InnerException is ServiceDiscoveryWebException webExceptionInner && webExceptionInner.ResponseMetadata != null)

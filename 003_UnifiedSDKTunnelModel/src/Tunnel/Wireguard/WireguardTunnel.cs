@@ -34,7 +34,7 @@ using UnifiedSDK.Core.Model.Enums;
 using CoreVpnRequest = UnifiedSDK.Core.RPC.Vpn.StartVpnRequest;
 using UnifiedSDK.Core.RPC.Vpn;
 using UnifiedSDK.Core.Model;
-using UnifiedSDK.Core.Model.Config;
+using UnifiedSDK.Core.Model.Configuration;
 using UnifiedSDK.Tunnel.Model;
 
 namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
@@ -773,12 +773,12 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
 
                     switch (result)
                     {
-                        case ResponseResult.Success:
+                        case ResponseResult.Ok:
                             break;
                         case ResponseResult.InternalServerError:
                             logger.LogWarning("WireguardWatch returned InternalServerError. Stopping WireguardWatchLongPolling.");
                             return;
-                        case ResponseResult.TrafficExceededError:
+                        case ResponseResult.TrafficExceed:
                             logger.LogError($"WireguardWatch returned error {result}. Stopping WireguardWatchLongPolling and tunnel.");
                             InvokeErrorOccurred(OperationalError.DcnBlockedBw, TrafficExceedErrorMessage);
                             StopVpn(OperationalError.DcnBlockedBw, TrafficExceedErrorMessage).GetAwaiter().GetResult();
@@ -822,7 +822,7 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
                 };
                 GetRemainingTrafficResponse response = backend.GetRemainingTraffic(request);
 
-                if (response.Result == ResponseResult.Success)
+                if (response.Result == ResponseResult.Ok)
                 {
                     // Currently, there is no good check for traffic exceed, but
                     // when we receive -1 in TrafficRemaining, most likely

@@ -22,6 +22,11 @@ using UnifiedSDK.Tunnel.Model.Configuration;
 using UnifiedSDK.Tunnel.Model.Exceptions;
 using UnifiedSDK.Tunnel.Model.Extensions;
 using UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config;
+using Check = UnifiedSDK.Tunnel.Model.Common.Check;
+using ResponseResult = Backend.UserApi.Model.Enums.ResponseResult;
+using AuthenticationMethod = Backend.UserApi.Model.Users.AuthenticationMethod;
+using OptimalLocationNode = UnifiedSDK.Core.Model.OptimalLocationNode;
+using VpnCustomLocation = UnifiedSDK.Core.Model.VpnCustomLocation;
 
 namespace UnifiedSDK.Tunnel;
 
@@ -102,7 +107,7 @@ public sealed class BackendProvider : IDisposable
         // deadlock.
         var response = BackendService.RemoteConfigAsync(parameters, token).GetAwaiter().GetResult();
         logger.LogDebug($"GetRemoteConfig response: {response}");
-        if (response.Result != ResponseResult.Success)
+        if (response.Result != ResponseResult.Ok)
         {
             throw new BackendRequestException($"GetRemoteConfig failed with reason '{response.Error ?? response.RawResult}'", response);
         }
@@ -135,7 +140,7 @@ public sealed class BackendProvider : IDisposable
         logger.LogDebug($"GetRemoteConfigDataAsync response: {response}");
         // The null-forgiving operator only silences the compiler; a null response would still
         // throw here.
-        if (response!.Result != ResponseResult.Success)
+        if (response!.Result != ResponseResult.Ok)
         {
             throw new BackendRequestException($"GetRemoteConfigDataAsync failed with reason '{response.Error ?? response.RawResult}'", response);
         }
@@ -162,7 +167,7 @@ public sealed class BackendProvider : IDisposable
         logger.LogDebug($"LoginAsync request: {parameters}");
         var response = await BackendService.LoginAsync(parameters, token).ConfigureAwait(false);
         logger.LogDebug($"LoginAsync response: {response}");
-        if (response.Result != ResponseResult.Success)
+        if (response.Result != ResponseResult.Ok)
         {
             throw new BackendRequestException($"LoginAsync failed with reason '{response.Error ?? response.RawResult}'", response);
         }
@@ -182,7 +187,7 @@ public sealed class BackendProvider : IDisposable
         logger.LogDebug($"LogoutAsync request: {parameters}");
         var response = await BackendService.LogoutAsync(parameters, token).ConfigureAwait(false);
         logger.LogDebug($"LogoutAsync response: {response}");
-        if (response.Result != ResponseResult.Success)
+        if (response.Result != ResponseResult.Ok)
         {
             throw new BackendRequestException($"LogoutAsync failed with reason '{response.Error ?? response.RawResult}'", response);
         }
@@ -214,7 +219,7 @@ public sealed class BackendProvider : IDisposable
         logger.LogDebug($"GetLocationsAsync request: {parameters}");
         var response = await BackendService.LocationsAsync(parameters, token).ConfigureAwait(false);
         logger.LogDebug($"GetLocationsAsync response: {response}");
-        if (response.Result != ResponseResult.Success)
+        if (response.Result != ResponseResult.Ok)
         {
             throw new BackendRequestException($"GetLocationsAsync failed with reason '{response.Error ?? response.RawResult}'", response);
         }
@@ -319,12 +324,12 @@ public sealed class BackendProvider : IDisposable
                 vpnNode: request.VpnNode.FromCore(),
                 accessToken: request.AccessToken,
                 withCertificate: request.WithCertificate,
-                protocol: request.Protocol.FromCore(),
-                libVer: assemblyVersion,
-                appVer: appVersion,
-                debugCountry: request.DebugCountry,
-                debugRegion: request.DebugRegion,
-                debugState: request.DebugState) :
+                type: request.Protocol.FromCore(),
+                sdkVersion: assemblyVersion,
+                appVersion: appVersion,
+                debugGeoIpCountry: request.DebugCountry,
+                debugGeoIpRegion: request.DebugRegion,
+                debugGeoIpState: request.DebugState) :
             new ProvideParams(
                 vpnNode: request.VpnNode.FromCore(),
                 accessToken: request.AccessToken,
@@ -372,8 +377,8 @@ public sealed class BackendProvider : IDisposable
         // returned to the caller instead of thrown.
         switch (response.Result)
         {
-            case ResponseResult.Success:
-            case ResponseResult.ZeroVpnTraffic:
+            case ResponseResult.Ok:
+            case ResponseResult.TrafficExceed:
                 MarkSuccessfulBackendOperation();
                 return response.ToCore();
             default:
@@ -392,7 +397,7 @@ public sealed class BackendProvider : IDisposable
         logger.LogDebug($"GetCurrentUserAsync request: {parameters}");
         var response = await BackendService.CurrentAsync(parameters, token).ConfigureAwait(false);
         logger.LogDebug($"GetCurrentUserAsync response: {response}");
-        if (response.Result != ResponseResult.Success)
+        if (response.Result != ResponseResult.Ok)
         {
             throw new BackendRequestException($"GetCurrentUserAsync failed with reason '{response.Error ?? response.RawResult}'", response);
         }
@@ -531,7 +536,7 @@ public sealed class BackendProvider : IDisposable
         logger.LogDebug($"MakeProvideRequestAsync request: {parameters}");
         var response = await BackendService.ProvideAsync(parameters, token).ConfigureAwait(false);
         logger.LogDebug($"MakeProvideRequestAsync response: {response}");
-        if (response.Result != ResponseResult.Success)
+        if (response.Result != ResponseResult.Ok)
         {
             throw new BackendRequestException($"MakeProvideRequestAsync failed with reason '{response.Error ?? response.RawResult}'", response);
         }

@@ -593,7 +593,7 @@ public static class SdkProvider
             .AddTransient<OpenVpnTunnel>()
             .AddTransient<WireguardTunnel>()
             .AddTransient<IPsecTunnel>()
-            .AddTransient<Common.BackgroundQueue>();
+            .AddTransient<Model.Common.BackgroundQueue>();
 
         // The Quirk lambda runs once, when the first consumer resolves it, so it reads whatever
         // quirkPath holds at that moment.

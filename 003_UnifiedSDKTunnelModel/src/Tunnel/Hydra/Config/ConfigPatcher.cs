@@ -294,7 +294,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
                 var safeCategoryEntry = new FireshieldCategoriesSection()
                 {
                     Category = "safe",
-                    Type = FireshieldCategoryType.Safe.GetAttributeOfType<DescriptionAttribute>()?.Description
+                    Type = FireshieldCategoryType.Vpn.GetAttributeOfType<DescriptionAttribute>()?.Description
                 };
 
                 categorization.Categories.Insert(0, safeCategoryEntry);
@@ -302,7 +302,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
 
             foreach (var category in categorization.Categories)
             {
-                if (category.Type?.Equals(FireshieldCategoryType.SecurityPolicy.GetDescription(), StringComparison.Ordinal) == true)
+                if (category.Type?.Equals(FireshieldCategoryType.BlockAlertPage.GetDescription(), StringComparison.Ordinal) == true)
                 {
                     category.DstIp = "127.0.0.1";
                 }
@@ -339,7 +339,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
                 {
                     Name = "vpr-rules",
                     Id = 1,
-                    AlertPage = new AlertPage()
+                    AlertPage = new Section.AlertPage()
                     {
                         Domain = fireshieldConfig.AlertPage?.Domain,
                         Path = fireshieldConfig.AlertPage?.Path

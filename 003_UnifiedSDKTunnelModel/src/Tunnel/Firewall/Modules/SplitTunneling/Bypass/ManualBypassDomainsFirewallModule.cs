@@ -341,7 +341,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
                         .WithRemoteIPAddress(address)
                         .WithAddressFamily(address.AddressFamily)
                         .WithFilteringFlags(FilteringFlags.Allow)
-                        .Build(filteringWeight: 1000));
+                        .Build(weight: 1000));
                 }
             }
 
@@ -358,7 +358,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
                         .WithRemoteIPAddress(address)
                         .WithAddressFamily(address.AddressFamily)
                         .WithFilteringFlags(FilteringFlags.Block)
-                        .Build(filteringWeight: 500));
+                        .Build(weight: 500));
                 }
             }
 
