@@ -5,19 +5,19 @@ using UnifiedSDK.Core.Model.Enums;
 
 namespace UnifiedSDK.Core.RPC.Vpn
 {
-    /// <summary>
-    /// VpnNode is abstract; the XML serializer learns its concrete kinds here.
-    /// </summary>
     [Serializable]
     [XmlRoot("GetCredentials")]
-    [XmlInclude(typeof(VpnCustomLocation))]
-    [XmlInclude(typeof(OptimalLocationNode))]
     public class GetCredentialsRequest
     {
         public string AccessToken { get; set; }
 
         public Protocol Protocol { get; set; }
 
+        /// <summary>
+        /// VpnNode is abstract, so in XML the element is named after the concrete node kind.
+        /// </summary>
+        [XmlElement("VpnCustomLocation", typeof(VpnCustomLocation))]
+        [XmlElement("OptimalLocationNode", typeof(OptimalLocationNode))]
         public VpnNode VpnNode { get; set; }
 
         public bool WithCertificate { get; set; }
