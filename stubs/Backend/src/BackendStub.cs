@@ -86,9 +86,9 @@ public sealed class BackendStub : IAsyncDisposable
         app.MapGet("/remoteConfig", (HttpContext ctx) => WithUser(ctx, _ => Ok(data["remote_config"]?.DeepClone().AsObject())));
 
         app.MapPost("/wireguard/connect", (Delegate)WireguardConnect);
-        app.MapPost("/wireguard/update", async (HttpContext ctx) => WithSession(await Body(ctx), true, s => Ok(new JsonObject { ["ttl"] = Wireguard("ttl") })));
+        app.MapPost("/wireguard/update", async (HttpContext ctx) => { return WithSession(await Body(ctx), s => Ok(new JsonObject { ["ttl"] = Wireguard("ttl") })); });
         app.MapPost("/wireguard/watch", (Delegate)WireguardWatch);
-        app.MapPost("/wireguard/disconnect", async (HttpContext ctx) => WithSession(await Body(ctx), true, EndSession));
+        app.MapPost("/wireguard/disconnect", async (HttpContext ctx) => { return WithSession(await Body(ctx), EndSession); });
 
         app.MapPost("/events", async (HttpContext ctx) => { Events.Enqueue(await new StreamReader(ctx.Request.Body).ReadToEndAsync()); return Ok(); });
 
@@ -254,9 +254,10 @@ public sealed class BackendStub : IAsyncDisposable
     private IResult WithUser(HttpContext ctx, Func<JsonObject, IResult> action)
         => accessTokens.TryGetValue(Query(ctx, "access_token"), out var account) ? action(account) : NotAuthorized();
 
-    private IResult WithSession(JsonObject body, bool checkOwner, Func<Session, IResult> action)
+    private IResult WithSession(JsonObject body, Func<Session, IResult> action)
         => sessions.TryGetValue(Str(body, "session_id"), out var session)
-           && (!checkOwner || (session.UserName == Str(body, "username") && vpnCredentials.TryGetValue(session.UserName, out var owner) && owner.Password == Str(body, "password")))
+           && session.UserName == Str(body, "username")
+           && vpnCredentials.TryGetValue(session.UserName, out var owner) && owner.Password == Str(body, "password")
             ? action(session)
             : Fail(404, "SESSION_NOT_FOUND", "No such session");
 
