@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using UnifiedSDK.Core.Properties;
 using UnifiedSDK.Tunnel.Model.Common;
-using UnifiedSDK.Tunnel.Model.Windows7.Firewall;
 
 namespace UnifiedSDK.Tunnel.Model.WfpInterop;
 

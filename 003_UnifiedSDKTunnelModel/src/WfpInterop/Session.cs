@@ -304,7 +304,7 @@ internal sealed class Session : WfpObject, IDisposable
         return this.handle != null;
     }
 
-    private static uint GetActionType(FilterAction action)
+    private static uint GetActionType(FilterAction? action)
     {
         switch (action)
         {

@@ -178,9 +178,11 @@ internal static class UnsafeNativeMethods
     private static long nextHandle;
     private static ulong nextFilterId;
 
-    internal static Guid GetLayerGuid(Layer layer)
+    internal static Guid GetLayerGuid(Layer? layer)
     {
         // The stand-in engine keys each filtering layer by its number.
+        if (layer is null)
+            return Guid.Empty;
         return new Guid((int)layer, 0x5746, 0x5046, 0x4c, 0x41, 0x59, 0x45, 0x52, 0x4b, 0x45, 0x59);
     }
 
