@@ -36,7 +36,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Interop
             {
                 Win32.Win32Error result = NativeMethods.RasGetErrorString((UInt32)errorCode, buffer, buffer.Length);
 
-                if (result != Win32.Win32Error.NO_ERROR)
+                if (result != Win32.Win32Error.ERROR_SUCCESS)
                 {
                     // If the lookup fails, the message falls back to one that still carries the
                     // numeric code.
