@@ -13,15 +13,12 @@ using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Tunnel.Model.Common;
 using UnifiedSDK.Tunnel.Model.Common.Networking;
 using UnifiedSDK.Tunnel.Model.Common.Networking.Dns;
-using UnifiedSDK.Tunnel.Model.Common.Networking.Extensions;
 using UnifiedSDK.Tunnel.Model.Common.Networking.Routing;
 using UnifiedSDK.Tunnel.Model.Common.SplitTunneling;
 using UnifiedSDK.Tunnel.Model.Common.SplitTunneling.BypassDomain;
 using UnifiedSDK.Tunnel.Model.Extensions;
 using UnifiedSDK.Tunnel.Model.Interop;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Events;
-using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Interfaces;
-using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Common;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Rules;
 using UnifiedSDK.Tunnel.Model.Wfp;
 
@@ -55,13 +52,13 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
 
         private TunnelProvider TunnelProvider => this.tunnelProvider ??= serviceProvider.GetRequiredService<TunnelProvider>();
 
-        public override void Update(OperationalState state, Rules.Firewall firewall)
+        public override void Update(OperationalState state, Firewall firewall)
         {
             this.lastState = state;
 
             // Active work needs all three: connected, enabled by OnEnable, and NetFilter on.
             // Otherwise, an enabled module drops its subscription, routes and rules.
-            if (state == OperationalState.Connected && this.IsRequired && SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
+            if (state == OperationalState.TunnelConnected && this.IsRequired && SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
             {
                 SubscribeUdpEvents();
                 this.InvalidateRoutes();
@@ -108,7 +105,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
             // here, if the last state was Connected.
             this.IsRequired = true;
 
-            if (this.lastState == OperationalState.Connected)
+            if (this.lastState == OperationalState.TunnelConnected)
             {
                 SubscribeUdpEvents();
             }
