@@ -34,7 +34,7 @@ using UnifiedSDK.Core.Model.Enums;
 using CoreVpnRequest = UnifiedSDK.Core.RPC.Vpn.StartVpnRequest;
 using UnifiedSDK.Core.RPC.Vpn;
 using UnifiedSDK.Core.Model;
-using UnifiedSDK.Core.Model.Config;
+using UnifiedSDK.Core.Model.Configuration;
 using UnifiedSDK.Tunnel.Model;
 
 namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard

@@ -1,4 +1,3 @@
-using Backend.UserApi.Shared.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;

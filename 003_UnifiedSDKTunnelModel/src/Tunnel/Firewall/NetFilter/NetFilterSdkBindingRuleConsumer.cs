@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Backend.UserApi.Shared.Interfaces;
 using Microsoft.Extensions.Logging;
 using UnifiedSDK.Tunnel.Model.Common;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.NetFilter.Interop;
