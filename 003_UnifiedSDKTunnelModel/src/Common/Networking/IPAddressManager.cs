@@ -8,6 +8,7 @@ using UnifiedSDK.Tunnel.Model.Common.Networking.Ip;
 using UnifiedSDK.Tunnel.Model.Common.Networking.IP;
 using UnifiedSDK.Tunnel.Model.Extensions;
 using UnifiedSDK.Tunnel.Model.Tunnel;
+using IPAddressCollection = UnifiedSDK.Tunnel.Model.Common.Networking.Ip.IPAddressCollection;
 
 namespace UnifiedSDK.Tunnel.Model.Common.Networking
 {
