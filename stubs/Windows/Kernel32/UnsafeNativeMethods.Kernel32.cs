@@ -1,7 +1,7 @@
 // Stand-in for the kernel32.dll calls the engine makes: the system directory and the DLL search path
-// (kept in memory), the DOS device table (one volume device per drive of this machine), and the
-// process calls on process handles (the current-process pseudo handle and the handles duplicated from
-// it), plus the certificate lookup (crypt32/wintrust) the code-signing check reads.
+// (kept in memory), the DOS device table (one volume device per drive of this machine), the process
+// calls on process handles (a handle table that maps each handle to the machine's process), and the
+// certificate lookup (crypt32/wintrust) the code-signing check reads.
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
@@ -18,7 +18,7 @@ internal static partial class UnsafeNativeMethods
     private static readonly object KernelSync = new();
     private static string? dllDirectory;
 
-    // Process handles this stand-in knows the process of.
+    // The current-process pseudo handle; every other handle is looked up among the processes.
     private static readonly Dictionary<IntPtr, int> ProcessHandles = new() { [CurrentProcessPseudoHandle] = Environment.ProcessId };
 
     internal static string? DllDirectory
@@ -172,10 +172,31 @@ internal static partial class UnsafeNativeMethods
 
     private static bool TryGetProcess(SafeHandle process, out int id)
     {
+        var value = process.DangerousGetHandle();
         lock (KernelSync)
         {
-            if (ProcessHandles.TryGetValue(process.DangerousGetHandle(), out id))
+            if (ProcessHandles.TryGetValue(value, out id))
                 return true;
+
+            // A handle not seen before is looked up among this machine's processes, whose
+            // handles are the same object for every holder of the same process.
+            foreach (var candidate in Process.GetProcesses())
+            {
+                using (candidate)
+                {
+                    try
+                    {
+                        if (candidate.Handle == value)
+                        {
+                            id = candidate.Id;
+                            return true;
+                        }
+                    }
+                    catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException)
+                    {
+                    }
+                }
+            }
         }
 
         Marshal.SetLastPInvokeError(Win32Error.ERROR_INVALID_HANDLE);
