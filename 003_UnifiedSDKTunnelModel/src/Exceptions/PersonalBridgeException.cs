@@ -11,6 +11,11 @@ namespace UnifiedSDK.Tunnel.Model.Exceptions
         {
         }
 
+        public PersonalBridgeException(OperationalError error, string message)
+            : this(error, message, string.Empty)
+        {
+        }
+
         public PersonalBridgeException(OperationalError error, string message, string connectionLog)
             : base(error, message, Protocol.Wireguard, connectionLog)
         {

@@ -18,6 +18,11 @@ public class TunnelException : Exception
         this.ConnectionLog = connectionLog;
     }
 
+    public TunnelException(OperationalError error, string message, Protocol protocol)
+        : this(error, message, protocol, string.Empty)
+    {
+    }
+
     public TunnelException(OperationalError error, string message, Protocol protocol, string connectionLog, Exception innerException)
         : base($"{protocol}({error}:{(int)error}): {message}", innerException)
     {

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Xml.Serialization;
 using UnifiedSDK.Tunnel.Model.Interop;
+using UnifiedSDK.Tunnel.Model.Tunnel.Wireguard.Interop;
 
 namespace UnifiedSDK.Tunnel.Model.Common.Storages
 {

@@ -537,7 +537,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             // A configured quirk IP list, separated by ';', replaces the IPs the engine reports.
             if (quirk.ConnectedServerIp != null)
             {
-                connectedIps = new ServerDescriptorSection() { Ips = new ConfigArray<string>(quirk.ConnectedServerIp.Split(';')) };
+                connectedIps = new ServerDescriptorSection() { Ips = new Config.ConfigArray<string>(quirk.ConnectedServerIp.Split(';')) };
             }
             else
             {

@@ -15,6 +15,7 @@ using UnifiedSDK.Tunnel.Model.Interop;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall;
 using UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras;
 using UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Interop;
+using UnifiedSDK.Tunnel.Model.Tunnel.Wireguard.Interop;
 using Connection = UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Connection;
 using ConnectionHandle = UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Interop.ConnectionHandle;
 using Entry = UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Entry;
@@ -85,8 +86,8 @@ internal sealed class IPsecTunnel : TunnelBase
 
 		try
 		{
-			InvokeErrorOccurred(OperationalError.None);
-			InvokeStateChanged(OperationalState.TunnelConnecting);
+			InvokeErrorOccurred(OperationalError.None, null);
+			InvokeStateChanged(OperationalState.TunnelConnecting, (int)NetworkInterfaceIndex.Unknown);
 
 			logger.LogDebug("[StartVpn] Starting tunnel");
 
@@ -187,14 +188,14 @@ internal sealed class IPsecTunnel : TunnelBase
 				await ras.HangUp().ConfigureAwait(false);
 				if (error == OperationalError.None)
 				{
-					InvokeStateChanged(OperationalState.TunnelDisconnected);
+					InvokeStateChanged(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown);
 
 					logger.LogDebug("[StopVpn] Tunnel disconnected");
 				}
 				else
 				{
 					InvokeErrorOccurred(error, errorMessage);
-					InvokeStateChanged(OperationalState.Error, errorCode: error, errorMessage: errorMessage);
+					InvokeStateChanged(OperationalState.Error, (int)NetworkInterfaceIndex.Unknown, error, errorMessage);
 
 					logger.LogError($"[StopVpn] Tunnel disconnected with error: {error}");
 				}
@@ -207,7 +208,7 @@ internal sealed class IPsecTunnel : TunnelBase
 		else
 		{
 			InvokeErrorOccurred(error, errorMessage);
-			InvokeStateChanged(OperationalState.Error, errorCode: error, errorMessage: errorMessage);
+			InvokeStateChanged(OperationalState.Error, (int)NetworkInterfaceIndex.Unknown, error, errorMessage);
 
 			logger.LogError($"[StopVpn] Tunnel disconnected with error: {error}");
 		}
@@ -318,7 +319,7 @@ internal sealed class IPsecTunnel : TunnelBase
 			// The error depends on how far the tunnel got: a failure while still connecting is
 			// reported as PingFailed, and losing an established tunnel is reported as
 			// ConnectionLost.
-			state = new StateChangedEventArgs(OperationalState.Error, errorCode: TunnelState == OperationalState.TunnelConnecting ? OperationalError.DisconnectedBeforeConnected : OperationalError.TunnelBroken, errorMessage: IPsecErrorExitMsg);
+			state = new StateChangedEventArgs(OperationalState.Error, (int)NetworkInterfaceIndex.Unknown, TunnelState == OperationalState.TunnelConnecting ? OperationalError.DisconnectedBeforeConnected : OperationalError.TunnelBroken, IPsecErrorExitMsg);
 		}
 
 		return state;

@@ -339,7 +339,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
                 {
                     Name = "vpr-rules",
                     Id = 1,
-                    AlertPage = new AlertPage()
+                    AlertPage = new Section.AlertPage()
                     {
                         Domain = fireshieldConfig.AlertPage?.Domain,
                         Path = fireshieldConfig.AlertPage?.Path

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Microsoft.Extensions.Logging;
 using UnifiedSDK.Tunnel.Model.Interop;
 using static UnifiedSDK.Tunnel.Model.Tunnel.Wireguard.Interop.Win32;
 
@@ -56,6 +57,40 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard.Interop
 					// Deletion only marks the service; Windows removes it once all handles are
 					// closed.
 					UnsafeNativeMethods.DeleteService(service);
+				}
+				finally
+				{
+					UnsafeNativeMethods.CloseServiceHandle(service);
+				}
+			}
+			finally
+			{
+				UnsafeNativeMethods.CloseServiceHandle(scm);
+			}
+		}
+			/// <summary>
+		/// Starts the service unless it runs already and waits at most about 30 s for it to run.
+		/// </summary>
+		public static void EnsureServiceStarted(string shortName, ILogger logger)
+		{
+			IntPtr scm = UnsafeNativeMethods.OpenSCManager(null, null, ScmAccessRights.AllAccess);
+			if (scm == IntPtr.Zero)
+				throw new Win32Exception(Marshal.GetLastWin32Error());
+			try
+			{
+				IntPtr service = UnsafeNativeMethods.OpenService(scm, shortName, ServiceAccessRights.AllAccess);
+				if (service == IntPtr.Zero)
+					throw new Win32Exception(Marshal.GetLastWin32Error());
+				try
+				{
+					ServiceStatus status = new ServiceStatus();
+					if (UnsafeNativeMethods.QueryServiceStatus(service, ref status) && status.DWCurrentState == ServiceState.Running)
+						return;
+					logger.LogDebug($"Starting service '{shortName}'.");
+					if (status.DWCurrentState != ServiceState.StartPending && !UnsafeNativeMethods.StartService(service, 0, null))
+						throw new Win32Exception(Marshal.GetLastWin32Error());
+					for (int i = 0; i < 30 && UnsafeNativeMethods.QueryServiceStatus(service, ref status) && status.DWCurrentState != ServiceState.Running; ++i)
+						Thread.Sleep(1000);
 				}
 				finally
 				{
