@@ -12,7 +12,7 @@ namespace UnifiedSDK.Tunnel.Model.Exceptions
         }
 
         public PersonalBridgeException(OperationalError error, string message)
-            : this(error, message, null)
+            : this(error, message, string.Empty)
         {
         }
 

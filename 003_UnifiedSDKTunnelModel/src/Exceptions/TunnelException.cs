@@ -19,7 +19,7 @@ public class TunnelException : Exception
     }
 
     public TunnelException(OperationalError error, string message, Protocol protocol)
-        : this(error, message, protocol, null)
+        : this(error, message, protocol, string.Empty)
     {
     }
 
