@@ -174,7 +174,7 @@ internal static class UnsafeNativeMethods
     private static readonly Dictionary<Guid, (FwpmSublayer0 SubLayer, Guid? ProviderKey, IntPtr Owner)> SubLayers = new();
     private static readonly Dictionary<Guid, StoredFilter> Filters = new();
     private static readonly Dictionary<IntPtr, Queue<StoredFilter>> Enumerations = new();
-    private static readonly Dictionary<IntPtr, List<IntPtr>> Allocations = new();
+    private static readonly Dictionary<IntPtr, (int Count, List<IntPtr> Blocks)> Allocations = new();
     private static long nextHandle;
     private static ulong nextFilterId;
 
@@ -359,11 +359,10 @@ internal static class UnsafeNativeMethods
 
                 var item = Marshal.AllocHGlobal(Marshal.SizeOf<FwpmFilter0>());
                 Marshal.StructureToPtr(filter, item, false);
-                blocks.Add(item);
                 Marshal.WriteIntPtr(entries, i * IntPtr.Size, item);
             }
 
-            Allocations.Add(entries, blocks);
+            Allocations.Add(entries, (page.Count, blocks));
             numEntriesReturned = (uint)page.Count;
             return Win32Error.ERROR_SUCCESS;
         }
@@ -373,10 +372,16 @@ internal static class UnsafeNativeMethods
     {
         lock (Sync)
         {
-            if (Allocations.Remove(p, out var blocks))
+            if (Allocations.Remove(p, out var allocation))
             {
-                foreach (var block in blocks)
-                    Marshal.FreeHGlobal(block);
+                for (var i = 0; i < allocation.Count; i++)
+                {
+                    var item = Marshal.ReadIntPtr(p, i * IntPtr.Size);
+                    Marshal.DestroyStructure<FwpmFilter0>(item);
+                    Marshal.FreeHGlobal(item);
+                }
+
+                allocation.Blocks.ForEach(Marshal.FreeHGlobal);
                 Marshal.FreeHGlobal(p);
             }
 
