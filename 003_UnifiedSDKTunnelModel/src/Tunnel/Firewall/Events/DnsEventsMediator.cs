@@ -10,7 +10,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Events
     /// Counts ResponseReceived subscribers so the filter knows whether DNS responses need to be
     /// inspected at all.
     /// </summary>
-    internal sealed class DnsEventsMediator : IDnsEventsInternal
+    internal sealed class DnsEventsMediator : IDnsEvents, IDnsEventsInternal
     {
         #region IDnsEvents
 

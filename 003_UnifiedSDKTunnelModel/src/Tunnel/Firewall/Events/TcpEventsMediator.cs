@@ -9,7 +9,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Events
     /// Relays TCP connection and data events to subscribers. Each raiser copies the delegate before
     /// checking it for null, and swallows any exception a handler throws.
     /// </summary>
-    internal sealed class TcpEventsMediator : ITcpEventsInternal
+    internal sealed class TcpEventsMediator : ITcpEvents, ITcpEventsInternal
     {
         #region ITcpEvents
 

@@ -9,7 +9,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Events
     /// Relays UDP socket and data events to subscribers. Each raiser copies the delegate before
     /// checking it for null and swallows handler exceptions, so the filtering path keeps running.
     /// </summary>
-    internal sealed class UdpEventsMediator : IUdpEventsInternal
+    internal sealed class UdpEventsMediator : IUdpEvents, IUdpEventsInternal
     {
         #region IUdpEvents
 
