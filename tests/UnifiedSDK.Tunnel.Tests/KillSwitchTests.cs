@@ -15,7 +15,9 @@ public sealed class KillSwitchTests
     [Fact]
     public void KillSwitchInstallsBlockingFiltersAndDisablingRemovesThem()
     {
+        // What SdkProvider.Initialize sets up before the firewall (its code-signing check cannot pass here).
         SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        SdkProvider.BackendProvider.Initialize(new Uri("http://127.0.0.1/"));
         var firewall = SdkProvider.Firewall;
         firewall.Enable();
         int before = CountBlockFilters();

@@ -700,6 +700,7 @@ namespace UnifiedSDK.Tunnel.Model.Wfp
                 try
                 {
                     // Check that Base Filtration Engine is running before opening a new session with it
+                    if (OperatingSystem.IsWindows())
                     using (var controller = new ServiceController("BFE"))
                     {
                         // A WFP session cannot be opened unless the Base Filtering Engine service
