@@ -1,0 +1,59 @@
+using System.Net;
+using UnifiedSDK.Tunnel.Model.Common;
+using UnifiedSDK.Tunnel.Model.Common.Networking.Dns.Client;
+using Xunit;
+
+namespace UnifiedSDK.Tunnel.Tests;
+
+public sealed class DnsParsingTests
+{
+    [Theory]
+    [InlineData(0x8180, 1, "192.0.2.10", true)]     // response, A record
+    [InlineData(0x8180, 28, "2001:db8::10", true)]  // response, AAAA record
+    [InlineData(0x0100, 1, "192.0.2.10", false)]    // a query is not read
+    public void ParsesQuestionsAndAddressAnswers(int flags, int type, string address, bool parsed)
+    {
+        var response = new DnsPacketParser().ParseResponse(Packet((ushort)flags, "www.example.test", (ushort)type, IPAddress.Parse(address)));
+
+        Assert.Equal(parsed ? ["www.example.test"] : [], response.Questions);
+        Assert.Equal(parsed ? [IPAddress.Parse(address)] : [], response.Answers.Select(a => a.Address));
+        Assert.All(response.Answers, a => Assert.Equal("www.example.test", a.Domain));
+    }
+
+    [Fact]
+    public void TruncatedPacketIsInvalidData()
+    {
+        var packet = Packet(0x8180, "www.example.test", 1, IPAddress.Parse("192.0.2.10"));
+        Assert.Throws<InvalidDataException>(() => new DnsPacketParser().ParseResponse(packet.AsSpan(0, packet.Length - 3)));
+    }
+
+    [Fact]
+    public void CombinedMessageKeepsTheSuccessfulAnswers()
+    {
+        var failed = new DnsMessage(Packet(0x8183, "www.example.test", 1, IPAddress.Parse("192.0.2.1")));
+        var succeeded = new DnsMessage(Packet(0x8180, "www.example.test", 1, IPAddress.Parse("192.0.2.10")));
+
+        var combined = new DnsMessage(failed, succeeded);
+
+        Assert.Equal(RCodes.NameError, failed.RCODE);
+        Assert.Equal(RCodes.NoError, combined.RCODE);
+        Assert.Single(combined.Answers);
+    }
+
+    // One question and one answer whose name points back at the question (name compression).
+    internal static byte[] Packet(ushort flags, string name, ushort type, IPAddress address)
+    {
+        var packet = new List<byte> { 0x12, 0x34, (byte)(flags >> 8), (byte)flags, 0, 1, 0, 1, 0, 0, 0, 0 };
+        foreach (var label in name.Split('.'))
+        {
+            packet.Add((byte)label.Length);
+            packet.AddRange(System.Text.Encoding.ASCII.GetBytes(label));
+        }
+
+        var data = address.GetAddressBytes();
+        packet.AddRange([0, 0, (byte)type, 0, 1]);
+        packet.AddRange([0xC0, 0x0C, 0, (byte)type, 0, 1, 0, 0, 0, 60, 0, (byte)data.Length]);
+        packet.AddRange(data);
+        return [.. packet];
+    }
+}

@@ -1,0 +1,46 @@
+using System.Text;
+using Newtonsoft.Json.Linq;
+using UnifiedSDK.Core.Model;
+using UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config;
+using UnifiedSDK.Tunnel.Properties;
+using Xunit;
+
+namespace UnifiedSDK.Tunnel.Tests;
+
+public sealed class HydraConfigPatchTests
+{
+    [Theory]
+    // Arrays in the patch replace the whole array.
+    [InlineData("""{"modules":{"tranceport":{"backend":{"pools":[{"port":8443}]}}}}""", "modules.tranceport.backend.pools", """[{"port":8443}]""")]
+    // Objects are merged key by key; the keys the patch does not name stay.
+    [InlineData("""{"melrador":{"err_ring_sz":64}}""", "melrador.err_ring_sz", "64")]
+    [InlineData("""{"melrador":{"err_ring_sz":64}}""", "modules.tranceport.backend.max_queue", "262144")]
+    public void Base64PatchIsMergedIntoTheDefaultConfiguration(string patch, string path, string expected)
+    {
+        var config = new HydraConfiguration(Resources.hydra);
+
+        config = ConfigPatcher.PatchBase64Config(config, Convert.ToBase64String(Encoding.UTF8.GetBytes(patch)), null);
+
+        Assert.True(JToken.DeepEquals(JToken.Parse(expected), config.Source.SelectToken(path)));
+    }
+
+    [Fact]
+    public void PatchThatIsNotBase64IsRejected()
+    {
+        Assert.Throws<FormatException>(() => ConfigPatcher.PatchBase64Config(new HydraConfiguration(Resources.hydra), "{not base64}", null));
+    }
+
+    [Fact]
+    public void MultiHopRoutesTheFirstPoolThroughTheFirstProxy()
+    {
+        var config = new HydraConfiguration(Resources.hydra);
+        var proxy = new ProxyServer { Ipv4 = "192.0.2.7", Port = "8080", Sni = "proxy.test", Headers = new ProxyServerHeaders { ProxyAuthorization = "Basic c2VjcmV0" } };
+
+        config = ConfigPatcher.PatchMultiHopConfig(config, [proxy], null);
+
+        var pool = config.Source.SelectToken("modules.tranceport.backend.pools[0]")!;
+        Assert.Equal("evssl_proxy", (string?)pool["link"]);
+        Assert.Equal("c2VjcmV0", (string?)pool["proxy"]!["auth"]);
+        Assert.Equal(8080, (int?)pool["proxy"]!["port"]);
+    }
+}
