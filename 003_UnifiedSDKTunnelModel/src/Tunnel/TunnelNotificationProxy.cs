@@ -90,7 +90,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                 this.backgroundQueue.Add(() => this.ErrorOccurred?.Invoke(sender, e), nameof(ErrorOccurred));
             }
 
-            // Every new error, including a reset to NoError, forces Disconnected. After a real
+            // Every new error, including a reset to None, forces Disconnected. After a real
             // error this is the only state SetState still accepts, and the current error is passed
             // through in the event args.
             SetState(sender, OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown, this.TunnelErrorMessage);

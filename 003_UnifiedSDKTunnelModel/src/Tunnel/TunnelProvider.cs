@@ -505,7 +505,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             StateChangedEventArgs? stateOrNull = Tunnel?.UpdateTunnelState();
 
             // No live state while the last known state was neither DISCONNECTED nor ERROR means
-            // the tunnel vanished silently. That is reported as GenericFailure.
+            // the tunnel vanished silently. That is reported as TunnelBroken.
             if (stateOrNull == null && lastState is not (OperationalState.TunnelDisconnected or OperationalState.Error))
             {
                 NotificationProxy.SetError(this, OperationalError.TunnelBroken, "Tunnel unexpectedly stopped without notifications.");
@@ -662,7 +662,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         }
 
         /// <summary>
-        /// Maps each protocol to its tunnel type from the SDK container. Hydra and Stealth share
+        /// Maps each protocol to its tunnel type from the SDK container. Hydra and HydraTcp share
         /// one type, as do the three OpenVPN variants.
         /// </summary>
         private ITunnel CreateTunnel(Protocol protocol)
@@ -942,7 +942,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                         }
 
                         // Reached only when no ping has succeeded for more than 30 seconds. The
-                        // tunnel is then stopped with TunnelHasNoTraffic.
+                        // tunnel is then stopped with TunnelBroken.
                         if (checkTunnelStopwatch.Elapsed > TimeSpan.FromSeconds(30))
                         {
                             if (tunnel != null)
@@ -1119,7 +1119,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             lastError = CheckInternetConnectionOnError(e);
             error = lastError.Error;
             bool isTrafficLeak = error == OperationalError.TunnelBroken || error == OperationalError.TrafficLeak;
-            // TunnelHasNoTraffic and TunnelNetworkInterfaceChanged are reported to the host only
+            // TunnelBroken and TrafficLeak are reported to the host only
             // after 10 seconds, through errorOccurredDelayTimer. All other errors are reported
             // immediately.
             if (isTrafficLeak)

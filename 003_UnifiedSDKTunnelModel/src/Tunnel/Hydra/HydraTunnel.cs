@@ -208,7 +208,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
                 // is being stopped or after it has stopped.
                 invokeErrorTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
-                // When the engine is already closed, only a non-NoError stop is reported, as an
+                // When the engine is already closed, only a non-None stop is reported, as an
                 // error followed by Disconnected.
                 if (melrador.IsClosedOrInvalid)
                 {
@@ -332,7 +332,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             {
                 // A missing or exited process counts as a drop only if the tunnel was Connected,
                 // or was Connecting with a process already started. That case reports
-                // HydraStartFailed when Connecting and HydraError when Connected.
+                // TunnelProcessStartFailed when Connecting and TunnelBroken when Connected.
                 if (TunnelState == OperationalState.TunnelConnected ||
                     TunnelState == OperationalState.TunnelConnecting && melrador.Process != null)
                 {
@@ -468,7 +468,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             InvokeExiting(e.ExitCode);
 
             // The engine's exit code is cast directly to OperationalError, so exit code 0 maps to
-            // NoError and does not arm the timer.
+            // None and does not arm the timer.
             TryToRaiseInvokeErrorTimer(new ErrorOccurredEventArgs((OperationalError)e.ExitCode, HydraCrashMsg));
         }
 
@@ -487,7 +487,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             // After disposal, events no longer arm the disposed timer.
             if (!disposedValue)
             {
-                // The state is recorded even for NoError. That replaces any earlier error but
+                // The state is recorded even for None. That replaces any earlier error but
                 // leaves an already armed timer running.
                 invokeErrorState = state;
                 if (state.Error != OperationalError.None)

@@ -317,8 +317,8 @@ internal sealed class IPsecTunnel : TunnelBase
 		if (IsRunning && !connecting)
 		{
 			// The error depends on how far the tunnel got: a failure while still connecting is
-			// reported as PingFailed, and losing an established tunnel is reported as
-			// ConnectionLost.
+			// reported as DisconnectedBeforeConnected, and losing an established tunnel is reported as
+			// TunnelBroken.
 			state = new StateChangedEventArgs(OperationalState.Error, (int)NetworkInterfaceIndex.Unknown, TunnelState == OperationalState.TunnelConnecting ? OperationalError.DisconnectedBeforeConnected : OperationalError.TunnelBroken, IPsecErrorExitMsg);
 		}
 

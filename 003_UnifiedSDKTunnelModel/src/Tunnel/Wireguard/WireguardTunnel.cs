@@ -335,7 +335,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
 
                     // Disconnect, route removal and error reporting happen only after
                     // CheckTunnelConnected has marked the tunnel connected. Before that, stop
-                    // always reports Stopped with NoError, even when an error was passed in.
+                    // always reports Stopped with None, even when an error was passed in.
                     if (this.isConnected)
                     {
                         if (session != null)

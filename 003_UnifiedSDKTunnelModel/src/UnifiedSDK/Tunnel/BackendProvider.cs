@@ -373,7 +373,7 @@ public sealed class BackendProvider : IDisposable
 
         var response = await BackendService.RemainingTrafficAsync(parameters, token).ConfigureAwait(false);
         logger.LogDebug($"GetRemainingTrafficAsync response: {response}");
-        // ZeroVpnTraffic counts as a valid answer (the user simply has no traffic left). It is
+        // TrafficExceed counts as a valid answer (the user simply has no traffic left). It is
         // returned to the caller instead of thrown.
         switch (response.Result)
         {

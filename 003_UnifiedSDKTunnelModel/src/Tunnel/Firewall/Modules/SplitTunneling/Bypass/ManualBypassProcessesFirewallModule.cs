@@ -49,7 +49,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
         {
             lastState = state;
 
-            // Permits are created only when the module is enabled and the state is Running; any
+            // Permits are created only when the module is enabled and the state is TunnelConnected; any
             // other combination removes them.
             if (state == UnifiedSDK.Core.Model.Enums.OperationalState.TunnelConnected && IsEnabled)
             {
