@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using UnifiedSDK.Tunnel.Model.Interop;
 
 namespace Foundation.ExtProc.Hydra.ComTypes;
 
@@ -22,6 +23,20 @@ internal sealed class TunnelManager : ITunnelManager
     private NETWORK_DEVICE_INFO? device;
     private Guid sessionId;
     private uint lastSocketHandle;
+    private int rotCookie;
+
+    /// <summary>
+    /// What hydra.exe does once it runs: registers its tunnel manager in the Running Object Table
+    /// under "&lt;executable name&gt;:&lt;process id&gt;" (revoked when it quits).
+    /// </summary>
+    internal static TunnelManager Run(string item)
+    {
+        var manager = new TunnelManager();
+        UnsafeNativeMethods.GetRunningObjectTable(0, out var rot).ThrowIfFailed();
+        UnsafeNativeMethods.CreateItemMoniker(null, item, out var moniker).ThrowIfFailed();
+        new HRESULT(rot.Register(0, manager, moniker, out manager.rotCookie)).ThrowIfFailed();
+        return manager;
+    }
 
     internal TunnelState State { get; private set; } = TunnelState.TunnelIdle;
     internal string? LocalAddress { get; private set; }
@@ -123,6 +138,10 @@ internal sealed class TunnelManager : ITunnelManager
             device = null;
         }
         Log($"quit {error}");
+        if (rotCookie != 0 && UnsafeNativeMethods.GetRunningObjectTable(0, out var rot).Succeeded)
+        {
+            rot.Revoke(rotCookie);
+        }
         if (controller != null)
         {
             SetState(controller, TunnelState.TunnelDisconnected);

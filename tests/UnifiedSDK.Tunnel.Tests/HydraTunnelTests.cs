@@ -1,6 +1,7 @@
 using Foundation.ExtProc.Hydra.ComTypes;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Tunnel.Model.Tunnel.Hydra;
+using UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Interop;
 using Xunit;
 
 namespace UnifiedSDK.Tunnel.Tests;
@@ -10,8 +11,8 @@ public class HydraTunnelTests
 {
     /// <summary>
     /// MelraDor.StartAsync refuses a hydra.exe that is not signed with the main module's certificate,
-    /// which no file is here; the test hands hydra's tunnel manager what MelraDor.InitializeHost
-    /// hands it once it has it from the Running Object Table, and follows MelraDor's controller.
+    /// which no file is here; the test takes hydra's tunnel manager from the Running Object Table as
+    /// StartAsync does, hands it what InitializeHost hands it, and follows MelraDor's controller.
     /// </summary>
     [Fact]
     public async Task HydraReportsConnectingThenConnectedAndStopsOnQuit()
@@ -27,7 +28,8 @@ public class HydraTunnelTests
         };
         melrador.Exiting += (_, e) => exiting.TrySetResult(e.ExitCode);
 
-        ITunnelManager hydra = new TunnelManager();
+        TunnelManager.Run($"hydra:{Environment.ProcessId}");
+        var hydra = (ITunnelManager)OleAutomation.GetRunningObject($"hydra:{Environment.ProcessId}");
         hydra.AssignController(melrador);
         hydra.AssignConfiguration("""{"sd":{"routes":{"default":{"sections":[{"servers":[{"name":"de-1","ips":["127.0.0.1"]}]}]}}}}""");
         hydra.AssignInterfaceConfiguration("10.254.0.2", "10.254.0.1", "255.255.255.0");
