@@ -205,16 +205,16 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall
             }
         }
 
+        /// <summary>
+        /// The modules and the guard belong to the service container, which disposes them.
+        /// </summary>
         public void Dispose()
         {
             foreach (var module in modules)
             {
                 module.RulesChanged -= ModuleRulesChanged;
                 module.StateChanged -= ModuleStateChanged;
-                module.Dispose();
             }
-
-            guard.Dispose();
         }
 
         private void ModuleRulesChanged(object sender, EventArgs e)
