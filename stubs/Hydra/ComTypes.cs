@@ -26,8 +26,7 @@ public enum TunnelState
 public enum TunnelError
 {
     None = 0,
-    Config = 180,
-    ErrorTunDevice = 187
+    Config = 180
 }
 
 public enum NetDeviceType

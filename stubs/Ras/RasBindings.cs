@@ -41,21 +41,16 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Interop.RasBindings.Enums
     [Flags]
     internal enum RASCN
     {
-        Connection = 0x1,
         Disconnection = 0x2
     }
 
     internal enum RasEncryptionType
     {
-        None = 0,
-        Require = 1,
-        RequireMax = 2,
-        Optional = 3
+        Require = 1
     }
 
     internal enum RasEntryType
     {
-        Phone = 1,
         Vpn = 2
     }
 
@@ -84,7 +79,6 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Interop.RasBindings.Enums
 
     internal enum RasVpnStrategy
     {
-        Default = 0,
         IkeV2Only = 7
     }
 }

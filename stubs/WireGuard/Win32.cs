@@ -38,7 +38,6 @@ internal static class Win32
     {
         Stopped = 1,
         StartPending = 2,
-        StopPending = 3,
         Running = 4
     }
 
