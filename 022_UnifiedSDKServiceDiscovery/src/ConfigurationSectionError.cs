@@ -7,12 +7,11 @@ namespace UnifiedSDK.ServiceDiscovery
         /// </summary>
         None,
         NotFound,
-        VersionNotFound,
         InternalError,
+        Unknown,
         /// <summary>
         /// The answer for the section could not be read.
         /// </summary>
-        InvalidBackendResponse,
-        Other
+        InvalidBackendResponse
     }
 }

@@ -42,7 +42,7 @@ public class ConfigurationDistributionTests
         Assert.Equal(300, versions.TtlSeconds);
         var changed = versions.Items[0];
         Assert.Equal(("2", ConfigurationSectionError.None), (changed.Version, changed.Error));
-        Assert.Equal(ConfigurationSectionError.VersionNotFound, versions.Items[1].Error);
+        Assert.Equal(ConfigurationSectionError.NotFound, versions.Items[1].Error);
 
         Assert.Contains("\"reconnect\":true", await api.GetConfig(stub.BaseUri, changed, default, Context));
 

@@ -280,8 +280,8 @@ namespace UnifiedSDK.Tunnel.Model.Configuration
       return error switch
       {
         ConfigurationSectionError.None => ConfigErrorCode.None,
-        ConfigurationSectionError.VersionNotFound => ConfigErrorCode.NotFound,
-        ConfigurationSectionError.Other => ConfigErrorCode.Unknown,
+        ConfigurationSectionError.NotFound => ConfigErrorCode.NotFound,
+        ConfigurationSectionError.Unknown => ConfigErrorCode.Unknown,
         ConfigurationSectionError.InvalidBackendResponse => ConfigErrorCode.InternalError,
         _ => throw new InvalidOperationException()
       };

@@ -242,7 +242,7 @@ public sealed class BackendStub : IAsyncDisposable
         var asked = (await Body(ctx))["sections"]?.AsObject() ?? new JsonObject();
         var sections = asked.Select(pair => Section(pair.Key) is { } section
             ? new JsonObject { ["name"] = pair.Key, ["version"] = section["version"]?.DeepClone() }
-            : new JsonObject { ["name"] = pair.Key, ["version"] = pair.Value?.DeepClone(), ["error"] = "VersionNotFound" });
+            : new JsonObject { ["name"] = pair.Key, ["version"] = pair.Value?.DeepClone(), ["error"] = "NotFound" });
         return Ok(new JsonObject
         {
             ["ttl"] = data["configuration"]?["ttl"]?.DeepClone(),
