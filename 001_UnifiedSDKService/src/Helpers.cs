@@ -119,11 +119,11 @@ internal static class Helpers
 	{
 		return level switch
 		{
-			var l when l == NLogLevel.Off => Core.Model.Enums.LogLevel.Off,
-			var l when l == NLogLevel.Fatal => Core.Model.Enums.LogLevel.Fatal,
+			var l when l == NLogLevel.Off => Core.Model.Enums.LogLevel.None,
+			var l when l == NLogLevel.Fatal => Core.Model.Enums.LogLevel.Critical,
 			var l when l == NLogLevel.Error => Core.Model.Enums.LogLevel.Error,
-			var l when l == NLogLevel.Warn => Core.Model.Enums.LogLevel.Warn,
-			var l when l == NLogLevel.Info => Core.Model.Enums.LogLevel.Info,
+			var l when l == NLogLevel.Warn => Core.Model.Enums.LogLevel.Warning,
+			var l when l == NLogLevel.Info => Core.Model.Enums.LogLevel.Information,
 			var l when l == NLogLevel.Debug => Core.Model.Enums.LogLevel.Debug,
 			var l when l == NLogLevel.Trace => Core.Model.Enums.LogLevel.Trace,
 			_ => throw new ArgumentOutOfRangeException($"Unexpected Nlog log level: '{level}'. Failed to parse to Core.Model.Enums.LogLevel."),
@@ -333,7 +333,7 @@ internal static class Helpers
 
 		foreach (LoggingRule rule in fileRules)
 		{
-			if (logLevel == Core.Model.Enums.LogLevel.Off)
+			if (logLevel == Core.Model.Enums.LogLevel.None)
 			{
 				// Off is applied as the range Off..Off, which stops the rule from writing
 				// anything.

@@ -175,7 +175,7 @@ internal class ControllerProvider
 			{
 				// A null result overwrites any earlier Error, so only the last null result is
 				// reported.
-				resp.Error = new MethodResponse(ResponseResult.IsNull, "Result is null");
+				resp.Error = new MethodResponse(ResponseResult.InvalidResponse, "Result is null");
 			}
 		}
 
@@ -228,7 +228,7 @@ internal class ControllerProvider
 			}
 			else
 			{
-				resp.Error = new MethodResponse(ResponseResult.IsNull, "Result is null");
+				resp.Error = new MethodResponse(ResponseResult.InvalidResponse, "Result is null");
 			}
 		}
 

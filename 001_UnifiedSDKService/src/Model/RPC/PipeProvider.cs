@@ -20,8 +20,8 @@ namespace UnifiedSDK.Service.Model.RPC
         #region Construction
 
         private bool disposedValue;
-        private Tunnel.Model.Tunnel.ITunnelNotifications? notifications = null;
-        private Tunnel.Model.Tunnel.Firewall.IFirewall? firewall = null;
+        private global::UnifiedSDK.Tunnel.Model.Tunnel.ITunnelNotifications? notifications = null;
+        private global::UnifiedSDK.Tunnel.Model.Tunnel.Firewall.IFirewall? firewall = null;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="PipeProvider"/> class.
@@ -36,7 +36,7 @@ namespace UnifiedSDK.Service.Model.RPC
             this.logger = logger;
             // Subscribes at construction, so notification handlers run from this point on, even
             // before Start. Every handler still checks the Events mask before it sends anything.
-            RegisterNotifications(Tunnel.SdkProvider.Notifications, Tunnel.SdkProvider.Firewall);
+            RegisterNotifications(global::UnifiedSDK.Tunnel.SdkProvider.Notifications, global::UnifiedSDK.Tunnel.SdkProvider.Firewall);
         }
 
         #endregion
@@ -100,7 +100,7 @@ namespace UnifiedSDK.Service.Model.RPC
         /// </summary>
         /// <param name="notifications"></param>
         /// <param name="firewall"></param>
-        internal void RegisterNotifications(Tunnel.Model.Tunnel.ITunnelNotifications notifications, Tunnel.Model.Tunnel.Firewall.IFirewall firewall)
+        internal void RegisterNotifications(global::UnifiedSDK.Tunnel.Model.Tunnel.ITunnelNotifications notifications, global::UnifiedSDK.Tunnel.Model.Tunnel.Firewall.IFirewall firewall)
         {
 
             this.notifications = notifications;
@@ -177,28 +177,28 @@ namespace UnifiedSDK.Service.Model.RPC
             }
         }
 
-        private void TunnelStateChanged(object? sender, Tunnel.Model.Common.StateChangedEventArgs e)
+        private void TunnelStateChanged(object? sender, global::UnifiedSDK.Tunnel.Model.Common.StateChangedEventArgs e)
         {
             // Flag test on the bit mask: zero means this kind of event is not subscribed.
-            if ((Events & Core.Model.Enums.ServiceEvents.State) == 0)
+            if ((Events & Core.Model.Enums.ServiceEvents.StateChanged) == 0)
             {
                 return;
             }
             var eventData = new Core.RPC.EventResponse() { StateChanged = new() { Error = e.Error, Message = e.Message, State = e.State } };
             EventPipe.Send(eventData);
         }
-        private void TunnelErrorOccurred(object? sender, Tunnel.Model.Common.ErrorOccurredEventArgs e)
+        private void TunnelErrorOccurred(object? sender, global::UnifiedSDK.Tunnel.Model.Common.ErrorOccurredEventArgs e)
         {
-            if ((Events & Core.Model.Enums.ServiceEvents.Error) == 0)
+            if ((Events & Core.Model.Enums.ServiceEvents.ErrorOccurred) == 0)
             {
                 return;
             }
             var eventData = new Core.RPC.EventResponse() { ErrorOccurred = new() { Error = e.Error, Message = e.Message } };
             EventPipe.Send(eventData);
         }
-        private void TunnelProcessExited(object? sender, Tunnel.Model.Common.ProcessExitEventArgs e)
+        private void TunnelProcessExited(object? sender, global::UnifiedSDK.Tunnel.Model.Common.ProcessExitEventArgs e)
         {
-            if ((Events & Core.Model.Enums.ServiceEvents.ProcessExit) == 0)
+            if ((Events & Core.Model.Enums.ServiceEvents.ProcessExited) == 0)
             {
                 return;
             }
@@ -207,7 +207,7 @@ namespace UnifiedSDK.Service.Model.RPC
         }
 
 
-        private void FireshieldUnsafeResourceBlocked(object? sender, Tunnel.Model.Common.ValueEventArgs<Core.RPC.Events.HydraUnsafeBlockedResource> e)
+        private void FireshieldUnsafeResourceBlocked(object? sender, global::UnifiedSDK.Tunnel.Model.Common.ValueEventArgs<Core.RPC.Events.HydraUnsafeBlockedResource> e)
         {
             if ((Events & Core.Model.Enums.ServiceEvents.HydraUnsafeBlockedResource) == 0)
             {
@@ -216,7 +216,7 @@ namespace UnifiedSDK.Service.Model.RPC
             var eventData = new Core.RPC.EventResponse() { HydraUnsafeBlockedResource = e.Value };
             EventPipe.Send(eventData);
         }
-        private void TunnelFireshieldDomainBlocked(object? sender, Tunnel.Model.Common.ValueEventArgs<long> e)
+        private void TunnelFireshieldDomainBlocked(object? sender, global::UnifiedSDK.Tunnel.Model.Common.ValueEventArgs<long> e)
         {
             if ((Events & Core.Model.Enums.ServiceEvents.HydraFireshieldDomainBlocked) == 0)
             {
@@ -226,7 +226,7 @@ namespace UnifiedSDK.Service.Model.RPC
             EventPipe.Send(eventData);
         }
 
-        private void TunnelSocketCreated(object? sender, Tunnel.Model.Common.ValueEventArgs<Tunnel.Model.Tunnel.Hydra.Common.SocketInfo> e)
+        private void TunnelSocketCreated(object? sender, global::UnifiedSDK.Tunnel.Model.Common.ValueEventArgs<global::UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Common.SocketInfo> e)
         {
             if ((Events & Core.Model.Enums.ServiceEvents.HydraSocketCreated) == 0)
             {
@@ -244,7 +244,7 @@ namespace UnifiedSDK.Service.Model.RPC
             };
             EventPipe.Send(eventData);
         }
-        private void TunnelSocketClosed(object? sender, Tunnel.Model.Common.ValueEventArgs<Tunnel.Model.Tunnel.Hydra.Common.SocketInfo> e)
+        private void TunnelSocketClosed(object? sender, global::UnifiedSDK.Tunnel.Model.Common.ValueEventArgs<global::UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Common.SocketInfo> e)
         {
             if ((Events & Core.Model.Enums.ServiceEvents.HydraSocketClosed) == 0)
             {
@@ -263,7 +263,7 @@ namespace UnifiedSDK.Service.Model.RPC
             EventPipe.Send(eventData);
         }
 
-        private void TunnelExiting(object? sender, Tunnel.Model.Common.ProcessExitEventArgs e)
+        private void TunnelExiting(object? sender, global::UnifiedSDK.Tunnel.Model.Common.ProcessExitEventArgs e)
         {
             if ((Events & Core.Model.Enums.ServiceEvents.HydraProcessExiting) == 0)
             {
@@ -273,7 +273,7 @@ namespace UnifiedSDK.Service.Model.RPC
             EventPipe.Send(eventData);
         }
 
-        private void TunnelTrafficChanged(object? sender, Tunnel.Model.Common.TrafficCountersEventArgs e)
+        private void TunnelTrafficChanged(object? sender, global::UnifiedSDK.Tunnel.Model.Common.TrafficCountersEventArgs e)
         {
             if ((Events & Core.Model.Enums.ServiceEvents.TrafficChanged) == 0)
             {
@@ -283,7 +283,7 @@ namespace UnifiedSDK.Service.Model.RPC
             EventPipe.Send(eventData);
         }
 
-        private void DnsMonitorModule_DomainQueried(object? sender, Tunnel.Model.Common.ValueEventArgs<System.Collections.Generic.List<string>> e)
+        private void DnsMonitorModule_DomainQueried(object? sender, global::UnifiedSDK.Tunnel.Model.Common.ValueEventArgs<System.Collections.Generic.List<string>> e)
         {
             var eventData = new Core.RPC.EventResponse() { DomainQueried = new() { DomainList = e.Value } };
             EventPipe.Send(eventData);
@@ -307,7 +307,15 @@ namespace UnifiedSDK.Service.Model.RPC
             // earlier run.
             CleanUpDynamicPipeNames();
 
-            var (rootKey, subKeyName) = Tunnel.Model.Common.RegistryHelper.ParseRegistryPath(regKeyPath);
+            // The registry exists only on Windows: elsewhere the names are used without being published.
+            if (!OperatingSystem.IsWindows())
+            {
+                var names = new PipeNames(GenerateDynamicPipeName("Command"), GenerateDynamicPipeName("Event"));
+                logger.LogWarning($"No registry on this platform, dynamic pipe names not published: {names}");
+                return names;
+            }
+
+            var (rootKey, subKeyName) = global::UnifiedSDK.Tunnel.Model.Common.RegistryHelper.ParseRegistryPath(regKeyPath);
             var commandPipeName = GenerateDynamicPipeName("Command");
             var eventPipeName = GenerateDynamicPipeName("Event");
 
@@ -332,11 +340,11 @@ namespace UnifiedSDK.Service.Model.RPC
             var regKeyPath = serviceCfg.DynamicPipeNamesRegistryKeyPath;
             // An empty path means fixed names are in use, so there is nothing in the registry to
             // remove.
-            if (string.IsNullOrEmpty(regKeyPath))
+            if (string.IsNullOrEmpty(regKeyPath) || !OperatingSystem.IsWindows())
             {
                 return;
             }
-            var (rootKey, subKeyName) = Tunnel.Model.Common.RegistryHelper.ParseRegistryPath(regKeyPath);
+            var (rootKey, subKeyName) = global::UnifiedSDK.Tunnel.Model.Common.RegistryHelper.ParseRegistryPath(regKeyPath);
             // A missing key is not an error. OpenSubKey returns null and nothing is deleted.
             using var key = rootKey.OpenSubKey(subKeyName, true);
             if (key != null)

@@ -35,7 +35,7 @@ namespace UnifiedSDK.Service.Model.RPC
 
         private readonly ILogger logger;
         private readonly ControllerProvider controllerProvider;
-        private readonly PipeSecurity pipeSecurity;
+        private readonly PipeSecurity? pipeSecurity;
         private readonly PipeClientSecurityValidator pipeClientSecurityValidator;
 
         public PipeServer(ILogger<PipeServer> logger, ControllerProvider controllerProvider, PipeClientSecurityValidator pipeClientSecurityValidator, ServiceConfiguration config)
@@ -45,7 +45,8 @@ namespace UnifiedSDK.Service.Model.RPC
             this.pipeClientSecurityValidator = pipeClientSecurityValidator;
             // Built once here, so a bad PipePermissions entry makes construction throw instead of
             // Start.
-            this.pipeSecurity = PipeServer.CreatePermissions(config, logger);
+            // Pipe ACLs exist only on Windows.
+            this.pipeSecurity = OperatingSystem.IsWindows() ? PipeServer.CreatePermissions(config, logger) : null;
         }
         #endregion
 
@@ -212,8 +213,10 @@ namespace UnifiedSDK.Service.Model.RPC
                 {
                     // MaxAllowedServerInstances lets other instances of the same name coexist. The
                     // outer loop creates a new stream whenever the inner loop breaks.
-                    using (pipe = NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous, BUFFERSIZE, BUFFERSIZE, pipeSecurity))
+                    using (pipe = OperatingSystem.IsWindows() ? NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                        PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous, BUFFERSIZE, BUFFERSIZE, pipeSecurity)
+                        : new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                        PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous, BUFFERSIZE, BUFFERSIZE))
                     {
                         var failCount = 0;
                         while (!token.IsCancellationRequested)

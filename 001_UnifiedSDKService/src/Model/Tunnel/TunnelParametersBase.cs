@@ -31,28 +31,28 @@ internal abstract class TunnelParametersBase(StartVpnRequest request) : IStartTu
 	protected StartVpnRequest Request { get; } = request;
 
 	/// <summary>
-	/// Picks the parameter type from the credentials protocol; Autoselect and any unlisted protocol
+	/// Picks the parameter type from the credentials protocol; Unknown and any unlisted protocol
 	/// throw TunnelException with InvalidVpnProtocol.
 	/// </summary>
 	public static IStartTunnelParameters Create(StartVpnRequest request)
 	{
 		switch (request.Credentials.Protocol)
 		{
-			case Protocol.iKEv2:
+			case Protocol.HydraTcp:
 				return new HydraTunnelParameters(request);
-			case Protocol.Catapult:
+			case Protocol.Hydra:
 				return new HydraTunnelParameters(request);
-			case Protocol.OpenVpnUDP:
-			case Protocol.OpenVpnTCP:
-			case Protocol.StealthVPN:
+			case Protocol.OpenVpnUdp:
+			case Protocol.OpenVpnTcp:
+			case Protocol.OpenVpn:
 				return new OpenVpnTunnelParameters(request);
 			case Protocol.IPsec:
 				return new IPsecTunnelParameters(request);
 
-			case Protocol.WireGuardUDP:
+			case Protocol.Wireguard:
 				return new WireguardTunnelParameters(request);
 
-			case Protocol.Autoselect:
+			case Protocol.Unknown:
 				throw new TunnelException(OperationalError.InvalidVpnProtocol, "Unsupported protocol " + request.Credentials.Protocol, request.Credentials.Protocol);
 
 			default:

@@ -25,7 +25,7 @@ internal class WireguardTunnelParameters : TunnelParametersBase, IStartWireguard
 	/// </summary>
 	public string? ExecutablePath => null;
 	public string? Config => null;
-	public ServiceConfiguration? ServiceConfiguration => null;
+	public global::UnifiedSDK.Tunnel.Model.Tunnel.ServiceConfiguration? ServiceConfiguration => null;
 	public string? ConfigFilePath => null;
 	public bool EnableLogging => true;
 	public ReadOnlyCollection<Uri>? PersonalBridgeNodes { get; }

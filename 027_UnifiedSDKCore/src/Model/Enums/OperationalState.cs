@@ -8,6 +8,7 @@ namespace UnifiedSDK.Core.Model.Enums
         TunnelIdle,
         TunnelConnecting,
         TunnelConnected,
-        TunnelDisconnected
+        TunnelDisconnected,
+        Error
     }
 }

@@ -40,6 +40,14 @@ namespace UnifiedSDK.Core.Model.Enums
         /// <summary>
         /// WireGuard
         /// </summary>
-        Wireguard
+        Wireguard,
+        ChameleonAutomatic,
+        ChameleonUdp,
+        ChameleonTcp,
+        Obfsproxy,
+        Quic,
+        TcpTunnel80,
+        TcpTunnel443,
+        UdpTunnel
     }
 }

@@ -130,6 +130,8 @@ namespace UnifiedSDK.Core.Model.Enums
         /// <summary>
         /// Last member, so new codes should be appended after it to keep existing values stable.
         /// </summary>
-        TooManyRequests
+        TooManyRequests,
+        NotSupported,
+        VPNInProcessOrAlreadyConnected
     }
 }

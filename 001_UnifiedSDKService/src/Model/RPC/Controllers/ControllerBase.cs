@@ -32,12 +32,12 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
 
                 var method = Activator.CreateInstance(returnType) as MethodResponse;
                 method!.Message = e.Message;
-                method!.Result = ResponseResult.InvalidArguments;
+                method!.Result = ResponseResult.Invalid;
                 // Only ServiceMethodResponse replies carry a ServiceError; plain MethodResponse
                 // replies get Message and Result only.
                 if (method is ServiceMethodResponse serviceMethod)
                 {
-                    serviceMethod.ServiceError = ServiceError.InvalidArguments;
+                    serviceMethod.ServiceError = ServiceError.BadRequest;
                 }
                 return method;
             }
@@ -48,10 +48,10 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
                 var method = Activator.CreateInstance(returnType) as MethodResponse;
                 // Each inner validation message goes on its own line, joined with CRLF.
                 method!.Message = string.Join("\r\n", e.InnerExceptions.Select(_ => _.Message));
-                method!.Result = ResponseResult.UserError_GetMode_InvalidUrlToCheck;
+                method!.Result = ResponseResult.InvalidUri;
                 if (method is ServiceMethodResponse serviceMethod)
                 {
-                    serviceMethod.ServiceError = ServiceError.InvalidArguments;
+                    serviceMethod.ServiceError = ServiceError.BadRequest;
                 }
                 return method;
             }
@@ -61,10 +61,10 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
 
                 var method = Activator.CreateInstance(returnType) as MethodResponse;
                 method!.Message = e.Message;
-                method!.Result = ResponseResult.UserError_GetMode_InvalidUrlToCheck;
+                method!.Result = ResponseResult.InvalidUri;
                 if (method is ServiceMethodResponse serviceMethod)
                 {
-                    serviceMethod.ServiceError = ServiceError.InvalidArguments;
+                    serviceMethod.ServiceError = ServiceError.BadRequest;
                 }
                 return method;
             }
@@ -78,7 +78,7 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
                 method!.Result = e.Result;
                 if (method is ServiceMethodResponse serviceMethod)
                 {
-                    serviceMethod.ServiceError = ServiceError.Backend;
+                    serviceMethod.ServiceError = ServiceError.BackendApiException;
                 }
                 return method;
             }
@@ -88,7 +88,7 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
 
                 var method = Activator.CreateInstance(returnType) as MethodResponse;
                 method!.Message = e.Message;
-                method!.Result = ResponseResult.Failed;
+                method!.Result = ResponseResult.Error;
                 if (method is ServiceMethodResponse serviceMethod)
                 {
                     serviceMethod.ServiceError = ServiceError.NotSupported;
@@ -105,7 +105,7 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
                 method!.CopyFrom(MethodResponse.NotInitialized);
                 if (method is ServiceMethodResponse serviceMethod)
                 {
-                    serviceMethod.ServiceError = ServiceError.NotInitialized;
+                    serviceMethod.ServiceError = ServiceError.ServiceNotInitialized;
                 }
                 return method;
             }
@@ -119,10 +119,10 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
 
                     var method = Activator.CreateInstance(returnType) as MethodResponse;
                     method!.Message = string.Join("\r\n", e.InnerExceptions.Select(_ => _.Message));
-                    method!.Result = ResponseResult.Failed;
+                    method!.Result = ResponseResult.Error;
                     if (method is ServiceMethodResponse serviceMethod)
                     {
-                        serviceMethod.ServiceError = ServiceError.Regular;
+                        serviceMethod.ServiceError = ServiceError.UnknownProblem;
                     }
                     return method;
                 }
@@ -140,10 +140,10 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
 
                     var method = Activator.CreateInstance(returnType) as MethodResponse;
                     method!.Message = exception.Message;
-                    method!.Result = ResponseResult.Failed;
+                    method!.Result = ResponseResult.Error;
                     if (method is ServiceMethodResponse serviceMethod)
                     {
-                        serviceMethod.ServiceError = ServiceError.Regular;
+                        serviceMethod.ServiceError = ServiceError.UnknownProblem;
                     }
                     return method;
                 }
@@ -154,10 +154,10 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
 
                 var method = Activator.CreateInstance(returnType) as MethodResponse;
                 method!.Message = e.Message;
-                method!.Result = ResponseResult.Failed;
+                method!.Result = ResponseResult.Error;
                 if (method is ServiceMethodResponse serviceMethod)
                 {
-                    serviceMethod.ServiceError = ServiceError.Regular;
+                    serviceMethod.ServiceError = ServiceError.UnknownProblem;
                 }
                 return method;
             }

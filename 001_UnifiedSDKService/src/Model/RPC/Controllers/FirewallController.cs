@@ -125,7 +125,7 @@ internal class FirewallController : ControllerBase, IDisposable
             throw new NotSupportedException("Killswitch should be disabled.");
 
         OperationalState tunnelState = SdkProvider.Notifications.TunnelState;
-        if (tunnelState is OperationalState.Connecting or OperationalState.Connected)
+        if (tunnelState is OperationalState.TunnelConnecting or OperationalState.TunnelConnected)
             throw new NotSupportedException("The VPN should be disconnected.");
 
         SdkProvider.Firewall.DnsMonitor.Enable();
@@ -169,7 +169,7 @@ internal class FirewallController : ControllerBase, IDisposable
 
         // The kill switch is applied at once only while connected. In any other state it is marked
         // required and left for the firewall to enable later.
-        if (SdkProvider.Notifications.TunnelState == OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState == OperationalState.TunnelConnected)
         {
             SdkProvider.Firewall.Killswitch.Enable();
             logger.LogDebug("Enable KillSwitch: enabled.");
@@ -192,7 +192,7 @@ internal class FirewallController : ControllerBase, IDisposable
         OperationalState tunnelState = SdkProvider.Notifications.TunnelState;
         // With no tunnel (Disconnected or Error), all defence modules are turned off together, not
         // just the kill switch. Otherwise only the kill switch is disabled.
-        if (tunnelState is OperationalState.Disconnected or OperationalState.Error)
+        if (tunnelState is OperationalState.TunnelDisconnected or OperationalState.Error)
         {
             SdkProvider.Firewall.DisableDefenceModules();
             logger.LogDebug("Disable KillSwitch: disabled defense modules.");
@@ -213,7 +213,7 @@ internal class FirewallController : ControllerBase, IDisposable
             return MethodResponse.NotInitialized;
 
         // Same rule as the kill switch: enable now while connected, else only mark it required.
-        if (SdkProvider.Notifications.TunnelState == OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState == OperationalState.TunnelConnected)
         {
             SdkProvider.Firewall.PreventIPLeak.Enable();
             logger.LogDebug("Enable PreventIpLeak: enabled.");
@@ -236,7 +236,7 @@ internal class FirewallController : ControllerBase, IDisposable
         OperationalState tunnelState = SdkProvider.Notifications.TunnelState;
         // With no tunnel, only the required flag is cleared. While connecting or connected, the
         // module itself is disabled.
-        if (tunnelState is OperationalState.Disconnected or OperationalState.Error)
+        if (tunnelState is OperationalState.TunnelDisconnected or OperationalState.Error)
         {
             SdkProvider.Firewall.PreventIPLeak.IsRequired = false;
             logger.LogDebug("Disable PreventIpLeak: marked as not required.");

@@ -34,7 +34,7 @@ internal class SdkSettingsController : ControllerBase
         logger.LogDebug($"Get current log level: {logLevel}");
         return new GetCurrentLogLevelResponse
         {
-            Result = Core.Model.Enums.ResponseResult.Success,
+            Result = Core.Model.Enums.ResponseResult.Ok,
             LogLevel = logLevel,
         };
     }

@@ -26,7 +26,7 @@ internal class ThrottlingController : ControllerBase
         if (!SdkProvider.IsInitialized)
             return MethodResponse.NotInitialized;
 
-        if (SdkProvider.Notifications.TunnelState != OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState != OperationalState.TunnelConnected)
             throw new NotSupportedException("Tunnel is not connected.");
 
         SdkProvider.Firewall.Throttling.Enable();
@@ -41,7 +41,7 @@ internal class ThrottlingController : ControllerBase
         if (!SdkProvider.IsInitialized)
             return MethodResponse.NotInitialized;
 
-        if (SdkProvider.Notifications.TunnelState != OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState != OperationalState.TunnelConnected)
             throw new NotSupportedException("Tunnel is not connected.");
 
         SdkProvider.Firewall.Throttling.Disable();
@@ -56,7 +56,7 @@ internal class ThrottlingController : ControllerBase
         if (!SdkProvider.IsInitialized)
             return MethodResponse.NotInitialized;
 
-        if (SdkProvider.Notifications.TunnelState != OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState != OperationalState.TunnelConnected)
             throw new NotSupportedException("Tunnel is not connected.");
 
         // Id -1 is kept for the default limit. SetSpeedLimit rejects negative ids, so callers
@@ -77,7 +77,7 @@ internal class ThrottlingController : ControllerBase
         if (!SdkProvider.IsInitialized)
             return MethodResponse.NotInitialized;
 
-        if (SdkProvider.Notifications.TunnelState != OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState != OperationalState.TunnelConnected)
             throw new NotSupportedException("Tunnel is not connected.");
 
         // Only zero and positive ids are accepted; -1 is kept for DefaultSpeedLimit.
@@ -110,7 +110,7 @@ internal class ThrottlingController : ControllerBase
         if (!SdkProvider.IsInitialized)
             return MethodResponse.NotInitialized;
 
-        if (SdkProvider.Notifications.TunnelState != OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState != OperationalState.TunnelConnected)
             throw new NotSupportedException("Tunnel is not connected.");
 
         SdkProvider.Firewall.Throttling.DeleteSpeedLimit(request.SpeedLimitId);
@@ -125,7 +125,7 @@ internal class ThrottlingController : ControllerBase
         if (!SdkProvider.IsInitialized)
             return MethodResponse.NotInitialized;
 
-        if (SdkProvider.Notifications.TunnelState != OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState != OperationalState.TunnelConnected)
             throw new NotSupportedException("Tunnel is not connected.");
 
         // This calls the same DeleteAll as RemoveAllSpeedLimits, but requires a connected tunnel.
@@ -141,7 +141,7 @@ internal class ThrottlingController : ControllerBase
         if (!SdkProvider.IsInitialized)
             return MethodResponse.NotInitialized;
 
-        if (SdkProvider.Notifications.TunnelState != OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState != OperationalState.TunnelConnected)
             throw new NotSupportedException("Tunnel is not connected.");
 
         // Going by its log text, this unbinds the processes from this limit id. It is logged
@@ -158,7 +158,7 @@ internal class ThrottlingController : ControllerBase
         if (!SdkProvider.IsInitialized)
             return MethodResponse.NotInitialized;
 
-        if (SdkProvider.Notifications.TunnelState != OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState != OperationalState.TunnelConnected)
             throw new NotSupportedException("Tunnel is not connected.");
 
         SdkProvider.Firewall.Throttling.RemoveProcess(request.Process);
@@ -173,7 +173,7 @@ internal class ThrottlingController : ControllerBase
         if (!SdkProvider.IsInitialized)
             return MethodResponse.NotInitialized;
 
-        if (SdkProvider.Notifications.TunnelState != OperationalState.Connected)
+        if (SdkProvider.Notifications.TunnelState != OperationalState.TunnelConnected)
             throw new NotSupportedException("Tunnel is not connected.");
 
         // Processes are added one at a time, so an exception partway leaves the earlier ones

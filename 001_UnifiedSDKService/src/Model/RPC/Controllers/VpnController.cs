@@ -5,7 +5,6 @@ using UnifiedSDK.Core.Model;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Core.RPC;
 using UnifiedSDK.Core.RPC.Vpn;
-using UnifiedSDK.Service.Model.Helpers;
 using UnifiedSDK.Service.Model.Tunnel;
 using UnifiedSDK.Tunnel;
 using UnifiedSDK.Tunnel.Model.Configuration.ConfigApiService;
@@ -27,10 +26,10 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
         private bool disposedValue;
         private static readonly TimeSpan StopVpnTimeout = TimeSpan.FromSeconds(10);
         /// <summary>
-        /// Local copy of the tunnel state, written only by StateChanged, so it stays Undefined
+        /// Local copy of the tunnel state, written only by StateChanged, so it stays TunnelIdle
         /// until the first notification after Initialize.
         /// </summary>
-        private OperationalState state = OperationalState.Undefined;
+        private OperationalState state = OperationalState.TunnelIdle;
         /// <summary>
         /// Non-null only while a StartVpn call owns a start attempt; StopVpn uses it to tell a
         /// connect in progress from a finished one.
@@ -61,8 +60,8 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
 
             // Event settings are applied before the argument checks, so a request that later fails
             // still changes what the event pipe sends.
-            pipeProvider.Events = request.Events ?? (ServiceEvents.RemainingTraffic | ServiceEvents.ConnectionState);
-            pipeProvider.EventPipe.MessageFormat = request.EventMessageFormat ?? MessageFormat.Json;
+            pipeProvider.Events = request.Events ?? (ServiceEvents.TrafficChanged | ServiceEvents.StateChanged);
+            pipeProvider.EventPipe.MessageFormat = request.EventMessageFormat ?? MessageFormat.JSON;
 
             if (string.IsNullOrEmpty(request.AppVersion))
             {
@@ -342,7 +341,7 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
                 // Nothing to stop, but firewall modules and provider state are still reset so a
                 // leftover kill switch can be cleared.
                 case OperationalState.TunnelDisconnected:
-                case OperationalState.Undefined:
+                case OperationalState.TunnelIdle:
 
                     if (!request.KeepKillSwitchEnabled)
                     {
@@ -391,7 +390,7 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
                 {
                     OperationalState = currentState.State,
                     Message = currentState.Message,
-                    Result = ResponseResult.OK
+                    Result = ResponseResult.Ok
                 };
             }
             catch (Exception ex)
@@ -400,7 +399,7 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
                 return new GetConnectionStateResponse
                 {
                     Message = ex.Message,
-                    Result = ResponseResult.FAIL
+                    Result = ResponseResult.Error
                 };
             }
         }
@@ -433,7 +432,7 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
                 return new GetConnectedServerInfoResponse
                 {
                     Message = noServerFoundMessage,
-                    Result = ResponseResult.FAIL
+                    Result = ResponseResult.Error
                 };
             }
 
@@ -442,7 +441,7 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
             return new GetConnectedServerInfoResponse
             {
                 Message = message,
-                Result = ResponseResult.FAIL
+                Result = ResponseResult.Error
             };
         }
 
@@ -524,7 +523,7 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
                 logger.LogError(ex, ex.Message);
                 return new GetCurrentUserResponse
                 {
-                    Result = ResponseResult.FAIL,
+                    Result = ResponseResult.Error,
                     Message = "Internal Service Error",
                 };
             }
@@ -568,7 +567,7 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
                 return new GetRemainingTrafficResponse
                 {
                     Message = ex.Message,
-                    Result = ResponseResult.FAIL
+                    Result = ResponseResult.Error
                 };
             }
         }
