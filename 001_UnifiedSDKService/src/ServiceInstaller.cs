@@ -205,8 +205,19 @@ internal static class ServiceInstaller
     {
         try
         {
-            using var controller = new System.ServiceProcess.ServiceController(serviceName);
-            if (controller.Status == System.ServiceProcess.ServiceControllerStatus.Running)
+            bool isRunning;
+            if (OperatingSystem.IsWindows())
+            {
+                using var controller = new System.ServiceProcess.ServiceController(serviceName);
+                isRunning = controller.Status == System.ServiceProcess.ServiceControllerStatus.Running;
+            }
+            else
+            {
+                // No service controller here: sc.exe answers the state.
+                isRunning = IsServiceRunning(serviceName);
+            }
+
+            if (isRunning)
             {
                 var stopServiceStartInfo = new ProcessStartInfo
                 {
@@ -244,6 +255,24 @@ internal static class ServiceInstaller
         {
             logger?.Error($"Unable to uninstall the service. Error: {ex.Message}");
         }
+    }
+
+    private static bool IsServiceRunning(string serviceName)
+    {
+        var processStartInfo = new ProcessStartInfo
+        {
+            FileName = "sc.exe",
+            Arguments = $"query \"{SanitizeServiceName(serviceName)}\"",
+            RedirectStandardOutput = true,
+            UseShellExecute = false,
+            CreateNoWindow = true
+        };
+
+        using var process = Process.Start(processStartInfo) ??
+                            throw new InvalidOperationException("Failed to start sc.exe process");
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return process.ExitCode == 0 && output.Contains("RUNNING", StringComparison.Ordinal);
     }
 
     private static void StopNetFilterServiceIfRunning(string configFilePath)
