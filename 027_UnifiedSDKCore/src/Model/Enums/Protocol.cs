@@ -41,6 +41,10 @@ namespace UnifiedSDK.Core.Model.Enums
         /// WireGuard
         /// </summary>
         Wireguard,
+
+        /// <summary>
+        /// The protocols the service fetches credentials for through the remote configuration.
+        /// </summary>
         ChameleonAutomatic,
         ChameleonUdp,
         ChameleonTcp,

@@ -131,7 +131,17 @@ namespace UnifiedSDK.Core.Model.Enums
         /// Last member, so new codes should be appended after it to keep existing values stable.
         /// </summary>
         TooManyRequests,
+        /// <summary>
+        /// The service cannot carry out the call (for example an unsupported protocol).
+        /// </summary>
         NotSupported,
-        VPNInProcessOrAlreadyConnected
+        /// <summary>
+        /// A start was refused because the VPN is connecting or connected.
+        /// </summary>
+        VPNInProcessOrAlreadyConnected,
+        /// <summary>
+        /// The service's procedure returned no result.
+        /// </summary>
+        IsNull
     }
 }
