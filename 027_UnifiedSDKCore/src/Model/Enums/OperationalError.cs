@@ -74,11 +74,7 @@ namespace UnifiedSDK.Core.Model.Enums
         NoInternetConnection, // NO_INTERNET_CONNECTION
         PlatformNotSupported, // PLATFORM_NOT_SUPPORTED (libv2 untested)
         ReconnectionCredentialsNotCached,
-<<<<<<< HEAD
-        InvalidVpnProtocol,
-=======
         InvalidVpnProtocol, // the credentials name a protocol the service cannot start
->>>>>>> main
         /// <summary>
         /// PersonalBridge codes map to the status in each comment; 9000 is used when no mapping
         /// applies.
