@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using UnifiedSDK.Core.Model.Enums;
+using LogLevel = UnifiedSDK.Core.Model.Enums.LogLevel;
 using UnifiedSDK.Tunnel.Model.Common;
 
 namespace UnifiedSDK.Service.CommandLine;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
 using UnifiedSDK.Core.Model.Enums;
+using LogLevel = UnifiedSDK.Core.Model.Enums.LogLevel;
 using UnifiedSDK.Service.CommandLine;
 
 namespace UnifiedSDK.Service.Model;
