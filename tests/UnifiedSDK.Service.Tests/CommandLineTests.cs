@@ -1,3 +1,4 @@
+using Xunit;
 using UnifiedSDK.Core.RPC;
 
 namespace UnifiedSDK.Service.Tests;
