@@ -335,7 +335,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
 
                     // Disconnect, route removal and error reporting happen only after
                     // CheckTunnelConnected has marked the tunnel connected. Before that, stop
-                    // always reports Stopped with NoError, even when an error was passed in.
+                    // always reports Stopped with None, even when an error was passed in.
                     if (this.isConnected)
                     {
                         if (session != null)
@@ -773,12 +773,12 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
 
                     switch (result)
                     {
-                        case ResponseResult.Success:
+                        case ResponseResult.Ok:
                             break;
                         case ResponseResult.InternalServerError:
                             logger.LogWarning("WireguardWatch returned InternalServerError. Stopping WireguardWatchLongPolling.");
                             return;
-                        case ResponseResult.TrafficExceededError:
+                        case ResponseResult.TrafficExceed:
                             logger.LogError($"WireguardWatch returned error {result}. Stopping WireguardWatchLongPolling and tunnel.");
                             InvokeErrorOccurred(OperationalError.DcnBlockedBw, TrafficExceedErrorMessage);
                             StopVpn(OperationalError.DcnBlockedBw, TrafficExceedErrorMessage).GetAwaiter().GetResult();
@@ -822,7 +822,7 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
                 };
                 GetRemainingTrafficResponse response = backend.GetRemainingTraffic(request);
 
-                if (response.Result == ResponseResult.Success)
+                if (response.Result == ResponseResult.Ok)
                 {
                     // Currently, there is no good check for traffic exceed, but
                     // when we receive -1 in TrafficRemaining, most likely
