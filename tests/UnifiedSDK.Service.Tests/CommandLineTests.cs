@@ -1,4 +1,7 @@
 using Xunit;
+using System.Text;
+using UnifiedSDK.Core.Model;
+using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Core.RPC;
 
 namespace UnifiedSDK.Service.Tests;
@@ -44,5 +47,28 @@ public class CommandLineTests
         Assert.DoesNotContain(name, File.ReadAllText(Path.Combine(ServiceProgram.ScmDir, "services")));
         using var client = new PipeClient(commandPipe);
         Assert.ThrowsAny<Exception>(() => client.Connect(500));
+    }
+
+    [Fact]
+    public void AllowedClientDirectories_RefuseAClientFromElsewhere()
+    {
+        var dataDir = Directory.CreateTempSubdirectory("svc").FullName;
+        var config = Path.Combine(dataDir, "UnifiedSDK.config");
+        var commandPipe = "Cmd" + Guid.NewGuid().ToString("N");
+        ServiceProgram.Run("-configure", config, "-d", dataDir, "-c", commandPipe, "-e", "Evt" + commandPipe, "-pd", dataDir);
+        using var process = ServiceProgram.Start(new StringBuilder(), "-run", config);
+        using var sdk = new SDK(PipeOptions.CreateWithFixedNaming(commandPipe, "Evt" + commandPipe), false);
+
+        // Until the pipe listens the call times out; then the refused client's call fails.
+        ResponseResult result;
+        var deadline = DateTime.Now.AddSeconds(60);
+        do
+        {
+            result = Assert.Throws<SdkException>(() => sdk.GetCurrentLogLevel()).Response.Error.Result;
+        }
+        while (result == ResponseResult.ConnectionTimeout && DateTime.Now < deadline);
+        process.Kill();
+
+        Assert.Equal(ResponseResult.Error, result);
     }
 }
