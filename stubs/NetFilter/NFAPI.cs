@@ -318,9 +318,12 @@ internal static class NFAPI
 		var connection = GetConnection(id) ?? throw new KeyNotFoundException($"No UDP socket {id}.");
 		var handler = eventHandler;
 		var address = Sockaddr(remote);
+		// UDP rules are matched again for each datagram, against its remote end.
+		var filtered = IsFiltered(connection)
+			|| (Match(connection, address, nf_getProcessName(connection.ProcessId).ToLowerInvariant()) & (uint)(NF_FILTERING_FLAG.NF_FILTER | NF_FILTERING_FLAG.NF_CONTROL_FLOW)) != 0;
 		WithBuffer(address, remoteAddress => WithBuffer(data, buf =>
 		{
-			if (handler == null || !IsFiltered(connection))
+			if (handler == null || !filtered)
 				Post(id, send, buf, data.Length, remoteAddress);
 			else if (send)
 				handler.udpSend(id, remoteAddress, buf, data.Length, 0, 0);
@@ -370,14 +373,22 @@ internal static class NFAPI
 				Array.Copy(binding.newLocalIpAddress, 0, connection.LocalAddress, connection.Family == (ushort)AddressFamily.InterNetwork ? 4 : 8, connection.Family == (ushort)AddressFamily.InterNetwork ? 4 : 16);
 			if (binding.newLocalPort != 0)
 				BitConverter.TryWriteBytes(connection.LocalAddress.AsSpan(2), binding.newLocalPort);
-			var rule = rules.Where(r => Matches(r.protocol, r.direction, r.processId, r.processName, r.ip_family, connection, processName)
-				&& Matches(r.localIpAddress, r.localIpAddressMask, connection.LocalAddress) && Matches(r.remoteIpAddress, r.remoteIpAddressMask, connection.RemoteAddress)
-				&& Matches(r.localPort, r.localPortRange, connection.LocalAddress) && Matches(r.remotePort, r.remotePortRange, connection.RemoteAddress))
-				.Select(r => (NF_RULE_EX?)r).FirstOrDefault();
-			connection.FilteringFlag = rule?.filteringFlag ?? (uint)NF_FILTERING_FLAG.NF_ALLOW;
+			connection.FilteringFlag = Match(connection, connection.RemoteAddress, processName);
 			connections[id] = connection;
 		}
 		return connection;
+	}
+
+	private static uint Match(Connection connection, byte[] remoteAddress, string processName)
+	{
+		lock (sync)
+		{
+			var rule = rules.Where(r => Matches(r.protocol, r.direction, r.processId, r.processName, r.ip_family, connection, processName)
+				&& Matches(r.localIpAddress, r.localIpAddressMask, connection.LocalAddress) && Matches(r.remoteIpAddress, r.remoteIpAddressMask, remoteAddress)
+				&& Matches(r.localPort, r.localPortRange, connection.LocalAddress) && Matches(r.remotePort, r.remotePortRange, remoteAddress))
+				.Select(r => (NF_RULE_EX?)r).FirstOrDefault();
+			return rule?.filteringFlag ?? (uint)NF_FILTERING_FLAG.NF_ALLOW;
+		}
 	}
 
 	private static void Close(ulong id, Action<NF_EventHandler, Connection> raise)

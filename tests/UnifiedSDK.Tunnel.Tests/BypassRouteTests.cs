@@ -1,14 +1,15 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using UnifiedSDK.Tunnel;
+using System.Text;
+using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Tunnel.Model.Common.Networking;
 using UnifiedSDK.Tunnel.Model.Extensions;
 using UnifiedSDK.Tunnel.Model.Interop;
 using UnifiedSDK.Tunnel.Model.Tunnel;
-using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass;
+using UnifiedSDK.Tunnel.Model.Tunnel.Firewall;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.NetFilter;
-using UnifiedSDK.Core.Model.Enums;
+using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.NetFilter.Interop;
 using Xunit;
 
 namespace UnifiedSDK.Tunnel.Tests;
@@ -16,37 +17,49 @@ namespace UnifiedSDK.Tunnel.Tests;
 public sealed class BypassRouteTests
 {
     [Fact]
-    public void BypassDomainInDnsAnswerGetsStaticRoute()
+    public void BypassDomainSeenInDnsAnswerGetsStaticRouteThroughPrimaryInterface()
     {
-        var data = Directory.CreateTempSubdirectory().FullName;
-        SdkProvider.Configuration.SetApplicationCommonDataPath(data);
-        SdkProvider.Configuration.NetFilterDriverName = "netfilter2";
-        Directory.CreateDirectory(Path.GetDirectoryName(SdkProvider.Configuration.NFApiPath)!);
-        File.WriteAllBytes(SdkProvider.Configuration.NFApiPath, []);
+        // What SdkProvider.Initialize sets up before the firewall (its code-signing check cannot pass here).
+        var configuration = SdkProvider.Configuration;
+        configuration.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(configuration.NetFilterApi64Directory);
+        File.WriteAllBytes(configuration.NFApiPath, []);
         NetFilterDriver.Register("netfilter2");
-
-        SdkProvider.Firewall.Enable();
+        var firewall = SdkProvider.GetRequiredService<Firewall>();
+        firewall.Enable();
         SdkProvider.NetFilterSdkProvider.EnableNetFilter("netfilter2");
 
-        // The tunnel is up on the loopback adapter; the physical adapter is the primary one.
+        var bypass = firewall.ManualBypassDomains;
+        bypass.Enable();
+        bypass.UpdateDomains(["bypass.example"]);
+
+        // The tunnel comes up on the loopback adapter, as TunnelProvider records it; the machine's
+        // default route picks the primary adapter.
         var tunnelProvider = SdkProvider.GetRequiredService<TunnelProvider>();
-        Assert.NotEqual(NetworkInterfaceIndex.Unknown, tunnelProvider.PrimaryNetworkInterface);
         typeof(TunnelProvider).GetProperty(nameof(TunnelProvider.TunnelNetworkInterface), BindingFlags.Instance | BindingFlags.NonPublic)!
             .SetValue(tunnelProvider, NetworkInterfaceIndex.Loopback);
-
-        var module = SdkProvider.GetRequiredService<ManualBypassDomainsFirewallModule>();
-        module.Enable();
-        module.UpdateDomains(["bypass.example"]);
-        module.Update(OperationalState.TunnelConnected, SdkProvider.GetRequiredService<UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Firewall>());
+        firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelConnected, null!, false);
+        var primary = tunnelProvider.PrimaryNetworkInterface;
+        Assert.NotEqual(NetworkInterfaceIndex.Unknown, primary);
 
         var answer = IPAddress.Parse("198.51.100.7");
-        NFAPI.UdpCreate(1, (uint)Environment.ProcessId, new IPEndPoint(IPAddress.Any, 50000));
-        NFAPI.UdpData(1, false, new IPEndPoint(IPAddress.Parse("192.0.2.53"), 53), DnsAnswer("bypass.example", answer));
+        try
+        {
+            Assert.True(NFAPI.UdpCreate(53, (uint)Environment.ProcessId, new IPEndPoint(IPAddress.Any, 50053)));
+            NFAPI.UdpData(53, false, new IPEndPoint(IPAddress.Parse("192.0.2.53"), 53), DnsAnswer("bypass.example", answer));
 
-        var routes = UnsafeNativeMethods.EnumIpForwardTable(AddressFamily.InterNetwork);
-        Assert.Contains(routes, r => r.DestinationPrefix.PrefixLength == 32
-                                     && r.DestinationPrefix.Prefix.ToIpAddress().Equals(answer)
-                                     && r.InterfaceIndex == (uint)tunnelProvider.PrimaryNetworkInterface.Index);
+            Assert.Contains(UnsafeNativeMethods.EnumIpForwardTable(AddressFamily.InterNetwork), route =>
+                route.DestinationPrefix.PrefixLength == 32
+                && route.DestinationPrefix.Prefix.ToIpAddress().Equals(answer)
+                && route.InterfaceIndex == (uint)primary.Index);
+        }
+        finally
+        {
+            NFAPI.UdpClose(53);
+            firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelDisconnected, null!, false);
+            bypass.Disable();
+            SdkProvider.NetFilterSdkProvider.DisableNetFilter();
+        }
     }
 
     private static byte[] DnsAnswer(string name, IPAddress address)
@@ -55,9 +68,10 @@ public sealed class BypassRouteTests
         foreach (var label in name.Split('.'))
         {
             packet.Add((byte)label.Length);
-            packet.AddRange(System.Text.Encoding.ASCII.GetBytes(label));
+            packet.AddRange(Encoding.ASCII.GetBytes(label));
         }
 
+        // Question (A, IN), then one A answer pointing back at the question's name.
         packet.AddRange(new byte[] { 0, 0, 1, 0, 1, 0xC0, 0x0C, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4 });
         packet.AddRange(address.GetAddressBytes());
         return packet.ToArray();
