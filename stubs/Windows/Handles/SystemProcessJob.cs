@@ -13,7 +13,6 @@ internal sealed class SystemProcessJob : IDisposable
 
     internal enum JobObjectInfoType
     {
-        BasicLimitInformation = 2,
         ExtendedLimitInformation = 9,
     }
 

@@ -13,8 +13,6 @@ namespace UnifiedSDK.Tunnel.Model.Interop;
 
 internal static partial class UnsafeNativeMethods
 {
-    private const uint InfiniteLifetime = 0xFFFFFFFF;
-
     internal enum NL_ROUTE_PROTOCOL : uint
     {
         OTHER = 1,
@@ -102,13 +100,9 @@ internal static partial class UnsafeNativeMethods
     [StructLayout(LayoutKind.Sequential)]
     internal struct MIB_IPFORWARD_ROW2
     {
-        public ulong InterfaceLuid;
         public uint InterfaceIndex;
         public IP_ADDRESS_PREFIX DestinationPrefix;
         public SOCKADDR_INET NextHop;
-        public byte SitePrefixLength;
-        public uint ValidLifetime;
-        public uint PreferredLifetime;
         public uint Metric;
         public NL_ROUTE_PROTOCOL Protocol;
     }
@@ -166,7 +160,7 @@ internal static partial class UnsafeNativeMethods
 
     internal static void InitializeIpForwardEntry(out MIB_IPFORWARD_ROW2 row)
     {
-        row = new MIB_IPFORWARD_ROW2 { ValidLifetime = InfiniteLifetime, PreferredLifetime = InfiniteLifetime, Protocol = NL_ROUTE_PROTOCOL.OTHER };
+        row = new MIB_IPFORWARD_ROW2 { Protocol = NL_ROUTE_PROTOCOL.OTHER };
     }
 
     internal static Win32Error CreateIpForwardEntry2(ref MIB_IPFORWARD_ROW2 row)

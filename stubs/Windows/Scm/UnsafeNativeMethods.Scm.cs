@@ -1,6 +1,6 @@
 // Stand-in for the Service Control Manager API (advapi32.dll): OpenSCManager, CreateService,
 // OpenService, StartService, QueryServiceStatus, ControlService, DeleteService and CloseServiceHandle
-// over an in-memory service database (name -> registration and state) and handle table, as the SCM
+// over an in-memory service database (name -> state) and handle table, as the SCM
 // keeps them.
 using System.Runtime.InteropServices;
 using static UnifiedSDK.Tunnel.Model.Tunnel.Wireguard.Interop.Win32;
@@ -17,9 +17,6 @@ internal static partial class UnsafeNativeMethods
 
     private sealed class ScmService
     {
-        internal string DisplayName { get; init; } = string.Empty;
-
-        internal string BinaryPathName { get; init; } = string.Empty;
 
         internal ServiceState State { get; set; } = ServiceState.Stopped;
 
@@ -51,7 +48,7 @@ internal static partial class UnsafeNativeMethods
                 return Fail(Win32Error.ERROR_INVALID_HANDLE);
             if (ScmServices.TryGetValue(serviceName, out var existing))
                 return Fail(existing.MarkedForDelete ? ErrorServiceMarkedForDelete : ErrorServiceExists);
-            ScmServices.Add(serviceName, new ScmService { DisplayName = displayName, BinaryPathName = binaryPathName });
+            ScmServices.Add(serviceName, new ScmService());
             var handle = (IntPtr)(++nextScmHandle);
             ScmHandles.Add(handle, serviceName);
             return handle;

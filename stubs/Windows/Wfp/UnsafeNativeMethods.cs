@@ -43,19 +43,10 @@ internal static class UnsafeNativeMethods
         FwpInt16 = 6,
         FwpInt32 = 7,
         FwpInt64 = 8,
-        FwpFloat = 9,
-        FwpDouble = 10,
         FwpByteArray16Type = 11,
         FwpByteBlobType = 12,
-        FwpSid = 13,
-        FwpSecurityDescriptorType = 14,
-        FwpTokenInformationType = 15,
-        FwpTokenAccessInformationType = 16,
-        FwpUnicodeStringType = 17,
-        FwpByteArray6Type = 18,
         FwpV4AddrMask = 0x100,
         FwpV6AddrMask = 0x101,
-        FwpRangeType = 0x102,
     }
 
     internal enum FwpMatchType : uint
@@ -81,13 +72,6 @@ internal static class UnsafeNativeMethods
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    internal struct FwpByteBlob
-    {
-        public uint size;
-        public IntPtr data;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
     internal struct FwpValue0
     {
         public FwpDataType type;
@@ -106,7 +90,6 @@ internal static class UnsafeNativeMethods
     internal struct FwpmAction0
     {
         public uint type;
-        public Guid filterType;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -115,11 +98,6 @@ internal static class UnsafeNativeMethods
         public Guid sessionKey;
         public FwpmDisplayData0 displayData;
         public uint flags;
-        public uint txnWaitTimeoutInMSec;
-        public uint processId;
-        public IntPtr sid;
-        [MarshalAs(UnmanagedType.LPWStr)] public string? username;
-        [MarshalAs(UnmanagedType.Bool)] public bool kernelMode;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -127,9 +105,6 @@ internal static class UnsafeNativeMethods
     {
         public Guid providerKey;
         public FwpmDisplayData0 displayData;
-        public uint flags;
-        public FwpByteBlob providerData;
-        [MarshalAs(UnmanagedType.LPWStr)] public string? serviceName;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -137,9 +112,7 @@ internal static class UnsafeNativeMethods
     {
         public Guid subLayerKey;
         public FwpmDisplayData0 displayData;
-        public uint flags;
         public IntPtr providerKey;
-        public FwpByteBlob providerData;
         public ushort weight;
     }
 
@@ -148,19 +121,14 @@ internal static class UnsafeNativeMethods
     {
         public Guid filterKey;
         public FwpmDisplayData0 displayData;
-        public uint flags;
         public IntPtr providerKey;
-        public FwpByteBlob providerData;
         public Guid layerKey;
         public Guid subLayerKey;
         public FwpValue0 weight;
         public uint numFilterConditions;
         public IntPtr filterCondition;
         public FwpmAction0 action;
-        public Guid providerContextKey;
-        public IntPtr reserved;
         public ulong filterId;
-        public FwpValue0 effectiveWeight;
     }
 
     /// <summary>A value as the engine stores it: the union word, or a copy of the bytes it points to.</summary>
