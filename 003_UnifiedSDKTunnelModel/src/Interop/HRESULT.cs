@@ -65,7 +65,7 @@ namespace UnifiedSDK.Tunnel.Model.Interop
 
         public static bool operator !=(HRESULT left, HRESULT right) => !(left == right);
 
-        public override bool Equals(object obj) => obj is HRESULT other && Equals(other);
+        public override bool Equals(object? obj) => obj is HRESULT other && Equals(other);
 
         public bool Equals(HRESULT other) => value == other.value;
 
