@@ -61,7 +61,6 @@ internal class Worker : BackgroundService
 
     public override void Dispose()
     {
-        forceStopTimer.Dispose();
         base.Dispose();
     }
 
