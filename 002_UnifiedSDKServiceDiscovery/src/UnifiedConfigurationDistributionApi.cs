@@ -112,7 +112,6 @@ namespace UnifiedSDK.ServiceDiscovery
             Func<ResponseMetadata, Task<T>> request)
         {
             var metadata = new ResponseMetadata { RequestUri = uri };
-            Exception? exception = null;
             this.OperationStarted?.Invoke(this, new OperationStartedEventArgs(attemptID, operationName, apiContent, uri, operationContext!));
 
             var watch = Stopwatch.StartNew();
@@ -122,7 +121,6 @@ namespace UnifiedSDK.ServiceDiscovery
             }
             catch (Exception ex)
             {
-                exception = ex;
                 metadata.Exception = ex;
                 metadata.Properties[ResponseMetadataPropertyKeys.Details] = ex.Message;
                 throw;
@@ -138,7 +136,7 @@ namespace UnifiedSDK.ServiceDiscovery
                     Tag = tag,
                     OperationContext = operationContext,
                 });
-                this.OperationEnded?.Invoke(this, new OperationEndedEventArgs(attemptID, operationName, apiContent, exception!, operationContext!));
+                this.OperationEnded?.Invoke(this, new OperationEndedEventArgs(attemptID, operationName, apiContent, metadata.Exception!, operationContext!));
             }
         }
 
