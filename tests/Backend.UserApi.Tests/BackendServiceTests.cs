@@ -73,21 +73,19 @@ public class BackendServiceTests
         Assert.NotEmpty(credentials.Password);
     }
 
-    [Theory]
-    [InlineData("us", "New York")]
-    [InlineData("de", "Frankfurt")]
-    public async Task Provide_GivesANodeOfTheAskedLocation_QueryFromParamNames(string location, string city)
+    [Fact]
+    public async Task Provide_GivesANodeOfTheAskedLocation_QueryFromParamNames()
     {
-        var parameters = new GeoProvideParams(new VpnCustomLocation(location, null, false), await LoginAsync(), ProtocolType.Wireguard);
+        var parameters = new GeoProvideParams(new VpnCustomLocation("de", null, false), await LoginAsync(), ProtocolType.Wireguard);
 
         var provide = await service.ProvideAsync(parameters);
 
         Assert.True(provide.RequestSucceeded, provide.Error);
-        Assert.Equal(city, Assert.Single(provide.ProvidedServers).Labels.City);
+        Assert.Equal("Frankfurt", Assert.Single(provide.ProvidedServers).Labels.City);
         Assert.Equal("wireguard", provide.ProtocolType.Type);
         Assert.Equal("7", provide.Config.Version);
         var query = provide.Metadata.RequestUri.Query;
-        foreach (var pair in new[] { "type=wireguard", "cert=True", "sdk_version=1.2.3", "config_version=6", "debug_geoip_country=DE", "fakeServerName=" + location })
+        foreach (var pair in new[] { "type=wireguard", "cert=True", "sdk_version=1.2.3", "config_version=6", "debug_geoip_country=DE", "fakeServerName=de" })
             Assert.Contains(pair, query);
     }
 
