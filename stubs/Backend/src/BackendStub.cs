@@ -230,7 +230,7 @@ public sealed class BackendStub : IAsyncDisposable
     }
 
     /// <summary>
-    /// Gives the current version of each asked section; an unknown section gets VersionNotFound.
+    /// Gives the current version of each asked section; an unknown section gets NotFound.
     /// The values themselves are fetched one by one from configuration/config.
     /// </summary>
     private async Task<IResult> ConfigurationCheck(HttpContext ctx)
