@@ -54,11 +54,6 @@ namespace UnifiedSDK.Core
         }
 
         /// <summary>
-        /// Throws ArgumentNullException for a null item. The stream is rewound and read back whole
-        /// so the text can be decoded as UTF-8, which is what XmlSerializer writes to a stream by
-        /// default.
-        /// </summary>
-        /// <summary>
         /// Removes the characters a file name may not contain, so the text can name a file.
         /// </summary>
         public static string RemoveIllegalCharacters(this string fileName)
@@ -68,6 +63,11 @@ namespace UnifiedSDK.Core
 
         private static readonly System.Text.RegularExpressions.Regex IllegalInFileName = new System.Text.RegularExpressions.Regex(@"[\\/:*?""<>|]");
 
+        /// <summary>
+        /// Throws ArgumentNullException for a null item. The stream is rewound and read back whole
+        /// so the text can be decoded as UTF-8, which is what XmlSerializer writes to a stream by
+        /// default.
+        /// </summary>
         private static string ObjToXML(object item)
         {
             if (item == null)
