@@ -50,13 +50,22 @@ namespace UnifiedSDK.Core.RPC
         /// </summary>
         public virtual string Read()
         {
-            return ReadAsync(null).GetAwaiter().GetResult();
+            return ReadMessageAsync(null, null).GetAwaiter().GetResult();
         }
 
         /// <summary>
         /// A null timeout uses the read timeout given at initialization.
         /// </summary>
-        public virtual async Task<string> ReadAsync(CancellationToken? token, int? timeout = null)
+        public virtual Task<string> ReadAsync(CancellationToken? token, int? timeout = null)
+        {
+            return ReadMessageAsync(token, timeout);
+        }
+
+        /// <summary>
+        /// Read and ReadAsync both end here, so an override of Read (PipeHelper drains the pipe first)
+        /// does not run the override of ReadAsync as well.
+        /// </summary>
+        private async Task<string> ReadMessageAsync(CancellationToken? token, int? timeout)
         {
             using var cts = CreateTokenSource(token ?? CancellationToken.None, timeout ?? readTimeout);
             byte[] header = await ReadExactlyAsync(4, cts.Token).ConfigureAwait(false);
