@@ -137,18 +137,7 @@ namespace UnifiedSDK.Core.RPC
         private async Task<byte[]> ReadExactlyAsync(int count, CancellationToken token)
         {
             byte[] buffer = new byte[count];
-            int offset = 0;
-            while (offset < count)
-            {
-                int read = await Stream.ReadAsync(buffer, offset, count - offset, token).ConfigureAwait(false);
-                if (read == 0)
-                {
-                    throw new EndOfStreamException("The stream ended before the whole message was read.");
-                }
-
-                offset += read;
-            }
-
+            await Stream.ReadExactlyAsync(buffer, token).ConfigureAwait(false);
             return buffer;
         }
     }
