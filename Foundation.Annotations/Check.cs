@@ -1,4 +1,4 @@
-// Written for the callers in the Foundation parts (no file held it): argument checks that return the
+// Written for the callers in the Foundation parts (no file held it): an argument check that returns the
 // checked value, so they can be used inside expressions and as extensions.
 using System;
 
@@ -7,7 +7,7 @@ namespace Foundation.Annotations
     internal static class Check
     {
         [NotNull]
-        public static T NotNull<T>([CanBeNull] this T value, [NotNull] string name)
+        public static T NotNull<T>(this T value, [NotNull] string name)
         {
             if (value is null)
             {
@@ -15,14 +15,6 @@ namespace Foundation.Annotations
             }
 
             return value;
-        }
-
-        public static void NotEmpty([CanBeNull] string value, [NotNull] string name)
-        {
-            if (NotNull(value, name).Length == 0)
-            {
-                throw new ArgumentException("Value cannot be empty.", name);
-            }
         }
     }
 }
