@@ -1,5 +1,5 @@
 // Written for the callers in the Foundation parts (no file held it): an argument check that returns the
-// checked value, so they can be used inside expressions and as extensions.
+// checked value, so it can be used inside expressions and as extensions.
 using System;
 
 namespace Foundation.Annotations
