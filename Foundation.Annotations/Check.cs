@@ -1,5 +1,5 @@
-// Written for the callers in the Foundation parts (no file held it): an argument check that returns the
-// checked value, so it can be used inside expressions and as extensions.
+// Written for the callers in the Foundation parts (no file held it): argument checks (NotNull returns
+// the checked value, so it can be used inside expressions and as an extension).
 using System;
 
 namespace Foundation.Annotations
@@ -15,6 +15,14 @@ namespace Foundation.Annotations
             }
 
             return value;
+        }
+
+        public static void NotEmpty(string value, [NotNull] string name)
+        {
+            if (NotNull(value, name).Length == 0)
+            {
+                throw new ArgumentException("Value cannot be empty.", name);
+            }
         }
     }
 }
