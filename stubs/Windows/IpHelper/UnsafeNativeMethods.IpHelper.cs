@@ -8,6 +8,8 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using UnifiedSDK.Tunnel.Model.Common.Networking;
+using UnifiedSDK.Tunnel.Model.Extensions;
 
 namespace UnifiedSDK.Tunnel.Model.Interop;
 
@@ -310,13 +312,8 @@ internal static partial class UnsafeNativeMethods
     {
         return left.InterfaceIndex == right.InterfaceIndex
                && left.DestinationPrefix.PrefixLength == right.DestinationPrefix.PrefixLength
-               && ToAddress(left.DestinationPrefix.Prefix).Equals(ToAddress(right.DestinationPrefix.Prefix))
-               && ToAddress(left.NextHop).Equals(ToAddress(right.NextHop));
-    }
-
-    private static IPAddress ToAddress(SOCKADDR_INET address)
-    {
-        return address.si_family == (ushort)AddressFamily.InterNetworkV6 ? address.Ipv6.sin6_addr.ToIPAddress() : address.Ipv4.sin_addr.ToIPAddress();
+               && left.DestinationPrefix.Prefix.ToIpAddress().Equals(right.DestinationPrefix.Prefix.ToIpAddress())
+               && left.NextHop.ToIpAddress().Equals(right.NextHop.ToIpAddress());
     }
 
     private static SOCKADDR_INET ToSockAddr(IPAddress address)
@@ -375,7 +372,7 @@ internal static partial class UnsafeNativeMethods
             {
                 var family = address.Address.AddressFamily;
                 var unspecified = family == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any;
-                AddSeedRoute(indexes[family], GetNetwork(address.Address, address.PrefixLength), (byte)address.PrefixLength, unspecified, 256);
+                AddSeedRoute(indexes[family], IPNetworkPrefix.Create(address.Address, (byte)address.PrefixLength).Prefix, (byte)address.PrefixLength, unspecified, 256);
             }
 
             foreach (var gateway in properties.GatewayAddresses.Where(p => indexes.ContainsKey(p.Address.AddressFamily)))
@@ -398,17 +395,5 @@ internal static partial class UnsafeNativeMethods
         row.Protocol = NL_ROUTE_PROTOCOL.LOCAL;
         if (!routes!.Any(p => SameRoute(p, row)))
             routes!.Add(row);
-    }
-
-    /// <summary>The network address of an address/prefix pair.</summary>
-    private static IPAddress GetNetwork(IPAddress address, int prefixLength)
-    {
-        var bytes = address.GetAddressBytes();
-        for (var i = 0; i < bytes.Length; i++)
-        {
-            bytes[i] &= (byte)(0xFF << (8 - Math.Clamp(prefixLength - i * 8, 0, 8)));
-        }
-
-        return new IPAddress(bytes);
     }
 }
