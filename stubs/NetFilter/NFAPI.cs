@@ -1,8 +1,8 @@
 // Stand-in for the NetFilter SDK: nfapi.dll and its kernel driver. Keeps the filtering rules, the
 // binding rules, the flow-control limits and the connections the driver sees in memory, and raises
 // the NF_EventHandler / NF_IPEventHandler callbacks the driver raises for traffic that a rule
-// filters. Traffic enters through TcpConnect/TcpClose/TcpData, UdpCreate/UdpClose/UdpData and
-// IPPacket, the way packets reach the driver.
+// filters. Traffic enters through TcpConnect/TcpClose and UdpCreate/UdpClose/UdpData, the way
+// packets reach the driver.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -37,8 +37,6 @@ internal static class NFAPI
 	internal static string? DriverName { get; private set; }
 	internal static uint Threads { get; private set; }
 	internal static uint Flags { get; private set; }
-	internal static IReadOnlyList<NF_RULE_EX> Rules { get { lock (sync) return rules.ToArray(); } }
-	internal static IReadOnlyList<NF_BINDING_RULE> BindingRules { get { lock (sync) return bindingRules.ToArray(); } }
 	internal static IReadOnlyDictionary<uint, NF_FLOWCTL_DATA> FlowControls { get { lock (sync) return new Dictionary<uint, NF_FLOWCTL_DATA>(flowControls); } }
 
 	internal static Connection? GetConnection(ulong id)
@@ -270,24 +268,6 @@ internal static class NFAPI
 	}));
 
 	/// <summary>
-	/// Data sent (send = true) or received on a TCP connection; unfiltered data goes straight through.
-	/// </summary>
-	internal static void TcpData(ulong id, bool send, byte[] data)
-	{
-		var connection = GetConnection(id) ?? throw new KeyNotFoundException($"No TCP connection {id}.");
-		var handler = eventHandler;
-		WithBuffer(data, buf =>
-		{
-			if (handler == null || !IsFiltered(connection))
-				Post(id, send, buf, data.Length, 0);
-			else if (send)
-				handler.tcpSend(id, buf, data.Length);
-			else
-				handler.tcpReceive(id, buf, data.Length);
-		});
-	}
-
-	/// <summary>
 	/// A UDP socket is created by the process; returns false when a rule blocks it.
 	/// </summary>
 	internal static bool UdpCreate(ulong id, uint processId, IPEndPoint local)
@@ -330,30 +310,6 @@ internal static class NFAPI
 			else
 				handler.udpReceive(id, remoteAddress, buf, data.Length, 0, 0);
 		}));
-	}
-
-	/// <summary>
-	/// A raw IP packet on an interface; raised to the IP handler when a rule filters as IP packets.
-	/// </summary>
-	internal static void IPPacket(bool send, byte[] packet, uint interfaceIndex)
-	{
-		var handler = ipEventHandler;
-		var options = new NF_IP_PACKET_OPTIONS
-		{
-			ip_family = (ushort)((packet[0] >> 4) == 6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork),
-			ipHeaderSize = (packet[0] >> 4) == 6 ? 40u : (uint)(packet[0] & 0x0F) * 4,
-			interfaceIndex = interfaceIndex,
-		};
-		var filtered = Rules.Any(r => (r.filteringFlag & (uint)NF_FILTERING_FLAG.NF_FILTER_AS_IP_PACKETS) != 0);
-		WithBuffer(packet, buf =>
-		{
-			if (handler == null || !filtered)
-				Post(0, send, buf, packet.Length, 0);
-			else if (send)
-				handler.ipSend(buf, packet.Length, ref options);
-			else
-				handler.ipReceive(buf, packet.Length, ref options);
-		});
 	}
 
 	private static Connection Open(ulong id, ProtocolType protocol, uint processId, NF_DIRECTION direction, IPEndPoint local, IPEndPoint? remote, out NF_EventHandler? handler)
