@@ -123,11 +123,12 @@ namespace UnifiedSDK.Service.Model.RPC
                         receivers = [.. clients];
                     }
 
+                    var message = Serialize(eventResponse);
                     foreach (var client in receivers)
                     {
                         try
                         {
-                            client.Write(Serialize(eventResponse));
+                            client.Write(message);
                             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
                             timeout.CancelAfter(PipeTimeout);
                             var confirm = await client.ReadFromJsonAsync<EventRequest>(timeout.Token).ConfigureAwait(false);
