@@ -12,7 +12,6 @@ namespace UnifiedSDK.Tunnel.Model.Interop
     internal struct Win32Error : IEquatable<Win32Error>
     {
         internal static readonly Win32Error ERROR_SUCCESS = new Win32Error(0);
-        internal static readonly Win32Error NO_ERROR = new Win32Error(0);
         internal static readonly Win32Error ERROR_INVALID_FUNCTION = new Win32Error(1);
         internal static readonly Win32Error ERROR_FILE_NOT_FOUND = new Win32Error(2);
         internal static readonly Win32Error ERROR_PATH_NOT_FOUND = new Win32Error(3);
