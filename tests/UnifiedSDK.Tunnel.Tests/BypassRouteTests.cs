@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Tunnel.Model.Common.Networking;
 using UnifiedSDK.Tunnel.Model.Extensions;
@@ -46,7 +45,7 @@ public sealed class BypassRouteTests
         try
         {
             Assert.True(NFAPI.UdpCreate(53, (uint)Environment.ProcessId, new IPEndPoint(IPAddress.Any, 50053)));
-            NFAPI.UdpData(53, false, new IPEndPoint(IPAddress.Parse("192.0.2.53"), 53), DnsAnswer("bypass.example", answer));
+            NFAPI.UdpData(53, false, new IPEndPoint(IPAddress.Parse("192.0.2.53"), 53), DnsParsingTests.Packet(0x8180, "bypass.example", 1, answer));
 
             Assert.Contains(UnsafeNativeMethods.EnumIpForwardTable(AddressFamily.InterNetwork), route =>
                 route.DestinationPrefix.PrefixLength == 32
@@ -60,20 +59,5 @@ public sealed class BypassRouteTests
             bypass.Disable();
             SdkProvider.NetFilterSdkProvider.DisableNetFilter();
         }
-    }
-
-    private static byte[] DnsAnswer(string name, IPAddress address)
-    {
-        var packet = new List<byte> { 0x12, 0x34, 0x81, 0x80, 0, 1, 0, 1, 0, 0, 0, 0 };
-        foreach (var label in name.Split('.'))
-        {
-            packet.Add((byte)label.Length);
-            packet.AddRange(Encoding.ASCII.GetBytes(label));
-        }
-
-        // Question (A, IN), then one A answer pointing back at the question's name.
-        packet.AddRange(new byte[] { 0, 0, 1, 0, 1, 0xC0, 0x0C, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4 });
-        packet.AddRange(address.GetAddressBytes());
-        return packet.ToArray();
     }
 }
