@@ -6,7 +6,6 @@ using Xunit;
 
 namespace UnifiedSDK.Tunnel.Tests;
 
-[Collection("SdkProvider")]
 public class HydraTunnelTests
 {
     /// <summary>

@@ -7,7 +7,6 @@ using CoreSpeedLimit = UnifiedSDK.Core.Model.SpeedLimit;
 
 namespace UnifiedSDK.Tunnel.Tests;
 
-[Collection("SdkProvider")]
 public class ThrottlingTests
 {
     [Fact]
