@@ -33,7 +33,6 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
         private readonly UltimateGuard guard;
         private TunnelProvider tunnelProvider;
         private OperationalState lastState;
-        private bool isDisposed;
         private IDnsEvents dnsEvents;
 
         public RouteViaVpnDomainsFirewallModule(IServiceProvider serviceProvider, IFirewallModuleContext context, UltimateGuard guard) : base(context)
@@ -97,20 +96,6 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
         {
             UnsubscribeDnsEvents();
             CleanRoutes(this.routedDomains.Values.SelectMany(p => p.RoutesByIPAddresses.Values).ToList());
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (!isDisposed)
-            {
-                if (disposing)
-                {
-                    CleanRoutes(this.routedDomains.Values.SelectMany(p => p.RoutesByIPAddresses.Values).ToList());
-                }
-
-                base.Dispose(disposing);
-                isDisposed = true;
-            }
         }
 
         private void SubscribeDnsEvents()
