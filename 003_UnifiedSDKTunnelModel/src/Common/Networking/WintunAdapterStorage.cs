@@ -12,9 +12,9 @@ namespace UnifiedSDK.Tunnel.Model.Common.Networking;
 [XmlRoot("WintunAdapterStorage")]
 public class WintunAdapterStorage
 {
-    public Collection<string> AdapterDescriptions { get; private set; }
+    public Collection<string> AdapterDescriptions { get; private set; } = new Collection<string>();
 
-    public Collection<string> AdapterIds { get; private set; }
+    public Collection<string> AdapterIds { get; private set; } = new Collection<string>();
 
     internal void ClearRegistryNetworkList(ILogger logger)
     {
