@@ -201,6 +201,8 @@ namespace UnifiedSDK.Core.RPC {
 
     private UnifiedSDK.Core.RPC.SdkSettings.SdkSettingsResponse sdkSettings;
 
+    private UnifiedSDK.Core.RPC.Configuration.ConfigurationResponse configuration;
+
     /// <summary>
     /// Error carries no JSON Order. Members without Order keep declaration order, so Error is
     /// written ahead of Vpn.
@@ -305,6 +307,16 @@ namespace UnifiedSDK.Core.RPC {
       }
     }
 
+    [Newtonsoft.Json.JsonProperty(NullValueHandling= Newtonsoft.Json.NullValueHandling.Ignore)]
+    public UnifiedSDK.Core.RPC.Configuration.ConfigurationResponse Configuration {
+      get {
+        return this.configuration;
+      }
+      set {
+        this.configuration = value;
+      }
+    }
+
     /// <summary>
     /// Unlike the request, this method is public and can be called on the class directly. It uses
     /// the same rules: names are case-sensitive, and a value of another type sets the section to
@@ -341,6 +353,9 @@ namespace UnifiedSDK.Core.RPC {
           return;
         case "SdkSettings":
           this.SdkSettings = value as UnifiedSDK.Core.RPC.SdkSettings.SdkSettingsResponse;
+          return;
+        case "Configuration":
+          this.Configuration = value as UnifiedSDK.Core.RPC.Configuration.ConfigurationResponse;
           return;
       }
       // A null or unknown name throws. No section has been changed when it does.
