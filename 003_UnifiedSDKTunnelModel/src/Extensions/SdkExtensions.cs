@@ -144,6 +144,13 @@ public static class SdkExtensions
                 ProtocolType.IPsec,
             CoreProtocol.Wireguard =>
                 ProtocolType.Wireguard,
+
+            // The protocols the service fetches through the remote configuration are Hydra's:
+            // those that can use UDP ask for Hydra over dtls, the others for Hydra over TCP.
+            CoreProtocol.ChameleonAutomatic or CoreProtocol.ChameleonUdp or CoreProtocol.Quic or CoreProtocol.UdpTunnel =>
+                ProtocolType.Hydra,
+            CoreProtocol.ChameleonTcp or CoreProtocol.Obfsproxy or CoreProtocol.TcpTunnel80 or CoreProtocol.TcpTunnel443 =>
+                ProtocolType.HydraTcp,
             _ =>
                 throw new ArgumentException($"Unsupported protocol {protocol}", nameof(protocol))
         };

@@ -1,0 +1,50 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Backend.Stub;
+using UnifiedSDK.Core.Model;
+using UnifiedSDK.Core.Model.Enums;
+using UnifiedSDK.Core.RPC.Vpn;
+using Xunit;
+
+namespace UnifiedSDK.Tunnel.Tests;
+
+public sealed class CredentialsTests
+{
+    /// <summary>
+    /// Vpn.GetCredentials hands the request to BackendProvider once SdkProvider is initialized; the test
+    /// sets what Initialize sets after its code-signing check, which cannot pass here.
+    /// </summary>
+    [Fact]
+    public async Task ChameleonTcpGetsCredentialsOfTheHydraTcpNodes()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        await using var stub = await BackendStub.StartAsync(port, Path.Combine(AppContext.BaseDirectory, "backend-data.json"));
+        SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        SdkProvider.BackendProvider.Initialize(new Uri($"http://127.0.0.1:{port}/"));
+        SetInitialized("sample_carrier", "device-1", true);
+        try
+        {
+            var login = SdkProvider.BackendProvider.Login(new LoginRequest { Method = "firebase", Token = "alice-password" });
+            var response = SdkProvider.BackendProvider.GetCredentials(
+                new GetCredentialsRequest { AccessToken = login.AccessToken, Protocol = Protocol.ChameleonTcp, VpnNode = new OptimalLocationNode() }, "1.0");
+
+            Assert.Equal(Protocol.HydraTcp, response.Credentials.Protocol);
+            Assert.Equal("us-1", Assert.Single(response.Credentials.Servers).Name);
+        }
+        finally
+        {
+            SetInitialized(null, null, false);
+        }
+    }
+
+    private static void SetInitialized(string? carrierId, string? deviceId, bool initialized)
+    {
+        typeof(SdkProvider).GetField("carrierId", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, carrierId);
+        typeof(SdkProvider).GetField("deviceId", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, deviceId);
+        typeof(SdkProvider).GetProperty(nameof(SdkProvider.IsInitialized))!.SetValue(null, initialized);
+    }
+}
