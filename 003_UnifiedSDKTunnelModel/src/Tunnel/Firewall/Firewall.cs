@@ -174,8 +174,28 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall
             tunnelDnsWatcherModule.Disable();
         }
 
+        /// <summary>
+        /// On Connected the route-via-VPN modules come on when the start asked for them, and the
+        /// defence modules that the start marked required; the modules then follow the state.
+        /// </summary>
         internal void UpdateRulesOnTunnelStateChange(OperationalState state, ITunnel tunnel, bool routeViaVpnEnabled)
         {
+            if (state == OperationalState.TunnelConnected)
+            {
+                if (routeViaVpnEnabled)
+                {
+                    RouteViaVpnProcessesModule.Enable();
+                    RouteViaVpnDomainsModule.Enable();
+                }
+
+                if (PreventIPLeakModule.IsRequired)
+                {
+                    PreventIPLeakModule.Enable();
+                }
+
+                LocalNetworkFirewallModule.Enable();
+            }
+
             foreach (var module in modules)
             {
                 module.Update(state, this);
@@ -235,8 +255,16 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall
             }
         }
 
+        /// <summary>
+        /// The rules are for the NetFilter driver; while it is disabled nothing takes them.
+        /// </summary>
         private void ConsumeRules()
         {
+            if (!SdkProvider.NetFilterSdkProvider.IsNetFilterEnabled)
+            {
+                return;
+            }
+
             lock (rulesLock)
             {
                 List<FirewallModuleBase> enabledModules = modules.Where(module => module.IsEnabled).ToList();
