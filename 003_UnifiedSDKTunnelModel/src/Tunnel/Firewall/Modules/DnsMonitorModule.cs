@@ -1,22 +1,34 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Tunnel.Model.Common;
-using UnifiedSDK.Tunnel.Model.Common.Networking.Dns;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Events;
+using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Rules;
 
 namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
 {
     /// <summary>
     /// Reports the domain names of the DNS responses the NetFilter driver sees while it is enabled.
+    /// It runs while the tunnel is off, so it filters and parses the DNS replies itself; the
+    /// firewall hands its rule to the driver only while the module is enabled.
     /// </summary>
     internal sealed class DnsMonitorModule : FirewallModuleBase, IDnsMonitorModule
     {
-        private IDnsEvents dnsEvents;
+        private readonly DnsPacketParser dnsPacketParser;
+        private IUdpEvents udpEvents;
 
-        public DnsMonitorModule(IFirewallModuleContext context) : base(context)
+        public DnsMonitorModule(IFirewallModuleContext context, DnsPacketParser dnsPacketParser) : base(context)
         {
+            this.dnsPacketParser = dnsPacketParser;
+            FilteringRules.Add(context.CreateFilteringRule(nameof(DnsMonitorModule), "DNS monitor filter")
+                .WithFilteringFlags(FilteringFlags.Filter)
+                .WithProtocol(ProtocolType.Udp)
+                .WithRemotePort(53)
+                .WithDirection(FilteringRuleDirection.In)
+                .Build(1000));
         }
 
         public event EventHandler<ValueEventArgs<List<string>>> DomainQueried;
@@ -31,28 +43,38 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
 
         protected override void OnEnable()
         {
-            if (dnsEvents == null)
+            if (udpEvents == null)
             {
-                dnsEvents = Context.DnsEvents as IDnsEvents;
-                dnsEvents.ResponseReceived += DnsEvents_ResponseReceived;
+                udpEvents = Context.UdpEvents as IUdpEvents;
+                udpEvents.Receive += UdpEvents_Receive;
             }
         }
 
         protected override void OnDisable()
         {
-            if (dnsEvents != null)
+            if (udpEvents != null)
             {
-                dnsEvents.ResponseReceived -= DnsEvents_ResponseReceived;
-                dnsEvents = null;
+                udpEvents.Receive -= UdpEvents_Receive;
+                udpEvents = null;
             }
         }
 
-        private void DnsEvents_ResponseReceived(object sender, ValueEventArgs<DnsResponse> e)
+        private void UdpEvents_Receive(object sender, ValueEventArgs<IUdpDataEventParameters> e)
         {
-            if (e.Value?.Questions.Count > 0)
+            if (e.Value == null || e.Value.RemoteEndPoint.Port != 53)
             {
-                DomainQueried?.Invoke(this, new ValueEventArgs<List<string>>(e.Value.Questions.ToList()));
+                return;
             }
+
+            try
+            {
+                var response = dnsPacketParser.ParseResponse(e.Value.Data.Span);
+                if (response.Questions.Count > 0)
+                {
+                    DomainQueried?.Invoke(this, new ValueEventArgs<List<string>>(response.Questions.ToList()));
+                }
+            }
+            catch (InvalidDataException) { }
         }
     }
 }
