@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
 using Mystique.Shared;
@@ -10,11 +11,14 @@ using TouchVPN.Enums;
 
 namespace TouchVPN.ViewModel.Dialogs
 {
-    public sealed class AddDomainDialogViewModel : BindableBase, IDialogAware
+    public sealed class AddDomainDialogViewModel : BindableBase, IDialogAware, IDataErrorInfo
     {
         public event Action<IDialogResult> RequestClose;
 
         public static string Error => null;
+
+        // The view shows the indexer's error for Domain through data-error validation.
+        string IDataErrorInfo.Error => Error;
 
         private string domain;
 

@@ -11,7 +11,6 @@ namespace TouchVPN.ViewModel.SplitTunneling
 
     using global::NLog;
 
-    using Mystique.Auth.Security;
     using Mystique.Extensions;
     using Mystique.Infrastructure.InstalledPackagesInfo;
     using Mystique.Infrastructure.MystiqueSettings;
@@ -27,7 +26,6 @@ namespace TouchVPN.ViewModel.SplitTunneling
     using Prism.Services.Dialogs;
 
     using TouchVPN.Enums;
-    using TouchVPN.Helpers.Extensions;
     using TouchVPN.Properties;
     using TouchVPN.ViewModel.Screen;
 

@@ -1,0 +1,8 @@
+namespace TouchVPN.Enums
+{
+    public enum SplitTunnelingSelectionItemType
+    {
+        Domain,
+        Process
+    }
+}

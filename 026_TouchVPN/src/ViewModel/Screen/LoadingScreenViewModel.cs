@@ -1,0 +1,11 @@
+using Prism.Mvvm;
+
+namespace TouchVPN.ViewModel.Screen
+{
+    /// <summary>
+    /// View model of the Loading screen, which shows no data of its own.
+    /// </summary>
+    public class LoadingScreenViewModel : BindableBase
+    {
+    }
+}
