@@ -26,7 +26,8 @@ public enum TunnelState
 public enum TunnelError
 {
     None = 0,
-    Config = 180
+    Config = 180,
+    Connect = 182
 }
 
 public enum NetDeviceType

@@ -1,8 +1,9 @@
 // Stand-in for hydra.exe's tunnel manager (the ITunnelManager object hydra.exe registers in the
 // Running Object Table under "<executable name>:<process id>"), in process. Keeps the tunnel's
 // configuration, device and state, and calls the assigned ITunnelController back the way hydra.exe
-// does: NotifyState Connecting then Connected and AuditTraffic after Start, NotifyFin and
-// NotifyExit on Quit.
+// does: after Start it connects to the first server of the configuration's default route (on the
+// first backend pool's port), reports NotifyState Connecting then Connected, and AuditTraffic with
+// the bytes sent to and received from that server; NotifyFin and NotifyExit on Quit.
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -19,6 +20,9 @@ internal sealed class TunnelManager : ITunnelManager
     private readonly StringBuilder connectionLog = new();
     private readonly Dictionary<uint, Socket> protectedSockets = new();
     private ITunnelController? controller;
+    private TcpClient? connection;
+    private long bytesSent;
+    private long bytesReceived;
     private string? configuration;
     private NETWORK_DEVICE_INFO? device;
     private Guid sessionId;
@@ -111,18 +115,66 @@ internal sealed class TunnelManager : ITunnelManager
                 return;
             }
             SetState(controller, TunnelState.TunnelConnecting);
-            if (ConnectedServer() == null)
+            var address = (string?)ConnectedServer()?["ips"]?.FirstOrDefault();
+            if (address == null)
             {
                 Log("start failed: no server in the configuration");
                 controller.NotifyError(TunnelError.Config);
                 return;
             }
-            SetState(controller, TunnelState.TunnelConnected);
-            if (AuditTraffic)
+            var port = (int?)JObject.Parse(configuration).SelectToken("modules.tranceport.backend.pools[0].port") ?? 443;
+            NetworkStream stream;
+            try
             {
-                controller.AuditTraffic(new TRAFFIC_COUNTERS());
+                var client = new TcpClient();
+                lock (sync) connection = client;
+                client.Connect(address, port);
+                stream = client.GetStream();
+                // The session id opens the session with the server.
+                var hello = sessionId.ToByteArray();
+                stream.Write(hello);
+                Interlocked.Add(ref bytesSent, hello.Length);
             }
+            catch (Exception exception) when (exception is SocketException or IOException or ObjectDisposedException)
+            {
+                Log($"connect to {address}:{port} failed: {exception.Message}");
+                controller.NotifyError(TunnelError.Connect);
+                return;
+            }
+            Log($"connected to {address}:{port}");
+            SetState(controller, TunnelState.TunnelConnected);
+            Receive(controller, stream);
         });
+    }
+
+    /// <summary>
+    /// Counts what the server sends until the connection ends, reporting the traffic after each read.
+    /// </summary>
+    private void Receive(ITunnelController controller, NetworkStream stream)
+    {
+        var buffer = new byte[8192];
+        try
+        {
+            int read;
+            while ((read = stream.Read(buffer)) > 0)
+            {
+                Interlocked.Add(ref bytesReceived, read);
+                if (AuditTraffic)
+                {
+                    controller.AuditTraffic(Counters());
+                }
+            }
+        }
+        catch (Exception exception) when (exception is IOException or ObjectDisposedException)
+        {
+        }
+    }
+
+    private TRAFFIC_COUNTERS Counters()
+    {
+        var rx = (ulong)Interlocked.Read(ref bytesReceived);
+        var tx = (ulong)Interlocked.Read(ref bytesSent);
+        return new TRAFFIC_COUNTERS { RxHi = (uint)(rx >> 32), RxLo = (uint)rx, TxHi = (uint)(tx >> 32), TxLo = (uint)tx };
     }
 
     public void Quit(int error)
@@ -136,6 +188,7 @@ internal sealed class TunnelManager : ITunnelManager
             }
             ExitCode = error;
             device = null;
+            connection?.Dispose();
         }
         Log($"quit {error}");
         if (rotCookie != 0 && UnsafeNativeMethods.GetRunningObjectTable(0, out var rot).Succeeded)

@@ -1,7 +1,11 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Foundation.ExtProc.Hydra.ComTypes;
 using UnifiedSDK.Core.Model.Enums;
+using UnifiedSDK.Tunnel.Model.Common;
 using UnifiedSDK.Tunnel.Model.Tunnel.Hydra;
-using UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Interop;
+using UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config;
 using Xunit;
 
 namespace UnifiedSDK.Tunnel.Tests;
@@ -9,35 +13,68 @@ namespace UnifiedSDK.Tunnel.Tests;
 public class HydraTunnelTests
 {
     /// <summary>
-    /// MelraDor.StartAsync refuses a hydra.exe that is not signed with the main module's certificate,
-    /// which no file is here; the test takes hydra's tunnel manager from the Running Object Table as
-    /// StartAsync does, hands it what InitializeHost hands it, and follows MelraDor's controller.
+    /// MelraDor.Launch refuses a hydra.exe that is not signed with the main module's certificate,
+    /// which no file is here; the test plays what follows that check: a process stands for hydra.exe,
+    /// registers hydra's tunnel manager in the Running Object Table, sets the ready event, and ends
+    /// when told to quit. StartAsync goes on from there, StopAsync stops it.
     /// </summary>
     [Fact]
-    public async Task HydraReportsConnectingThenConnectedAndStopsOnQuit()
+    public async Task HydraConnectsToTheConfiguredServerReportsItsTrafficAndStopsOnQuit()
     {
+        SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var reply = new byte[100];
+        var serverDone = Task.Run(async () =>
+        {
+            using var client = await server.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var hello = new byte[16];
+            await stream.ReadExactlyAsync(hello);
+            await stream.WriteAsync(reply);
+            // Hydra closes its connection when it quits.
+            return await stream.ReadAsync(new byte[1]);
+        });
+        var config = new HydraConfiguration("""
+            {"modules":{"tranceport":{"backend":{"pools":[{"port":PORT}]}}},
+             "sd":{"routes":{"default":{"sections":[{"servers":[{"name":"de-1","ips":["127.0.0.1"]}]}]}}}}
+            """.Replace("PORT", ((IPEndPoint)server.LocalEndpoint).Port.ToString()));
+
         var melrador = SdkProvider.GetRequiredService<MelraDor>();
-        var states = new List<OperationalState>();
+        var states = new List<StateChangedEventArgs>();
         var connected = new TaskCompletionSource();
-        var exiting = new TaskCompletionSource<int>();
+        var traffic = new TaskCompletionSource<TrafficCountersEventArgs>();
+        var exited = new TaskCompletionSource();
         melrador.StateChanged += (_, e) =>
         {
-            states.Add(e.State);
+            lock (states) states.Add(e);
             if (e.State == OperationalState.TunnelConnected) connected.TrySetResult();
         };
-        melrador.Exiting += (_, e) => exiting.TrySetResult(e.ExitCode);
+        melrador.TrafficChanged += (_, e) => traffic.TrySetResult(e);
+        melrador.Exited += (_, _) => exited.TrySetResult();
+        var hydraId = 0;
+        melrador.Exiting += (_, _) => Process.GetProcessById(hydraId).Kill();
 
-        TunnelManager.Run($"hydra:{Environment.ProcessId}");
-        var hydra = (ITunnelManager)OleAutomation.GetRunningObject($"hydra:{Environment.ProcessId}");
-        hydra.AssignController(melrador);
-        hydra.AssignConfiguration("""{"sd":{"routes":{"default":{"sections":[{"servers":[{"name":"de-1","ips":["127.0.0.1"]}]}]}}}}""");
-        hydra.AssignInterfaceConfiguration("10.254.0.2", "10.254.0.1", "255.255.255.0");
-        hydra.InitNetworkDevice(NetDeviceType.WinTun, ["wintun"]);
-        hydra.Start();
+        await melrador.StartAsync(() =>
+        {
+            var hydra = Process.Start("sleep", "600");
+            hydraId = hydra.Id;
+            var ready = new EventWaitHandle(false, EventResetMode.ManualReset);
+            TunnelManager.Run($"hydra:{hydraId}");
+            ready.Set();
+            return new HydraProcessParameters("ready", ready, hydra, "hydra.exe");
+        }, config, null, CancellationToken.None);
+
         await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        hydra.Quit(0);
+        var adapterIndex = (int)melrador.NetworkDeviceInfo!.Value.VirtualAdapterIndex;
+        var counters = await traffic.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((reply.Length, 16), (counters.Rx, counters.Tx));
 
-        Assert.Equal(0, await exiting.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.Equal([OperationalState.TunnelConnecting, OperationalState.TunnelConnected, OperationalState.TunnelDisconnected], states);
+        await melrador.StopAsync(0).WaitAsync(TimeSpan.FromSeconds(10));
+        await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(0, await serverDone.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(
+            [(OperationalState.TunnelConnecting, adapterIndex), (OperationalState.TunnelConnected, adapterIndex), (OperationalState.TunnelDisconnected, adapterIndex)],
+            states.Select(e => (e.State, e.TunnelAdapterIndex)));
     }
 }

@@ -72,7 +72,9 @@ internal static partial class UnsafeNativeMethods
 
     internal static bool DuplicateHandle(HandleRef sourceProcessHandle, SafeHandle sourceHandle, HandleRef targetProcessHandle, out SafeWaitHandle targetHandle, uint desiredAccess, bool inheritHandle, uint options)
     {
-        // The duplicate refers to the same object; the original keeps ownership of it.
+        // The duplicate refers to the same object; the original keeps ownership of it. A process
+        // handle stays valid after its process has ended, so the process it names is noted now.
+        TryGetProcess(sourceHandle, out _);
         var value = sourceHandle.DangerousGetHandle();
         targetHandle = new SafeWaitHandle(value, ownsHandle: false);
         return true;
@@ -189,6 +191,7 @@ internal static partial class UnsafeNativeMethods
                         if (candidate.Handle == value)
                         {
                             id = candidate.Id;
+                            ProcessHandles[value] = id;
                             return true;
                         }
                     }

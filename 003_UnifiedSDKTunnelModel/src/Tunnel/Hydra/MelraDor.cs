@@ -426,8 +426,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             // The manual-reset event stays signalled once the process sets it, so a late wait
             // still sees it. The init flag is not checked, so an event with the same name that
             // already exists is opened rather than rejected.
-            var eventWaitHandle =
-                new EventWaitHandle(false, EventResetMode.ManualReset, eventName, out var init);
+            // Named events exist only on Windows; elsewhere the event is unnamed.
+            var eventWaitHandle = OperatingSystem.IsWindows()
+                ? new EventWaitHandle(false, EventResetMode.ManualReset, eventName, out var init)
+                : new EventWaitHandle(false, EventResetMode.ManualReset);
             // We have chance to initialize a defective wait handle here - make sure to cleanup. 
 
             try
@@ -1151,7 +1153,15 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
         /// <param name="hydraConfig">Instance Hydra Config</param>
         /// <param name="optionalParameters">Optional parameters</param>
         /// <param name="token">Cancellation token</param>
-        internal async Task StartAsync(HydraConfiguration hydraConfig,
+        internal Task StartAsync(HydraConfiguration hydraConfig,
+            IStartHydraTunnelParameters? optionalParameters, CancellationToken token)
+            => StartAsync(() => Launch(optionalParameters, token), hydraConfig, optionalParameters, token);
+
+        /// <summary>
+        /// Starts the Hydra process with <paramref name="launch"/> (<see cref="Launch"/>), then
+        /// connects to it and starts the tunnel.
+        /// </summary>
+        internal async Task StartAsync(Func<HydraProcessParameters> launch, HydraConfiguration hydraConfig,
             IStartHydraTunnelParameters? optionalParameters, CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
@@ -1160,7 +1170,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             {
                 // Launch owns the event and process until it returns; after that they are disposed
                 // by the using declarations below.
-                var hydraProcess = Launch(optionalParameters, token);
+                var hydraProcess = launch();
                 token.ThrowIfCancellationRequested();
 
                 var processAbsolutePath = hydraProcess.Executable;
