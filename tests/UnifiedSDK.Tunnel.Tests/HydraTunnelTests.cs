@@ -57,7 +57,7 @@ public class HydraTunnelTests
 
         await melrador.StartAsync(() =>
         {
-            var hydra = Process.Start("sleep", "600");
+            var hydra = Process.Start("sleep", "60");
             hydraId = hydra.Id;
             var ready = new EventWaitHandle(false, EventResetMode.ManualReset);
             TunnelManager.Run($"hydra:{hydraId}");

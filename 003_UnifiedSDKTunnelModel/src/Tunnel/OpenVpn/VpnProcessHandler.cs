@@ -10,6 +10,7 @@ using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Tunnel.Model.Common;
 using UnifiedSDK.Tunnel.Model.Common.Storages;
 using UnifiedSDK.Tunnel.Model.Exceptions;
+using UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn.Interop;
 
 namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
 {
@@ -79,56 +80,79 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
                 Check.FileExistsAndIsTrusted(libsslPath);
                 Check.FileExistsAndIsTrusted(vcruntimePath);
 
-                var directory = new DirectoryInfo(dataDirectoryPath);
-
-                if (!directory.Exists)
-                {
-                    directory.Create();
-                }
-
-                var startInfo = VpnProcessInfo
-                    .GetInfo(
-                        vpnExecutablePath,
-                        protocol,
-                        servers,
-                        userName,
-                        password,
-                        certificate.Replace("\n", Environment.NewLine, StringComparison.Ordinal),
-                        enableLog,
-                        blockOutsideDns,
-                        authFilePath,
-                        certificateFilePath,
-                        configFilePath,
-                        logFilePath);
-
-                // Cleanup is registered before launch, so the files are removed on dispose even if
-                // the launch fails. A later launch after an exit adds the same deletions again,
-                // which is harmless.
-                disposeActions.Add(() => File.Delete(certificateFilePath));
-                disposeActions.Add(() => File.Delete(authFilePath));
-                disposeActions.Add(() => File.Delete(configFilePath));
-
-                if (enableLog)
-                {
-                    disposeActions.Add(() => File.Delete(logFilePath));
-                }
-
-                if (await TryLaunchProcessAsync(startInfo).ConfigureAwait(false))
-                {
-                    logger.LogDebug("Started VPN process " + vpnExecutablePath);
-                    return VpnProcess.Id;
-                }
-                else
-                {
-                    // The process started but has already exited or could not be bound to the job.
-                    // VpnProcess may still be set here.
-                    throw new OpenVpnTunnelException(OperationalError.TunnelProcessStartFailed, "OpenVPN process start failed.", vpnProcessId: VpnProcess?.Id);
-                }
+                return await LaunchAsync(vpnExecutablePath, protocol, servers, userName, password, certificate, enableLog, blockOutsideDns,
+                    dataDirectoryPath, authFilePath, certificateFilePath, configFilePath, logFilePath).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
                 logger.LogError(ex, "Cannot start VPN process " + vpnExecutablePath);
                 throw new OpenVpnTunnelException(OperationalError.TunnelProcessStartFailed, "OpenVPN process start failed.", vpnProcessId: VpnProcess?.Id, innerException: ex);
+            }
+        }
+
+        /// <summary>
+        /// What follows the trust checks of <see cref="EnsureLaunchedAsync"/>: writes the files and
+        /// starts the process.
+        /// </summary>
+        internal async Task<int> LaunchAsync(
+            string vpnExecutablePath,
+            string protocol,
+            IEnumerable<ProvidedServer> servers,
+            string userName,
+            string password,
+            string certificate,
+            bool enableLog,
+            bool blockOutsideDns,
+            string dataDirectoryPath,
+            string authFilePath,
+            string certificateFilePath,
+            string configFilePath,
+            string logFilePath)
+        {
+            var directory = new DirectoryInfo(dataDirectoryPath);
+
+            if (!directory.Exists)
+            {
+                directory.Create();
+            }
+
+            var startInfo = VpnProcessInfo
+                .GetInfo(
+                    vpnExecutablePath,
+                    protocol,
+                    servers,
+                    userName,
+                    password,
+                    certificate.Replace("\n", Environment.NewLine, StringComparison.Ordinal),
+                    enableLog,
+                    blockOutsideDns,
+                    authFilePath,
+                    certificateFilePath,
+                    configFilePath,
+                    logFilePath);
+
+            // Cleanup is registered before launch, so the files are removed on dispose even if
+            // the launch fails. A later launch after an exit adds the same deletions again,
+            // which is harmless.
+            disposeActions.Add(() => File.Delete(certificateFilePath));
+            disposeActions.Add(() => File.Delete(authFilePath));
+            disposeActions.Add(() => File.Delete(configFilePath));
+
+            if (enableLog)
+            {
+                disposeActions.Add(() => File.Delete(logFilePath));
+            }
+
+            if (await TryLaunchProcessAsync(startInfo).ConfigureAwait(false))
+            {
+                logger.LogDebug("Started VPN process " + vpnExecutablePath);
+                return VpnProcess.Id;
+            }
+            else
+            {
+                // The process started but has already exited or could not be bound to the job.
+                // VpnProcess may still be set here.
+                throw new OpenVpnTunnelException(OperationalError.TunnelProcessStartFailed, "OpenVPN process start failed.", vpnProcessId: VpnProcess?.Id);
             }
         }
 
@@ -168,11 +192,16 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
 
         /// <summary>
         /// The event is created by the OpenVPN process, so if none exists yet there is nothing to
-        /// signal and the call does nothing.
+        /// signal and the call does nothing. Named events exist only on Windows; elsewhere OpenVPN
+        /// is asked to shut down by SIGTERM.
         /// </summary>
-        private static void SetSignalEvent()
+        private void SetSignalEvent()
         {
-            if (EventWaitHandle.TryOpenExisting(VpnProcessInfo.SignalEventName, out EventWaitHandle handle))
+            if (!OperatingSystem.IsWindows())
+            {
+                NativeMethods.kill(VpnProcess.Id, NativeMethods.SIGTERM);
+            }
+            else if (EventWaitHandle.TryOpenExisting(VpnProcessInfo.SignalEventName, out EventWaitHandle handle))
             {
                 handle.Set();
             }
@@ -184,7 +213,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
         /// </summary>
         private static void ResetSignalEvent()
         {
-            if (EventWaitHandle.TryOpenExisting(VpnProcessInfo.SignalEventName, out EventWaitHandle handle))
+            if (OperatingSystem.IsWindows() && EventWaitHandle.TryOpenExisting(VpnProcessInfo.SignalEventName, out EventWaitHandle handle))
             {
                 handle.Reset();
             }

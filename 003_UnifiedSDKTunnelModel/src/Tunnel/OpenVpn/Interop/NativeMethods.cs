@@ -20,5 +20,13 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn.Interop
 
         [DllImport("Kernel32")]
         internal static extern bool CloseHandle(IntPtr handle);
+
+        internal const int SIGTERM = 15;
+
+        /// <summary>
+        /// libc kill(2): sends a signal to a process, off Windows.
+        /// </summary>
+        [DllImport("libc", SetLastError = true)]
+        internal static extern int kill(int pid, int sig);
     }
 }
