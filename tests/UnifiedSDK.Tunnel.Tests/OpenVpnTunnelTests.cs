@@ -24,7 +24,21 @@ public sealed class OpenVpnTunnelTests
     {
         var config = SdkProvider.Configuration;
         config.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        var workingFolder = config.WorkingFolder;
         config.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            await ConnectAndStop(config);
+        }
+        finally
+        {
+            config.WorkingFolder = workingFolder;
+            config.SetBinaryToolsDirectoryLayout(null!);
+        }
+    }
+
+    private static async Task ConnectAndStop(SdkConfiguration config)
+    {
         Directory.CreateDirectory(Path.Combine(config.WorkingFolder, "tools"));
         config.SetBinaryToolsDirectoryLayout("tools");
         var toolDirectory = Directory.CreateDirectory(Path.GetDirectoryName(config.OpenVpnExecutablePath)!).FullName;

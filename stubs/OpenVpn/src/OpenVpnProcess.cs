@@ -111,11 +111,7 @@ internal sealed class OpenVpnProcess : IDisposable
                 Write("SUCCESS: real-time state notification set to ON");
                 lock (sync) stateOn = true;
                 // The tunnel starts once a manager follows its states (as if held until then).
-                StartTunnel();
-                break;
-            case ["state", "off"]:
-                lock (sync) stateOn = false;
-                Write("SUCCESS: real-time state notification set to OFF");
+                lock (sync) tunnel ??= Task.Run(Connect);
                 break;
             case ["bytecount", var text] when int.TryParse(text, out var seconds):
                 lock (sync)
@@ -127,23 +123,10 @@ internal sealed class OpenVpnProcess : IDisposable
                 }
                 Write("SUCCESS: bytecount interval changed");
                 break;
-            case ["hold", "release"]:
-                Write("SUCCESS: hold release succeeded");
-                StartTunnel();
-                break;
-            case ["signal", "SIGTERM"]:
-                Write("SUCCESS: signal SIGTERM thrown");
-                Exit("SIGTERM");
-                break;
             default:
                 Write("ERROR: unknown command, enter 'help' for more options");
                 break;
         }
-    }
-
-    private void StartTunnel()
-    {
-        lock (sync) tunnel ??= Task.Run(Connect);
     }
 
     /// <summary>

@@ -4,8 +4,9 @@
 // the bytes it sends and receives. Management lines: >INFO: on connect, >STATE: (TCP_CONNECT or
 // RESOLVE, AUTH, CONNECTED with the tunnel's local address and the server's address and port,
 // EXITING), >BYTECOUNT:rx,tx every N seconds after "bytecount N", and SUCCESS:/ERROR: answers to
-// "state on|off", "bytecount N", "hold release" and "signal SIGTERM". Its log goes to --log-append.
-// It ends on SIGTERM, on "signal SIGTERM", or (Windows) when the --service event is set.
+// the commands OpenVpnTunnel sends ("state on", "bytecount N"); the tunnel starts once state
+// notifications are on. Its log goes to --log-append. It ends on SIGTERM, or (Windows) when the
+// --service event is set.
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
