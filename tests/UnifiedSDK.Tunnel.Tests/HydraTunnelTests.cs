@@ -1,11 +1,14 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security;
 using Foundation.ExtProc.Hydra.ComTypes;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Tunnel.Model.Common;
+using UnifiedSDK.Tunnel.Model.Exceptions;
 using UnifiedSDK.Tunnel.Model.Tunnel.Hydra;
 using UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config;
+using UnifiedSDK.Tunnel.Properties;
 using Xunit;
 
 namespace UnifiedSDK.Tunnel.Tests;
@@ -76,5 +79,36 @@ public class HydraTunnelTests
         Assert.Equal(
             [(OperationalState.TunnelConnecting, adapterIndex), (OperationalState.TunnelConnected, adapterIndex), (OperationalState.TunnelDisconnected, adapterIndex)],
             states.Select(e => (e.State, e.TunnelAdapterIndex)));
+    }
+
+    /// <summary>
+    /// The launch itself: with hydra.exe and its libraries in place but not signed, StartAsync is
+    /// refused by the signature check and starts no process.
+    /// </summary>
+    [Fact]
+    public async Task StartRefusesAnUnsignedHydraBeforeStartingIt()
+    {
+        var config = SdkProvider.Configuration;
+        config.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        var workingFolder = config.WorkingFolder;
+        config.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            Directory.CreateDirectory(config.HydraExeDirectory);
+            foreach (var file in new[] { config.HydraExecutablePath, config.HydraMelradorLibraryPath, config.HydraWintunLibraryPath })
+            {
+                File.WriteAllText(file, "not signed");
+            }
+            var melrador = SdkProvider.GetRequiredService<MelraDor>();
+
+            var refused = await Assert.ThrowsAsync<HydraException>(() => melrador.StartAsync(new HydraConfiguration(Resources.hydra), null, CancellationToken.None));
+
+            Assert.IsType<SecurityException>(refused.InnerException);
+            Assert.Null(melrador.Process);
+        }
+        finally
+        {
+            config.WorkingFolder = workingFolder;
+        }
     }
 }

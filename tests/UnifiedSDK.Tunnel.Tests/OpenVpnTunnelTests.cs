@@ -1,10 +1,12 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security;
 using Microsoft.Extensions.Logging;
 using UnifiedSDK.Core.Model;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Tunnel.Model.Common;
+using UnifiedSDK.Tunnel.Model.Exceptions;
 using UnifiedSDK.Tunnel.Model.Tunnel;
 using UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn;
 using Xunit;
@@ -96,6 +98,39 @@ public sealed class OpenVpnTunnelTests
         {
             Assert.Equal([OperationalState.TunnelConnecting, OperationalState.TunnelConnected, OperationalState.TunnelDisconnected], states.Select(e => e.State));
             Assert.Equal(loopbackIndex, states[1].TunnelAdapterIndex);
+        }
+    }
+
+    /// <summary>
+    /// With openvpn.exe and its libraries in place but not signed, the start is refused before any
+    /// file with the credentials is written.
+    /// </summary>
+    [Fact]
+    public async Task UnsignedOpenVpnIsRefusedBeforeTheCredentialsAreWritten()
+    {
+        var config = SdkProvider.Configuration;
+        config.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        var workingFolder = config.WorkingFolder;
+        config.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(config.OpenVpnExecutablePath)!);
+            foreach (var file in new[] { config.OpenVpnExecutablePath, config.OpenVpnLibcryptoLibraryPath, config.OpenVpnLibpkcsLibraryPath, config.OpenVpnLibsslLibraryPath, config.OpenVpnVcruntimeLibraryPath })
+            {
+                File.WriteAllText(file, "not signed");
+            }
+            var handler = SdkProvider.GetRequiredService<VpnProcessHandler>();
+            using var tunnel = new OpenVpnTunnel(config, handler, SdkProvider.Quirk, SdkProvider.GetRequiredService<ILoggerFactory>());
+
+            var refused = await Assert.ThrowsAsync<OpenVpnTunnelException>(() => tunnel.StartVpn(new OpenVpnParameters(new Credentials()), CancellationToken.None));
+
+            Assert.IsType<SecurityException>(refused.InnerException);
+            Assert.False(handler.IsLaunched());
+            Assert.False(File.Exists(config.OpenVpnAuthFilePath));
+        }
+        finally
+        {
+            config.WorkingFolder = workingFolder;
         }
     }
 
