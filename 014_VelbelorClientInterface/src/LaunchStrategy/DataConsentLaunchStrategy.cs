@@ -3,7 +3,6 @@ using Velbelor.Client.Interface.Views;
 using Foundation.Annotations;
 
 using Vpn.Client.Infrastructure.Navigation;
-using Vpn.Client.Infrastructure.Services;
 using Vpn.Client.Services.ApplicationSettings;
 
 namespace Velbelor.Client.Interface.LaunchStrategy

@@ -9,7 +9,6 @@ using Foundation.Annotations;
 using NLog;
 
 using Vpn.Client.Infrastructure.Navigation;
-using Vpn.Client.Infrastructure.Services;
 using Vpn.Client.Services.ApplicationSettings;
 using Vpn.Client.Services.ConnectOnAppLaunch;
 using Vpn.Client.Services.FirstRun;

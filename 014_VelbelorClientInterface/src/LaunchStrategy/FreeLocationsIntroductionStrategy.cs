@@ -3,11 +3,9 @@ using Foundation.Annotations;
 using NLog;
 
 using Vpn.Client.Infrastructure.Navigation;
-using Vpn.Client.Infrastructure.Services;
 using Vpn.Client.Services.ApplicationSettings;
 using Vpn.Client.Services.FirstRun;
 using Vpn.Client.Services.Subscription;
-using Vpn.Client.Services.Subscription.Strategy;
 using Velbelor.Client.Interface.Views;
 
 namespace Velbelor.Client.Interface.LaunchStrategy

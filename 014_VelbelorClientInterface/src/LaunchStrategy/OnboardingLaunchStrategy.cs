@@ -4,7 +4,6 @@ using Foundation.Annotations;
 using Foundation.Sdk.Features;
 
 using Vpn.Client.Infrastructure.Navigation;
-using Vpn.Client.Infrastructure.Services;
 using Vpn.Client.Services.ApplicationSettings;
 
 namespace Velbelor.Client.Interface.LaunchStrategy

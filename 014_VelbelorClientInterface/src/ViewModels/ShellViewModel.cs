@@ -1,4 +1,3 @@
-using Velbelor.Client.Interface.Extensions;
 using Velbelor.Client.Interface.Views;
 using Velbelor.Client.Interface.Views.Diagnostics;
 using Vpn.Client.Interface.Events.MainWindow;

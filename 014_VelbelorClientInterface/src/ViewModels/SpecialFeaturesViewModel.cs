@@ -1,7 +1,7 @@
 using Prism.Regions;
 using Vpn.Client.Interface.ViewModels;
 
-namespace Velbelor.Client.Interface.ViewModels
+namespace Velbelor.Client.Interface.ViewModels.Settings
 {
     public sealed class SpecialFeaturesViewModel : ClientViewModelBase
     {

@@ -3,7 +3,6 @@ using System.Windows.Input;
 using Foundation.Annotations;
 using Foundation.Common.Data;
 using Foundation.Common.Rpc.Promotions;
-using Foundation.Common.TaskUtils;
 using Prism.Commands;
 using Prism.Regions;
 using Unity;

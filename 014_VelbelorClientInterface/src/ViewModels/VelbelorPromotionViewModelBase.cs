@@ -13,6 +13,7 @@ using System;
 using System.Windows.Input;
 
 using Vpn.Client.Interface.ViewModels;
+using Vpn.Client.Services.Promotion;
 
 /// <summary>
 /// Promotion base that keeps the banner in sync with the promotion service while the view is live.

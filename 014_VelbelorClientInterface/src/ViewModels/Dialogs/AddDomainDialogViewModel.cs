@@ -8,6 +8,7 @@ using Vpn.Client.Interface.Common;
 using Vpn.Client.Interface.Tracking;
 using Vpn.Client.Interface.ViewModels.Dialogs;
 using Vpn.Client.Interface.ViewModels.SplitTunneling;
+using NavigationParameters = Vpn.Client.Interface.ViewModels.SplitTunneling.NavigationParameters;
 
 namespace Velbelor.Client.Interface.ViewModels.Dialogs
 {

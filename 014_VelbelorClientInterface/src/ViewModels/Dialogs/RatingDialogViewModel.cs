@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Velbelor.Client.Interface.Common;
-using Velbelor.Client.Interface.Tracking.Navigation;
 using Velbelor.Client.Interface.Tracking.UIEvent;
 using Velbelor.Client.Interface.Views;
 using Foundation.Annotations;

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Velbelor.Client.Interface.Common;
-using Velbelor.Client.Interface.Tracking.UIClick;
 using Velbelor.Client.Interface.Tracking.UIEvent;
 using Foundation.Annotations;
 using Prism.Commands;

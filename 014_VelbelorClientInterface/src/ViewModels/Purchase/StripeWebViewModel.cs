@@ -15,16 +15,12 @@ using Vpn.Client.Interface.Extensions;
 using Vpn.Client.Interface.Tracking;
 using Vpn.Client.Interface.ViewModels;
 using Vpn.Client.Interface.ViewModels.Dialogs;
-using Vpn.Client.Interface.ViewModels.My;
-using Vpn.Client.Interface.ViewModels.Purchase;
-using Vpn.Client.Interface.Views.Dialogs;
 using Velbelor.Client.Interface.Services;
 using Velbelor.Client.Interface.Views;
 using Vpn.Client.Services.Subscription;
 using Vpn.Client.Services.Dialogs;
 using Foundation.Common;
 using Velbelor.Client.Interface.Common;
-using Vpn.Client.Interface.Views.My;
 using Unity;
 
 namespace Velbelor.Client.Interface.ViewModels.Purchase

@@ -6,7 +6,6 @@ namespace Velbelor.Client.Interface.ViewModels.Settings
 	using Foundation.Common.Data;
 	using Foundation.Sdk;
 	using Foundation.Sdk.Features;
-	using Microsoft.Practices.ServiceLocation;
 	using Prism.Commands;
 	using Prism.Regions;
 	using System;

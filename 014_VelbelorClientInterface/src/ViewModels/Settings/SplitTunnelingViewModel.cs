@@ -9,6 +9,7 @@ using Foundation.Annotations;
 using Vpn.Client.Interface.Common;
 using Vpn.Client.Interface.Tracking;
 using Vpn.Client.Interface.ViewModels.SplitTunneling;
+using NavigationParameters = Prism.Regions.NavigationParameters;
 using Velbelor.Client.Interface.Views.Settings;
 using Vpn.Client.Services.UserSettings;
 using Vpn.Client.Services.Dialogs;

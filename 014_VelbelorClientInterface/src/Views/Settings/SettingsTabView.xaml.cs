@@ -26,7 +26,7 @@ namespace Velbelor.Client.Interface.Views.Settings
             // comes from SettingsTabViewModel, so regions addressed by that name resolve to this
             // control.
             RegionManager.SetRegionManager(SettingsTabControl, _regionManager);
-            RegionManager.SetRegionName(SettingsTabControl, SettingsTabViewModel.SettingsTabRegionName);
+            RegionManager.SetRegionName(SettingsTabControl, SettingsTabViewModel.TabRegionKey);
         }
     }
 }

@@ -6,6 +6,13 @@ namespace Velbelor.Client.Interface.Views.Settings
 {
     public partial class SplitTunnelingSelectionView
     {
+        // The navigation keys SplitTunnelingViewModel hands to this view's model: which list
+        // (SplitTunnelingSelectionType), whether the on/off choice changed, and the action that
+        // applies it.
+        public const string NavigationParamKey = "SplitTunnelingSelectionType";
+        public const string NavigationSelectionChangedKey = "SplitTunnelingIsSelectionChanged";
+        public const string NavigationBackHandlerKey = "ApplyChangesAction";
+
         [Dependency]
         internal SplitTunnelingSelectionViewModel ViewModel
         {
