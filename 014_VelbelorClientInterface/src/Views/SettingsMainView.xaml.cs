@@ -1,6 +1,8 @@
 // Written for MainViewModel (no file held this view): the settings screen it opens at the
-// split-tunnelling group.
+// split-tunnelling group ("#selectiveNetworkingSettingGroup"), which is the only group it names.
 using System.Windows.Controls;
+using Unity;
+using Velbelor.Client.Interface.ViewModels.Settings;
 
 namespace Velbelor.Client.Interface.Views
 {
@@ -9,6 +11,13 @@ namespace Velbelor.Client.Interface.Views
         public SettingsMainView()
         {
             InitializeComponent();
+        }
+
+        [Dependency]
+        internal SplitTunnelingViewModel ViewModel
+        {
+            get => (SplitTunnelingViewModel)DataContext;
+            set => DataContext = value;
         }
     }
 }

@@ -141,7 +141,7 @@ namespace Velbelor.Client.Interface.ViewModels.Settings
             {
                { nameof(UIEventDescription.Action), uiEventDescription.Action },
                { nameof(TrackReconnectDialogUIClick), (Func<UIEventDescription, Task>)TrackReconnectDialogUIClick },
-               { nameof(showVpnAlert), showVpnAlert }
+               { Dialogs.ReconnectDialogViewModel.IsDisablingKillSwitchKey, showVpnAlert }
             };
 
             _dialogService.Show<ReconnectDialog>(parameters, OnReconnectDialogClosed);

@@ -11,6 +11,10 @@ public sealed partial class RatingDialog
 	public RatingDialog()
 	{
 		InitializeComponent();
+
+		// The pointer over the dialog pauses its auto-hide timer, and leaving starts it again.
+		MouseEnter += (sender, args) => ViewModel?.MouseEnterCommand.Execute(null);
+		MouseLeave += (sender, args) => ViewModel?.MouseLeaveCommand.Execute(null);
 	}
 
 	/// <summary>
