@@ -38,7 +38,7 @@ namespace Vpn.Client.Services.UserSettings
 
         ISetting<IReadOnlyCollection<RoutedProcess>> RoutedProcessesList { get; }
 
-        /// <summary>Whether the kill switch can be changed now.</summary>
+        /// <summary>Whether the kill switch is on (its Wi-Fi hotspot options apply only then).</summary>
         bool IsKillSwitchEnabled { get; }
     }
 }

@@ -1,0 +1,78 @@
+// Written for the client's services (no file held it): the client's access to UnifiedSDK.Service
+// through UnifiedSDK.Core's SDK: the access token (signed in once with the method and token of the
+// settings file, "anonymous" with this device's hash unless set otherwise, then kept there), the
+// protocol of the Protocol setting ("auto": the SDK's first supported one), and the translation of
+// pipe and service failures into the exceptions the screens catch.
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Foundation.Common.Settings;
+using Foundation.Rpc.Client;
+using Foundation.Sdk;
+using UnifiedSDK;
+using UnifiedSDK.Core.Model;
+using UnifiedSDK.Core.Model.Enums;
+using Vpn.Client.Services.UserSettings;
+
+namespace Vpn.Client.Services.Sdk
+{
+    public sealed class VpnSession
+    {
+        private readonly ISetting<string> accessToken;
+        private readonly ISetting<string> loginMethod;
+        private readonly ISetting<string> loginToken;
+        private readonly IProductInstance productInstance;
+        private readonly IUserSettingsService userSettings;
+
+        public VpnSession(SDK sdk, JsonSettingsStore store, IProductInstance productInstance, IUserSettingsService userSettings)
+        {
+            Sdk = sdk;
+            this.productInstance = productInstance;
+            this.userSettings = userSettings;
+            accessToken = store.Setting<string>("AccessToken");
+            loginMethod = store.Setting("LoginMethod", "anonymous");
+            loginToken = store.Setting<string>("LoginToken");
+        }
+
+        public SDK Sdk { get; }
+
+        public Protocol Protocol =>
+            Enum.TryParse(userSettings.Protocol.Value, true, out Protocol protocol) && SDK.SupportedProtocols.Contains(protocol)
+                ? protocol
+                : SDK.SupportedProtocols[0];
+
+        public async Task<string> GetAccessTokenAsync()
+        {
+            if (string.IsNullOrEmpty(accessToken.Value))
+            {
+                var token = string.IsNullOrEmpty(loginToken.Value) ? productInstance.DeviceHash.Value : loginToken.Value;
+                var response = await CallAsync(() => Sdk.LoginAsync(loginMethod.Value, token)).ConfigureAwait(false);
+                accessToken.Value = response.AccessToken;
+            }
+
+            return accessToken.Value;
+        }
+
+        public void ForgetAccessToken() => accessToken.Value = null;
+
+        /// <summary>
+        /// Runs an SDK call: an unreachable service is a ServiceUnavailableException, an error the
+        /// service answers a ServiceCommunicationException.
+        /// </summary>
+        public async Task<T> CallAsync<T>(Func<Task<T>> call)
+        {
+            try
+            {
+                return await call().ConfigureAwait(false);
+            }
+            catch (Exception e) when (e is IOException || e is TimeoutException || e is OperationCanceledException)
+            {
+                throw new ServiceUnavailableException("UnifiedSDK.Service cannot be reached.", e);
+            }
+            catch (SdkException e)
+            {
+                throw new ServiceCommunicationException(e.Message, e);
+            }
+        }
+    }
+}
