@@ -5,7 +5,8 @@ namespace Vpn.Client.Infrastructure.Navigation
     {
         public static class RegionNames
         {
-            public const string MainWindowPresentationRegion = "MainWindowPresentationRegion";
+            // MainViewModel names this region by nameof(ApplicationViewModel).
+            public const string MainWindowPresentationRegion = "ApplicationViewModel";
         }
     }
 

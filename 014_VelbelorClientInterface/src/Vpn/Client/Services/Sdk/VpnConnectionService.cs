@@ -3,7 +3,8 @@
 // gets credentials for the location ("fastest" or a special location: the optimal one) and starts the
 // VPN; the state follows the SDK's StateChanged events (first read with GetConnectionState); the
 // last connection keeps its location and, once connected, the server's name and address.
-// Reconnecting disconnects and connects again to the current location.
+// Reconnecting disconnects and connects again to the current location. The errors the service
+// reports (SDK ErrorOccurred) become the user's error notices.
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -17,6 +18,7 @@ using UnifiedSDK.Core.RPC.Bypass;
 using UnifiedSDK.Core.RPC.Firewall;
 using UnifiedSDK.Core.RPC.RouteViaVpn;
 using UnifiedSDK.Core.RPC.Vpn;
+using Vpn.Client.Interface.Services;
 using Vpn.Client.Services.Connection;
 using Vpn.Client.Services.UserSettings;
 using Vpn.Client.Services.VirtualLocation;
@@ -32,12 +34,13 @@ namespace Vpn.Client.Services.Sdk
         private readonly IVirtualLocationService virtualLocationService;
         private ConnectionState state;
 
-        public VpnConnectionService(VpnSession session, IUserSettingsService userSettings, IVirtualLocationService virtualLocationService)
+        public VpnConnectionService(VpnSession session, IUserSettingsService userSettings, IVirtualLocationService virtualLocationService, IErrorNotificationService errorNotificationService)
         {
             this.session = session;
             this.userSettings = userSettings;
             this.virtualLocationService = virtualLocationService;
             session.Sdk.StateChanged += (sender, e) => SetState(ToConnectionState(e.State));
+            session.Sdk.ErrorOccurred += (sender, e) => Notify(errorNotificationService, e.Error);
             userSettings.KillSwitch.ValueChanged += (sender, e) => _ = ApplySafelyAsync(ApplyKillSwitchAsync);
             userSettings.PreventIPLeaks.ValueChanged += (sender, e) => _ = ApplySafelyAsync(ApplyPreventIpLeakAsync);
             Task.Run(ReadStateAsync);
@@ -198,6 +201,36 @@ namespace Vpn.Client.Services.Sdk
             catch (Exception e)
             {
                 Logger.Warn(e, "Cannot read the connected server.");
+            }
+        }
+
+        private static void Notify(IErrorNotificationService notices, OperationalError error)
+        {
+            Logger.Warn("The service reports {0}.", error);
+
+            switch (error)
+            {
+                case OperationalError.None:
+                    break;
+                case OperationalError.NoInternetConnection:
+                    notices.ShowNoInternetConnectionError();
+                    break;
+                case OperationalError.ErrorTunDevice:
+                case OperationalError.InvalidTunnelNetworkIndefaceIndex:
+                    notices.ShowAdapterError();
+                    break;
+                case OperationalError.InvalidVpnProtocol:
+                    notices.ShowProtocolSettingsError();
+                    break;
+                case OperationalError.DcnBlockedBw:
+                    notices.ShowTrafficExceeded();
+                    break;
+                case OperationalError.DcnSrvFull:
+                    notices.ShowLocationUnavailableError();
+                    break;
+                default:
+                    notices.ShowCantConnect();
+                    break;
             }
         }
 

@@ -2,7 +2,8 @@
 // through UnifiedSDK.Core's SDK: the access token (signed in once with the method and token of the
 // settings file, "anonymous" with this device's hash unless set otherwise, then kept there), the
 // protocol of the Protocol setting ("auto": the SDK's first supported one), and the translation of
-// pipe and service failures into the exceptions the screens catch.
+// pipe and service failures into the exceptions the screens catch. Establish is raised each time the
+// client signs in to the service.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -16,7 +17,7 @@ using Vpn.Client.Services.UserSettings;
 
 namespace Vpn.Client.Services.Sdk
 {
-    public sealed class VpnSession
+    public sealed class VpnSession : IServiceCommunication
     {
         private readonly ISetting<string> accessToken;
         private readonly ISetting<string> loginMethod;
@@ -34,6 +35,8 @@ namespace Vpn.Client.Services.Sdk
             loginToken = store.Setting<string>("LoginToken");
         }
 
+        public event EventHandler Establish;
+
         public SDK Sdk { get; }
 
         public Protocol Protocol =>
@@ -48,12 +51,11 @@ namespace Vpn.Client.Services.Sdk
                 var token = string.IsNullOrEmpty(loginToken.Value) ? productInstance.DeviceHash.Value : loginToken.Value;
                 var response = await CallAsync(() => Sdk.LoginAsync(loginMethod.Value, token)).ConfigureAwait(false);
                 accessToken.Value = response.AccessToken;
+                Establish?.Invoke(this, EventArgs.Empty);
             }
 
             return accessToken.Value;
         }
-
-        public void ForgetAccessToken() => accessToken.Value = null;
 
         /// <summary>
         /// Runs an SDK call: an unreachable service is a ServiceUnavailableException, an error the

@@ -1,0 +1,18 @@
+// Written for the callers in 014 (no file held it): the protocols to choose from: "auto" and the
+// protocols UnifiedSDK.Core supports.
+using System.Linq;
+using System.Threading.Tasks;
+using UnifiedSDK;
+using Vpn.Common.Rpc.Queries;
+
+namespace Vpn.Client.Rpc
+{
+    public sealed class ServiceManagement : IServiceManagement
+    {
+        public Task<VpnProtocolOptionsResponse> RequestAsync(VpnProtocolOptionsQuery query) =>
+            Task.FromResult(new VpnProtocolOptionsResponse
+            {
+                Protocols = new[] { "auto" }.Concat(SDK.SupportedProtocols.Select(protocol => protocol.ToString())).ToList(),
+            });
+    }
+}
