@@ -94,6 +94,7 @@ namespace Velbelor.Client.Interface
             JoinMainWindowEvents(shell);
             shell.ViewModel.NotifyIconViewModel.InitializeTray();
             container.Resolve<UpdateWallPresenter>().Initialize();
+            container.RegisterInstance(new WindowsStartup(container.Resolve<IUserSettingsService>(), ApplicationName, Environment.ProcessPath));
 
             container.Resolve<IApplicationLaunchStrategy>().Execute();
         }

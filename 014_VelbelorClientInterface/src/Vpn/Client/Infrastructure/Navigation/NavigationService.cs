@@ -1,7 +1,8 @@
 // Written for the callers in 014 (no file held it): navigates the Prism regions to the view
 // registered under the view type's name; NavigateTo and Navigate(viewName) use the main window's
-// presentation region and hand the notes as the "Notes" parameter. A promotion screen that does not
-// let the user leave (ShouldContinueNavigation false, a blocking update wall) keeps its region.
+// presentation region and hand the notes as the "Notes" parameter; a new screen there ends the popup
+// over it. A promotion screen that does not let the user leave (ShouldContinueNavigation false, a
+// blocking update wall) keeps its region.
 // Callers may come from any thread; the regions change on the UI thread.
 using System;
 using System.Linq;
@@ -27,13 +28,25 @@ namespace Vpn.Client.Infrastructure.Navigation
             {
                 var region = regionManager.Regions[regionName];
                 var context = new NavigationContext(region.NavigationService, new Uri(viewName, UriKind.Relative), navigationParameters);
+                bool toScreens = regionName == NavigationConsts.RegionNames.MainWindowPresentationRegion && regionManager.Regions.ContainsRegionWithName(RegionName.Popup);
+                var popup = toScreens ? regionManager.Regions[RegionName.Popup] : null;
 
-                if (region.ActiveViews.OfType<FrameworkElement>().Any(view => view.DataContext is PromotionViewModelBase promotion && !promotion.ShouldContinueNavigation(context)))
+                if (IsBlocked(region, context) || (popup != null && IsBlocked(popup, context)))
                 {
                     return;
                 }
 
                 regionManager.RequestNavigate(regionName, viewName, navigationParameters);
+
+                // A new screen ends the popup over the screens (privacy-policy update, update wall, dialog).
+                if (popup != null)
+                {
+                    foreach (var view in popup.ActiveViews.ToList())
+                    {
+                        ((view as FrameworkElement)?.DataContext as INavigationAware)?.OnNavigatedFrom(context);
+                        popup.Deactivate(view);
+                    }
+                }
             });
 
         public void Navigate(string viewName) => Navigate(NavigationConsts.RegionNames.MainWindowPresentationRegion, viewName, navigationParameters: null);
@@ -50,6 +63,9 @@ namespace Vpn.Client.Infrastructure.Navigation
 
         // The journal keeps each entry's own parameters, so the notes are not handed on.
         public void GoBack(string notes) => GoBack();
+
+        private static bool IsBlocked(IRegion region, NavigationContext context) =>
+            region.ActiveViews.OfType<FrameworkElement>().Any(view => view.DataContext is PromotionViewModelBase promotion && !promotion.ShouldContinueNavigation(context));
 
         private static void OnUiThread(Action action)
         {
