@@ -1,6 +1,6 @@
 // Written for the callers in 014 (no file held it): a dialog is a view shown in the main window's
 // popup region (RegionName.Popup); DismissDialog tells its view model it was left, clears the region
-// and runs the onClosed action it was shown with.
+// and runs the onClosed action it was shown with (on the UI thread).
 using System;
 using System.Linq;
 using System.Windows;
@@ -33,6 +33,14 @@ namespace Vpn.Client.Services.Dialogs
 
         public void DismissDialog()
         {
+            var dispatcher = Application.Current?.Dispatcher;
+
+            if (dispatcher != null && !dispatcher.CheckAccess())
+            {
+                dispatcher.Invoke(DismissDialog);
+                return;
+            }
+
             var region = regionManager.Regions[RegionName.Popup];
             var context = new NavigationContext(region.NavigationService, new Uri(RegionName.Popup, UriKind.Relative), null);
 
