@@ -545,9 +545,24 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
                 ServiceControllerStatus? state = null;
                 try
                 {
-                    using (ServiceController serviceController = new ServiceController(this.serviceConfiguration.ShortName))
+                    if (OperatingSystem.IsWindows())
                     {
-                        state = serviceController.Status;
+                        using (ServiceController serviceController = new ServiceController(this.serviceConfiguration.ShortName))
+                        {
+                            state = serviceController.Status;
+                        }
+                    }
+                    else
+                    {
+                        IntPtr scm = UnsafeNativeMethods.OpenSCManager(null, null, ScmAccessRights.AllAccess);
+                        IntPtr service = UnsafeNativeMethods.OpenService(scm, this.serviceConfiguration.ShortName, ServiceAccessRights.AllAccess);
+                        ServiceStatus status = new ServiceStatus();
+                        if (service != IntPtr.Zero && UnsafeNativeMethods.QueryServiceStatus(service, ref status))
+                        {
+                            state = (ServiceControllerStatus)status.DWCurrentState;
+                        }
+                        UnsafeNativeMethods.CloseServiceHandle(service);
+                        UnsafeNativeMethods.CloseServiceHandle(scm);
                     }
                 }
                 catch (Exception ex)
