@@ -2,7 +2,10 @@
 // phonebook entries per phonebook file and the dialled connections in memory, answers the entry,
 // connection, status and statistics queries from them, reports dial progress through the
 // RasDialFunc2 callback and signals RasConnectionNotification events when a connection goes down.
+// A dialled connection's device is the interface of this machine named after the entry (RAS names
+// the adapter it brings up so); its statistics count the bytes that device moved since connecting.
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
@@ -20,6 +23,7 @@ internal static class NativeMethods
     internal const int ERROR_INVALID_PARAMETER = 87;
     internal const int ERROR_BUFFER_TOO_SMALL = 603;
     internal const int ERROR_CANNOT_FIND_PHONEBOOK_ENTRY = 623;
+    internal const int ERROR_DEVICE_DOES_NOT_EXIST = 657;
     internal const int ERROR_NO_CONNECTION = 668;
     internal const int ERROR_AUTHENTICATION_FAILURE = 691;
     internal const int ERROR_SERVER_NOT_RESPONDING = 868;
@@ -29,6 +33,7 @@ internal static class NativeMethods
         [ERROR_INVALID_HANDLE] = "The handle is invalid.",
         [ERROR_BUFFER_TOO_SMALL] = "The buffer is too small.",
         [ERROR_CANNOT_FIND_PHONEBOOK_ENTRY] = "The system could not find the phone book entry for this connection.",
+        [ERROR_DEVICE_DOES_NOT_EXIST] = "The device does not exist.",
         [ERROR_NO_CONNECTION] = "The connection was terminated.",
         [ERROR_AUTHENTICATION_FAILURE] = "The remote connection was denied because the user name and password combination you provided is not recognized.",
         [ERROR_SERVER_NOT_RESPONDING] = "The remote connection was not made because the name of the remote access server did not resolve.",
@@ -41,6 +46,9 @@ internal static class NativeMethods
         internal IPAddress Local = IPAddress.Any;
         internal IPAddress Remote = IPAddress.Any;
         internal DateTime ConnectedAt;
+        internal NetworkInterface? Device;
+        internal long ReceivedAtStart;
+        internal long SentAtStart;
         internal readonly List<(SafeWaitHandle handle, RASCN flags)> Notifications = new();
     }
 
@@ -155,6 +163,12 @@ internal static class NativeMethods
             Report(RasDialState.ConnectDevice, ERROR_SERVER_NOT_RESPONDING);
             return;
         }
+        connection.Device = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(i => i.Name == parameters.entryName);
+        if (connection.Device == null)
+        {
+            Report(RasDialState.ConnectDevice, ERROR_DEVICE_DOES_NOT_EXIST);
+            return;
+        }
         if (!Report(RasDialState.DeviceConnected) || !Report(RasDialState.AllDevicesConnected) || !Report(RasDialState.Authenticate))
             return;
         if (string.IsNullOrEmpty(parameters.userName) || string.IsNullOrEmpty(parameters.password))
@@ -163,6 +177,8 @@ internal static class NativeMethods
             return;
         }
         connection.ConnectedAt = DateTime.UtcNow;
+        var atStart = connection.Device.GetIPStatistics();
+        (connection.ReceivedAtStart, connection.SentAtStart) = (atStart.BytesReceived, atStart.BytesSent);
         if (Report(RasDialState.Authenticated))
             Report(RasDialState.Connected);
     }
@@ -176,7 +192,8 @@ internal static class NativeMethods
                 return ERROR_INVALID_HANDLE;
         }
         connection.State = RasDialState.Disconnected;
-        foreach (var (waitHandle, flags) in connection.Notifications.Where(n => n.flags.HasFlag(RASCN.Disconnection)))
+        // A handle its owner has closed since is no longer signalled.
+        foreach (var (waitHandle, flags) in connection.Notifications.Where(n => n.flags.HasFlag(RASCN.Disconnection) && !n.handle.IsClosed))
         {
             new EventWaitHandle(false, EventResetMode.AutoReset) { SafeWaitHandle = waitHandle }.Set();
         }
@@ -207,9 +224,11 @@ internal static class NativeMethods
             if (!connections.TryGetValue(handle.DangerousGetHandle(), out connection) || connection.State != RasDialState.Connected)
                 return ERROR_INVALID_HANDLE;
         }
+        var traffic = connection.Device!.GetIPStatistics();
         Marshal.StructureToPtr(new RAS_STATS
         {
             size = Marshal.SizeOf<RAS_STATS>(), connectDuration = (uint)(DateTime.UtcNow - connection.ConnectedAt).TotalMilliseconds,
+            bytesReceived = (uint)(traffic.BytesReceived - connection.ReceivedAtStart), bytesTransmitted = (uint)(traffic.BytesSent - connection.SentAtStart),
         }, statistics, true);
         return SUCCESS;
     }

@@ -651,6 +651,7 @@ internal sealed class IPsecTunnel : TunnelBase
 				logger.LogError(e, "Cannot take Ras traffic counters. Trying to read them from network adapter.");
 				var (rx, tx) = NetworkInterfaceCatalog.GetTrafficStatistic((int)virtualAdapterIndex);
 				var counters = new TrafficCounters { Rx = rx, Tx = tx };
+				InvokeTrafficChanged(counters);
 			}
 		}
 		catch (Exception e)
