@@ -40,6 +40,12 @@ namespace UnifiedSDK.Tunnel.Model.Reporting.Model
         /// </summary>
         private static string GetSystemProperty(string searchPath, string propertyName)
         {
+            // WMI exists on Windows only; elsewhere the value is unknown, as when WMI fails.
+            if (!OperatingSystem.IsWindows())
+            {
+                return "Unknown";
+            }
+
             using var systemInfo = new ManagementClass(searchPath);
 
             try
