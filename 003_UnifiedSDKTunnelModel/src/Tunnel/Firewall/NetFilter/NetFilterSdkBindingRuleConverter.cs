@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.NetFilter.Interop;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Rules;
 
@@ -17,7 +18,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.NetFilter
             {
                 filteringFlag = (uint)rule.FilteringFlags,
                 ip_family = (ushort)rule.AddressFamily,
-                protocol = (int)rule.ProtocolType,
+                protocol = rule.ProtocolType == ProtocolType.Unknown ? (int)ProtocolType.IP : (int)rule.ProtocolType,
                 localIpAddress = rule.LocalNetworkPrefix.Prefix?.GetAddressBytes(),
                 localIpAddressMask = rule.LocalNetworkPrefix.GetSubnetMaskBytes(),
                 newLocalIpAddress = rule.NewLocalIPAddress?.GetAddressBytes(),
