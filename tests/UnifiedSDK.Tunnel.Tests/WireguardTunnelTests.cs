@@ -87,6 +87,7 @@ public sealed class WireguardTunnelTests
         Assert.False(firewall.ManualBypassProcesses.IsEnabled);
         Assert.False(firewall.Killswitch.IsEnabled);
         SdkProvider.NetFilterSdkProvider.DisableNetFilter();
+        typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, false);
     }
 
     private static int FreePort()
