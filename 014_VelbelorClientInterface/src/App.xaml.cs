@@ -94,6 +94,7 @@ namespace Velbelor.Client.Interface
             JoinMainWindowEvents(shell);
             shell.ViewModel.NotifyIconViewModel.InitializeTray();
             container.Resolve<UpdateWallPresenter>().Initialize();
+            container.Resolve<UpdateWallService>().Initialize();
             container.RegisterInstance(new WindowsStartup(container.Resolve<IUserSettingsService>(), ApplicationName, Environment.ProcessPath));
 
             container.Resolve<IApplicationLaunchStrategy>().Execute();
@@ -101,6 +102,8 @@ namespace Velbelor.Client.Interface
 
         protected override void OnExit(ExitEventArgs e)
         {
+            // The tray icon leaves the notification area with the application.
+            container?.Resolve<IEventAggregator>().GetEvent<HideNotifyIconEvent>().Publish();
             container?.Resolve<SDK>().Dispose();
             LogManager.Shutdown();
             base.OnExit(e);
@@ -168,7 +171,8 @@ namespace Velbelor.Client.Interface
             container.RegisterSingleton<IPromotionService, PromotionService>();
             container.RegisterSingleton<ISurveyService, SurveyService>();
             container.RegisterSingleton<ISupportService, SupportService>();
-            container.RegisterSingleton<IUpdateWallService, UpdateWallService>();
+            container.RegisterSingleton<UpdateWallService>();
+            container.RegisterFactory<IUpdateWallService>(c => c.Resolve<UpdateWallService>());
             container.RegisterSingleton<IPrivacyPolicyUpdateService, PrivacyPolicyUpdateService>();
             container.RegisterSingleton<ITrialController, TrialController>();
             container.RegisterSingleton<IReconnectDialogService, ReconnectDialogService>();

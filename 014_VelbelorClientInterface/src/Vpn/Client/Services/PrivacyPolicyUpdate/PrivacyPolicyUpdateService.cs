@@ -1,6 +1,6 @@
 // Written for the callers in 014 (no file held it): the dates of the "privacy_policy" configuration
-// section ({"EnableDate", "EffectiveDate"}), read when the application starts, and the date the
-// popup was last shown (settings file).
+// section ({"EnableDate", "EffectiveDate"}), read when the application starts (the launch step's query
+// waits for it), and the date the popup was last shown (settings file).
 using System;
 using System.Threading.Tasks;
 using Foundation.Common.Settings;
@@ -11,13 +11,13 @@ namespace Vpn.Client.Services.PrivacyPolicyUpdate
     public sealed class PrivacyPolicyUpdateService : IPrivacyPolicyUpdateService
     {
         private readonly ISetting<DateTimeOffset> lastShownDate;
-        private PolicySection section;
+        private readonly Task<PolicySection> section;
         private bool isPrivacyPolicyScreenActive;
 
         public PrivacyPolicyUpdateService(ConfigurationSections configuration, JsonSettingsStore store)
         {
             lastShownDate = store.Setting<DateTimeOffset>("PrivacyPolicyLastShownDate");
-            Task.Run(async () => section = await configuration.GetAsync<PolicySection>("privacy_policy").ConfigureAwait(false));
+            section = Task.Run(() => configuration.GetAsync<PolicySection>("privacy_policy"));
         }
 
         public event EventHandler PrivacyPolicyScreenStateChanged;
@@ -35,8 +35,8 @@ namespace Vpn.Client.Services.PrivacyPolicyUpdate
         public PrivacyPolicyUpdateInfo QueryPrivacyPolicyUpdateInfo() =>
             new PrivacyPolicyUpdateInfo
             {
-                EnableDate = section?.EnableDate ?? DateTimeOffset.MaxValue,
-                EffectiveDate = section?.EffectiveDate ?? DateTimeOffset.MinValue,
+                EnableDate = section.Result?.EnableDate ?? DateTimeOffset.MaxValue,
+                EffectiveDate = section.Result?.EffectiveDate ?? DateTimeOffset.MinValue,
                 LastShownDate = lastShownDate.Value,
             };
 

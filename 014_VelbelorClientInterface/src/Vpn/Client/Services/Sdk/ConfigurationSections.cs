@@ -2,7 +2,8 @@
 // and quick locations, survey, support chat, update wall, privacy-policy dates) are sections of the
 // configuration distribution server, read through UnifiedSDK.ServiceDiscovery. Its address is the
 // ConfigurationUri of the settings file; the client signs in there with its backend access token.
-// Without an address, or when the server fails, a section reads as absent (null).
+// Without an address, or when the server fails, a section reads as absent (null); QueryAsync tells
+// these apart from an absent section and gives how long the server's answer holds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +32,13 @@ namespace Vpn.Client.Services.Sdk
         }
 
         public async Task<T> GetAsync<T>(string sectionName)
+            where T : class =>
+            (await QueryAsync<T>(sectionName).ConfigureAwait(false))?.Value;
+
+        /// <summary>
+        /// The section (null: absent) with the time the server's answer holds; null when no answer.
+        /// </summary>
+        public async Task<(T Value, TimeSpan Ttl)?> QueryAsync<T>(string sectionName)
             where T : class
         {
             if (string.IsNullOrEmpty(configurationUri.Value))
@@ -55,9 +63,10 @@ namespace Vpn.Client.Services.Sdk
                     CancellationToken.None).ConfigureAwait(false);
                 var section = result.Sections.FirstOrDefault(s => s.Key.SectionName == sectionName);
 
-                return section != null && section.Error == ConfigurationSectionError.None
+                var value = section != null && section.Error == ConfigurationSectionError.None
                     ? JsonConvert.DeserializeObject<T>(section.Value)
                     : null;
+                return (value, result.Ttl);
             }
             catch (Exception e)
             {

@@ -1,10 +1,10 @@
 // Written for the callers in 014 (no file held it): the VPN connection through UnifiedSDK.Service.
-// Connecting hands the service the kill switch, IP-leak protection and split-tunnelling settings,
-// gets credentials for the location ("fastest" or a special location: the optimal one) and starts the
-// VPN; the state follows the SDK's StateChanged events (first read with GetConnectionState); the
-// last connection keeps its location and, once connected, the server's name and address.
-// Reconnecting disconnects and connects again to the current location. The errors the service
-// reports (SDK ErrorOccurred) become the user's error notices.
+// Connecting hands the service the kill switch, IP-leak protection, local-network protection and
+// split-tunnelling settings, gets credentials for the location ("fastest" or a special location: the
+// optimal one) and starts the VPN; the state follows the SDK's StateChanged events (first read with
+// GetConnectionState); the last connection keeps its location and, once connected, the server's name
+// and address. Reconnecting disconnects and connects again to the current location. The errors the
+// service reports (SDK ErrorOccurred) become the user's error notices.
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -80,7 +80,11 @@ namespace Vpn.Client.Services.Sdk
                 AccessToken = token,
                 Credentials = credentials.Credentials,
                 EnableKillSwitch = userSettings.KillSwitch.Value,
+                EnablePreventIPLeak = userSettings.PreventIPLeaks.Value,
                 EnableRouteViaVpn = userSettings.RouteDomains.Value,
+#pragma warning disable CS0618 // the service reads BlockLocalNetworks, not LocalNetworks
+                BlockLocalNetworks = userSettings.LocalNetworkProtection.Value,
+#pragma warning restore CS0618
             })).ConfigureAwait(false);
         }
 
@@ -216,8 +220,10 @@ namespace Vpn.Client.Services.Sdk
                     notices.ShowNoInternetConnectionError();
                     break;
                 case OperationalError.ErrorTunDevice:
-                case OperationalError.InvalidTunnelNetworkIndefaceIndex:
                     notices.ShowAdapterError();
+                    break;
+                case OperationalError.InvalidTunnelNetworkIndefaceIndex:
+                    notices.ShowAdapterRemovedError();
                     break;
                 case OperationalError.InvalidVpnProtocol:
                     notices.ShowProtocolSettingsError();
