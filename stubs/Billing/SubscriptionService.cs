@@ -1,13 +1,16 @@
 // Stand-in for the purchase and subscription backend (billing) of the Velbelor client (014), which
 // is in no file: nothing is ever paid, so the user type is Free and no plan is premium; the user is
 // signed in while the device is linked (client settings), and the e-mail is the one it was linked
-// with; the plans offered are the client's default products. Compiled into Velbelor.Client.Interface.
+// with; the linked devices and their limit are the backend user's (SDK GetUserInfo, read at start and
+// on each update); the plans offered are the client's default products. Compiled into
+// Velbelor.Client.Interface.
 using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Foundation.Common;
 using NLog;
 using Vpn.Client.Services.Linking;
+using Vpn.Client.Services.Sdk;
 using Vpn.Client.Services.Settings;
 
 namespace Vpn.Client.Services.Subscription
@@ -18,16 +21,21 @@ namespace Vpn.Client.Services.Subscription
 
         private readonly ISettingsService settings;
         private readonly IDefaultProductsProvider defaultProductsProvider;
+        private readonly VpnSession session;
+        private int activatedDevices;
+        private int devicesLimit;
 
-        public SubscriptionService(ISettingsService settings, IDefaultProductsProvider defaultProductsProvider)
+        public SubscriptionService(ISettingsService settings, IDefaultProductsProvider defaultProductsProvider, VpnSession session)
         {
             this.settings = settings;
             this.defaultProductsProvider = defaultProductsProvider;
+            this.session = session;
             settings.LinkingStatus.ValueChanged += (sender, e) =>
             {
                 SignedInChanged?.Invoke(this, new ValueEventArgs<bool>(SignedIn));
                 SubscriptionInfoChanged?.Invoke(this, new SubscriptionChangedEventArgs(SubscriptionInfo, isUserChanged: true, isUserTypeChanged: false, isSignedInChanged: true));
             };
+            Task.Run(UpdateSubscriptionInfo);
         }
 
         // The user type never changes: nothing is ever paid.
@@ -48,15 +56,26 @@ namespace Vpn.Client.Services.Subscription
             UserType = UserType,
             IsPremium = false,
             Email = settings.UserEmailAddress.Value,
-            LinkedDevices = SignedIn ? 1 : 0,
-            MaxDevices = 1,
+            LinkedDevices = activatedDevices,
+            MaxDevices = devicesLimit,
             ExpirationDate = DateTime.MinValue,
         };
 
-        public Task UpdateSubscriptionInfo()
+        public async Task UpdateSubscriptionInfo()
         {
+            try
+            {
+                var token = await session.GetAccessTokenAsync().ConfigureAwait(false);
+                var user = await session.CallAsync(() => session.Sdk.GetUserInfoAsync(token)).ConfigureAwait(false);
+                activatedDevices = user.ActivatedDevices;
+                devicesLimit = user.DevicesLimit;
+            }
+            catch (Exception e)
+            {
+                Logger.Warn(e, "Cannot read the user.");
+            }
+
             SubscriptionInfoChanged?.Invoke(this, new SubscriptionChangedEventArgs(SubscriptionInfo, isUserChanged: false, isUserTypeChanged: false, isSignedInChanged: false));
-            return Task.CompletedTask;
         }
 
         public void UpdateSubscriptionConfiguration() =>
