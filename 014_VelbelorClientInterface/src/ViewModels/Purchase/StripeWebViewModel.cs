@@ -94,7 +94,7 @@ namespace Velbelor.Client.Interface.ViewModels.Purchase
                 {
                     if (string.Equals(response.Action, "manual", StringComparison.OrdinalIgnoreCase))
                     {
-                        System.Diagnostics.Process.Start(@"https://links.example/invite-friends");
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(@"https://links.example/invite-friends") { UseShellExecute = true });
                     }
                 }
             }
