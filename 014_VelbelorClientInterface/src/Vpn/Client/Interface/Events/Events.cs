@@ -4,7 +4,7 @@ using Prism.Interactivity.InteractionRequest;
 
 namespace Vpn.Client.Interface.Events
 {
-    /// <summary>A notice for the user (shown by the main window and the tray icon).</summary>
+    /// <summary>A notice for the user (shown in the main screen's speech bubble).</summary>
     public sealed class NotificationMessageEvent : PubSubEvent<string>
     {
     }

@@ -1,6 +1,6 @@
 // Written for the callers in 014 (no file held it): the user's VPN settings in the settings file.
-// The connection service hands them to UnifiedSDK.Service (kill switch, IP-leak protection, the
-// split-tunnelling lists).
+// The connection service hands them to UnifiedSDK.Service (kill switch, IP-leak and local-network
+// protection, the split-tunnelling lists).
 using System;
 using System.Collections.Generic;
 using Foundation.Common.Settings;
