@@ -192,10 +192,13 @@ internal static class NativeMethods
                 return ERROR_INVALID_HANDLE;
         }
         connection.State = RasDialState.Disconnected;
-        // A handle its owner has closed since is no longer signalled.
-        foreach (var (waitHandle, flags) in connection.Notifications.Where(n => n.flags.HasFlag(RASCN.Disconnection) && !n.handle.IsClosed))
+        // RAS signals the events through the reference it holds, whether or not their owner has
+        // closed its own handle since, then lets them go with the connection.
+        foreach (var (waitHandle, flags) in connection.Notifications)
         {
-            new EventWaitHandle(false, EventResetMode.AutoReset) { SafeWaitHandle = waitHandle }.Set();
+            if (flags.HasFlag(RASCN.Disconnection))
+                new EventWaitHandle(false, EventResetMode.AutoReset) { SafeWaitHandle = waitHandle }.Set();
+            waitHandle.DangerousRelease();
         }
         return SUCCESS;
     }
@@ -239,6 +242,9 @@ internal static class NativeMethods
         {
             if (!connections.TryGetValue(handle.DangerousGetHandle(), out var connection))
                 return ERROR_INVALID_HANDLE;
+            // RAS keeps its own reference to the event, as it duplicates the handle on Windows.
+            var added = false;
+            waitHandle.DangerousAddRef(ref added);
             connection.Notifications.Add((waitHandle, flags));
         }
         return SUCCESS;

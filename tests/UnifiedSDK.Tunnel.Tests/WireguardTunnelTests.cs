@@ -76,13 +76,15 @@ public sealed class WireguardTunnelTests
 
         // The tunnel goes Disconnected; the provider, having let go of the tunnel's events for the
         // stop, reports a plain stop as Error with no error, as its StopTunnelInternalAsync says.
+        // ResetState reports Disconnected first only when an earlier test left the state elsewhere.
         lock (tunnelStates)
             Assert.Equal([OperationalState.TunnelConnecting, OperationalState.TunnelConnected, OperationalState.TunnelDisconnected], tunnelStates);
         lock (states)
         {
-            Assert.Equal([OperationalState.TunnelDisconnected, OperationalState.TunnelConnecting, OperationalState.TunnelConnected, OperationalState.Error], states.Select(s => s.State));
-            Assert.Equal(loopback.GetIndex().Index, states[2].TunnelAdapterIndex);
-            Assert.Equal(OperationalError.None, states[3].Error);
+            var started = states.SkipWhile(s => s.State == OperationalState.TunnelDisconnected).ToList();
+            Assert.Equal([OperationalState.TunnelConnecting, OperationalState.TunnelConnected, OperationalState.Error], started.Select(s => s.State));
+            Assert.Equal(loopback.GetIndex().Index, started[1].TunnelAdapterIndex);
+            Assert.Equal(OperationalError.None, started[2].Error);
         }
         Assert.False(firewall.ManualBypassProcesses.IsEnabled);
         Assert.False(firewall.Killswitch.IsEnabled);
