@@ -154,18 +154,21 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
 
                 if (tcpClient.Client.LocalEndPoint.AddressFamily == AddressFamily.InterNetworkV6)
                 {
-                    // A dual-mode socket reports its local address in IPv6 form, so each listed
-                    // address is mapped to IPv6 before comparing. SingleOrDefault throws if more
-                    // than one connection matches, and the catch below then reports the client as
-                    // not connected.
+                    // A dual-mode socket reports its addresses in IPv6 form, so each listed
+                    // address is mapped to IPv6 before comparing. A connection is matched by both
+                    // its ends, as another connection may share the local port (or have left it in
+                    // TIME_WAIT). SingleOrDefault throws if more than one connection matches, and
+                    // the catch below then reports the client as not connected.
                     state = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().SingleOrDefault(x =>
                         x.LocalEndPoint.Address.MapToIPv6().Equals((tcpClient.Client.LocalEndPoint as IPEndPoint)!.Address)
-                        && x.LocalEndPoint.Port.Equals((tcpClient.Client.LocalEndPoint as IPEndPoint)!.Port));
+                        && x.LocalEndPoint.Port.Equals((tcpClient.Client.LocalEndPoint as IPEndPoint)!.Port)
+                        && x.RemoteEndPoint.Address.MapToIPv6().Equals((tcpClient.Client.RemoteEndPoint as IPEndPoint)!.Address)
+                        && x.RemoteEndPoint.Port.Equals((tcpClient.Client.RemoteEndPoint as IPEndPoint)!.Port));
                 }
                 else
                 {
                     state = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().SingleOrDefault(x =>
-                        x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint));
+                        x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint) && x.RemoteEndPoint.Equals(tcpClient.Client.RemoteEndPoint));
                 }
 
                 return state is not null && state.State == TcpState.Established;
