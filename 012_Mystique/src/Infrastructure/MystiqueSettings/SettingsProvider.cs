@@ -81,16 +81,17 @@ namespace Mystique.Infrastructure.MystiqueSettings
 
 		/// <summary>
 		/// The chosen protocol by name; a name the SDK does not support (none chosen, "Undefined")
-		/// gives the first protocol the SDK supports.
+		/// gives ChameleonAutomatic, the automatic choice among those the service gets credentials
+		/// for (the SDK's first supported protocol is Unknown, which the service refuses).
 		/// </summary>
 		public Protocol GetSelectedVpnProtocol()
 		{
-			if (Enum.TryParse(SelectedProtocol, out Protocol protocol) && SDK.SupportedProtocols.Contains(protocol))
+			if (Enum.TryParse(SelectedProtocol, out Protocol protocol) && protocol != Protocol.Unknown && SDK.SupportedProtocols.Contains(protocol))
 			{
 				return protocol;
 			}
 
-			return SDK.SupportedProtocols[0];
+			return Protocol.ChameleonAutomatic;
 		}
 
 		/// <summary>
