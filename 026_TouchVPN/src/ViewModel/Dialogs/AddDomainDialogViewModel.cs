@@ -36,7 +36,8 @@ namespace TouchVPN.ViewModel.Dialogs
 
         public ICommand AddCommand => new DelegateCommand(AddCommandExecuted);
 
-        public ICommand DismissDialogCommand => new DelegateCommand(DismissDialog);
+        // Cancel hands back no domain (as DeleteDomainDialog's), so nothing unchecked is added.
+        public ICommand DismissDialogCommand => new DelegateCommand(() => RequestClose.Invoke(new DialogResult(ButtonResult.Cancel, new DialogParameters())));
 
         public string Domain
         {
