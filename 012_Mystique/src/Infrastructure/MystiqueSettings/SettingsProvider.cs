@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Mystique.Infrastructure.UserSettings;
 using Mystique.Shared;
 using Newtonsoft.Json;
-using UnifiedSDK;
 using UnifiedSDK.Core.Model.Enums;
 
 namespace Mystique.Infrastructure.MystiqueSettings
@@ -80,13 +79,13 @@ namespace Mystique.Infrastructure.MystiqueSettings
 		}
 
 		/// <summary>
-		/// The chosen protocol by name; a name the SDK does not support (none chosen, "Undefined")
-		/// gives ChameleonAutomatic, the automatic choice among those the service gets credentials
-		/// for (the SDK's first supported protocol is Unknown, which the service refuses).
+		/// The chosen protocol by name (the settings screen offers those the service gets
+		/// credentials for); none chosen ("Undefined", or a name that is no protocol) gives
+		/// ChameleonAutomatic, the automatic choice among them.
 		/// </summary>
 		public Protocol GetSelectedVpnProtocol()
 		{
-			if (Enum.TryParse(SelectedProtocol, out Protocol protocol) && protocol != Protocol.Unknown && SDK.SupportedProtocols.Contains(protocol))
+			if (Enum.TryParse(SelectedProtocol, out Protocol protocol) && protocol != Protocol.Unknown)
 			{
 				return protocol;
 			}

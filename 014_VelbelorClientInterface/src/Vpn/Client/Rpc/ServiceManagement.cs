@@ -1,8 +1,8 @@
 // Written for the callers in 014 (no file held it): the protocols to choose from: "auto" and the
-// protocols UnifiedSDK.Core supports.
+// protocols UnifiedSDK.Service gets credentials for.
 using System.Linq;
 using System.Threading.Tasks;
-using UnifiedSDK;
+using Vpn.Client.Services.Sdk;
 using Vpn.Common.Rpc.Queries;
 
 namespace Vpn.Client.Rpc
@@ -12,7 +12,7 @@ namespace Vpn.Client.Rpc
         public Task<VpnProtocolOptionsResponse> RequestAsync(VpnProtocolOptionsQuery query) =>
             Task.FromResult(new VpnProtocolOptionsResponse
             {
-                Protocols = new[] { "auto" }.Concat(SDK.SupportedProtocols.Select(protocol => protocol.ToString())).ToList(),
+                Protocols = new[] { "auto" }.Concat(VpnSession.ServiceProtocols.Select(protocol => protocol.ToString())).ToList(),
             });
     }
 }

@@ -1,7 +1,7 @@
 // Written for the client's services (no file held it): the client's access to UnifiedSDK.Service
 // through UnifiedSDK.Core's SDK: the access token (signed in once with the method and token of the
 // settings file, "anonymous" with this device's hash unless set otherwise, then kept there), the
-// protocol of the Protocol setting ("auto": the SDK's first supported one), and the translation of
+// protocol of the Protocol setting ("auto": ChameleonAutomatic), and the translation of
 // pipe and service failures into the exceptions the screens catch. Establish is raised each time the
 // client signs in to the service.
 using System;
@@ -39,10 +39,18 @@ namespace Vpn.Client.Services.Sdk
 
         public SDK Sdk { get; }
 
+        // The protocols UnifiedSDK.Service gets credentials for (its Vpn.GetCredentials refuses the
+        // others), besides ChameleonAutomatic, which is "auto".
+        internal static readonly Protocol[] ServiceProtocols =
+        [
+            Protocol.ChameleonUdp, Protocol.ChameleonTcp, Protocol.Obfsproxy, Protocol.Quic,
+            Protocol.TcpTunnel80, Protocol.TcpTunnel443, Protocol.UdpTunnel,
+        ];
+
         public Protocol Protocol =>
-            Enum.TryParse(userSettings.Protocol.Value, true, out Protocol protocol) && SDK.SupportedProtocols.Contains(protocol)
+            Enum.TryParse(userSettings.Protocol.Value, true, out Protocol protocol) && ServiceProtocols.Contains(protocol)
                 ? protocol
-                : SDK.SupportedProtocols[0];
+                : Protocol.ChameleonAutomatic;
 
         public async Task<string> GetAccessTokenAsync()
         {
