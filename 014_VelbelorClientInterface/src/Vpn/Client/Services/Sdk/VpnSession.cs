@@ -1,7 +1,8 @@
 // Written for the client's services (no file held it): the client's access to UnifiedSDK.Service
-// through UnifiedSDK.Core's SDK: the access token (signed in once with the method and token of the
-// settings file, "anonymous" with this device's hash unless set otherwise, then kept there), the
-// protocol of the Protocol setting ("auto": ChameleonAutomatic), and the translation of
+// through UnifiedSDK.Core's SDK: the service's initialization when it answers it has none (with the
+// BackendUri and CarrierId of the settings file), the access token (signed in once with the method
+// and token of the settings file, "anonymous" with this device's hash unless set otherwise, then kept
+// there), the protocol of the Protocol setting ("auto": ChameleonAutomatic), and the translation of
 // pipe and service failures into the exceptions the screens catch. Establish is raised each time the
 // client signs in to the service.
 using System;
@@ -13,6 +14,7 @@ using Foundation.Sdk;
 using UnifiedSDK;
 using UnifiedSDK.Core.Model;
 using UnifiedSDK.Core.Model.Enums;
+using UnifiedSDK.Core.RPC.Vpn;
 using Vpn.Client.Services.UserSettings;
 
 namespace Vpn.Client.Services.Sdk
@@ -22,6 +24,8 @@ namespace Vpn.Client.Services.Sdk
         private readonly ISetting<string> accessToken;
         private readonly ISetting<string> loginMethod;
         private readonly ISetting<string> loginToken;
+        private readonly ISetting<string> backendUri;
+        private readonly ISetting<string> carrierId;
         private readonly IProductInstance productInstance;
         private readonly IUserSettingsService userSettings;
 
@@ -33,6 +37,8 @@ namespace Vpn.Client.Services.Sdk
             accessToken = store.Setting<string>("AccessToken");
             loginMethod = store.Setting("LoginMethod", "anonymous");
             loginToken = store.Setting<string>("LoginToken");
+            backendUri = store.Setting<string>("BackendUri");
+            carrierId = store.Setting<string>("CarrierId");
         }
 
         public event EventHandler Establish;
@@ -56,6 +62,19 @@ namespace Vpn.Client.Services.Sdk
         {
             if (string.IsNullOrEmpty(accessToken.Value))
             {
+                var state = await CallAsync(() => Sdk.GetConnectionStateAsync()).ConfigureAwait(false);
+                if (state.Result == ResponseResult.ServiceNotInitialized)
+                {
+                    await CallAsync(() => Sdk.InitializeAsync(new InitializeRequest
+                    {
+                        BaseUri = backendUri.Value,
+                        CarrierId = carrierId.Value,
+                        AppVersion = productInstance.Version.ToString(),
+                        DeviceId = productInstance.DeviceHash.Value,
+                        DeviceName = Environment.MachineName,
+                    })).ConfigureAwait(false);
+                }
+
                 var token = string.IsNullOrEmpty(loginToken.Value) ? productInstance.DeviceHash.Value : loginToken.Value;
                 var response = await CallAsync(() => Sdk.LoginAsync(loginMethod.Value, token)).ConfigureAwait(false);
                 accessToken.Value = response.AccessToken;
