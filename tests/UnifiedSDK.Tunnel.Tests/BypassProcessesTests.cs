@@ -19,16 +19,9 @@ public sealed class BypassProcessesTests
     [Fact]
     public void BypassProcessesAreBoundToThePrimaryInterfaceWhileConnected()
     {
-        // What SdkProvider.Initialize sets up before the firewall (its code-signing check cannot pass here).
-        var configuration = SdkProvider.Configuration;
-        configuration.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(configuration.NetFilterApi64Directory);
-        File.WriteAllBytes(configuration.NFApiPath, []);
-        NetFilterDriver.Register("netfilter2");
+        // What SdkProvider.Initialize sets up (its code-signing check cannot pass here).
         SdkProvider.BackendProvider.Initialize(new Uri("http://127.0.0.1/"));
-        var firewall = SdkProvider.GetRequiredService<Firewall>();
-        firewall.Enable();
-        SdkProvider.NetFilterSdkProvider.EnableNetFilter("netfilter2");
+        var firewall = SdkSetup.EnableFirewallAndNetFilter();
 
         // The tunnel comes up on the loopback adapter, all traffic not routed through it by force.
         var tunnelProvider = SdkProvider.GetRequiredService<TunnelProvider>();

@@ -18,15 +18,7 @@ public sealed class BypassRouteTests
     [Fact]
     public void BypassDomainSeenInDnsAnswerGetsStaticRouteThroughPrimaryInterface()
     {
-        // What SdkProvider.Initialize sets up before the firewall (its code-signing check cannot pass here).
-        var configuration = SdkProvider.Configuration;
-        configuration.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(configuration.NetFilterApi64Directory);
-        File.WriteAllBytes(configuration.NFApiPath, []);
-        NetFilterDriver.Register("netfilter2");
-        var firewall = SdkProvider.GetRequiredService<Firewall>();
-        firewall.Enable();
-        SdkProvider.NetFilterSdkProvider.EnableNetFilter("netfilter2");
+        var firewall = SdkSetup.EnableFirewallAndNetFilter();
 
         var bypass = firewall.ManualBypassDomains;
         bypass.Enable();

@@ -20,24 +20,10 @@ namespace UnifiedSDK.Tunnel.Tests;
 /// </summary>
 public sealed class FirewallStateTests
 {
-    // What SdkProvider.Initialize sets up (its code-signing check cannot pass here).
-    private static Firewall EnableFirewallAndNetFilter()
-    {
-        var configuration = SdkProvider.Configuration;
-        configuration.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(configuration.NetFilterApi64Directory);
-        File.WriteAllBytes(configuration.NFApiPath, []);
-        NetFilterDriver.Register("netfilter2");
-        var firewall = SdkProvider.GetRequiredService<Firewall>();
-        firewall.Enable();
-        SdkProvider.NetFilterSdkProvider.EnableNetFilter("netfilter2");
-        return firewall;
-    }
-
     [Fact]
     public void RouteViaVpnDomainSeenInDnsAnswerGetsStaticRouteThroughTheTunnel()
     {
-        var firewall = EnableFirewallAndNetFilter();
+        var firewall = SdkSetup.EnableFirewallAndNetFilter();
         firewall.RouteViaVpnDomains.UpdateDomains(["vpn.example"]);
 
         // The tunnel comes up on the loopback adapter, as TunnelProvider records it, with route via VPN asked for.
@@ -97,7 +83,7 @@ public sealed class FirewallStateTests
     [Fact]
     public void DnsMonitorReportsTheDomainOfADnsAnswerWhileDisconnected()
     {
-        var firewall = EnableFirewallAndNetFilter();
+        var firewall = SdkSetup.EnableFirewallAndNetFilter();
         var queried = new List<string>();
         EventHandler<ValueEventArgs<List<string>>> handler = (_, e) => queried.AddRange(e.Value);
         firewall.DnsMonitor.DomainQueried += handler;
