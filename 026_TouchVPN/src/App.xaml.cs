@@ -59,13 +59,6 @@ namespace TouchVPN
             RegisterView<SettingsScreen>();
             RegisterView<SplitTunnelingSelectionScreen>();
             RegisterView<PersonalDataAgreementScreen>();
-            RegisterView<AboutScreen>();
-            RegisterView<DebugScreen>();
-            RegisterView<LoadingScreen>();
-            RegisterView<PasswordResetScreen>();
-            RegisterView<SignInScreen>();
-            RegisterView<SubscriptionScreen>();
-            RegisterView<SupportScreen>();
             RegisterView<AddDomainDialog>();
             RegisterView<DeleteDomainDialog>();
 

@@ -55,14 +55,14 @@ namespace Mystique.Vpn
 
 				await ApplySplitTunnelingAsync().ConfigureAwait(false);
 
-				var credentials = await sdk.GetCredentialsAsync(accessToken, location, false, protocol).ConfigureAwait(false);
-				await sdk.StartVpnAsync(new StartVpnRequest
+				var credentials = EnsureOk(await sdk.GetCredentialsAsync(accessToken, location, false, protocol).ConfigureAwait(false));
+				EnsureOk(await sdk.StartVpnAsync(new StartVpnRequest
 				{
 					AccessToken = accessToken,
 					Credentials = credentials.Credentials,
 					EnableKillSwitch = killSwitch,
 					EnableRouteViaVpn = settingsProvider.IsRouteViaVpnEnabled
-				}).ConfigureAwait(false);
+				}).ConfigureAwait(false));
 			}
 			catch (Exception e)
 			{
@@ -100,6 +100,19 @@ namespace Mystique.Vpn
 
 			await sdk.ConfigureRouteViaVpnDomainsAsync(new RouteViaVpnDomainsRequest { UpdateRouteViaVpnDomains = routedDomains }).ConfigureAwait(false);
 			await sdk.ConfigureRouteViaVpnProcessesAsync(new RouteViaVpnProcessesRequest { UpdateRouteViaVpnProcesses = routedProcesses }).ConfigureAwait(false);
+		}
+
+		/// <summary>
+		/// A procedure the service refused comes back as an answer, not as an SdkException.
+		/// </summary>
+		private static T EnsureOk<T>(T response) where T : MethodResponse
+		{
+			if (response.Result != ResponseResult.Ok)
+			{
+				throw new InvalidOperationException($"{response.Result}: {response.Message}");
+			}
+
+			return response;
 		}
 
 		private async Task ReadStateAsync()

@@ -12,7 +12,8 @@ namespace Mystique.Infrastructure.MystiqueSettings
 
 		public string CarrierId { get; set; }
 
-		public string SelectedProtocol { get; set; }
+		/// <summary>"Undefined" (the settings screen's automatic choice) until one is chosen.</summary>
+		public string SelectedProtocol { get; set; } = "Undefined";
 
 		/// <summary>The virtual location to connect to; empty for the optimal one.</summary>
 		public string SelectedLocation { get; set; }

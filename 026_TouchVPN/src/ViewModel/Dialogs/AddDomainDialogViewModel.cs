@@ -36,8 +36,7 @@ namespace TouchVPN.ViewModel.Dialogs
 
         public ICommand AddCommand => new DelegateCommand(AddCommandExecuted);
 
-        // Cancel hands back no domain (as DeleteDomainDialog's), so nothing unchecked is added.
-        public ICommand DismissDialogCommand => new DelegateCommand(() => RequestClose.Invoke(new DialogResult(ButtonResult.Cancel, new DialogParameters())));
+        public ICommand DismissDialogCommand => new DelegateCommand(CancelDialog);
 
         public string Domain
         {
@@ -161,6 +160,12 @@ namespace TouchVPN.ViewModel.Dialogs
         {
             var parameters = new DialogParameters { { "domain", Domain } };
             RequestClose.Invoke(new DialogResult(ButtonResult.OK, parameters));
+        }
+
+        private void CancelDialog()
+        {
+            // Cancel hands back no domain (as DeleteDomainDialog's), so nothing unchecked is added.
+            RequestClose.Invoke(new DialogResult(ButtonResult.Cancel, new DialogParameters()));
         }
     }
 }
