@@ -26,7 +26,6 @@ using Velbelor.Client.Interface.LaunchStrategy;
 using Velbelor.Client.Interface.Services;
 using Velbelor.Client.Interface.Trial;
 using Velbelor.Client.Interface.ViewModels;
-using Velbelor.Client.Interface.ViewModels.Dialogs;
 using Velbelor.Client.Interface.Views;
 using Velbelor.Client.Interface.Views.Diagnostics;
 using Velbelor.Client.Interface.Views.Dialogs;
@@ -74,7 +73,7 @@ namespace Velbelor.Client.Interface
 
         private UnityContainer container;
 
-        protected override void OnStartup(StartupEventArgs e)
+        protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
 
@@ -94,9 +93,10 @@ namespace Velbelor.Client.Interface
             JoinMainWindowEvents(shell);
             shell.ViewModel.NotifyIconViewModel.InitializeTray();
             container.Resolve<UpdateWallPresenter>().Initialize();
-            container.Resolve<UpdateWallService>().Initialize();
-            container.RegisterInstance(new WindowsStartup(container.Resolve<IUserSettingsService>(), ApplicationName, Environment.ProcessPath));
+            new WindowsStartup(container.Resolve<IUserSettingsService>(), ApplicationName, Environment.ProcessPath);
 
+            // The update-wall step asks for the wall: its first answer is read before the chain runs.
+            await container.Resolve<UpdateWallService>().InitializeAsync();
             container.Resolve<IApplicationLaunchStrategy>().Execute();
         }
 
@@ -175,7 +175,6 @@ namespace Velbelor.Client.Interface
             container.RegisterFactory<IUpdateWallService>(c => c.Resolve<UpdateWallService>());
             container.RegisterSingleton<IPrivacyPolicyUpdateService, PrivacyPolicyUpdateService>();
             container.RegisterSingleton<ITrialController, TrialController>();
-            container.RegisterSingleton<IReconnectDialogService, ReconnectDialogService>();
             container.RegisterSingleton<UpdateWallPresenter>();
 
             // One chain: each strategy that stops hands over to the next once its screen is done

@@ -1,6 +1,7 @@
 // Stand-in for the device-linking backend of the Velbelor client (014), which is in no file (it mails
-// a sign-in link and links the device when the link is followed): the device is linked to the
-// e-mail at once, and unlinked on request, in the client settings. Compiled into
+// a sign-in link and links the device when the link is followed): "mailing" the link keeps the
+// e-mail and makes the status Pending (waiting for the link), as that service answers; the device is
+// unlinked on request, in the client settings. Nothing here follows a link. Compiled into
 // Velbelor.Client.Interface (the other part of LinkingService holds its navigation key).
 using System;
 using System.Threading.Tasks;
@@ -22,9 +23,9 @@ namespace Vpn.Client.Services.Linking
 
         public Task LinkDevice(string email, Action<string> onError)
         {
-            Logger.Info("Linking this device to {0}.", email);
+            Logger.Info("Mailing the sign-in link to {0}.", email);
             settings.UserEmailAddress.Value = email;
-            settings.LinkingStatus.Value = DeviceLinkingStatus.Linked;
+            settings.LinkingStatus.Value = DeviceLinkingStatus.Pending;
             return Task.CompletedTask;
         }
 

@@ -2,7 +2,6 @@
 // SplitTunnelingSelectionViewModel: one domain or application of a split-tunnelling list, switched
 // on or off, with the commands of its row.
 using System;
-using System.Collections.Generic;
 using System.Windows.Input;
 using Foundation.Annotations;
 using Prism.Commands;
@@ -68,10 +67,6 @@ namespace Velbelor.Client.Interface.ViewModels.Settings
 
         public ICommand DeleteCommand => new DelegateCommand(() => onDelete?.Invoke(this));
 
-        public ICommand EnableCommand => new DelegateCommand(() => IsEnabled = true);
-
-        public ICommand DisableCommand => new DelegateCommand(() => IsEnabled = false);
-
         public bool IsEnabled
         {
             get => isEnabled;
@@ -85,18 +80,5 @@ namespace Velbelor.Client.Interface.ViewModels.Settings
         internal RoutedDomain ToRoutedDomain() => new RoutedDomain { Domain = Key, Routed = IsEnabled };
 
         internal RoutedProcess ToRoutedProcess() => new RoutedProcess { Process = Key, Name = Name, Routed = IsEnabled };
-    }
-
-    /// <summary>Compares everything the settings keep of an item: key, name, type and state.</summary>
-    internal sealed class SplitTunnelingSelectionItemFullComparer : IEqualityComparer<SplitTunnelingSelectionItem>
-    {
-        public bool Equals(SplitTunnelingSelectionItem x, SplitTunnelingSelectionItem y) =>
-            string.Equals(x.Key, y.Key, StringComparison.OrdinalIgnoreCase)
-            && string.Equals(x.Name, y.Name, StringComparison.OrdinalIgnoreCase)
-            && x.Type == y.Type
-            && x.IsEnabled == y.IsEnabled;
-
-        public int GetHashCode(SplitTunnelingSelectionItem obj) =>
-            HashCode.Combine(obj.Type, StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Key ?? string.Empty), obj.IsEnabled);
     }
 }

@@ -29,7 +29,6 @@ namespace Velbelor.Client.Interface.ViewModels.Settings
     internal sealed class SplitTunnelingSelectionViewModel : SettingsViewModelBase
     {
         private static readonly ILogger Logger = LogManager.GetCurrentClassLogger();
-        private static readonly IEqualityComparer<SplitTunnelingSelectionItem> ChangesComparer = new SplitTunnelingSelectionItemFullComparer();
 
         private readonly IUserSettingsService userSettingsService;
         private ObservableCollection<SplitTunnelingSelectionItem> selectedItems = new ObservableCollection<SplitTunnelingSelectionItem>();
@@ -117,12 +116,8 @@ namespace Velbelor.Client.Interface.ViewModels.Settings
             }
         }
 
-        protected override bool IsSelectionChanged()
-        {
-            // Both sides are sorted, so equal sets in another order are no change.
-            var stored = LoadStoredItems(null).OrderBy(x => x.Type).ThenBy(x => x.Name).ToList();
-            return !SelectedItems.OrderBy(x => x.Type).ThenBy(x => x.Name).SequenceEqual(stored, ChangesComparer);
-        }
+        // The base requires it; the reconnect question above rests on the caller's flag alone.
+        protected override bool IsSelectionChanged() => splitTunnelingIsSelectionChanged;
 
         protected override void ApplyChanges()
         {

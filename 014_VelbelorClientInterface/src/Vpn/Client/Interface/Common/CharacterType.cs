@@ -1,4 +1,5 @@
 // Written for the callers in 014 (no file held it): the globe character's look on the main screen.
+// MainViewModel names three looks otherwise: one look under two names.
 namespace Vpn.Client.Interface.Common
 {
     public enum CharacterType
@@ -7,8 +8,8 @@ namespace Vpn.Client.Interface.Common
         Connecting,
         Error,
         Disconnected,
-        Static,
-        StaticConnecting,
-        Success
+        Static = Disconnected,
+        StaticConnecting = Connecting,
+        Success = Connected
     }
 }

@@ -69,7 +69,11 @@ namespace Vpn.Client.Interface.ViewModels
 
         public ICommand CloseCommand => new DelegateCommand<UIEventDescription>(Close);
 
+        // Unity calls an injection method once for each class that declares it (an override too), so
+        // the injection method is this one, and it runs the overridable Initialize once.
         [InjectionMethod]
+        public void OnInjected() => Initialize();
+
         public virtual void Initialize()
         {
         }

@@ -1,5 +1,5 @@
 // Written for the callers in 014 (no file held it): where a free user stands with the daily traffic limit. The code
-// names the reached limit both Reached and LimitReached: one state under two names.
+// names the reached limit Reached, LimitReached and OneHundred: one state under three names.
 namespace Vpn.Client.Services.Bandwidth
 {
     public enum BandwidthLimitState
@@ -13,6 +13,6 @@ namespace Vpn.Client.Services.Bandwidth
         RestoreConnectionLimitReachedNotification,
         Fifty,
         Eighty,
-        OneHundred
+        OneHundred = LimitReached
     }
 }

@@ -3,7 +3,7 @@
 // split-tunnelling settings, gets credentials for the location ("fastest" or a special location: the
 // optimal one) and starts the VPN; the state follows the SDK's StateChanged events (first read with
 // GetConnectionState); the last connection keeps its location and, once connected, the server's name
-// and address. Reconnecting disconnects and connects again to the current location. The errors the
+// and address (a connection found already up counts as one to the current location). Reconnecting disconnects and connects again to the current location. The errors the
 // service reports (SDK ErrorOccurred) become the user's error notices.
 using System;
 using System.Linq;
@@ -180,7 +180,19 @@ namespace Vpn.Client.Services.Sdk
 
             state = newState;
 
-            if (newState == ConnectionState.Connected && LastConnectionInfo != null)
+            // A connection found already up (the service keeps it when the client starts) was no
+            // attempt of this client: it is taken as one to the current location.
+            if (newState == ConnectionState.Connected && LastConnectionInfo == null)
+            {
+                LastConnectionInfo = new LastConnectionInfo
+                {
+                    LastConnectionAttemptId = Guid.NewGuid().ToString(),
+                    LastConnectionBackendMode = session.Protocol.ToString(),
+                    LastConnectionLocation = virtualLocationService.CurrentLocation,
+                };
+            }
+
+            if (newState == ConnectionState.Connected)
             {
                 _ = ReadServerInfoAsync(LastConnectionInfo);
             }

@@ -85,8 +85,8 @@ namespace Vpn.Client.Services.Sdk
         }
 
         /// <summary>
-        /// Runs an SDK call: an unreachable service is a ServiceUnavailableException, an error the
-        /// service answers a ServiceCommunicationException.
+        /// Runs an SDK call: an unreachable service (the SDK's ConnectionTimeout) is a
+        /// ServiceUnavailableException, an error the service answers a ServiceCommunicationException.
         /// </summary>
         public async Task<T> CallAsync<T>(Func<Task<T>> call)
         {
@@ -94,7 +94,8 @@ namespace Vpn.Client.Services.Sdk
             {
                 return await call().ConfigureAwait(false);
             }
-            catch (Exception e) when (e is IOException || e is TimeoutException || e is OperationCanceledException)
+            catch (Exception e) when (e is IOException || e is TimeoutException || e is OperationCanceledException
+                || (e is SdkException sdk && sdk.Response?.Error?.Result == ResponseResult.ConnectionTimeout))
             {
                 throw new ServiceUnavailableException("UnifiedSDK.Service cannot be reached.", e);
             }
