@@ -3,8 +3,9 @@
 // split-tunnelling settings, gets credentials for the location ("fastest" or a special location: the
 // optimal one) and starts the VPN; the state follows the SDK's StateChanged events (first read with
 // GetConnectionState); the last connection keeps its location and, once connected, the server's name
-// and address (a connection found already up counts as one to the current location). Reconnecting disconnects and connects again to the current location. The errors the
-// service reports (SDK ErrorOccurred) become the user's error notices.
+// and address (a connection found already up counts as one to the current location). Reconnecting
+// disconnects and connects again to the current location. The errors the service reports (SDK
+// ErrorOccurred) become the user's error notices.
 using System;
 using System.Linq;
 using System.Threading.Tasks;
