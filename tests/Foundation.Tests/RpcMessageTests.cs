@@ -1,6 +1,8 @@
 using System.Runtime.Serialization;
 using Foundation.Common.Location;
 using Foundation.Rpc;
+using Foundation.Vpn;
+using Vpn.Common.Rpc.Callbacks;
 using Vpn.Common.Rpc.Queries;
 using Xunit;
 
@@ -22,6 +24,9 @@ public class RpcMessageTests
         Assert.Equal(installed.Offset, installationBack.InstalledTimed.Offset);
         Assert.Equal(installed, installationBack.InstalledTimed);
         Assert.Equal(2, Assert.IsType<VirtualLocationResponse>(RoundTrip(locations, knownTypes)).Locations.Count());
+        Callback changed = new VirtualLocationChangedCallback { VpnLocation = new VpnLocation("us", ["usny", "usca"]) };
+        var changedBack = Assert.IsType<VirtualLocationChangedCallback>(RoundTrip(changed, KnownTypesHelper.EnumerateCallbackKnownTypes(typeof(ICallbackChannel))));
+        Assert.Equal(["usny", "usca"], changedBack.VpnLocation.SubLocations.Select(location => location.Code));
     }
 
     private static T RoundTrip<T>(T message, IEnumerable<Type> knownTypes)

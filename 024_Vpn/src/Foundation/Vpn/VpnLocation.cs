@@ -23,7 +23,7 @@ namespace Foundation.Vpn
         public string Code { get; private set; }
 
         [DataMember]
-        public IReadOnlyCollection<VpnLocation> SubLocations { get; private set; }
+        public IList<VpnLocation> SubLocations { get; private set; }
 
         /// <summary>
         /// A special location is one that stands for a choice rather than a country: "ZZ" (the
