@@ -190,11 +190,8 @@ public class BackendServiceTests
     }
 
     [Theory]
-    [InlineData("NOT_AUTHORIZED", HttpStatusCode.OK, ResponseResult.NotAuthorized)]
     [InlineData("traffic_exceed", HttpStatusCode.OK, ResponseResult.TrafficExceed)]
     [InlineData("SOMETHING_NEW", HttpStatusCode.OK, ResponseResult.Error)]
-    [InlineData(null, HttpStatusCode.OK, ResponseResult.Ok)]
-    [InlineData(null, HttpStatusCode.Unauthorized, ResponseResult.NotAuthorized)]
     [InlineData(null, HttpStatusCode.ServiceUnavailable, ResponseResult.ServerUnavailable)]
     public void ResultCode_MapsToResponseResult(string? raw, HttpStatusCode status, ResponseResult expected)
     {

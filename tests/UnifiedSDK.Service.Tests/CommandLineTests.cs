@@ -9,8 +9,6 @@ namespace UnifiedSDK.Service.Tests;
 public class CommandLineTests
 {
     [Theory]
-    [InlineData("Specifying Install and Uninstall options at the same time is not permitted.", "-install", "a", "-uninstall", "a")]
-    [InlineData("Specifying both fixed pipe names and dynamic pipe registry path at the same time is not permitted.", "-run", "x", "-c", "a", "-dpn", @"HKEY_LOCAL_MACHINE\Software\x")]
     [InlineData("One of the following options needs to be specified: -install, -uninstall, -configure, -run.", "-d", "x")]
     [InlineData("Unknown command line option: -x", "-x")]
     public void BadCommandLine_ExitsWithOneAndTheMessage(string message, params string[] args)

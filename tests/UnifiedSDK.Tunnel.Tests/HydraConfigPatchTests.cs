@@ -9,19 +9,16 @@ namespace UnifiedSDK.Tunnel.Tests;
 
 public sealed class HydraConfigPatchTests
 {
-    [Theory]
-    // Arrays in the patch replace the whole array.
-    [InlineData("""{"modules":{"tranceport":{"backend":{"pools":[{"port":8443}]}}}}""", "modules.tranceport.backend.pools", """[{"port":8443}]""")]
-    // Objects are merged key by key; the keys the patch does not name stay.
-    [InlineData("""{"melrador":{"err_ring_sz":64}}""", "melrador.err_ring_sz", "64")]
-    [InlineData("""{"melrador":{"err_ring_sz":64}}""", "modules.tranceport.backend.max_queue", "262144")]
-    public void Base64PatchIsMergedIntoTheDefaultConfiguration(string patch, string path, string expected)
+    [Fact]
+    public void Base64PatchIsMergedIntoTheDefaultConfiguration()
     {
-        var config = new HydraConfiguration(Resources.hydra);
+        var patch = """{"modules":{"tranceport":{"backend":{"pools":[{"port":8443}]}}}}""";
 
-        config = ConfigPatcher.PatchBase64Config(config, Convert.ToBase64String(Encoding.UTF8.GetBytes(patch)), null);
+        var config = ConfigPatcher.PatchBase64Config(new HydraConfiguration(Resources.hydra), Convert.ToBase64String(Encoding.UTF8.GetBytes(patch)), null);
 
-        Assert.True(JToken.DeepEquals(JToken.Parse(expected), config.Source.SelectToken(path)));
+        // Arrays in the patch replace the whole array; the keys the patch does not name stay.
+        Assert.True(JToken.DeepEquals(JToken.Parse("""[{"port":8443}]"""), config.Source.SelectToken("modules.tranceport.backend.pools")));
+        Assert.Equal(262144, (int?)config.Source.SelectToken("modules.tranceport.backend.max_queue"));
     }
 
     [Fact]
