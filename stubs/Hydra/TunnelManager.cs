@@ -3,19 +3,21 @@
 // configuration, device and state, and calls the assigned ITunnelController back the way hydra.exe
 // does: after Start it connects to the first server of the configuration's default route (on the
 // first backend pool's port), reports NotifyState Connecting then Connected, and AuditTraffic with
-// the bytes sent to and received from that server; NotifyFin and NotifyExit on Quit.
+// the bytes sent to and received from that server; NotifyFin and NotifyExit on Quit. Its network
+// device is the interface of this machine that the route to that server leaves by.
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using UnifiedSDK.Tunnel.Model.Extensions;
 using UnifiedSDK.Tunnel.Model.Interop;
 
 namespace Foundation.ExtProc.Hydra.ComTypes;
 
 internal sealed class TunnelManager : ITunnelManager
 {
-    private static int lastAdapterIndex;
-
     private readonly object sync = new();
     private readonly StringBuilder connectionLog = new();
     private readonly Dictionary<uint, Socket> protectedSockets = new();
@@ -82,13 +84,14 @@ internal sealed class TunnelManager : ITunnelManager
 
     public NETWORK_DEVICE_INFO InitNetworkDevice(NetDeviceType type, string[] hints)
     {
-        if (configuration == null || LocalAddress == null)
+        var server = (string?)ConnectedServer()?["ips"]?.FirstOrDefault();
+        if (server == null || LocalAddress == null)
         {
-            throw new InvalidOperationException("The configuration and the interface configuration are not assigned.");
+            throw new InvalidOperationException("The configuration with a server and the interface configuration are not assigned.");
         }
         lock (sync)
         {
-            device ??= new NETWORK_DEVICE_INFO { VirtualAdapterIndex = (uint)Interlocked.Increment(ref lastAdapterIndex) };
+            device ??= new NETWORK_DEVICE_INFO { VirtualAdapterIndex = (uint)RouteInterface(IPAddress.Parse(server)).GetIndex().Index };
             Log($"device {type} '{AdapterName}' index {device.Value.VirtualAdapterIndex} {LocalAddress}/{SubnetMask}");
             return device.Value;
         }
@@ -243,6 +246,18 @@ internal sealed class TunnelManager : ITunnelManager
     /// </summary>
     private JObject? ConnectedServer() =>
         configuration == null ? null : JObject.Parse(configuration).SelectTokens("sd.routes.default.sections[*].servers[*]").OfType<JObject>().FirstOrDefault();
+
+    /// <summary>
+    /// The interface holding the address that a socket connected to the server is bound to (a UDP
+    /// connect sends nothing).
+    /// </summary>
+    private static NetworkInterface RouteInterface(IPAddress server)
+    {
+        using var probe = new Socket(server.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+        probe.Connect(server, 443);
+        var local = ((IPEndPoint)probe.LocalEndPoint!).Address;
+        return NetworkInterface.GetAllNetworkInterfaces().First(i => i.GetIPProperties().UnicastAddresses.Any(a => a.Address.Equals(local)));
+    }
 
     private void SetState(ITunnelController controller, TunnelState state)
     {

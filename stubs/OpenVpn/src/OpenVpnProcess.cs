@@ -19,6 +19,7 @@ internal sealed class OpenVpnProcess : IDisposable
     private Socket? remote;
     private long bytesIn;
     private long bytesOut;
+    private int exitCode;
 
     internal OpenVpnProcess(List<List<string>> options)
     {
@@ -45,7 +46,7 @@ internal sealed class OpenVpnProcess : IDisposable
         Log($"MANAGEMENT: TCP Socket listening on {management.LocalEndpoint}");
         _ = Task.Run(ServeManagementAsync);
         exit.Wait();
-        return 0;
+        return exitCode;
     }
 
     public void Dispose()
@@ -158,7 +159,7 @@ internal sealed class OpenVpnProcess : IDisposable
                 {
                     Log("AUTH: Received control message: AUTH_FAILED");
                     socket.Dispose();
-                    Exit("auth-failure");
+                    Exit("auth-failure", 1);
                     return;
                 }
 
@@ -185,11 +186,15 @@ internal sealed class OpenVpnProcess : IDisposable
         if (!exit.IsSet)
         {
             Log("All connections have been connect-retry-max times unsuccessful, exiting");
-            Exit("connection-failed");
+            Exit("connection-failed", 1);
         }
     }
 
-    private void Exit(string reason)
+    /// <summary>
+    /// Ends the process: with 0 when asked to stop, with 1 (as a fatal error) when the connection
+    /// failed.
+    /// </summary>
+    private void Exit(string reason, int code = 0)
     {
         lock (sync)
         {
@@ -198,6 +203,7 @@ internal sealed class OpenVpnProcess : IDisposable
                 return;
             }
 
+            exitCode = code;
             SetState("EXITING", reason);
             Log($"{reason} received, process exiting");
             exit.Set();

@@ -6,7 +6,8 @@
 // EXITING), >BYTECOUNT:rx,tx every N seconds after "bytecount N", and SUCCESS:/ERROR: answers to
 // the commands OpenVpnTunnel sends ("state on", "bytecount N"); the tunnel starts once state
 // notifications are on. Its log goes to --log-append. It ends on SIGTERM, or (Windows) when the
-// --service event is set.
+// --service event is set, with exit code 0; when no --remote takes the connection or the server
+// refuses the credentials, with 1.
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;

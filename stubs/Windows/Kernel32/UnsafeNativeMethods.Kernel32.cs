@@ -1,8 +1,10 @@
 // Stand-in for the kernel32.dll calls the engine makes: the system directory and the DLL search path
 // (kept in memory), the DOS device table (one volume device per drive of this machine), the process
-// calls on process handles (a handle table that maps each handle to the machine's process), and the
-// certificate lookup (crypt32/wintrust) the code-signing check reads.
+// calls on process handles (a handle table that maps each handle to the machine's process, kept so
+// that its exit code can be read after it has ended), and the certificate lookup (crypt32/wintrust)
+// the code-signing check reads.
 using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -19,7 +21,7 @@ internal static partial class UnsafeNativeMethods
     private static string? dllDirectory;
 
     // The current-process pseudo handle; every other handle is looked up among the processes.
-    private static readonly Dictionary<IntPtr, int> ProcessHandles = new() { [CurrentProcessPseudoHandle] = Environment.ProcessId };
+    private static readonly Dictionary<IntPtr, Process> ProcessHandles = new() { [CurrentProcessPseudoHandle] = Process.GetCurrentProcess() };
 
     internal static string? DllDirectory
     {
@@ -82,34 +84,24 @@ internal static partial class UnsafeNativeMethods
 
     internal static uint GetProcessId(SafeHandle process)
     {
-        return TryGetProcess(process, out var id) ? (uint)id : 0;
+        return TryGetProcess(process, out var target) ? (uint)target.Id : 0;
     }
 
     internal static bool GetExitCodeProcess(SafeHandle process, out uint exitCode)
     {
         exitCode = 0;
-        if (!TryGetProcess(process, out var id))
+        if (!TryGetProcess(process, out var target))
             return false;
-        try
-        {
-            using var target = Process.GetProcessById(id);
-            exitCode = target.HasExited ? (uint)target.ExitCode : StillActive;
-        }
-        catch (ArgumentException)
-        {
-            // The process is gone and this host keeps no exit code for it.
-        }
-
+        exitCode = target.HasExited ? (uint)target.ExitCode : StillActive;
         return true;
     }
 
     internal static bool TerminateProcess(SafeHandle process, uint exitCode)
     {
-        if (!TryGetProcess(process, out var id))
+        if (!TryGetProcess(process, out var target))
             return false;
         try
         {
-            using var target = Process.GetProcessById(id);
             target.Kill();
             return true;
         }
@@ -122,12 +114,11 @@ internal static partial class UnsafeNativeMethods
 
     internal static bool QueryFullProcessImageName(SafeHandle process, uint flags, StringBuilder exeName, ref uint size)
     {
-        if (!TryGetProcess(process, out var id))
+        if (!TryGetProcess(process, out var target))
             return false;
         string? name;
         try
         {
-            using var target = Process.GetProcessById(id);
             name = target.MainModule?.FileName;
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
@@ -172,33 +163,31 @@ internal static partial class UnsafeNativeMethods
         return thumbprints;
     }
 
-    private static bool TryGetProcess(SafeHandle process, out int id)
+    private static bool TryGetProcess(SafeHandle process, [NotNullWhen(true)] out Process? target)
     {
         var value = process.DangerousGetHandle();
         lock (KernelSync)
         {
-            if (ProcessHandles.TryGetValue(value, out id))
+            if (ProcessHandles.TryGetValue(value, out target))
                 return true;
 
             // A handle not seen before is looked up among this machine's processes, whose
             // handles are the same object for every holder of the same process.
             foreach (var candidate in Process.GetProcesses())
             {
-                using (candidate)
+                try
                 {
-                    try
+                    if (candidate.Handle == value)
                     {
-                        if (candidate.Handle == value)
-                        {
-                            id = candidate.Id;
-                            ProcessHandles[value] = id;
-                            return true;
-                        }
-                    }
-                    catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException)
-                    {
+                        ProcessHandles[value] = target = candidate;
+                        return true;
                     }
                 }
+                catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException)
+                {
+                }
+
+                candidate.Dispose();
             }
         }
 
