@@ -38,11 +38,6 @@ public class HydraTunnelTests
             // Hydra closes its connection when it quits.
             return await stream.ReadAsync(new byte[1]);
         });
-        var config = new HydraConfiguration("""
-            {"modules":{"tranceport":{"backend":{"pools":[{"port":PORT}]}}},
-             "sd":{"routes":{"default":{"sections":[{"servers":[{"name":"de-1","ips":["127.0.0.1"]}]}]}}}}
-            """.Replace("PORT", ((IPEndPoint)server.LocalEndpoint).Port.ToString()));
-
         var melrador = SdkProvider.GetRequiredService<MelraDor>();
         var states = new List<StateChangedEventArgs>();
         var connected = new TaskCompletionSource();
@@ -55,18 +50,8 @@ public class HydraTunnelTests
         };
         melrador.TrafficChanged += (_, e) => traffic.TrySetResult(e);
         melrador.Exited += (_, _) => exited.TrySetResult();
-        var hydraId = 0;
-        melrador.Exiting += (_, _) => Process.GetProcessById(hydraId).Kill();
 
-        await melrador.StartAsync(() =>
-        {
-            var hydra = Process.Start("sleep", "60");
-            hydraId = hydra.Id;
-            var ready = new EventWaitHandle(false, EventResetMode.ManualReset);
-            TunnelManager.Run($"hydra:{hydraId}");
-            ready.Set();
-            return new HydraProcessParameters("ready", ready, hydra, "hydra.exe");
-        }, config, null, CancellationToken.None);
+        await StartAfterLaunchAsync(melrador, ((IPEndPoint)server.LocalEndpoint).Port);
 
         await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
         var adapterIndex = (int)melrador.NetworkDeviceInfo!.Value.VirtualAdapterIndex;
@@ -79,6 +64,35 @@ public class HydraTunnelTests
         Assert.Equal(
             [(OperationalState.TunnelConnecting, adapterIndex), (OperationalState.TunnelConnected, adapterIndex), (OperationalState.TunnelDisconnected, adapterIndex)],
             states.Select(e => (e.State, e.TunnelAdapterIndex)));
+    }
+
+    /// <summary>
+    /// A start whose server refuses the connection: MelraDor reports the error once and, holding
+    /// it, forwards no later state (the Disconnected of the quit).
+    /// </summary>
+    [Fact]
+    public async Task AConnectionErrorIsReportedOnceAndEndsTheStates()
+    {
+        SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        closed.Stop();
+        var melrador = SdkProvider.GetRequiredService<MelraDor>();
+        var states = new List<OperationalState>();
+        var errors = new List<OperationalError>();
+        var failed = new TaskCompletionSource();
+        var exited = new TaskCompletionSource();
+        melrador.StateChanged += (_, e) => { lock (states) states.Add(e.State); };
+        melrador.ErrorOccurred += (_, e) => { lock (errors) errors.Add(e.Error); failed.TrySetResult(); };
+        melrador.Exited += (_, _) => exited.TrySetResult();
+
+        await StartAfterLaunchAsync(melrador, ((IPEndPoint)closed.LocalEndpoint).Port);
+        await failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await melrador.StopAsync(0).WaitAsync(TimeSpan.FromSeconds(10));
+        await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        lock (states) Assert.Equal([OperationalState.TunnelConnecting], states);
+        lock (errors) Assert.Equal([OperationalError.Connect], errors);
     }
 
     /// <summary>
@@ -110,5 +124,29 @@ public class HydraTunnelTests
         {
             config.WorkingFolder = workingFolder;
         }
+    }
+
+    /// <summary>
+    /// Starts MelraDor from what follows its launch of hydra.exe: a process stands for hydra.exe
+    /// (killed when MelraDor reports it exiting), registers hydra's tunnel manager in the Running
+    /// Object Table and sets the ready event; the configuration's server is 127.0.0.1 on the port.
+    /// </summary>
+    private static Task StartAfterLaunchAsync(MelraDor melrador, int port)
+    {
+        var config = new HydraConfiguration("""
+            {"modules":{"tranceport":{"backend":{"pools":[{"port":PORT}]}}},
+             "sd":{"routes":{"default":{"sections":[{"servers":[{"name":"de-1","ips":["127.0.0.1"]}]}]}}}}
+            """.Replace("PORT", port.ToString()));
+        var hydraId = 0;
+        melrador.Exiting += (_, _) => Process.GetProcessById(hydraId).Kill();
+        return melrador.StartAsync(() =>
+        {
+            var hydra = Process.Start("sleep", "60");
+            hydraId = hydra.Id;
+            var ready = new EventWaitHandle(false, EventResetMode.ManualReset);
+            TunnelManager.Run($"hydra:{hydraId}");
+            ready.Set();
+            return new HydraProcessParameters("ready", ready, hydra, "hydra.exe");
+        }, config, null, CancellationToken.None);
     }
 }

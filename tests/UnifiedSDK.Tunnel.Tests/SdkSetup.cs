@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using Backend.Stub;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.NetFilter;
 
@@ -20,5 +23,25 @@ internal static class SdkSetup
         firewall.Enable();
         SdkProvider.NetFilterSdkProvider.EnableNetFilter("netfilter2");
         return firewall;
+    }
+
+    /// <summary>
+    /// The steps of SdkProvider.Initialize after its code-signing check, with the
+    /// backend stand-in (started on a free port) as the backend; the caller sets IsInitialized back.
+    /// </summary>
+    internal static async Task<BackendStub> InitializeAsync()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var backend = await BackendStub.StartAsync(port, Path.Combine(AppContext.BaseDirectory, "backend-data.json"));
+        SdkProvider.BackendProvider.Initialize(new Uri($"http://127.0.0.1:{port}/"));
+        EnableFirewallAndNetFilter().DisableFeatureModules();
+        foreach (var (name, value) in new (string, object)[] { ("AppVersion", new Version(1, 0, 0)), ("CarrierId", "sample_carrier"), ("DeviceId", "device-1") })
+            typeof(SdkProvider).GetProperty(name)!.SetValue(null, value);
+        SdkProvider.ConfigurationProvider.Initialize();
+        typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, true);
+        return backend;
     }
 }

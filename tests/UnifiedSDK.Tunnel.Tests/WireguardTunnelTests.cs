@@ -2,15 +2,14 @@ using System.Collections.ObjectModel;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using Backend.Stub;
 using UnifiedSDK.Core.Model;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Core.RPC.Vpn;
 using UnifiedSDK.Tunnel.Model.Common;
+using UnifiedSDK.Tunnel.Model.Exceptions;
 using UnifiedSDK.Tunnel.Model.Extensions;
 using UnifiedSDK.Tunnel.Model.Tunnel;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall;
-using UnifiedSDK.Tunnel.Model.Tunnel.Firewall.NetFilter;
 using Xunit;
 
 namespace UnifiedSDK.Tunnel.Tests;
@@ -25,22 +24,9 @@ public sealed class WireguardTunnelTests
     [Fact]
     public async Task WireguardConnectsOnTheAdapterOfItsAddressReportsTrafficAndStops()
     {
-        var configuration = SdkProvider.Configuration;
-        configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
-        configuration.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(configuration.NetFilterApi64Directory);
-        File.WriteAllBytes(configuration.NFApiPath, []);
-        NetFilterDriver.Register("netfilter2");
-        var port = FreePort();
-        await using var backend = await BackendStub.StartAsync(port, Path.Combine(AppContext.BaseDirectory, "backend-data.json"));
-        // The steps of SdkProvider.Initialize after its code-signing check, which cannot pass here.
-        SdkProvider.BackendProvider.Initialize(new Uri($"http://127.0.0.1:{port}/"));
+        SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        await using var backend = await SdkSetup.InitializeAsync();
         var firewall = SdkProvider.GetRequiredService<Firewall>();
-        firewall.Enable();
-        firewall.DisableFeatureModules();
-        SdkProvider.NetFilterSdkProvider.EnableNetFilter("netfilter2");
-        foreach (var (name, value) in new (string, object)[] { ("AppVersion", new Version(1, 0)), ("CarrierId", "sample_carrier"), ("DeviceId", "device-1"), ("IsInitialized", true) })
-            typeof(SdkProvider).GetProperty(name)!.SetValue(null, value);
         firewall.ManualBypassProcesses.Enable();
 
         var provider = SdkProvider.GetRequiredService<TunnelProvider>();
@@ -92,16 +78,30 @@ public sealed class WireguardTunnelTests
         typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, false);
     }
 
-    private static int FreePort()
+    /// <summary>
+    /// A configuration the tunnel refuses (no Endpoint) is reported as the start's failure, not as
+    /// NoInternetConnection: the internet check after the error reaches the backend on its own port.
+    /// </summary>
+    [Fact]
+    public async Task ARefusedConfigurationIsReportedAsTheStartsFailureWhileTheBackendAnswers()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        await using var backend = await SdkSetup.InitializeAsync();
+        var provider = SdkProvider.GetRequiredService<TunnelProvider>();
+        var errors = new List<OperationalError>();
+        provider.NotificationProxy.ErrorOccurred += (_, e) => { lock (errors) errors.Add(e.Error); };
+        var login = await SdkProvider.BackendProvider.LoginAsync(new LoginRequest { Method = "firebase", Token = "alice-password" });
+        var credentials = await SdkProvider.BackendProvider.GetCredentialsAsync("sample_carrier", login.AccessToken, null, Protocol.Wireguard, "1.0", false);
+
+        var refused = await Assert.ThrowsAsync<TunnelException>(() => provider.StartTunnelAsync(new Parameters(credentials.Credentials, login.AccessToken, endpoint: ""), CancellationToken.None));
+
+        Assert.Equal(OperationalError.InvalidConfiguration, refused.Error);
+        lock (errors) Assert.Equal([OperationalError.TunnelProcessStartFailed], errors);
+        SdkProvider.NetFilterSdkProvider.DisableNetFilter();
+        typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, false);
     }
 
-    private sealed class Parameters(Credentials credentials, string accessToken) : IStartWireguardTunnelParameters
+    private sealed class Parameters(Credentials credentials, string accessToken, string endpoint = "Endpoint = 127.0.0.1:51820") : IStartWireguardTunnelParameters
     {
         public Protocol Protocol => Protocol.Wireguard;
 
@@ -117,14 +117,14 @@ public sealed class WireguardTunnelTests
 
         public string AccessToken => accessToken;
 
-        public string Config => """
+        public string Config => $"""
             [Interface]
             PrivateKey = yAnz5TF+lXXJte14tji3zlMNq+hd2rYUIgJBgB3fBmk=
             Address = 127.0.0.1/32
 
             [Peer]
             PublicKey = xTIBA5rboUvnH4htodjb6e697QjLERt1NAB4mZqp8Dg=
-            Endpoint = 127.0.0.1:51820
+            {endpoint}
             AllowedIPs = 0.0.0.0/0
             """;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Backend.UserApi;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using UnifiedSDK.Core.Model.Configuration;
 using UnifiedSDK.ServiceDiscovery;
@@ -25,6 +26,23 @@ namespace UnifiedSDK.Tunnel.Model.Configuration
     private readonly ConfigRequestTrackingService configRequestTrackingService;
     private readonly ConfigAuthTrackingService configAuthTrackingService;
     private IBackendService backendService;
+
+    public ConfigurationBackendService(
+      ILogger<ConfigurationBackendService> logger,
+      IServiceProvider serviceProvider,
+      UnifiedConfigurationDistributionApi unifiedConfigurationDistributionApi,
+      ConfigRequestTrackingService configRequestTrackingService,
+      ConfigAuthTrackingService configAuthTrackingService)
+    {
+      this.logger = logger;
+      backendServiceGetter = serviceProvider.GetRequiredService<IBackendService>;
+      this.unifiedConfigurationDistributionApi = unifiedConfigurationDistributionApi;
+      this.configRequestTrackingService = configRequestTrackingService;
+      this.configAuthTrackingService = configAuthTrackingService;
+      unifiedConfigurationDistributionApi.OperationStarted += OnOperationStarted;
+      unifiedConfigurationDistributionApi.OperationInvoked += OnOperationInvoked;
+      unifiedConfigurationDistributionApi.OperationEnded += OnOperationEnded;
+    }
 
     internal bool SimulateNoConfigsInCheck { get; set; }
 

@@ -76,10 +76,10 @@ namespace UnifiedSDK.Tunnel.Model.Extensions
 
         internal static int GetPort(this Uri uri)
         {
+            // Uri.Port is the URI's own port, or the scheme's default (443, 80) where it has none.
             return uri.Scheme switch
             {
-                "https" => 443,
-                "http" => 80,
+                "https" or "http" => uri.Port,
                 _ => throw new InvalidOperationException("Unexpected uri scheme: " + uri.Scheme),
             };
         }

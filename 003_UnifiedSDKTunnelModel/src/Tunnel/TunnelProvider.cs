@@ -71,7 +71,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         private Protocol protocol;
         private Timer? checkTunnelTimer;
         private ErrorOccurredEventArgs? lastError;
-        private OperationalState lastState;
+        private OperationalState lastState = OperationalState.TunnelDisconnected;
         private Guid? currentConnectionAttemptId;
 
         public event EventHandler? ConnectionAttemptAvailable;

@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 using Newtonsoft.Json.Linq;
 
 using UnifiedSDK.Core.Model;
+using UnifiedSDK.Core.RPC;
 using UnifiedSDK.Service.Model.RPC.Controllers;
 
 namespace UnifiedSDK.Service.Model.RPC;
@@ -57,6 +58,13 @@ internal class MethodProvider
 		object? parameter = null;
 		if (parameterType != null)
 		{
+			// An array runs the procedure once per element, as the XML path does for repeated
+			// elements; each answer goes to the response's list.
+			if (request[ctrlName]![procName] is JArray items)
+			{
+				return items.Select(item => (MethodResponse)controller.Execute(Method.ReturnType, () => Invoke(controller, JsonHelper.DeserializeObject(item, parameterType)))).ToList();
+			}
+
 			parameter = JsonHelper.DeserializeObject(request[ctrlName]![procName]!, parameterType);
 		}
 

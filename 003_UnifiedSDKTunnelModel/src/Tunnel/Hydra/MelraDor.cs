@@ -252,6 +252,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
             this.logger = logger;
             this.config = config;
             this.networkInterfaceConfigurationManager = networkInterfaceConfigurationManager;
+            StateChanged += StateChangedInternal;
+            ErrorOccurred += ErrorOccurredInternal;
         }
 
         #region private members
