@@ -3,13 +3,17 @@
 // API (connect, update, watch, disconnect), the reporting endpoint and the unified configuration
 // distribution server (auth, check, config). It answers from the data file it is started with and
 // keeps in memory what those servers keep: access tokens, activated devices, issued VPN credentials,
-// WireGuard sessions, configuration tokens, feedback and reported events.
+// WireGuard sessions, configuration tokens, feedback and reported events. The node API is served
+// over HTTPS on the node port (command line or data file) with a certificate made for 127.0.0.1 at
+// start, trusted for the current user only while the stand-in runs.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,24 +36,40 @@ public sealed class BackendStub : IAsyncDisposable
     private readonly ConcurrentDictionary<JsonObject, ConcurrentDictionary<string, byte>> devices = new();
     private readonly ConcurrentDictionary<string, (string Password, JsonObject Account)> vpnCredentials = new();
     private readonly ConcurrentDictionary<string, Session> sessions = new();
-    private int lastInternalHost;
+    private readonly X509Certificate2? nodeCertificate;
 
-    private BackendStub(WebApplication app, JsonObject data)
+    private BackendStub(WebApplication app, JsonObject data, X509Certificate2? nodeCertificate)
     {
         this.app = app;
         this.data = data;
+        this.nodeCertificate = nodeCertificate;
     }
 
     public ConcurrentQueue<string> Events { get; } = new();
 
     public ConcurrentQueue<string> Feedback { get; } = new();
 
-    public static async Task<BackendStub> StartAsync(int port, string dataFile)
+    /// <summary>
+    /// The client public keys of the WireGuard sessions ended by a disconnect.
+    /// </summary>
+    public ConcurrentQueue<string> Disconnected { get; } = new();
+
+    public int? NodePort { get; private set; }
+
+    public static async Task<BackendStub> StartAsync(int port, string dataFile, int? nodePort = null)
     {
+        var data = JsonNode.Parse(File.ReadAllText(dataFile))!.AsObject();
+        nodePort ??= (int?)data["wireguard"]?["node_port"];
+        var certificate = nodePort == null ? null : TrustedLoopbackCertificate();
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port));
-        var stub = new BackendStub(builder.Build(), JsonNode.Parse(File.ReadAllText(dataFile))!.AsObject());
+        builder.WebHost.ConfigureKestrel(o =>
+        {
+            o.Listen(IPAddress.Loopback, port);
+            if (nodePort != null)
+                o.Listen(IPAddress.Loopback, nodePort.Value, l => l.UseHttps(certificate!));
+        });
+        var stub = new BackendStub(builder.Build(), data, certificate) { NodePort = nodePort };
         stub.Map();
         await stub.app.StartAsync();
         return stub;
@@ -57,7 +77,36 @@ public sealed class BackendStub : IAsyncDisposable
 
     public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
 
-    public ValueTask DisposeAsync() => app.DisposeAsync();
+    public async ValueTask DisposeAsync()
+    {
+        await app.DisposeAsync();
+        if (nodeCertificate == null)
+            return;
+        using var trustedRoots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        trustedRoots.Open(OpenFlags.ReadWrite);
+        trustedRoots.Remove(nodeCertificate);
+        nodeCertificate.Dispose();
+    }
+
+    /// <summary>
+    /// A self-signed certificate for 127.0.0.1 (and localhost), added to the current user's trusted
+    /// roots; DisposeAsync takes it out again. Its subject is its own, so that no other trusted
+    /// root of the same name is taken for its issuer.
+    /// </summary>
+    private static X509Certificate2 TrustedLoopbackCertificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest($"CN=127.0.0.1, OU=Backend.Stub {Guid.NewGuid():N}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var trustedRoots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        trustedRoots.Open(OpenFlags.ReadWrite);
+        trustedRoots.Add(X509CertificateLoader.LoadCertificate(certificate.RawData));
+        return certificate;
+    }
 
     private IEnumerable<JsonObject> Accounts => List("accounts");
 
@@ -88,7 +137,7 @@ public sealed class BackendStub : IAsyncDisposable
         app.MapPost("/wireguard/connect", (Delegate)WireguardConnect);
         app.MapPost("/wireguard/update", async (HttpContext ctx) => { return WithSession(await Body(ctx), s => Ok(new JsonObject { ["ttl"] = Wireguard("ttl") })); });
         app.MapPost("/wireguard/watch", (Delegate)WireguardWatch);
-        app.MapPost("/wireguard/disconnect", async (HttpContext ctx) => { return WithSession(await Body(ctx), EndSession); });
+        app.MapPost("/wireguard/disconnect", async (HttpContext ctx) => { return WithSession(await Body(ctx), s => { Disconnected.Enqueue(s.ClientPublicKey); return EndSession(s); }); });
 
         app.MapPost("/events", async (HttpContext ctx) => { Events.Enqueue(await new StreamReader(ctx.Request.Body).ReadToEndAsync()); return Ok(); });
 
@@ -181,11 +230,14 @@ public sealed class BackendStub : IAsyncDisposable
         var body = await Body(ctx);
         if (!vpnCredentials.TryGetValue(Str(body, "username"), out var owner) || owner.Password != Str(body, "password"))
             return Fail(401, "NOT_AUTHORIZED", "Unknown VPN credentials");
+        var publicKey = new byte[32];
+        if (!Convert.TryFromBase64String(Str(body, "client_public_key"), publicKey, out var keyLength) || keyLength != 32)
+            return Fail(400, "BAD_REQUEST", "client_public_key is not a WireGuard public key");
         if (SessionsOf(owner.Account) >= ((int?)owner.Account["sessions_limit"] ?? int.MaxValue))
             return Fail(403, "SESSIONS_EXCEED", "Sessions limit exceeded");
 
         var session = new Session(Guid.NewGuid().ToString("N"), Str(body, "username"), owner.Account,
-            $"10.7.0.{Interlocked.Increment(ref lastInternalHost) % 250 + 2}");
+            (string?)data["wireguard"]?["internal_ip"], Str(body, "client_public_key"));
         sessions[session.Id] = session;
         return Ok(new JsonObject
         {
@@ -325,7 +377,7 @@ public sealed class BackendStub : IAsyncDisposable
     private static IResult Fail(int status, string result, string error)
         => Results.Text(new JsonObject { ["result"] = result, ["error"] = error }.ToJsonString(), "application/json", statusCode: status);
 
-    private sealed record Session(string Id, string UserName, JsonObject Account, string InternalIp)
+    private sealed record Session(string Id, string UserName, JsonObject Account, string? InternalIp, string ClientPublicKey)
     {
         public TaskCompletionSource Ended { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }

@@ -8,18 +8,22 @@ namespace Backend.Stub;
 public static class Program
 {
     /// <summary>
-    /// Usage: Backend.Stub PORT DATAFILE. Serves on http://127.0.0.1:PORT/ until Ctrl+C.
+    /// Usage: Backend.Stub PORT DATAFILE [NODEPORT]. Serves on http://127.0.0.1:PORT/ until Ctrl+C,
+    /// and the WireGuard node API on https://127.0.0.1:NODEPORT/ (or the data file's node_port).
     /// </summary>
     public static async Task<int> Main(string[] args)
     {
-        if (args.Length != 2 || !int.TryParse(args[0], out var port))
+        int nodePort = 0;
+        if (args.Length is < 2 or > 3 || !int.TryParse(args[0], out var port) || (args.Length == 3 && !int.TryParse(args[2], out nodePort)))
         {
-            Console.Error.WriteLine("usage: Backend.Stub PORT DATAFILE");
+            Console.Error.WriteLine("usage: Backend.Stub PORT DATAFILE [NODEPORT]");
             return 2;
         }
 
-        await using var stub = await BackendStub.StartAsync(port, args[1]);
+        await using var stub = await BackendStub.StartAsync(port, args[1], args.Length == 3 ? nodePort : null);
         Console.WriteLine($"Backend stand-in listening on http://127.0.0.1:{port}/ with data from {args[1]}");
+        if (stub.NodePort != null)
+            Console.WriteLine($"WireGuard node API on https://127.0.0.1:{stub.NodePort}/ (its certificate is trusted for this user until exit)");
         await stub.WaitForShutdownAsync();
         return 0;
     }

@@ -606,12 +606,12 @@ AllowedIPs = 0.0.0.0/1, 128.0.0.0/1";
 
         private ProvidedServer GetServer(List<ProvidedServer> servers, WireguardConnectParams connectInfo)
         {
-            string address = connectInfo.Server.Host;
+            string address = connectInfo.Server.Authority;
             // With bridge nodes the real server is the last entry in the chain, so it is looked up
-            // by that host instead of the first hop.
+            // by that host (and port, when its address names one) instead of the first hop.
             if (connectInfo.PersonalBridgeNodes?.Count > 0)
             {
-                address = connectInfo.PersonalBridgeNodes.Last().Host;
+                address = connectInfo.PersonalBridgeNodes.Last().Authority;
             }
             // There must be exactly one matching server. Zero matches or duplicate addresses both
             // throw, so the CONNECT result cannot be tied to a server.

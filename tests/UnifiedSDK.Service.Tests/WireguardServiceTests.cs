@@ -1,0 +1,79 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using Backend.Stub;
+using UnifiedSDK.Core.Model;
+using UnifiedSDK.Core.Model.Enums;
+using UnifiedSDK.Core.Model.EventArgs;
+using UnifiedSDK.Core.RPC.Vpn;
+using UnifiedSDK.Tunnel;
+using Xunit;
+
+namespace UnifiedSDK.Service.Tests;
+
+public class WireguardServiceTests(InProcessService service) : IClassFixture<InProcessService>
+{
+    /// <summary>
+    /// StartVpn with WireGuard on the servers of the client's credentials: the tunnel opens a session
+    /// on the backend stand-in's node API (https on 127.0.0.1 at its own port), whose internal IP
+    /// 127.0.0.1 makes the loopback interface the WireGuard stand-in's adapter.
+    /// </summary>
+    [Fact]
+    public async Task StartVpn_Wireguard_ConnectsOnTheNodeSessionCountsTrafficAndDisconnects()
+    {
+        int port = FreePort(), nodePort = FreePort();
+        var dataFile = Path.Combine(service.DataDir, "backend-data.json");
+        File.WriteAllText(dataFile, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "backend-data.json")).Replace(":5443", $":{nodePort}"));
+        await using var backend = await BackendStub.StartAsync(port, dataFile, nodePort);
+        using var sdk = service.CreateSdk();
+        var states = new List<StateChangedEventArgs>();
+        // The events come on the SDK's reader task, which disposing the SDK waits for.
+        TaskCompletionSource connected = new(TaskCreationOptions.RunContinuationsAsynchronously), stopped = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        var counted = new TaskCompletionSource<TrafficChangedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        sdk.StateChanged += (_, e) =>
+        {
+            lock (states) states.Add(e);
+            if (e.State == OperationalState.TunnelConnected) connected.TrySetResult();
+            if (e.State is OperationalState.TunnelDisconnected or OperationalState.Error && connected.Task.IsCompleted) stopped.TrySetResult();
+        };
+        sdk.TrafficChanged += (_, e) => { if (e.Rx >= 2000 && e.Tx >= 2000) counted.TrySetResult(e); };
+        service.Initialize(sdk, new Uri($"http://127.0.0.1:{port}/"));
+
+        var login = sdk.Login(new LoginRequest { Method = "firebase", Token = "alice-password" });
+        var given = sdk.GetCredentials(new GetCredentialsRequest { AccessToken = login.AccessToken, Protocol = Protocol.ChameleonTcp, VpnNode = new OptimalLocationNode() }).Credentials;
+        var credentials = new Credentials { Protocol = Protocol.Wireguard, UserName = given.UserName, UserPassword = given.UserPassword };
+        credentials.Servers.AddRange(given.Servers);
+        Assert.Equal(ResponseResult.Ok, sdk.StartVpn(new StartVpnRequest { AccessToken = login.AccessToken, Credentials = credentials }).Result);
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        // The event carries no adapter index; the service's tunnel provider holds it.
+        var loopback = NetworkInterface.GetAllNetworkInterfaces().First(i => i.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+        Assert.Equal(loopback.GetIPProperties().GetIPv4Properties().Index, SdkProvider.TunnelProvider.TunnelNetworkInterfaceIndex);
+        Assert.Equal("us-1", sdk.GetConnectedServerInfo().Name);
+        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            await udp.SendAsync(new byte[2000], (IPEndPoint)udp.Client.LocalEndPoint!);
+        await counted.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(ResponseResult.Ok, sdk.StopVpn(new StopVpnRequest()).Result);
+        await stopped.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        // The tunnel provider reports a plain stop as Error with no error (its StopTunnelInternalAsync).
+        lock (states)
+        {
+            var started = states.SkipWhile(s => s.State != OperationalState.TunnelConnecting).ToList();
+            Assert.Equal([OperationalState.TunnelConnecting, OperationalState.TunnelConnected, OperationalState.Error], started.Select(s => s.State));
+            Assert.Equal(OperationalError.None, started[2].Error);
+        }
+        for (var deadline = DateTime.Now.AddSeconds(10); backend.Disconnected.IsEmpty && DateTime.Now < deadline;)
+            await Task.Delay(100);
+        Assert.Single(backend.Disconnected);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
