@@ -51,18 +51,14 @@ public sealed class InProcessService
     /// <summary>
     /// The client's Vpn.Initialize (the service sets the events it sends, then the code-signing
     /// check refuses), then what follows the check: the rest of SdkProvider.Initialize and the Vpn
-    /// controller's subscription to the tunnel states.
+    /// controller's subscription to the tunnel states. SdkProvider is shared with the other tests of
+    /// this process that initialize it, so they run in one collection.
     /// </summary>
     public void Initialize(SDK sdk, Uri backendUri)
     {
         var request = new InitializeRequest { BaseUri = backendUri.ToString(), AppVersion = "1.0", CarrierId = "sample_carrier", DeviceId = "device-1" };
         Assert.Throws<SdkException>(() => sdk.Initialize(request));
-        SdkProvider.BackendProvider.Initialize(backendUri);
-        SdkSetup.EnableFirewallAndNetFilter().DisableFeatureModules();
-        foreach (var (name, value) in new (string, object)[] { ("AppVersion", new Version(1, 0)), ("CarrierId", "sample_carrier"), ("DeviceId", "device-1") })
-            typeof(SdkProvider).GetProperty(name)!.SetValue(null, value);
-        SdkProvider.ConfigurationProvider.Initialize();
-        typeof(SdkProvider).GetProperty(nameof(SdkProvider.IsInitialized))!.SetValue(null, true);
+        SdkSetup.Initialize(backendUri);
         var vpn = services.GetRequiredService<VpnController>();
         SdkProvider.Notifications.StateChanged += (EventHandler<TunnelStateChangedEventArgs>)Delegate.CreateDelegate(
             typeof(EventHandler<TunnelStateChangedEventArgs>), vpn, typeof(VpnController).GetMethod("StateChanged", BindingFlags.Instance | BindingFlags.NonPublic)!);

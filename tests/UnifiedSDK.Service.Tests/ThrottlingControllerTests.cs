@@ -11,6 +11,7 @@ using PipeOptions = UnifiedSDK.Core.RPC.PipeOptions;
 
 namespace UnifiedSDK.Service.Tests;
 
+[Collection("SdkProvider")]
 public class ThrottlingControllerTests
 {
     /// <summary>

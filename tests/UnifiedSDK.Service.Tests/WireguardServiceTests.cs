@@ -5,12 +5,14 @@ using Backend.Stub;
 using UnifiedSDK.Core.Model;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Core.Model.EventArgs;
+using UnifiedSDK.Core.RPC.Throttling;
 using UnifiedSDK.Core.RPC.Vpn;
 using UnifiedSDK.Tunnel;
 using Xunit;
 
 namespace UnifiedSDK.Service.Tests;
 
+[Collection("SdkProvider")]
 public class WireguardServiceTests(InProcessService service) : IClassFixture<InProcessService>
 {
     /// <summary>
@@ -43,7 +45,9 @@ public class WireguardServiceTests(InProcessService service) : IClassFixture<InP
         var given = sdk.GetCredentials(new GetCredentialsRequest { AccessToken = login.AccessToken, Protocol = Protocol.ChameleonTcp, VpnNode = new OptimalLocationNode() }).Credentials;
         var credentials = new Credentials { Protocol = Protocol.Wireguard, UserName = given.UserName, UserPassword = given.UserPassword };
         credentials.Servers.AddRange(given.Servers);
-        Assert.Equal(ResponseResult.Ok, sdk.StartVpn(new StartVpnRequest { AccessToken = login.AccessToken, Credentials = credentials }).Result);
+        // Route via VPN: the loopback carries no default route, and without it the provider's leak
+        // check (the best interface is not the tunnel's) would stop the tunnel a second after Connected.
+        Assert.Equal(ResponseResult.Ok, sdk.StartVpn(new StartVpnRequest { AccessToken = login.AccessToken, Credentials = credentials, EnableRouteViaVpn = true }).Result);
         await connected.Task.WaitAsync(TimeSpan.FromSeconds(30));
 
         // The event carries no adapter index; the service's tunnel provider holds it.
@@ -53,6 +57,8 @@ public class WireguardServiceTests(InProcessService service) : IClassFixture<InP
         using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             await udp.SendAsync(new byte[2000], (IPEndPoint)udp.Client.LocalEndPoint!);
         await counted.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var limit = sdk.ConfigureThrottling(new ThrottlingRequest { SetSpeedLimit = [new SetSpeedLimitRequest { SpeedLimitId = 1, DownloadSpeed = 1000, UploadSpeed = 500 }] });
+        Assert.Equal(ResponseResult.Ok, Assert.Single(limit.SetSpeedLimit).Result);
 
         Assert.Equal(ResponseResult.Ok, sdk.StopVpn(new StopVpnRequest()).Result);
         await stopped.Task.WaitAsync(TimeSpan.FromSeconds(10));

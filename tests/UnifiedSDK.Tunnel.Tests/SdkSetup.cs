@@ -36,12 +36,20 @@ internal static class SdkSetup
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         var backend = await BackendStub.StartAsync(port, Path.Combine(AppContext.BaseDirectory, "backend-data.json"));
-        SdkProvider.BackendProvider.Initialize(new Uri($"http://127.0.0.1:{port}/"));
+        Initialize(new Uri($"http://127.0.0.1:{port}/"));
+        return backend;
+    }
+
+    /// <summary>
+    /// The steps of SdkProvider.Initialize after its code-signing check, with the given backend.
+    /// </summary>
+    internal static void Initialize(Uri backendUri)
+    {
+        SdkProvider.BackendProvider.Initialize(backendUri);
         EnableFirewallAndNetFilter().DisableFeatureModules();
         foreach (var (name, value) in new (string, object)[] { ("AppVersion", new Version(1, 0, 0)), ("CarrierId", "sample_carrier"), ("DeviceId", "device-1") })
             typeof(SdkProvider).GetProperty(name)!.SetValue(null, value);
         SdkProvider.ConfigurationProvider.Initialize();
         typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, true);
-        return backend;
     }
 }
