@@ -8,6 +8,7 @@ using UnifiedSDK.Core.Model.EventArgs;
 using UnifiedSDK.Core.RPC.Throttling;
 using UnifiedSDK.Core.RPC.Vpn;
 using UnifiedSDK.Tunnel;
+using UnifiedSDK.Tunnel.Tests;
 using Xunit;
 
 namespace UnifiedSDK.Service.Tests;
@@ -23,7 +24,7 @@ public class WireguardServiceTests(InProcessService service) : IClassFixture<InP
     [Fact]
     public async Task StartVpn_Wireguard_ConnectsOnTheNodeSessionCountsTrafficAndDisconnects()
     {
-        int port = FreePort(), nodePort = FreePort();
+        int port = SdkSetup.FreePort(), nodePort = SdkSetup.FreePort();
         var dataFile = Path.Combine(service.DataDir, "backend-data.json");
         File.WriteAllText(dataFile, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "backend-data.json")).Replace(":5443", $":{nodePort}"));
         await using var backend = await BackendStub.StartAsync(port, dataFile, nodePort);
@@ -72,14 +73,5 @@ public class WireguardServiceTests(InProcessService service) : IClassFixture<InP
         for (var deadline = DateTime.Now.AddSeconds(10); backend.Disconnected.IsEmpty && DateTime.Now < deadline;)
             await Task.Delay(100);
         Assert.Single(backend.Disconnected);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

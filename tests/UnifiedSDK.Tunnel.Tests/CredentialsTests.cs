@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using Backend.Stub;
 using UnifiedSDK.Core.Model;
@@ -18,10 +16,7 @@ public sealed class CredentialsTests
     [Fact]
     public async Task ChameleonTcpGetsCredentialsOfTheHydraTcpNodes()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = SdkSetup.FreePort();
         await using var stub = await BackendStub.StartAsync(port, Path.Combine(AppContext.BaseDirectory, "backend-data.json"));
         SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
         SdkProvider.BackendProvider.Initialize(new Uri($"http://127.0.0.1:{port}/"));

@@ -74,9 +74,7 @@ public class HydraTunnelTests
     public async Task AConnectionErrorIsReportedOnceAndEndsTheStates()
     {
         SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        closed.Stop();
+        var closedPort = SdkSetup.FreePort();
         var melrador = SdkProvider.GetRequiredService<MelraDor>();
         var states = new List<OperationalState>();
         var errors = new List<OperationalError>();
@@ -86,7 +84,7 @@ public class HydraTunnelTests
         melrador.ErrorOccurred += (_, e) => { lock (errors) errors.Add(e.Error); failed.TrySetResult(); };
         melrador.Exited += (_, _) => exited.TrySetResult();
 
-        await StartAfterLaunchAsync(melrador, ((IPEndPoint)closed.LocalEndpoint).Port);
+        await StartAfterLaunchAsync(melrador, closedPort);
         await failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await melrador.StopAsync(0).WaitAsync(TimeSpan.FromSeconds(10));
         await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));

@@ -31,13 +31,22 @@ internal static class SdkSetup
     /// </summary>
     internal static async Task<BackendStub> InitializeAsync()
     {
+        var port = FreePort();
+        var backend = await BackendStub.StartAsync(port, Path.Combine(AppContext.BaseDirectory, "backend-data.json"));
+        Initialize(new Uri($"http://127.0.0.1:{port}/"));
+        return backend;
+    }
+
+    /// <summary>
+    /// A port of 127.0.0.1 that nothing listens on now.
+    /// </summary>
+    internal static int FreePort()
+    {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var backend = await BackendStub.StartAsync(port, Path.Combine(AppContext.BaseDirectory, "backend-data.json"));
-        Initialize(new Uri($"http://127.0.0.1:{port}/"));
-        return backend;
+        return port;
     }
 
     /// <summary>
