@@ -116,7 +116,7 @@ public class BackendServiceTests
         var token = await LoginAsync();
         var provide = await service.ProvideAsync(new ProvideParams(new OptimalLocationNode(), token, false, ProtocolType.Wireguard, "1", "1"));
 
-        var connect = await service.WireguardConnectAsync(new WireguardConnectParams(stub.BaseUri, token, provide.UserName, provide.Password, Convert.ToBase64String(new byte[32]), null));
+        var connect = await service.WireguardConnectAsync(new WireguardConnectParams(stub.BaseUri, token, provide.UserName, provide.Password, "client-key", null));
         Assert.True(connect.RequestSucceeded, connect.Error);
         Assert.Equal(51820, connect.ConnectPort);
         var session = new WireguardSessionParams(stub.BaseUri, token, provide.UserName, provide.Password, connect.SessionId);

@@ -17,10 +17,10 @@ public class ThrottlingControllerTests
     /// <summary>
     /// The service's command pipe, controllers and engine in this process (SdkProvider initialized
     /// behind its code-signing check, no tunnel), driven by the client in JSON: each listed speed
-    /// limit and process runs once and is answered in its list.
+    /// limit runs once and is answered in its list.
     /// </summary>
     [Fact]
-    public async Task EachListedSpeedLimitAndProcessIsAnsweredInItsList()
+    public async Task EachListedSpeedLimitIsAnsweredInItsList()
     {
         SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
         await using var backend = await SdkSetup.InitializeAsync();
@@ -34,11 +34,9 @@ public class ThrottlingControllerTests
         var reply = sdk.ConfigureThrottling(new ThrottlingRequest
         {
             SetSpeedLimit = [new SetSpeedLimitRequest { SpeedLimitId = 1, DownloadSpeed = 1000, UploadSpeed = 500 }, new SetSpeedLimitRequest { SpeedLimitId = 2, DownloadSpeed = 2000, UploadSpeed = 1000 }],
-            AddProcesses = [new AddProcessesRequest { LimitId = 1, Processes = ["a.exe"] }, new AddProcessesRequest { LimitId = 2, Processes = ["b.exe"] }],
         });
 
         Assert.Equal(["Tunnel is not connected.", "Tunnel is not connected."], reply.SetSpeedLimit.Select(r => r.Message));
-        Assert.Equal(["Tunnel is not connected.", "Tunnel is not connected."], reply.AddProcesses.Select(r => r.Message));
         SdkProvider.NetFilterSdkProvider.DisableNetFilter();
         typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, false);
     }

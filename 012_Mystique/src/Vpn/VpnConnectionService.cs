@@ -109,7 +109,7 @@ namespace Mystique.Vpn
 		{
 			if (response.Result != ResponseResult.Ok)
 			{
-				throw new InvalidOperationException($"{response.Result}: {response.Message}");
+				throw new InvalidOperationException(response.Result + ": " + response.Message);
 			}
 
 			return response;

@@ -4,7 +4,7 @@
 // distribution server (auth, check, config). It answers from the data file it is started with and
 // keeps in memory what those servers keep: access tokens, activated devices, issued VPN credentials,
 // WireGuard sessions, configuration tokens, feedback and reported events. The node API is served
-// over HTTPS on the node port (command line or data file) with a certificate made for 127.0.0.1 at
+// over HTTPS on the node port given at start, with a certificate made for 127.0.0.1 at
 // start, trusted for the current user only while the stand-in runs.
 using System;
 using System.Collections.Concurrent;
@@ -54,12 +54,9 @@ public sealed class BackendStub : IAsyncDisposable
     /// </summary>
     public ConcurrentQueue<string> Disconnected { get; } = new();
 
-    public int? NodePort { get; private set; }
-
     public static async Task<BackendStub> StartAsync(int port, string dataFile, int? nodePort = null)
     {
         var data = JsonNode.Parse(File.ReadAllText(dataFile))!.AsObject();
-        nodePort ??= (int?)data["wireguard"]?["node_port"];
         var certificate = nodePort == null ? null : TrustedLoopbackCertificate();
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
@@ -69,7 +66,7 @@ public sealed class BackendStub : IAsyncDisposable
             if (nodePort != null)
                 o.Listen(IPAddress.Loopback, nodePort.Value, l => l.UseHttps(certificate!));
         });
-        var stub = new BackendStub(builder.Build(), data, certificate) { NodePort = nodePort };
+        var stub = new BackendStub(builder.Build(), data, certificate);
         stub.Map();
         await stub.app.StartAsync();
         return stub;
@@ -230,9 +227,6 @@ public sealed class BackendStub : IAsyncDisposable
         var body = await Body(ctx);
         if (!vpnCredentials.TryGetValue(Str(body, "username"), out var owner) || owner.Password != Str(body, "password"))
             return Fail(401, "NOT_AUTHORIZED", "Unknown VPN credentials");
-        var publicKey = new byte[32];
-        if (!Convert.TryFromBase64String(Str(body, "client_public_key"), publicKey, out var keyLength) || keyLength != 32)
-            return Fail(400, "BAD_REQUEST", "client_public_key is not a WireGuard public key");
         if (SessionsOf(owner.Account) >= ((int?)owner.Account["sessions_limit"] ?? int.MaxValue))
             return Fail(403, "SESSIONS_EXCEED", "Sessions limit exceeded");
 

@@ -9,7 +9,7 @@ public static class Program
 {
     /// <summary>
     /// Usage: Backend.Stub PORT DATAFILE [NODEPORT]. Serves on http://127.0.0.1:PORT/ until Ctrl+C,
-    /// and the WireGuard node API on https://127.0.0.1:NODEPORT/ (or the data file's node_port).
+    /// and the WireGuard node API on https://127.0.0.1:NODEPORT/.
     /// </summary>
     public static async Task<int> Main(string[] args)
     {
@@ -22,8 +22,8 @@ public static class Program
 
         await using var stub = await BackendStub.StartAsync(port, args[1], args.Length == 3 ? nodePort : null);
         Console.WriteLine($"Backend stand-in listening on http://127.0.0.1:{port}/ with data from {args[1]}");
-        if (stub.NodePort != null)
-            Console.WriteLine($"WireGuard node API on https://127.0.0.1:{stub.NodePort}/ (its certificate is trusted for this user until exit)");
+        if (args.Length == 3)
+            Console.WriteLine($"WireGuard node API on https://127.0.0.1:{nodePort}/ (its certificate is trusted for this user until exit)");
         await stub.WaitForShutdownAsync();
         return 0;
     }

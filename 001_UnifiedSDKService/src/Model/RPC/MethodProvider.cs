@@ -62,7 +62,9 @@ internal class MethodProvider
 			// elements; each answer goes to the response's list.
 			if (request[ctrlName]![procName] is JArray items)
 			{
-				return items.Select(item => (MethodResponse)controller.Execute(Method.ReturnType, () => Invoke(controller, JsonHelper.DeserializeObject(item, parameterType)))).ToList();
+				return items.Select(item => (MethodResponse)controller.Execute(
+					Method.ReturnType,
+					() => Invoke(controller, JsonHelper.DeserializeObject(item, parameterType)))).ToList();
 			}
 
 			parameter = JsonHelper.DeserializeObject(request[ctrlName]![procName]!, parameterType);

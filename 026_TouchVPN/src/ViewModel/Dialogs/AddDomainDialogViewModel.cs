@@ -164,7 +164,7 @@ namespace TouchVPN.ViewModel.Dialogs
 
         private void CancelDialog()
         {
-            // Cancel hands back no domain (as DeleteDomainDialog's), so nothing unchecked is added.
+            // Cancel hands back no domain.
             RequestClose.Invoke(new DialogResult(ButtonResult.Cancel, new DialogParameters()));
         }
     }
