@@ -369,6 +369,11 @@ namespace Velbelor.Client.Interface.ViewModels
             TrafficLimit = DailyBandwidthService.TrafficLimit;
             BandwidthLimitState = BandwidthService.BandwidthLimitState;
             IsSplitTunnelingEnabled = false;
+            // A connection the service already holds shows as such; Disconnected is the screen's start.
+            if (ConnectionStateInfo.State != ConnectionState.Disconnected)
+            {
+                OnConnectionStateChanged(this, new ValueEventArgs<ConnectionState>(ConnectionStateInfo.State));
+            }
         }
 
         public override void OnNavigatedTo(NavigationContext navigationContext)
