@@ -15,7 +15,13 @@ using TunnelStateChangedEventArgs = UnifiedSDK.Tunnel.Model.Common.StateChangedE
 namespace UnifiedSDK.Service.Tests;
 
 /// <summary>
-/// The service configured with -configure and run with -run in this process, so that the steps of
+/// The tests that initialize SdkProvider in this process; they share its one service host.
+/// </summary>
+[CollectionDefinition("SdkProvider")]
+public sealed class SdkProviderCollection : ICollectionFixture<InProcessService>;
+
+/// <summary>
+/// The service configured with -configure and run with -run in this process (a process holds one), so that the steps of
 /// Vpn.Initialize after SdkProvider's code-signing check (which refuses here) are done where the
 /// service runs. It is never stopped: the worker's stop ends its process 30 s later.
 /// </summary>
@@ -59,6 +65,8 @@ public sealed class InProcessService
         var request = new InitializeRequest { BaseUri = backendUri.ToString(), AppVersion = "1.0", CarrierId = "sample_carrier", DeviceId = "device-1" };
         Assert.Throws<SdkException>(() => sdk.Initialize(request));
         SdkSetup.Initialize(backendUri);
+        // A new backend: the configurations and configuration token of an earlier test's are dropped.
+        SdkProvider.ConfigurationProvider.ResetConfigs();
         var vpn = services.GetRequiredService<VpnController>();
         SdkProvider.Notifications.StateChanged += (EventHandler<TunnelStateChangedEventArgs>)Delegate.CreateDelegate(
             typeof(EventHandler<TunnelStateChangedEventArgs>), vpn, typeof(VpnController).GetMethod("StateChanged", BindingFlags.Instance | BindingFlags.NonPublic)!);

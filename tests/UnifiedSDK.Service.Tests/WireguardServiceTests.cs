@@ -14,7 +14,7 @@ using Xunit;
 namespace UnifiedSDK.Service.Tests;
 
 [Collection("SdkProvider")]
-public class WireguardServiceTests(InProcessService service) : IClassFixture<InProcessService>
+public class WireguardServiceTests(InProcessService service)
 {
     /// <summary>
     /// StartVpn with WireGuard on the servers of the client's credentials: the tunnel opens a session

@@ -276,7 +276,7 @@ public sealed class BackendStub : IAsyncDisposable
     }
 
     /// <summary>
-    /// Gives the current version of each asked section; an unknown section gets NotFound.
+    /// Gives the current version and IDs of each asked section; an unknown section gets NotFound.
     /// The values themselves are fetched one by one from configuration/config.
     /// </summary>
     private async Task<IResult> ConfigurationCheck(HttpContext ctx)
@@ -287,7 +287,7 @@ public sealed class BackendStub : IAsyncDisposable
 
         var asked = (await Body(ctx))["sections"]?.AsObject() ?? new JsonObject();
         var sections = asked.Select(pair => Section(pair.Key) is { } section
-            ? new JsonObject { ["name"] = pair.Key, ["version"] = section["version"]?.DeepClone() }
+            ? new JsonObject { ["name"] = pair.Key, ["version"] = section["version"]?.DeepClone(), ["ids"] = section["ids"]?.DeepClone() ?? new JsonArray() }
             : new JsonObject { ["name"] = pair.Key, ["version"] = pair.Value?.DeepClone(), ["error"] = "NotFound" });
         return Ok(new JsonObject
         {
