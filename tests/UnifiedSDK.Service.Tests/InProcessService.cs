@@ -21,9 +21,9 @@ namespace UnifiedSDK.Service.Tests;
 public sealed class SdkProviderCollection : ICollectionFixture<InProcessService>;
 
 /// <summary>
-/// The service configured with -configure and run with -run in this process (a process holds one), so that the steps of
-/// Vpn.Initialize after SdkProvider's code-signing check (which refuses here) are done where the
-/// service runs. It is never stopped: the worker's stop ends its process 30 s later.
+/// The service configured with -configure and run with -run in this process (a process holds one),
+/// so that the steps of Vpn.Initialize after SdkProvider's code-signing check (which refuses here)
+/// are done where the service runs. It is never stopped: the worker's stop ends its process 30 s later.
 /// </summary>
 public sealed class InProcessService
 {
