@@ -2,9 +2,10 @@
 // Running Object Table under "<executable name>:<process id>"), in process. Keeps the tunnel's
 // configuration, device and state, and calls the assigned ITunnelController back the way hydra.exe
 // does: after Start it connects to the first server of the configuration's default route (on the
-// first backend pool's port), reports NotifyState Connecting then Connected, and AuditTraffic with
-// the bytes sent to and received from that server; NotifyFin and NotifyExit on Quit. Its network
-// device is the interface of this machine that the route to that server leaves by.
+// first backend pool's port), reports NotifyState Connecting then Connected, AuditTraffic with
+// the bytes sent to and received from that server, and, with outstanding sockets audited,
+// AuditSocketCreate and AuditSocketClose for that connection; NotifyFin and NotifyExit on Quit.
+// Its network device is the interface of this machine that the route to that server leaves by.
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -127,12 +128,16 @@ internal sealed class TunnelManager : ITunnelManager
             }
             var port = (int?)JObject.Parse(configuration).SelectToken("modules.tranceport.backend.pools[0].port") ?? 443;
             NetworkStream stream;
+            byte[] sockAddr;
             try
             {
                 var client = new TcpClient();
                 lock (sync) connection = client;
                 client.Connect(address, port);
                 stream = client.GetStream();
+                // The socket's local address as sockaddr_in (an IPv4-mapped address as IPv4).
+                var local = (IPEndPoint)client.Client.LocalEndPoint!;
+                sockAddr = new IPEndPoint(local.Address.MapToIPv4(), local.Port).ToBytes();
                 // The session id opens the session with the server.
                 var hello = sessionId.ToByteArray();
                 stream.Write(hello);
@@ -146,7 +151,15 @@ internal sealed class TunnelManager : ITunnelManager
             }
             Log($"connected to {address}:{port}");
             SetState(controller, TunnelState.TunnelConnected);
+            if (AuditOutstandingSockets)
+            {
+                controller.AuditSocketCreate(sockAddr, (byte)ProtocolType.Tcp);
+            }
             Receive(controller, stream);
+            if (AuditOutstandingSockets)
+            {
+                controller.AuditSocketClose(sockAddr, (byte)ProtocolType.Tcp);
+            }
         });
     }
 

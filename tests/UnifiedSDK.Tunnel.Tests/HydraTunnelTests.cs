@@ -22,7 +22,7 @@ public class HydraTunnelTests
     /// when told to quit. StartAsync goes on from there, StopAsync stops it.
     /// </summary>
     [Fact]
-    public async Task HydraConnectsToTheConfiguredServerReportsItsTrafficAndStopsOnQuit()
+    public async Task HydraConnectsToTheConfiguredServerReportsItsTrafficAndSocketAndStopsOnQuit()
     {
         SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
         using var server = new TcpListener(IPAddress.Loopback, 0);
@@ -36,19 +36,24 @@ public class HydraTunnelTests
             await stream.ReadExactlyAsync(hello);
             await stream.WriteAsync(reply);
             // Hydra closes its connection when it quits.
-            return await stream.ReadAsync(new byte[1]);
+            Assert.Equal(0, await stream.ReadAsync(new byte[1]));
+            return client.Client.RemoteEndPoint;
         });
         var melrador = SdkProvider.GetRequiredService<MelraDor>();
         var states = new List<StateChangedEventArgs>();
         var connected = new TaskCompletionSource();
         var traffic = new TaskCompletionSource<TrafficCountersEventArgs>();
         var exited = new TaskCompletionSource();
+        var sockets = new List<string>();
+        var socketClosed = new TaskCompletionSource();
         melrador.StateChanged += (_, e) =>
         {
             lock (states) states.Add(e);
             if (e.State == OperationalState.TunnelConnected) connected.TrySetResult();
         };
         melrador.TrafficChanged += (_, e) => traffic.TrySetResult(e);
+        melrador.SocketCreated += (_, e) => { lock (sockets) sockets.Add($"created {e.Value.ProtocolType}://{e.Value.LocalAddress}"); };
+        melrador.SocketClosed += (_, e) => { lock (sockets) sockets.Add($"closed {e.Value.ProtocolType}://{e.Value.LocalAddress}"); socketClosed.TrySetResult(); };
         melrador.Exited += (_, _) => exited.TrySetResult();
 
         await StartAfterLaunchAsync(melrador, ((IPEndPoint)server.LocalEndpoint).Port);
@@ -60,7 +65,9 @@ public class HydraTunnelTests
 
         await melrador.StopAsync(0).WaitAsync(TimeSpan.FromSeconds(10));
         await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(0, await serverDone.WaitAsync(TimeSpan.FromSeconds(10)));
+        var hydraSocket = await serverDone.WaitAsync(TimeSpan.FromSeconds(10));
+        await socketClosed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        lock (sockets) Assert.Equal([$"created Tcp://{hydraSocket}", $"closed Tcp://{hydraSocket}"], sockets);
         Assert.Equal(
             [(OperationalState.TunnelConnecting, adapterIndex), (OperationalState.TunnelConnected, adapterIndex), (OperationalState.TunnelDisconnected, adapterIndex)],
             states.Select(e => (e.State, e.TunnelAdapterIndex)));
