@@ -130,7 +130,7 @@ public class BackendServiceTests
     [Fact]
     public async Task ReportingEvent_IsPosted()
     {
-        var sent = await service.SendReportingEvent(new ReportingParams("e1", new Uri(stub.BaseUri, "/events"), new StringContent("{\"event\":\"connect\"}")));
+        var sent = await service.SendReportingEvent(new ReportingParams("e1", new Uri(stub.BaseUri, "/api/report/hydra_kit"), new StringContent("{\"event\":\"connect\"}")));
 
         Assert.True(sent);
         Assert.Contains("{\"event\":\"connect\"}", stub.Stub.Events);

@@ -136,7 +136,7 @@ public sealed class BackendStub : IAsyncDisposable
         app.MapPost("/wireguard/watch", (Delegate)WireguardWatch);
         app.MapPost("/wireguard/disconnect", async (HttpContext ctx) => { return WithSession(await Body(ctx), s => { Disconnected.Enqueue(s.ClientPublicKey); return EndSession(s); }); });
 
-        app.MapPost("/events", async (HttpContext ctx) => { Events.Enqueue(await new StreamReader(ctx.Request.Body).ReadToEndAsync()); return Ok(); });
+        app.MapPost("/api/report/{topic}", async (HttpContext ctx) => { Events.Enqueue(await new StreamReader(ctx.Request.Body).ReadToEndAsync()); return Ok(); });
 
         app.MapPost("/configuration/auth", (Delegate)ConfigurationAuth);
         app.MapPost("/configuration/check", (Delegate)ConfigurationCheck);
