@@ -1,7 +1,6 @@
 using Backend.Stub;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Core.RPC.Vpn;
-using UnifiedSDK.Tunnel;
 using UnifiedSDK.Tunnel.Tests;
 using Xunit;
 
@@ -29,7 +28,6 @@ public class ApplicationConfigTests(InProcessService service)
         Assert.Equal(ResponseResult.Ok, first.Result);
         Assert.Contains("\"fireshield\"", first.ConfigData);
         Assert.Equal(first.ConfigData, second.ConfigData);
-        SdkProvider.NetFilterSdkProvider.DisableNetFilter();
-        typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, false);
+        InProcessService.Deinitialize();
     }
 }

@@ -72,6 +72,15 @@ public sealed class InProcessService
             typeof(EventHandler<TunnelStateChangedEventArgs>), vpn, typeof(VpnController).GetMethod("StateChanged", BindingFlags.Instance | BindingFlags.NonPublic)!);
     }
 
+    /// <summary>
+    /// Leaves SdkProvider as the next test's Initialize expects it: NetFilter off, not initialized.
+    /// </summary>
+    public static void Deinitialize()
+    {
+        SdkProvider.NetFilterSdkProvider.DisableNetFilter();
+        typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, false);
+    }
+
     private sealed class Observer<T>(Action<T> next) : IObserver<T>
     {
         public void OnCompleted() { }

@@ -2,7 +2,6 @@ using Backend.Stub;
 using UnifiedSDK.Core.Model;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Core.RPC.Vpn;
-using UnifiedSDK.Tunnel;
 using UnifiedSDK.Tunnel.Tests;
 using Xunit;
 
@@ -35,7 +34,6 @@ public class ReportingTests(InProcessService service)
             await Task.Delay(100);
         }
         Assert.Contains(backend.Events, e => e.Contains("\"event\""));
-        SdkProvider.NetFilterSdkProvider.DisableNetFilter();
-        typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, false);
+        InProcessService.Deinitialize();
     }
 }

@@ -37,7 +37,6 @@ public class ThrottlingControllerTests
         });
 
         Assert.Equal(["Tunnel is not connected.", "Tunnel is not connected."], reply.SetSpeedLimit.Select(r => r.Message));
-        SdkProvider.NetFilterSdkProvider.DisableNetFilter();
-        typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, false);
+        InProcessService.Deinitialize();
     }
 }
