@@ -262,9 +262,15 @@ namespace UnifiedSDK.Service.Model.RPC.Controllers
             // source.
             if (request.WaitConnected ?? false)
             {
-                startTunnelTask.GetAwaiter().GetResult();
-                startVpnCancelTokenSource?.Dispose();
-                startVpnCancelTokenSource = null;
+                try
+                {
+                    startTunnelTask.GetAwaiter().GetResult();
+                }
+                finally
+                {
+                    startVpnCancelTokenSource?.Dispose();
+                    startVpnCancelTokenSource = null;
+                }
             }
             else
             {
