@@ -162,7 +162,7 @@ namespace UnifiedSDK.Service.Model.RPC
                                             var domainSid = new SecurityIdentifier(knownType, user);
                                             // Accounts equal to the owner are skipped, since the
                                             // owner already has full control.
-                                            if (!domainSid.IsEqualDomainSid(defaultOwner))
+                                            if (!domainSid.Equals(defaultOwner))
                                             {
                                                 var domainAccessRule = new PipeAccessRule(domainSid, PipeAccessRights.ReadWrite, AccessControlType.Allow);
                                                 pipeSecurity.AddAccessRule(domainAccessRule);
@@ -182,7 +182,7 @@ namespace UnifiedSDK.Service.Model.RPC
                             case "sid":
                                 var sid = new SecurityIdentifier(args[1]);
                                 // Current user have already full access permission above
-                                if (!sid.IsEqualDomainSid(defaultOwner))
+                                if (!sid.Equals(defaultOwner))
                                 {
                                     var access = new PipeAccessRule(sid, PipeAccessRights.ReadWrite, AccessControlType.Allow);
                                     pipeSecurity.AddAccessRule(access);
@@ -372,7 +372,14 @@ namespace UnifiedSDK.Service.Model.RPC
                             {
                                 // Always drops the client so the same stream can accept the next
                                 // connection.
-                                pipe.Disconnect();
+                                try
+                                {
+                                    pipe.Disconnect();
+                                }
+                                catch (ObjectDisposedException ex)
+                                {
+                                    logger.LogDebug(ex, "Pipe server is disposed. Recreate.");
+                                }
                             }
                             if (failCount >= FailCountLimit)
                             {
