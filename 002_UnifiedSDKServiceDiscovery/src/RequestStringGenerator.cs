@@ -8,13 +8,13 @@ namespace UnifiedSDK.ServiceDiscovery
     {
         /// <summary>
         /// Builds a JSON object by hand, e.g. {a: "x", b: 5} becomes {"a": "x", "b": "5"}. Keys and
-        /// strings are not escaped, so quotes or backslashes in them produce invalid JSON.
+        /// strings are escaped for quotes, backslashes and control characters.
         /// </summary>
         public static string GetRequestString(IDictionary<string, object> values)
         {
             var builder = new StringBuilder();
             builder.Append("{");
-            builder.Append(string.Join(", ", values.Select(x => "\"" + x.Key + "\": " + GetStringValue(x.Value)).ToArray()));
+            builder.Append(string.Join(", ", values.Select(x => "\"" + EscapeJson(x.Key) + "\": " + GetStringValue(x.Value)).ToArray()));
             builder.Append("}");
             return builder.ToString();
         }
@@ -23,7 +23,7 @@ namespace UnifiedSDK.ServiceDiscovery
         {
             if (value is string stringValue)
             {
-                return "\"" + stringValue + "\"";
+                return "\"" + EscapeJson(stringValue) + "\"";
             }
             else if (value is IDictionary<string, object> objectValue)
             {
@@ -34,6 +34,19 @@ namespace UnifiedSDK.ServiceDiscovery
                 // Any other type is sent as its ToString text in quotes; a null value throws here.
                 return GetStringValue(value.ToString());
             }
+        }
+
+        private static string EscapeJson(string text)
+        {
+            var sb = new StringBuilder();
+            foreach (var c in text)
+            {
+                if (c == '"') sb.Append("\\\"");
+                else if (c == '\\') sb.Append("\\\\");
+                else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
+                else sb.Append(c);
+            }
+            return sb.ToString();
         }
     }
 }
