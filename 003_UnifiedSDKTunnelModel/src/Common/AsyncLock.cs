@@ -35,12 +35,15 @@ namespace UnifiedSDK.Tunnel.Model.Common
         }
 
         /// <summary>
-        /// The bool result of Wait is ignored, so a Releaser is returned even when the timeout
+        /// A TimeoutException is thrown when the timeout
         /// expires without acquiring the lock.
         /// </summary>
         public Releaser Lock(TimeSpan timeout)
         {
-            semaphore.Wait(timeout);
+            if (!semaphore.Wait(timeout))
+            {
+                throw new TimeoutException();
+            }
             return new Releaser(this);
         }
 
@@ -61,11 +64,11 @@ namespace UnifiedSDK.Tunnel.Model.Common
         }
 
         /// <summary>
-        /// As with the sync overload, a timed-out wait still returns a Releaser.
+        /// As with the sync overload, a timed-out wait throws a TimeoutException.
         /// </summary>
         public ValueTask<Releaser> LockAsync(TimeSpan timeout)
         {
-            return LockWaitingHelper(semaphore.WaitAsync(timeout));
+            return TimedLockWaitingHelper(semaphore.WaitAsync(timeout));
         }
 
         public ValueTask<Releaser> LockAsync(TimeSpan timeout, CancellationToken token)
@@ -99,6 +102,15 @@ namespace UnifiedSDK.Tunnel.Model.Common
         private async ValueTask<Releaser> LockWaitingHelper(Task waitTask)
         {
             await waitTask.ConfigureAwait(false);
+            return new Releaser(this);
+        }
+
+        private async ValueTask<Releaser> TimedLockWaitingHelper(Task<bool> waitTask)
+        {
+            if (!await waitTask.ConfigureAwait(false))
+            {
+                throw new TimeoutException();
+            }
             return new Releaser(this);
         }
 
