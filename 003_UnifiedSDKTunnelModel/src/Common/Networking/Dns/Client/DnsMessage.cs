@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -154,18 +155,26 @@ namespace UnifiedSDK.Tunnel.Model.Common.Networking.Dns.Client
         {
             StringBuilder sb = new StringBuilder();
             int ptr = index;
+            int start = index;
 
-            bool ptrUsed = ((buffer[ptr] & 0b1100_0000) != 0);
-
-            if (ptrUsed)
-            {
-                ptr = ((buffer[index] & 0b0011_1111) << 8) + buffer[index + 1];
-                index += 2;
-            }
+            bool ptrUsed = false;
 
             int length = 0;
-            do
+            while (buffer[ptr] != 0)
             {
+                if ((buffer[ptr] & 0b1100_0000) != 0)
+                {
+                    if (!ptrUsed)
+                        index += length + 2;
+                    ptrUsed = true;
+                    ptr = ((buffer[ptr] & 0b0011_1111) << 8) + buffer[ptr + 1];
+                    // A pointer must refer to a name before the one being read, so the walk ends.
+                    if (ptr >= start)
+                        throw new InvalidDataException("Compression pointer does not refer to a prior name.");
+                    start = ptr;
+                    continue;
+                }
+
                 var segmentLength = buffer[ptr];
                 length += 1 + segmentLength;
                 var segment = Encoding.ASCII.GetString(buffer.Slice(ptr + 1, segmentLength).ToArray());
@@ -175,7 +184,6 @@ namespace UnifiedSDK.Tunnel.Model.Common.Networking.Dns.Client
 
                 ptr += 1 + segmentLength;
             }
-            while (buffer[ptr] != 0);
 
             length++; //To count the last one
 
