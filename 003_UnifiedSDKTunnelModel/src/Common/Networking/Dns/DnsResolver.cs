@@ -281,9 +281,9 @@ internal sealed class DnsResolver : IDnsResolver, IDisposable
                         }
                     }
 
-                    // Rethrows the AggregateException itself, not its inner exception. The catch
+                    // Rethrows the inner exception of the AggregateException. The catch
                     // below may still return a cached entry.
-                    ExceptionDispatchInfo.Capture(continueTask.Exception!).Throw();
+                    ExceptionDispatchInfo.Capture(continueTask.Exception!.InnerException ?? continueTask.Exception!).Throw();
                 }
 
                 // A null entry means the replies carried no usable address. That becomes
