@@ -153,7 +153,9 @@ internal sealed class PingClient : IDisposable
                 if (destination.IsAny())
                     throw new ArgumentException("Anycast address is not supported.", nameof(destination));
 
-                return this.adapterIndex == 0 ? this.DefaultPing(destination) : this.PingWithInterface(destination);
+                return this.adapterIndex == 0 || destination.AddressFamily == AddressFamily.InterNetworkV6
+                    ? this.DefaultPing(destination)
+                    : this.PingWithInterface(destination);
 
             default:
                 throw new ArgumentException("Only InterNetwork and InterNetworkV6 address families are supported.", nameof(destination));
