@@ -15,10 +15,12 @@ internal abstract class GenericStaticRouteService
     private readonly Action saveAction;
 
     /// <summary>
-    /// Interface metric and default gateway per address family, read once on first use and then
-    /// kept for the lifetime of the instance.
+    /// Interface metric and default gateway per address family, read on first use and read again
+    /// whenever the target interface index changes.
     /// </summary>
     private Dictionary<AddressFamily, (NetworkInterfaceManagementInfo, IPAddress)>? adapterInfo;
+
+    private NetworkInterfaceIndex? adapterInfoIndex;
 
     protected GenericStaticRouteService(
         ILogger logger,
@@ -31,11 +33,23 @@ internal abstract class GenericStaticRouteService
     }
 
     /// <summary>
-    /// The cache is never refreshed, so a later change of gateway or metric on the target interface
-    /// is not picked up here.
+    /// The cache is refreshed only when the target interface index changes, so a later change of
+    /// gateway or metric on the same interface is not picked up here.
     /// </summary>
     private Dictionary<AddressFamily, (NetworkInterfaceManagementInfo, IPAddress)>
-        AdapterInfo => this.adapterInfo ?? (this.adapterInfo = StoredRoutesAccessor.GetAdapterInfo(this.GetTargetAdapterIndex()));
+        AdapterInfo
+    {
+        get
+        {
+            var index = this.GetTargetAdapterIndex();
+            if (this.adapterInfo == null || !Equals(index, this.adapterInfoIndex))
+            {
+                this.adapterInfo = StoredRoutesAccessor.GetAdapterInfo(index);
+                this.adapterInfoIndex = index;
+            }
+            return this.adapterInfo;
+        }
+    }
 
     protected abstract NetworkInterfaceIndex GetTargetAdapterIndex();
 
