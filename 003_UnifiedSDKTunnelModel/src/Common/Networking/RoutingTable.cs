@@ -191,10 +191,11 @@ namespace UnifiedSDK.Tunnel.Model.Common.Networking
         /// </summary>
         private static ReadOnlyCollection<Route> GetTable( AddressFamily family )
         {
-            // GetInterface throws for an up adapter that lacks this family, which aborts the whole
-            // table read.
+            // GetInterface throws for an up adapter that lacks this family, so such adapters are
+            // skipped.
+            var component = family == AddressFamily.InterNetwork ? NetworkInterfaceComponent.IPv4 : NetworkInterfaceComponent.IPv6;
             var interfaceMetrics = NetworkInterfaceCatalog.SafeGetAllNetworkInterfaces()
-                                                          .Where( p => p.IsUp() )
+                                                          .Where( p => p.IsUp() && p.Supports( component ) )
                                                           .ToDictionary( p => p.GetIndex().Index, p => GetInterface( p.GetIndex(), family ).Metric );
 
             switch ( family )
