@@ -26,10 +26,11 @@ namespace UnifiedSDK.Tunnel.Model.Common.Networking
         private readonly ILogWriter logger;
         private TunnelProvider tunnelProvider;
         /// <summary>
-        /// Filled on first use from the primary interface of that moment and reused after that.
+        /// Filled from the primary interface of that moment and reused while that interface stays primary.
         /// Only GetAdapterInfo assigns it.
         /// </summary>
         private Dictionary<AddressFamily, (NetworkInterfaceManagementInfo iface, IPAddress address)> adapterInfo;
+        private NetworkInterfaceIndex adapterInfoInterface;
 
         public StaticRouteService(IServiceProvider serviceProvider)
         {
@@ -39,7 +40,8 @@ namespace UnifiedSDK.Tunnel.Model.Common.Networking
         }
 
         private TunnelProvider TunnelProvider => tunnelProvider ??= serviceProvider.GetRequiredService<TunnelProvider>();
-        private Dictionary<AddressFamily, (NetworkInterfaceManagementInfo iface, IPAddress address)> AdapterInfo => adapterInfo ??= GetAdapterInfo();
+        private Dictionary<AddressFamily, (NetworkInterfaceManagementInfo iface, IPAddress address)> AdapterInfo =>
+            adapterInfo != null && adapterInfoInterface == TunnelProvider.PrimaryNetworkInterface ? adapterInfo : GetAdapterInfo();
 
         /// <summary>
         /// Does nothing, and stores nothing, while the primary interface is unknown. The route uses
@@ -163,6 +165,7 @@ namespace UnifiedSDK.Tunnel.Model.Common.Networking
         private Dictionary<AddressFamily, (NetworkInterfaceManagementInfo iface, IPAddress address)> GetAdapterInfo()
         {
             NetworkInterfaceIndex currentInterface = TunnelProvider.PrimaryNetworkInterface;
+            adapterInfoInterface = currentInterface;
             
             adapterInfo = new Dictionary<AddressFamily, (NetworkInterfaceManagementInfo, IPAddress)>
             {
