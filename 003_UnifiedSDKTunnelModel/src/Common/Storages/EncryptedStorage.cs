@@ -187,8 +187,11 @@ namespace UnifiedSDK.Tunnel.Model.Common.Storages
 
                 try
                 {
+                    using MemoryStream buffer = new();
+                    Serialize(buffer);
+                    byte[] bytes = buffer.ToArray();
                     using FileStream stream = new(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-                    Serialize(stream);
+                    stream.Write(bytes, 0, bytes.Length);
                 }
                 catch (Exception ex)
                 {
