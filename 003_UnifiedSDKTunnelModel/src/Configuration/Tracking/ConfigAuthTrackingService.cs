@@ -78,6 +78,8 @@ internal sealed class ConfigAuthTrackingService
             string exceptionMessage = GetExceptionMessage(exception);
             trackingData.ConfigurationEvent.ErrorMessage = exceptionMessage;
         }
+        else
+            trackingData.ConfigurationEvent.ErrorMessage = null;
         trackingData.ConfigurationEvent.ErrorCode = (int)configError;
     }
     private static string GetExceptionMessage(Exception exception)
