@@ -66,7 +66,7 @@ internal static class HydraConfigGenerationExtensions
         }
                 
         // With more than one route section the delay range is 2000–4000, otherwise 4000–8000.
-        config.Sd.Session.Start.MinMaxDelayNextSection = config.Sd.Routes.Default?.Sections.Count > 1
+        config.Sd.Session.Start.MinMaxDelayNextSection = config.Sd.Routes.Default?.Sections?.Count > 1
             ? new ConfigArray<int>()
             {
                 2000, 
