@@ -27,7 +27,7 @@ namespace UnifiedSDK.Tunnel.Model.Extensions
                 {
                     // The first matching row wins; if an interface has several lower layers, only
                     // the first listed is followed.
-                    if (row.HigherLayerInterfaceIndex == (int)lower)
+                    if (row.HigherLayerInterfaceIndex == (int)lower && row.LowerLayerInterfaceIndex != 0)
                     {
                         lower = (NetworkInterfaceIndex)row.LowerLayerInterfaceIndex;
                         found = true;
