@@ -36,13 +36,13 @@ namespace UnifiedSDK.Tunnel.Model.Extensions
             foreach (var methodInfo in invokationsList)
             {
                 var subscriber = (EventHandler<ValueEventArgs<TData>>)methodInfo;
-                // Only TargetInvocationException is caught here. Any other exception from a
-                // subscriber still escapes and skips the subscribers after it.
+                // Any exception from a subscriber is caught here, so the subscribers after it
+                // are still called.
                 try
                 {
                     subscriber.Invoke(sender, args);
                 }
-                catch (System.Reflection.TargetInvocationException ex)
+                catch (Exception ex)
                 {
                     // Logs the base exception so the subscriber's own error is shown rather than
                     // the wrapper. With no logger the failure passes silently.
@@ -67,7 +67,7 @@ namespace UnifiedSDK.Tunnel.Model.Extensions
                 {
                     subscriber.Invoke(sender, args);
                 }
-                catch (System.Reflection.TargetInvocationException ex)
+                catch (Exception ex)
                 {
                     logger?.LogError(ex.GetBaseException(), $"SafeEmit(ValueEventHandler<{typeof(TData).FullName}>, {sender}, {data})");
                 }
