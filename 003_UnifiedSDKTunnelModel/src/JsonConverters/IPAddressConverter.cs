@@ -13,9 +13,9 @@ namespace UnifiedSDK.Tunnel.Model.JsonConverters
 
         public override IPAddress ReadJson(JsonReader reader, System.Type objectType, IPAddress existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
-            // Expects a string token. Text that isn't a valid IPv4 or IPv6 address makes Parse
+            // Expects a string or null token. Text that isn't a valid IPv4 or IPv6 address makes Parse
             // throw FormatException.
-            return IPAddress.Parse((string)reader.Value);
+            return reader.TokenType == JsonToken.Null ? null : IPAddress.Parse((string)reader.Value);
         }
     }
 }
