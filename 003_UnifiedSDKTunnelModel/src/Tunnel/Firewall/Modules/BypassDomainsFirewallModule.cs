@@ -154,7 +154,11 @@ internal sealed class BypassDomainsFirewallModule : FirewallModuleBase, IBypassD
             udpEvents = null;
         }
 
+        foreach (var filteringRule in bypassDomains.Values.SelectMany(p => p.IpAddresses.Values)
+                     .SelectMany(p => p.Filters))
+            FilteringRules.Remove(filteringRule);
         CleanRoutes(bypassDomains.Values.SelectMany(p => p.IpAddresses.Values));
+        OnRulesChanged();
     }
 
     protected override void Dispose(bool disposing)
