@@ -378,17 +378,20 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
             // the snapshot in existingDomainsCopy, both evaluations give the same set.
             var removedDomains = existingDomainsCopy.Except(newDomainsToBypass);
 
-            foreach (var removeDomain in removedDomains)
+            lock (this.resolvedDomainsLock)
             {
-                var removedRule = this.bypassDomains[removeDomain];
-                this.bypassDomains.TryRemove(removeDomain, out _);
-
-                foreach (var rule in removedRule.RulesByIPAddresses.Values.SelectMany(p => p.Filters))
+                foreach (var removeDomain in removedDomains)
                 {
-                    this.FilteringRules.Remove(rule);
-                }
+                    var removedRule = this.bypassDomains[removeDomain];
+                    this.bypassDomains.TryRemove(removeDomain, out _);
 
-                this.CleanRoutes(removedRule.RulesByIPAddresses.Values);
+                    foreach (var rule in removedRule.RulesByIPAddresses.Values.SelectMany(p => p.Filters))
+                    {
+                        this.FilteringRules.Remove(rule);
+                    }
+
+                    this.CleanRoutes(removedRule.RulesByIPAddresses.Values);
+                }
             }
 
             foreach (var newDomain in newDomainsToBypass.Except(existingDomainsCopy))
@@ -411,21 +414,30 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
         {
             // Each address is cleaned in its own try block, so one failure does not stop cleanup
             // of the rest. The guard permit, the route and the set entry are removed in that
-            // order.
+            // order, unless another domain still has rules for the address.
             lock (this.resolvedDomainsLock)
             {
                 foreach (AddressRules removed in removedSet)
                 {
                     try
                     {
-                        this.guard.RemoveRemoteAddressPermit(removed.Address);
-                        this.staticRouteService.DeleteRoute(removed.Address);
-                        this.addedRouteDestinations.Remove(removed.Address);
+                        if (!IsAddressStillUsed(removed))
+                        {
+                            this.guard.RemoveRemoteAddressPermit(removed.Address);
+                            this.staticRouteService.DeleteRoute(removed.Address);
+                            this.addedRouteDestinations.Remove(removed.Address);
+                        }
+
                         removed.Filters.Clear();
                     }
                     catch { }
                 }
             }
+        }
+
+        private bool IsAddressStillUsed(AddressRules removed)
+        {
+            return this.bypassDomains.Values.Any(d => d.RulesByIPAddresses.TryGetValue(removed.Address, out var other) && other != removed && other.Filters.Count > 0);
         }
     }
 }
