@@ -154,9 +154,9 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                     }
                     // This replaces the process set for the limit, so names dropped from config no
                     // longer point to it.
-                    speedLimitList[speedLimit] = new HashSet<string>(item.ProcessesList.Select(p => p.ProcessName));
+                    speedLimitList[speedLimit] = new HashSet<string>();
                     // Adding new rules
-                    foreach (var processName in speedLimitList[speedLimit])
+                    foreach (var processName in item.ProcessesList.Select(p => p.ProcessName))
                     {
                         var sp = processName.ToUpperInvariant();
                         // Names are stored upper-cased, so the tunnel check and lookups are
@@ -170,6 +170,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                                               .WithFilteringFlags(FilteringFlags.ControlFlow)
                                               .Build(1001);
                             processesLimitList.Add(sp, (speedLimit, control));
+                            speedLimitList[speedLimit].Add(sp);
                             this.FilteringRules.Add(control);
                         }
                     }
@@ -501,8 +502,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                         this.FilteringRules.Remove(entry.rule);
                     }
                     OnRulesChanged();
-                    // The process set is not emptied by the loop above, so this branch runs only
-                    // for a limit that has no processes.
+                    // The process set is emptied here, after its rules were removed above.
+                    speedLimitList[limit].Clear();
                     if (speedLimitList[limit].Count == 0)
                     {
                         speedLimitList.Remove(limit);
@@ -754,7 +755,16 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                 // No name was resolved, so the cached method goes back to its earlier value and
                 // the connection can get only the global "*" limit, if one is registered.
                 this.useProcess = previousProcess;
-                processesLimitList.TryGetValue("*", out var anyEntry);
+                (SpeedLimit speedLimit, FilteringRule rule) anyEntry;
+                readWriteLock.AcquireReaderLock(DeadLockSafeTimeout);
+                try
+                {
+                    processesLimitList.TryGetValue("*", out anyEntry);
+                }
+                finally
+                {
+                    readWriteLock.ReleaseReaderLock();
+                }
                 if (anyEntry.speedLimit != null && anyEntry.speedLimit.IsRegistered)
                 {
                     var status = NFAPI.nf_setUDPFlowCtl(e.Value.ConnectionId, anyEntry.speedLimit.ControlHandlerId);
@@ -771,11 +781,20 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
             // The lookup goes from the full image path to the file name to the name without
             // extension, then falls back to "*". For example, "C:\APPS\FOO.EXE" tries that path,
             // then "FOO.EXE", then "FOO".
-            if (!processesLimitList.TryGetValue(processName, out var entry) &&
-                !processesLimitList.TryGetValue(Path.GetFileName(processName), out entry) &&
-                !processesLimitList.TryGetValue(Path.GetFileNameWithoutExtension(processName), out entry))
+            (SpeedLimit speedLimit, FilteringRule rule) entry;
+            readWriteLock.AcquireReaderLock(DeadLockSafeTimeout);
+            try
             {
-                processesLimitList.TryGetValue("*", out entry);
+                if (!processesLimitList.TryGetValue(processName, out entry) &&
+                    !processesLimitList.TryGetValue(Path.GetFileName(processName), out entry) &&
+                    !processesLimitList.TryGetValue(Path.GetFileNameWithoutExtension(processName), out entry))
+                {
+                    processesLimitList.TryGetValue("*", out entry);
+                }
+            }
+            finally
+            {
+                readWriteLock.ReleaseReaderLock();
             }
             if (entry.speedLimit != null && entry.speedLimit.IsRegistered)
             {
@@ -848,7 +867,16 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
             if (string.IsNullOrEmpty(processName))
             {
                 this.useProcess = previousProcess;
-                processesLimitList.TryGetValue("*", out var anyEntry);
+                (SpeedLimit speedLimit, FilteringRule rule) anyEntry;
+                readWriteLock.AcquireReaderLock(DeadLockSafeTimeout);
+                try
+                {
+                    processesLimitList.TryGetValue("*", out anyEntry);
+                }
+                finally
+                {
+                    readWriteLock.ReleaseReaderLock();
+                }
                 if (anyEntry.speedLimit != null && anyEntry.speedLimit.IsRegistered)
                 {
                     var status = NFAPI.nf_setTCPFlowCtl(e.Value.ConnectionId, anyEntry.speedLimit.ControlHandlerId);
@@ -862,13 +890,22 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
             {
                 return;
             }
-            if (!processesLimitList.TryGetValue(processName, out var entry) &&
-                !processesLimitList.TryGetValue(Path.GetFileName(processName), out entry) &&
-                !processesLimitList.TryGetValue(Path.GetFileNameWithoutExtension(processName), out entry))
+            (SpeedLimit speedLimit, FilteringRule rule) entry;
+            readWriteLock.AcquireReaderLock(DeadLockSafeTimeout);
+            try
             {
-                // Any process without its own rule falls back to the global "*" limit. With no "*"
-                // entry, entry stays default and the connection is not limited.
-                processesLimitList.TryGetValue("*", out entry);
+                if (!processesLimitList.TryGetValue(processName, out entry) &&
+                    !processesLimitList.TryGetValue(Path.GetFileName(processName), out entry) &&
+                    !processesLimitList.TryGetValue(Path.GetFileNameWithoutExtension(processName), out entry))
+                {
+                    // Any process without its own rule falls back to the global "*" limit. With no "*"
+                    // entry, entry stays default and the connection is not limited.
+                    processesLimitList.TryGetValue("*", out entry);
+                }
+            }
+            finally
+            {
+                readWriteLock.ReleaseReaderLock();
             }
             // A limit without a driver handler id (not registered) is skipped, so no connection is
             // tied to an unused handler.
