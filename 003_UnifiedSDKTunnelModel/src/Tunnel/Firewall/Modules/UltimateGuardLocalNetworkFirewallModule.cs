@@ -30,12 +30,11 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                 if (action != value)
                 {
                     action = value;
-                    // A change made while enabled only disables the module and drops the old
-                    // rules; the new action takes effect at the next Enable.
+                    // A change made while enabled drops the old rules; the module comes back with
+                    // the new action below while the tunnel is On, else at the next Enable.
                     if (IsEnabled)
                     {
                         Disable();
-                        return;
                     }
                     // Enabling from the setter happens only while the tunnel is On, which Update
                     // records.
