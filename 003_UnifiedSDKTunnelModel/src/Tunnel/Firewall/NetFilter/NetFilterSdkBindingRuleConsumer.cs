@@ -73,6 +73,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.NetFilter
                     }
                     logger.LogDebug(sb.ToString());
                     netFilterSdkService.SetBindingRules(bindingRules);
+                    cache = rules;
                 }
                 else
                 {
