@@ -125,7 +125,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
 
         public void CopyTo(T[] array, int arrayIndex)
         {
-            array[arrayIndex] = this[arrayIndex];
+            for (var i = 0; i < Source.Count; i++)
+            {
+                array[arrayIndex + i] = this[i];
+            }
         }
 
         public IEnumerator<T> GetEnumerator() => new Enumerator(Source);
