@@ -103,10 +103,9 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
                 var pool = pools.FirstOrDefault()?.Source;
                 if (pool != null)
                 {
-                    // JObject.Add throws if "proxy" already exists, so calling this on a config
-                    // that already has a proxy fails. The indexer on the next line then sets the
-                    // real value.
-                    pool.Add("proxy", string.Empty);
+                    // An existing "proxy" entry is overwritten, so a config that already has a
+                    // proxy is accepted. The indexer on the next line then sets the real value.
+                    pool["proxy"] = string.Empty;
                     pool["proxy"] = prox;
                     pool["link"] = "evssl_proxy";
                 }
@@ -139,8 +138,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
                         proxies.Add(proxy);
                     }
 
-                    // As above, Add throws if a section already has "proxies".
-                    se.Add("proxies", string.Empty);
+                    // As above, an existing "proxies" entry in a section is overwritten.
+                    se["proxies"] = string.Empty;
                     se["proxies"] = proxies;
                 }
 
@@ -199,13 +198,13 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
 
                 var fireshieldConfigModel = new FireshieldConfiguration(fireshieldConfiguration);
 
-                // A null Categories passes this check because null == 0 is false.
-                // GenerateCategorizationNode would then fail on the categories list.
+                // A null Categories is treated like an empty list, so
+                // GenerateCategorizationNode always receives a categories list.
                 if (fireshieldConfigModel?.Enabled == false
                     || fireshieldConfigModel?.AlertPage == null
                     || string.IsNullOrEmpty(fireshieldConfigModel?.AlertPage?.Domain)
                     || string.IsNullOrEmpty(fireshieldConfigModel?.AlertPage?.Path)
-                    || fireshieldConfigModel?.Categories?.Count == 0
+                    || (fireshieldConfigModel?.Categories?.Count ?? 0) == 0
                     || fireshieldConfigModel?.Services == null)
                 {
                     return config;
@@ -247,8 +246,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
                 }
 
                 // Newtonsoft turns nested objects into JObject, which implements
-                // IDictionary<string, JToken>. Because FindNode casts to IDictionary<string,
-                // object>, the descent into children cannot work on that type.
+                // IDictionary<string, JToken>. FindNode converts such children to
+                // IDictionary<string, object> before descending into them.
                 var dataDictionary = JsonConvert.DeserializeObject<IDictionary<string, object>>(data);
                 var patchObject = FindNode(dataDictionary, key);
                 var patch = patchObject != null
@@ -406,9 +405,11 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Config
                 return dataDictionary[key];
             }
 
-            foreach (var kvPair in dataDictionary.Where(x => x.Value is System.Collections.IDictionary))
+            foreach (var kvPair in dataDictionary.Where(x => x.Value is System.Collections.IDictionary || x.Value is JObject))
             {
-                var childDictionary = (IDictionary<string, object>)kvPair.Value;
+                var childDictionary = kvPair.Value is JObject jObject
+                    ? jObject.ToObject<IDictionary<string, object>>()
+                    : (IDictionary<string, object>)kvPair.Value;
                 var result = FindNode(childDictionary, key);
                 if (result != null)
                 {
