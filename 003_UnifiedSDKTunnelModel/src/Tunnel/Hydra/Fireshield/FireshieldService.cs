@@ -235,7 +235,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra.Fireshield
                     {
                         String fileContent = File.ReadAllText(filePath);
                         JObject jFileContect = JObject.Parse(fileContent);
-                        EnsureCategoryRuleFiles(jFileContect, FireshieldConfigurationType.Client);
+                        EnsureCategoryRuleFiles(jFileContect, type);
                     }
                     else
                     {
