@@ -114,7 +114,7 @@ internal sealed class IPsecTunnel : TunnelBase
 			token.ThrowIfCancellationRequested();
 			await StartVpnInternal(entryCatalog, address, userName, password, token).ConfigureAwait(false);
 		}
-		catch (OperationCanceledException)
+		catch (OperationCanceledException) when (token.IsCancellationRequested)
 		{
 			throw;
 		}
@@ -391,7 +391,7 @@ internal sealed class IPsecTunnel : TunnelBase
 			// The dial is limited to startVpnTimeout (60 s). The caller's token is also linked in,
 			// so either one stops the dial.
 			cts.CancelAfter(startVpnTimeout);
-			token.Register(cts.Cancel);
+			using var registration = token.Register(cts.Cancel);
 
 			var (connection, networkInterfaceIndex) = await Connect(userName, password, cts, token).ConfigureAwait(false);
 
@@ -409,6 +409,7 @@ internal sealed class IPsecTunnel : TunnelBase
 
 			// The timer fires once. UpdateState reschedules it each time, so two ticks never
 			// overlap.
+			updateStateTimer ??= new Timer(UpdateState, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
 			updateStateTimer.Change(TimeSpan.FromSeconds(1), Timeout.InfiniteTimeSpan);
 		}
 		finally
