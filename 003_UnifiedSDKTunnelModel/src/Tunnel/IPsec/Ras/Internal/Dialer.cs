@@ -144,6 +144,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IpSec.Ras.Internal
             // The callback's handle wrapper does not own the handle; disposing it in finally
             // leaves the connection open.
             var handle = new RasConnectionHandle(dangerousHandle);
+            var handedOff = false;
 
             try
             {
@@ -152,6 +153,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IpSec.Ras.Internal
                 if (errorCode != 0)
                 {
                     Abort(handle);
+                    handedOff = true;
                     OnCompleted(handle, RasErrorHelper.CreateRasException(errorCode), false, false, default);
                     // Returning false stops further callbacks for this dial after an error.
                     return false;
@@ -159,6 +161,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IpSec.Ras.Internal
 
                 if (state == RasDialState.Connected)
                 {
+                    handedOff = true;
                     OnCompleted(handle, null, false, true, default);
                 }
             }
@@ -168,7 +171,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IpSec.Ras.Internal
             }
             finally
             {
-                handle.Dispose();
+                if (!handedOff)
+                    handle.Dispose();
             }
 
             return true;
@@ -182,6 +186,17 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IpSec.Ras.Internal
             // Null userState, and cancellation comes only from the token.
             var eventArgs = new DialCompletedEventArgs(handle, error, timedOut, connected, null, token);
 
+            ConnectionHandle completedHandle = null;
+            lock (currentConnectionLock)
+            {
+                // Only the tracked handle of this same dial is cleared; a newer dial stays tracked.
+                if (currentConnectionHandle != null && currentConnectionHandle.DangerousGetHandle() == handle.DangerousGetHandle())
+                {
+                    completedHandle = currentConnectionHandle;
+                    currentConnectionHandle = null;
+                }
+            }
+
             // Raised on the thread pool so handlers do not run inside the RAS callback thread or
             // the caller's lock.
             ThreadPool.QueueUserWorkItem(state =>
@@ -194,15 +209,13 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IpSec.Ras.Internal
                 {
                     Error?.Invoke(this, new System.IO.ErrorEventArgs(ex));
                 }
+                finally
+                {
+                    // Only the tracked handle is released; the callback's wrapper is left to the
+                    // handlers, which may keep it for the connection.
+                    completedHandle?.Dispose();
+                }
             }, eventArgs);
-
-            lock (currentConnectionLock)
-            {
-                // This clears the tracked handle even when another thread started a newer dial in
-                // the meantime.
-                currentConnectionHandle?.Dispose();
-                currentConnectionHandle = null;
-            }
         }
 
         private void OnStateChanged(RasDialState state)
