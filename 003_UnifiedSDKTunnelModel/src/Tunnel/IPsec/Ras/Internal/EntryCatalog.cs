@@ -67,7 +67,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IpSec.Ras.Internal
                 hangUpExtraSampleSeconds = 0, id = Guid.Empty, idleDisconnectSeconds = 0,
                 address = new RASIPADDR {addr = System.Net.IPAddress.Any.GetAddressBytes()},
                 networkProtocols = RASNP.IP, options = RASEO.RequireDataEncryption | RASEO.RequireEap,
-                phoneNumber = serverAddress.ToString(), script = string.Empty,
+                phoneNumber = serverAddress.IsAbsoluteUri ? serverAddress.Host : serverAddress.ToString(), script = string.Empty,
                 subentries = 0, vpnStrategy = RasVpnStrategy.IkeV2Only,
                 winsAddress = new RASIPADDR {addr = System.Net.IPAddress.Any.GetAddressBytes()},
                 winsAddressAlt = new RASIPADDR {addr = System.Net.IPAddress.Any.GetAddressBytes()},
@@ -103,9 +103,9 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IpSec.Ras.Internal
                 // Reads the entry back so the cached copy and the returned id are the values RAS
                 // stored, not the Guid.Empty passed in.
                 var addedEntry = GetEntryProperties(phoneBookPath, profileName);
-                // Throws if the name is already cached, even though RAS has already written the
+                // Replaces any cached copy under the same name, since RAS has already written the
                 // entry by then.
-                entries.Add(profileName, addedEntry);
+                entries[profileName] = addedEntry;
 
                 return new Entry(addedEntry.id, profileName, phoneBookPath);
             }
