@@ -152,9 +152,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Interop
         /// </summary>
         private Boolean RasDialCallback(IntPtr callbackId, Int32 subEntryId, IntPtr dangerousHandle, Int32 message, RasDialState state, Int32 errorCode, Int32 extendedErrorCode)
         {
-            // Wraps the raw handle only for the duration of this callback and disposes it in
-            // finally.
+            // Wraps the raw handle for this callback and disposes it in finally, unless it was
+            // handed to the completion handlers, which run later on the thread pool.
             RasConnectionHandle connectionHandle = new RasConnectionHandle(dangerousHandle);
+            Boolean handedToCompletion = false;
 
             try
             {
@@ -165,12 +166,14 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Interop
                 if (errorCode != 0)
                 {
                     Abort(connectionHandle);
+                    handedToCompletion = true;
                     OnCompleted(connectionHandle, RasErrorHelper.CreateRasException(errorCode), false, false, new CancellationToken());
                     return false;
                 }
 
                 if (state == RasDialState.Connected)
                 {
+                    handedToCompletion = true;
                     OnCompleted(connectionHandle, null, false, true, new CancellationToken());
                 }
             }
@@ -182,7 +185,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Interop
             }
             finally
             {
-                connectionHandle.Dispose();
+                if (!handedToCompletion)
+                {
+                    connectionHandle.Dispose();
+                }
             }
 
             return true;
