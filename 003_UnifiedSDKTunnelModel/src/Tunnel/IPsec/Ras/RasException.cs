@@ -70,6 +70,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras
         /// </summary>
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
+            base.GetObjectData(info, context);
             info.AddValue("ErrorCode", ErrorCode, typeof(int));
         }
     }
