@@ -30,6 +30,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
         private Task? readTask;
         private bool disposedValue;
         private readonly object disposeLockObject = new ();
+        private string pendingData = string.Empty;
 
         public ManagementTcpClient(ILogger<ManagementTcpClient> logger, ManagementDataHandler dataHandler)
         {
@@ -48,7 +49,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
         /// The loop runs until the connection table no longer shows the socket as Established.
         /// Exceptions are logged and the loop goes on, so a single failed read does not end it.
         /// </summary>
-        private async void ReadThread(CancellationToken token)
+        private async Task ReadThread(CancellationToken token)
         {
             while(IsConnected())
             {
@@ -60,7 +61,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
                     if (token.IsCancellationRequested)
                         break;
 
-                    result = CleanDataFromGarbage(result);
+                    result = this.pendingData + result;
+                    var lastIndexOfNewLineChar = result.LastIndexOf('\n');
+                    this.pendingData = result.Substring(lastIndexOfNewLineChar + 1);
+                    result = CleanDataFromGarbage(result.Remove(lastIndexOfNewLineChar + 1));
 
                     this.dataHandler?.ProcessRaw(result);
                 }
@@ -130,9 +134,9 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
             {
                 var resultBytes = new byte[tcpClient.ReceiveBufferSize];
                 var networkStream = GetStream();
-                await networkStream.ReadAsync(resultBytes.AsMemory(0, tcpClient.ReceiveBufferSize), cancellationToken).ConfigureAwait(false);
+                var bytesRead = await networkStream.ReadAsync(resultBytes.AsMemory(0, tcpClient.ReceiveBufferSize), cancellationToken).ConfigureAwait(false);
 
-                return DecodeCommandResult(resultBytes);
+                return DecodeCommandResult(resultBytes[..bytesRead]);
             }
             catch (Exception ex)
             {
@@ -200,8 +204,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
         }
 
         /// <summary>
-        /// The read buffer is always decoded at its full ReceiveBufferSize, so anything after the
-        /// last '\n' is dropped, including unused zero bytes. For example, "a\nb\0\0" becomes
+        /// A read may end in the middle of a line, so anything after the last '\n' is dropped
+        /// here; the read loop keeps that tail for the next read. For example, "a\nb\0\0" becomes
         /// "a\n". If there is no newline, the input is returned unchanged, and an empty string
         /// stays empty.
         /// </summary>
@@ -227,9 +231,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn
                     if (disposing)
                     {
                         // Cancelling before waiting lets a pending read complete, so the Wait
-                        // below can return.
+                        // below can return. The wait is bounded, as a data handler may dispose
+                        // this client from the read loop itself.
                         this.cancellationTokenSource?.Cancel();
-                        try { this.readTask?.Wait(); } catch { };
+                        try { this.readTask?.Wait(NetworkStreamTimeout); } catch { };
 
                         this.cancellationTokenSource?.Dispose();
 
