@@ -159,6 +159,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
 
         public void ResetState()
         {
+            lastError = new ErrorOccurredEventArgs(OperationalError.None, null);
             this.NotificationProxy.ResetError();
             this.NotificationProxy.SetState(this, OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown, null);
             this.TunnelStateChanged(this, new StateChangedEventArgs(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown, default(OperationalError), default(string)));
@@ -173,6 +174,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         {
             Check.NotNull(parameters, nameof(parameters));
 
+            bool semaphoreAcquired = false;
             try
             {
                 // Clears the previous error. The finally block can then tell from
@@ -204,6 +206,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                     token.ThrowIfCancellationRequested();
                 }
 
+                semaphoreAcquired = true;
                 parameters.Validate();
                 if (this.Firewall.DnsMonitorModule.IsDnsMonitorEnabled)
                 {
@@ -471,7 +474,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
                 }
 
                 IsConnectionAttemptAvailable = true;
-                tunnelSemaphore.ReleaseSafely();
+                if (semaphoreAcquired)
+                {
+                    tunnelSemaphore.ReleaseSafely();
+                }
             }
         }
 
@@ -1096,8 +1102,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         {
             OperationalError error = e.Error;
             // Consecutive errors with the same code are reported only once. lastError changes only
-            // here and after the internet check, so a different code must arrive before the same
-            // code is handled again.
+            // here, after the internet check and when the state is reset, so a different code or a
+            // reset must come before the same code is handled again.
             if (error.Equals(lastError?.Error))
             {
                 return;
