@@ -76,6 +76,8 @@ public static class SdkProvider
     private static IHostBuilder hostBuilder = new HostBuilder()
         .ConfigureServices(RegisterTypes);
 
+    private static readonly List<Func<IHostBuilder, IHostBuilder>> hostBuilderSetup = new();
+
     private static ILogger? logger;
     private static IHost? host;
     private static BackendProvider? backendProvider;
@@ -282,6 +284,7 @@ public static class SdkProvider
             throw new NotSupportedException($"Host already created. Call this before any other calls.");
         }
 
+        hostBuilderSetup.Add(b => b.ConfigureLogging(s => s.AddNLog()));
         hostBuilder = hostBuilder.ConfigureLogging(s => s.AddNLog());
     }
 
@@ -302,6 +305,7 @@ public static class SdkProvider
 
         // The factory is added as another ILoggerFactory registration; a single resolve returns
         // the last one registered.
+        hostBuilderSetup.Add(b => b.ConfigureServices(services => services.AddSingleton(factory)));
         hostBuilder = hostBuilder.ConfigureServices(services => services.AddSingleton(factory));
     }
 
@@ -488,11 +492,25 @@ public static class SdkProvider
     public static void Deinitialize()
     {
         // Disposes the host, and with it the singleton services it owns, only once per
-        // initialization. The host field and the cached provider fields are not cleared, so a
-        // later Initialize reuses the disposed host.
+        // initialization. The host field and the cached provider fields are cleared and the
+        // builder is recreated, so a later Initialize builds a new host.
         if (IsInitialized)
         {
             Host.Dispose();
+            host = null;
+            logger = null;
+            backendProvider = null;
+            configurationProvider = null;
+            notifications = null;
+            tunnelProvider = null;
+            netFilterSdkProvider = null;
+            firewall = null;
+            fireshield = null;
+            hostBuilder = new HostBuilder().ConfigureServices(RegisterTypes);
+            foreach (var setup in hostBuilderSetup)
+            {
+                hostBuilder = setup(hostBuilder);
+            }
             IsInitialized = false;
         }
     }
