@@ -438,16 +438,17 @@ namespace UnifiedSDK.Tunnel.Model.Wfp
 
         /// <summary>
         /// Unlike the other permits, this one is installed whether or not the kill switch is on. A
-        /// repeated port and protocol pair is ignored.
+        /// repeated port and protocol pair with installed filters is ignored.
         /// </summary>
         internal void PermitLocalPort(int port, ProtocolType protocol)
         {
-            if (transportPermits.TryGetValue((port, protocol), out _))
+            if (transportPermits.TryGetValue((port, protocol), out var existing) && existing is not null)
             {
                 return;
             }
 
-            transportPermits.TryAdd((port, protocol), UltimateGuardSubLayer.KillswitchSubLayer.AddFilters(CreatePermitTransportFilters(port, protocol)));
+            var newFilters = UltimateGuardSubLayer.KillswitchSubLayer.AddFilters(CreatePermitTransportFilters(port, protocol));
+            transportPermits.AddOrUpdate((port, protocol), _ => newFilters, (_, _) => newFilters);
         }
 
         internal void RemovePortPermit(int port, ProtocolType protocol)
@@ -916,6 +917,16 @@ namespace UnifiedSDK.Tunnel.Model.Wfp
             foreach (var key in routeViaVpnDomainFilters.Keys)
             {
                 routeViaVpnDomainFilters[key] = null;
+            }
+
+            foreach (var key in routeViaVpnProcessFilters.Keys)
+            {
+                routeViaVpnProcessFilters[key] = null;
+            }
+
+            foreach (var key in transportPermits.Keys)
+            {
+                transportPermits[key] = null;
             }
 
             localNetworkFilters.Clear();
