@@ -215,9 +215,9 @@ internal sealed class Session : WfpObject, IDisposable
                 type = GetActionType(filter.Action)
             };
 
-            // Duplicates are detected by comparing the whole native struct, pointer fields
-            // included. A false return means nothing was added and the filter stays unsealed.
-            if (this.existingFilters.Any(x => x.Value.Equals(filter0)))
+            // Duplicates are detected by the filter key. A false return means nothing was added
+            // and the filter stays unsealed.
+            if (this.existingFilters.ContainsKey(filter0.filterKey))
             {
                 return false;
            }
