@@ -182,7 +182,7 @@ namespace UnifiedSDK.Core.RPC
                 }
                 finally
                 {
-                    this.eventClient.Dispose();
+                    this.eventClient?.Dispose();
                 }
 
                 // With a cancelled token this delay throws, which ends the task.
