@@ -58,8 +58,17 @@ namespace UnifiedSDK.Core.RPC.Firewall
 		{
 			switch (name)
 			{
-				// Enable, Disable and GetKillSwitchState have no case here, so assigning them by
-				// name throws ArgumentException.
+				// Every declared command, including Enable, Disable and GetKillSwitchState, has a
+				// case here.
+				case nameof(Enable):
+					Enable = value as EmptyRequest;
+					break;
+				case nameof(Disable):
+					Disable = value as EmptyRequest;
+					break;
+				case nameof(GetKillSwitchState):
+					GetKillSwitchState = value as EmptyRequest;
+					break;
 				case nameof(UpdateBypassProcesses):
 					UpdateBypassProcesses = value as UpdateBypassProcessesRequest;
 					break;
