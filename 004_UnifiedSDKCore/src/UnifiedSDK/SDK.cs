@@ -297,7 +297,7 @@ namespace UnifiedSDK
             }).ConfigureAwait(false);
 
         /// <summary>
-        /// dnsServer.Name is read without a null check on dnsServer itself; it is only reached when
+        /// dnsServer may be null; its Name is only read when
         /// userDns is null or empty.
         /// </summary>
         public GetCredentialsResponse GetCredentials(
@@ -313,7 +313,7 @@ namespace UnifiedSDK
                 AccessToken = accessToken,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer.Name != null ? dnsServer : null) : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer?.Name != null ? dnsServer : null) : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns
             });
 
@@ -330,7 +330,7 @@ namespace UnifiedSDK
                 AccessToken = accessToken,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer.Name != null ? dnsServer : null) : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer?.Name != null ? dnsServer : null) : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns
             }).ConfigureAwait(false);
 
@@ -348,7 +348,7 @@ namespace UnifiedSDK
                 AccessToken = accessToken,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer.Name != null ? dnsServer : null) : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer?.Name != null ? dnsServer : null) : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns,
                 Profile = profile?.Name
             });
@@ -367,7 +367,7 @@ namespace UnifiedSDK
                 Protocol = protocol,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer.Name != null ? dnsServer : null) : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer?.Name != null ? dnsServer : null) : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns,
                 Profile = profile?.Name
             }).ConfigureAwait(false);
@@ -387,7 +387,7 @@ namespace UnifiedSDK
                 AccessToken = accessToken,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer.Name != null ? dnsServer : null) : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer?.Name != null ? dnsServer : null) : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns,
                 Profile = profile?.Name,
                 FireshieldConfiguration = fireshieldConfiguration
@@ -408,7 +408,7 @@ namespace UnifiedSDK
                 Protocol = protocol,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer.Name != null ? dnsServer : null) : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer?.Name != null ? dnsServer : null) : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns,
                 Profile = profile?.Name,
                 FireshieldConfiguration = fireshieldConfiguration
