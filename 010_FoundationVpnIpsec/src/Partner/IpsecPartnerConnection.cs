@@ -62,6 +62,7 @@ namespace Foundation.Vpn.Ipsec.Partner
                 if (disposing)
                 {
                     _firewallRuleProducer?.Dispose();
+                    (_info as System.IDisposable)?.Dispose();
                 }
 
                 _isDisposed = true;
