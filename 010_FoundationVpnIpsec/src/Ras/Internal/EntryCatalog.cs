@@ -248,10 +248,10 @@ namespace Foundation.Vpn.Ipsec.Ras.Internal
                 Marshal.FreeHGlobal(ptr);
             }
 
-            // Dictionary.Add throws if the name is already cached, which happens when an existing
-            // entry was overwritten; the phone book has then been changed already.
+            // A cached entry with the same name is replaced, matching the overwrite in the
+            // phone book.
             var properties = GetEntryProperties(_phoneBookPath, profileName); // Get the actual properties - with the ID. Cache the result too.
-            _entryProperties.Add(profileName, properties);
+            _entryProperties[profileName] = properties;
             return new Entry(properties.id, profileName, _phoneBookPath);
         }
 
