@@ -120,9 +120,14 @@ namespace Mystique.Reporting
         {
             // Capacity 1 lets only one drain run at a time. A tick that cannot enter within 100 ms
             // is skipped until the next minute.
-            if (!sendingReportsAvailable.Wait(100) ||
-                UnsentReportingEvents == null)
+            if (!sendingReportsAvailable.Wait(100))
             {
+                return;
+            }
+
+            if (UnsentReportingEvents == null)
+            {
+                sendingReportsAvailable.Release();
                 return;
             }
 
@@ -173,7 +178,14 @@ namespace Mystique.Reporting
             }
             finally
             {
-                sendingReportsAvailable.Release();
+                try
+                {
+                    sendingReportsAvailable.Release();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Dispose has already released and disposed the semaphore.
+                }
             }
         }
 
