@@ -459,8 +459,17 @@ namespace Velbelor.Client.Interface.Controls
 
             // The outer ellipse runs longest (1200 ms against 800 and 400), so its completion
             // marks the end of the whole transition. The event is raised with a null sender.
+            // Width and height each get their own clock, so Completed is raised twice. Only the
+            // first one is handled.
+            bool connectedCompleted = false;
             outerBlueEllipseAnimation.Completed += delegate
             {
+                if (connectedCompleted)
+                {
+                    return;
+                }
+
+                connectedCompleted = true;
                 CurrentCharacterAnimationState = CharacterAnimationState.None;
                 ConnectedAnimationCompleted?.Invoke(null, new EventArgs());
             };
