@@ -94,9 +94,8 @@ namespace Velbelor.Client.Interface.Controls
 				return string.Empty;
 			}
 
-			// Spaces become U+00A0 before the split below, and each "[[" and "]]" gets a U+00A0
-			// inserted next to it. An unmatched "[[" makes the "]]" search return -1 and Insert
-			// throw.
+			// Spaces become U+00A0 before the split below, and an ordinary space is inserted before
+			// each "[[" and after each "]]". An unmatched "[[" ends the scan.
 			string result = text.Replace(" ", "\x00A0");
 			int index = 0;
 			do
@@ -104,9 +103,13 @@ namespace Velbelor.Client.Interface.Controls
 				index = result.IndexOf("[[", index, StringComparison.Ordinal);
 				if (index != -1)
 				{
-					result = result.Insert(index++, "\x00A0");
+					result = result.Insert(index++, " ");
 					index = result.IndexOf("]]", index, StringComparison.OrdinalIgnoreCase);
-					result = result.Insert(++index, "\x00A0");
+					if (index != -1)
+					{
+						index += 2;
+						result = result.Insert(index, " ");
+					}
 				}
 			}
 			while (index != -1);
@@ -207,7 +210,7 @@ namespace Velbelor.Client.Interface.Controls
 		}
 
 		/// <summary>
-		/// Strips the first and last character, then reads '&amp;'-separated key=value pairs.
+		/// Strips the first two and last two characters, then reads '&amp;'-separated key=value pairs.
 		/// "text" and "name" are required, so a missing key throws KeyNotFoundException. A pair
 		/// without '=' throws IndexOutOfRangeException. For a repeated key, the last value wins.
 		/// </summary>
@@ -216,7 +219,7 @@ namespace Velbelor.Client.Interface.Controls
 			Button button = new Button();
 			Dictionary<string, string> values = new Dictionary<string, string>();
 
-			foreach (string pairString in text.Substring(1, text.Length - 2).Split('&'))
+			foreach (string pairString in text.Substring(2, text.Length - 4).Split('&'))
 			{
 				string[] pair = pairString.Split('=');
 				values[pair[0]] = pair[1];
