@@ -42,6 +42,7 @@ public sealed class PrivacyPolicyUpdateLaunchStrategy : IApplicationLaunchStrate
     public void Execute()
     {
         // All three paths end either in the popup or in exactly one call to the next strategy.
+        bool nextStrategyStarted = false;
         try
         {
             // The query runs before the first-run check, so a failing query skips the first-run
@@ -54,6 +55,7 @@ public sealed class PrivacyPolicyUpdateLaunchStrategy : IApplicationLaunchStrate
                 PrivacyPolicyUpdateService.SetPrivacyPolicyPopupShown();
                 
                 // Just continue execution normally
+                nextStrategyStarted = true;
                 NextStrategy.Execute();
             }
             // the notification should appear after the enable date, but before the effective date, if the notification not already shown (last shown date is older than enable date)
@@ -67,15 +69,19 @@ public sealed class PrivacyPolicyUpdateLaunchStrategy : IApplicationLaunchStrate
             }
             else
             {
+                nextStrategyStarted = true;
                 NextStrategy.Execute();
             }
         }
         catch (Exception ex)
         {
-            // Any failure is logged and startup continues with the next strategy rather than
-            // leaving the app without a window.
+            // Any failure is logged; if the next strategy has not started yet, startup continues
+            // with it rather than leaving the app without a window.
             Logger.Error(ex, nameof(Execute));
-            NextStrategy.Execute();
+            if (!nextStrategyStarted)
+            {
+                NextStrategy.Execute();
+            }
         }
     }
 }
