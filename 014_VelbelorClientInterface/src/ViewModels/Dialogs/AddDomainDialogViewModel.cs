@@ -22,7 +22,7 @@ namespace Velbelor.Client.Interface.ViewModels.Dialogs
         /// Applied to lowercased input only, since the pattern lists lowercase letters alone; the
         /// last label must start with a letter.
         /// </summary>
-        private static readonly Regex HostNameRegex = new Regex(@"^(([a-z\d]([-a-z\d]*)?[a-z\d])?\.?)+[a-z]([-a-z\d]*[a-z\d])?$");
+        private static readonly Regex HostNameRegex = new Regex(@"^(?:(?:[a-z\d][-a-z\d]*[a-z\d])?\.)*(?=[a-z]|[a-z\d][-a-z\d]*[a-z\d][a-z])[a-z\d](?:[-a-z\d]*[a-z\d])?$");
         /// <summary>
         /// Splits input like "example.com:8080/path?x" into host "example.com", port and path; the
         /// whole input must match, so extra characters fail.
