@@ -199,6 +199,7 @@ namespace Velbelor.Client.Interface.ViewModels.Dialogs
                         // more.
                         AdditionalText = Vpn.Client.Interface.Common.LocalizedResources.Bandwidth_Limit50ReachedText.Substring(fiftyPercentIndex + 5);
                         Brush = warningBrush;
+                        IsDataBack = false;
                         Notes = @"50";
                         break;
                     case BandwidthLimitState.Eighty:
@@ -207,6 +208,7 @@ namespace Velbelor.Client.Interface.ViewModels.Dialogs
                         UsedTrafficText = null;
                         AdditionalText = null;
                         Brush = warningBrush;
+                        IsDataBack = false;
                         Notes = @"80";
                         break;
                     case BandwidthLimitState.OneHundred:
@@ -220,6 +222,7 @@ namespace Velbelor.Client.Interface.ViewModels.Dialogs
                         // more.
                         AdditionalText = Vpn.Client.Interface.Common.LocalizedResources.Bandwidth_Limit100ReachedText.Substring(hundredPercentIndex + 6);
                         Brush = errorBrush;
+                        IsDataBack = false;
                         Notes = @"100";
                         break;
                 }
