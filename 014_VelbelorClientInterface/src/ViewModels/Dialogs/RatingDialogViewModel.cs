@@ -127,7 +127,7 @@ namespace Velbelor.Client.Interface.ViewModels.Dialogs
 			base.OnNavigatedFrom(navigationContext);
 			ConnectionStateInfo.StateChanged -= OnStateChanged;
 
-			DisplayView();
+			HideView();
 		}
 
 		private async Task OnLoadSurveyData()
