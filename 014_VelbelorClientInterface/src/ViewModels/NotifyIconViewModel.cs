@@ -159,7 +159,7 @@ namespace Velbelor.Client.Interface.ViewModels
 
         private void OnSystemNotification(Notification notification)
         {
-            showBalloonInteractionRequest.Raise(notification);
+            ((InteractionRequest<Notification>)ShowBalloonInteractionRequest).Raise(notification);
         }
 
         private void ConnectionStateProvider_StateChanged(object sender, ValueEventArgs<ConnectionState> e)
