@@ -158,7 +158,7 @@ namespace Velbelor.Client.Interface.ViewModels
         /// <summary>
         /// Hidden while a sublocation list is open, and when there are no quick picks.
         /// </summary>
-        public bool QuickLocationsVisible => !ShowingSublocations && QuickLocations.Any();
+        public bool QuickLocationsVisible => !ShowingSublocations && QuickLocations != null && QuickLocations.Any();
         public string CurrentLocationCode
         {
             get { return _currentLocation; }
