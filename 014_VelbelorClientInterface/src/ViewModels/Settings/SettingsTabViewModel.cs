@@ -114,7 +114,7 @@ namespace Velbelor.Client.Interface.ViewModels.Settings
 
             // Clears the active tab so the next arrival goes through activation and the tab change
             // again.
-            foreach (var view in region.ActiveViews)
+            foreach (var view in new List<object>(region.ActiveViews))
                 region.Deactivate(view);
         }
 
