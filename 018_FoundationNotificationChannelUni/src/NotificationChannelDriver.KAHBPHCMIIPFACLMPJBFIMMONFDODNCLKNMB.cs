@@ -128,13 +128,13 @@ namespace Foundation.NotificationChannel.Unified
         {
             // Called by the ref-count subscriber, which is expected to call it when the first
             // handler is added and the unsubscribed callback when the last one is removed.
-            CurrentState = CurrentState with { HaveAtLeastOneListener = true };
+            lock (_currentStateLock) { CurrentState = CurrentState with { HaveAtLeastOneListener = true }; }
         }
 
         private void MessageReceivedEventUnsubscribed(
             RefCountEventSubscriber<MessageReceivedEventArgs> obj)
         {
-            CurrentState = CurrentState with { HaveAtLeastOneListener = false };
+            lock (_currentStateLock) { CurrentState = CurrentState with { HaveAtLeastOneListener = false }; }
         }
 
         private void MessageChannelClientOnMessageReceived(object sender,
@@ -218,12 +218,12 @@ namespace Foundation.NotificationChannel.Unified
 
         private void ConnectedToVpnChangedYes()
         {
-            CurrentState = CurrentState with { ConnectedToVpn = true };
+            lock (_currentStateLock) { CurrentState = CurrentState with { ConnectedToVpn = true }; }
         }
 
         private void ConnectedToVpnChangedNo()
         {
-            CurrentState = CurrentState with { ConnectedToVpn = false };
+            lock (_currentStateLock) { CurrentState = CurrentState with { ConnectedToVpn = false }; }
         }
 
 
