@@ -108,7 +108,7 @@ namespace Foundation.Sentry.Model
 				Locale = locale ?? CultureInfo.CurrentCulture.Name,
 				TimeZoneOffset = GetTimeZoneOffset(),
 				ScreenSize = GetScreenSize(),
-				AppVersion = appVersion?.ToString(3) ?? string.Empty,
+				AppVersion = appVersion?.ToString(appVersion.Build >= 0 ? 3 : 2) ?? string.Empty,
 				AppBuild = appBuild ?? string.Empty,
 				OsBuild = GetOsBuild(),
 				OsApiLevel = GetOsApiLevel(),
