@@ -57,9 +57,9 @@ namespace Foundation.Sentry
                 // A new id is made for every call, so the envelope header id is not tied to
                 // errorLog.Id.
                 var processUid = Guid.NewGuid();
-                // CreateErrorLog is called with fatal left at its default, so ProcessName and
-                // AppLaunchTimestamp are never set on this path.
-                var errorLog   = CreateErrorLog(exception);
+                // CreateErrorLog receives fatal, so ProcessName and AppLaunchTimestamp are set
+                // only for fatal reports.
+                var errorLog   = CreateErrorLog(exception, fatal);
 
                 var items = new List<object>
                 {
