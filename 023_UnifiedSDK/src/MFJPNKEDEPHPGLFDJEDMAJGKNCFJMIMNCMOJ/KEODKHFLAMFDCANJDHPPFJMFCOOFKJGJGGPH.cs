@@ -195,7 +195,14 @@ internal sealed class KEODKHFLAMFDCANJDHPPFJMFCOOFKJGJGGPH : HJMIAHPJFCMFBOHFCBL
         }
         // Routes and exclusions are undone whenever the module is disabled, yet domain entries are
         // kept, so a later Enable can rebuild them from new DNS replies.
-        RemoveExclusions(bypassDomains.Values.SelectMany(p => p.IpAddresses.Values));
+        lock (syncRoot)
+        {
+            foreach (FilteringRule rule in bypassDomains.Values.SelectMany(p => p.IpAddresses.Values).SelectMany(p => p.Filters))
+            {
+                FilteringRules.Remove(rule);
+            }
+            RemoveExclusions(bypassDomains.Values.SelectMany(p => p.IpAddresses.Values));
+        }
     }
 
     /// <inheritdoc/>
@@ -479,17 +486,20 @@ internal sealed class KEODKHFLAMFDCANJDHPPFJMFCOOFKJGJGGPH : HJMIAHPJFCMFBOHFCBL
         // 447 after entries have been taken out, which still gives the same result because
         // existing is a snapshot array.
         var removed = existing.Except(domains);
-        foreach (var key in removed)
+        lock (syncRoot)
         {
-            // The entry is read before TryRemove so that its rules and exclusions can still be
-            // torn down after it leaves the map.
-            APOAEEGMGMLHGKKGPOOJLIHKNFKKAHEIADNF domainEntry = bypassDomains[key];
-            bypassDomains.TryRemove(key, out _);
-            foreach (FilteringRule rule in domainEntry.IpAddresses.Values.SelectMany(p => p.Filters))
+            foreach (var key in removed)
             {
-                FilteringRules.Remove(rule);
+                // The entry is read before TryRemove so that its rules and exclusions can still be
+                // torn down after it leaves the map.
+                APOAEEGMGMLHGKKGPOOJLIHKNFKKAHEIADNF domainEntry = bypassDomains[key];
+                bypassDomains.TryRemove(key, out _);
+                foreach (FilteringRule rule in domainEntry.IpAddresses.Values.SelectMany(p => p.Filters))
+                {
+                    FilteringRules.Remove(rule);
+                }
+                RemoveExclusions(domainEntry.IpAddresses.Values);
             }
-            RemoveExclusions(domainEntry.IpAddresses.Values);
         }
 
         foreach (var added in domains.Except(existing))
