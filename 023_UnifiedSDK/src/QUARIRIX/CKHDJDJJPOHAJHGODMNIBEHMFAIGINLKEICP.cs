@@ -151,19 +151,22 @@ namespace QUARIRIX
         private bool OnDialCallback(IntPtr callbackId, int subEntry, IntPtr handle, int message, JDMBAOHKCPHPHPPFDAIKGJIKLBLJMPEDDJMC state, int errorCode, int extendedErrorCode)
         {
             // A temporary wrapper around the raw handle, separate from _connection and disposed in
-            // finally.
+            // finally unless it was handed to a queued result.
             KFHCLGJHLOLGKHLHCKBIFGJKBHECEFOEGGMM connection = new KFHCLGJHLOLGKHLHCKBIFGJKBHECEFOEGGMM(handle);
+            bool queued = false;
             try
             {
                 OnStateChanged(state);
                 if (errorCode != 0)
                 {
                     HangUp(connection);
+                    queued = true;
                     QueueResult(connection, BAFIJFIIBGIANCPCHOIMIGOBFDCOLGINIPAP.LODFAKBOJKMHBABFCDCCDCJDNFLBENBOHCEH(errorCode), hangup: false, connected: false);
                     return false;
                 }
                 if (state == JDMBAOHKCPHPHPPFDAIKGJIKLBLJMPEDDJMC.Connected)
                 {
+                    queued = true;
                     QueueResult(connection, null, hangup: false, connected: true);
                 }
             }
@@ -173,7 +176,8 @@ namespace QUARIRIX
             }
             finally
             {
-                connection.Dispose();
+                if (!queued)
+                    connection.Dispose();
             }
             return true;
         }
@@ -189,10 +193,13 @@ namespace QUARIRIX
             // under _syncRoot.
             System.Threading.ThreadPool.QueueUserWorkItem(this.RaiseResult, parameter);
             // Re-entrant for callers that already hold the lock.
-            lock (_syncRoot)
+            if (!connected)
             {
-                _connection?.Dispose();
-                _connection = null;
+                lock (_syncRoot)
+                {
+                    _connection?.Dispose();
+                    _connection = null;
+                }
             }
         }
 
