@@ -44,7 +44,8 @@ namespace UnifiedSDK.Tunnel.Internal
                 { "apkVersion", commonProperties.SdkVersion.ToString() },
                 { "carrierid", commonProperties.CarrierId },
                 { "deviceId", commonProperties.DeviceId },
-                { "dispatchTimeStamp", commonProperties.AppVersion.ToString() }
+                { "appVersion", commonProperties.AppVersion.ToString() },
+                { "dispatchTimeStamp", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }
             };
         }
     }
