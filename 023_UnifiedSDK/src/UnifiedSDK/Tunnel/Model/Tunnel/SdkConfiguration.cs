@@ -59,15 +59,15 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         {
             get
             {
-                // Selection follows OSArchitecture, not the process bitness, so a 32-bit process
-                // on 64-bit Windows still gets the amd64 folder. Any other architecture throws
+                // Selection follows the process bitness, not OSArchitecture, so a 32-bit process
+                // on 64-bit Windows gets the 86x folder. Any other architecture throws
                 // PlatformNotSupportedException on every read.
-                switch (RuntimeInformation.OSArchitecture)
+                switch (RuntimeInformation.ProcessArchitecture)
                 {
                     case Architecture.X86: return Path.Combine(this.WireguardTools32Directory, this.WireguardLibraryName);
                     case Architecture.X64: return Path.Combine(this.WireguardTools64Directory, this.WireguardLibraryName);
                     case Architecture.Arm64: return Path.Combine(this.WireguardToolsArm64Directory, this.WireguardLibraryName);
-                    default: throw new PlatformNotSupportedException($"Not supported architecture {RuntimeInformation.OSArchitecture}");
+                    default: throw new PlatformNotSupportedException($"Not supported architecture {RuntimeInformation.ProcessArchitecture}");
                 }
             }
         }
@@ -76,12 +76,12 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         {
             get
             {
-                switch (RuntimeInformation.OSArchitecture)
+                switch (RuntimeInformation.ProcessArchitecture)
                 {
                     case Architecture.X86: return Path.Combine(this.WireguardTools32Directory, this.WireguardTunnelLibraryName);
                     case Architecture.X64: return Path.Combine(this.WireguardTools64Directory, this.WireguardTunnelLibraryName);
                     case Architecture.Arm64: return Path.Combine(this.WireguardToolsArm64Directory, this.WireguardTunnelLibraryName);
-                    default: throw new PlatformNotSupportedException($"Not supported architecture {RuntimeInformation.OSArchitecture}");
+                    default: throw new PlatformNotSupportedException($"Not supported architecture {RuntimeInformation.ProcessArchitecture}");
                 }
             }
         }
