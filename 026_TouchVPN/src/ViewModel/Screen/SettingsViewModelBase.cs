@@ -122,17 +122,26 @@ namespace TouchVPN.ViewModel.Screen
         {
             ReconnectionInProgress = true;
 
-            // Saved first so the protocol read below for the reconnect is the new one.
-            await Task.Run(() => ApplyChanges()).ConfigureAwait(false);
+            try
+            {
+                // Saved first so the protocol read below for the reconnect is the new one.
+                await Task.Run(() => ApplyChanges()).ConfigureAwait(false);
 
-            navigationService.NavigateMainRegion<HomeScreen>();
-            
-            string accessToken = await settingsProvider.GetExistingAccessTokenAsync().ConfigureAwait(false);
-            string carrierId = await settingsProvider.GetCarrierId().ConfigureAwait(false);
-            await vpnConnectionService.ReconnectVpnAsync(accessToken, carrierId, locationStorage.SelectedLocation, settingsProvider.GetSelectedVpnProtocol()).ConfigureAwait(false);
+                navigationService.NavigateMainRegion<HomeScreen>();
 
-            // Cleared only after the reconnect call returns.
-            ReconnectionInProgress = false;
+                string accessToken = await settingsProvider.GetExistingAccessTokenAsync().ConfigureAwait(false);
+                string carrierId = await settingsProvider.GetCarrierId().ConfigureAwait(false);
+                await vpnConnectionService.ReconnectVpnAsync(accessToken, carrierId, locationStorage.SelectedLocation, settingsProvider.GetSelectedVpnProtocol()).ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                // The connection state reported by the service stays as it is.
+            }
+            finally
+            {
+                // Cleared once the reconnect call returns or fails.
+                ReconnectionInProgress = false;
+            }
         }
 
         private void DeclineReconnectCommandExecuted()
