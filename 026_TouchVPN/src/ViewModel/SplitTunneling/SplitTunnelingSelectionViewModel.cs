@@ -344,7 +344,7 @@ namespace TouchVPN.ViewModel.SplitTunneling
             {
                 this.IsReady = false;
                 this.cachedAppList = new List<SplitTunnelingSelectionItem>();
-                var result = new ObservableCollection<SplitTunnelingSelectionItem>((await this.EnumerateUserApplicationsAsync().ConfigureAwait(false)).OrderBy(x => x.Name));
+                var result = new ObservableCollection<SplitTunnelingSelectionItem>((await this.EnumerateUserApplicationsAsync().ConfigureAwait(true)).OrderBy(x => x.Name));
                 // Index 0 is the "add website" row. It has the Domain type with no Key, and
                 // AddItemCommandExecuted treats any Domain row as a request to open the add-domain
                 // dialog.
