@@ -157,10 +157,10 @@ public class HydraUnsafeBlockedResource : IEquatable<HydraUnsafeBlockedResource>
     public override int GetHashCode()
     {
         // Uses only Resource, Proto, Port and CategoryLabel; objects equal under Equals share
-        // these, so equal objects hash alike. Resource uses the case-sensitive string hash, so "A"
-        // and "a" are equal under Equals yet may hash differently. Example: Proto 6 and Port 443
+        // these, so equal objects hash alike. Resource and CategoryLabel use a case-insensitive
+        // string hash, matching Equals. Example: Proto 6 and Port 443
         // add 2658 before the XOR.
-        return ((Resource.GetHashCode() * 397) + (Proto * Port)) ^ CategoryLabel.GetHashCode();
+        return ((StringComparer.OrdinalIgnoreCase.GetHashCode(Resource) * 397) + (Proto * Port)) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(CategoryLabel);
     }
 
     /// <inheritdoc />
