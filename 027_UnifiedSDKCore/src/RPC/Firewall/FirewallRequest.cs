@@ -62,6 +62,15 @@ namespace UnifiedSDK.Core.RPC.Firewall
 		{
 			switch (name)
 			{
+				case "Enable":
+					Enable = value as EmptyRequest;
+					return;
+				case "Disable":
+					Disable = value as EmptyRequest;
+					return;
+				case "GetKillSwitchState":
+					GetKillSwitchState = value as EmptyRequest;
+					return;
 				case "UpdateBypassProcesses":
 					// A value of the wrong type does not throw: the "as" cast yields null, which
 					// clears the command.
