@@ -9,13 +9,13 @@ namespace UnifiedSDK.Core.RPC
         {
             // "." targets the local machine; Impersonation lets the server act under this client's
             // identity.
-            var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Impersonation);
+            var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, System.IO.Pipes.PipeOptions.None, TokenImpersonationLevel.Impersonation);
             base.Initialize(pipe);
         }
 
         public PipeClient(string name, int readTimeout, int writeTimeout)
         {
-            var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Impersonation);
+            var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, System.IO.Pipes.PipeOptions.None, TokenImpersonationLevel.Impersonation);
             base.Initialize(pipe, readTimeout, writeTimeout);
         }
 
