@@ -209,11 +209,9 @@ public partial class SDK : IDisposable
 
     public async Task<FirewallResponse> ConfigureFirewallAsync(FirewallRequest request)
     {
-        // The request is rejected only when all three lists are present and empty; a null list
-        // makes its comparison false, so a request with null lists passes this check and is
-        // forwarded.
-        if (request.PublicIpAddresses?.Count == 0 && request.PublicIpAddressesV6?.Count == 0 &&
-            request.ApplicationPath?.Count == 0)
+        // The request is rejected when all three lists are null or empty.
+        if ((request.PublicIpAddresses?.Count ?? 0) == 0 && (request.PublicIpAddressesV6?.Count ?? 0) == 0 &&
+            (request.ApplicationPath?.Count ?? 0) == 0)
         {
             ENJCICDNNIPANEIOCOOOCPAHJIKEFNAHJGGK.LogWarning(
                 "It's not possible to configure the firewall without any application path or a public IP address");
