@@ -572,15 +572,15 @@ namespace UnifiedSDK
             // CustomDns and UserDns are never both set. A non-empty userDns wins and CustomDns is
             // null. Otherwise dnsServer is sent only when its Name is non-null. Examples: userDns
             // "a" gives CustomDns null and UserDns "a". userDns "" with Name "x" gives CustomDns
-            // dnsServer and UserDns null. userDns null with Name null gives both null. dnsServer
-            // must not be null when userDns is null or empty, because its Name is read.
+            // dnsServer and UserDns null. userDns null with Name null, or a null dnsServer, gives
+            // both null.
             return GetCredentials(new GetCredentialsRequest
             {
                 Protocol = protocol,
                 AccessToken = accessToken,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? dnsServer.Name != null ? dnsServer : null : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? dnsServer?.Name != null ? dnsServer : null : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns
             });
         }
@@ -601,15 +601,14 @@ namespace UnifiedSDK
                                                                 bool withCertificate, Protocol protocol,
                                                                 DnsServer dnsServer, string userDns)
         {
-            // Same DNS selection as the synchronous overload. dnsServer must be non-null whenever
-            // userDns is null or empty.
+            // Same DNS selection as the synchronous overload.
             return GetCredentialsAsync(new GetCredentialsRequest
             {
                 Protocol = protocol,
                 AccessToken = accessToken,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? dnsServer.Name != null ? dnsServer : null : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? dnsServer?.Name != null ? dnsServer : null : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns
             });
         }
@@ -639,7 +638,7 @@ namespace UnifiedSDK
                 AccessToken = accessToken,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? dnsServer.Name != null ? dnsServer : null : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? dnsServer?.Name != null ? dnsServer : null : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns,
                 Profile = profile?.Name
             });
@@ -670,7 +669,7 @@ namespace UnifiedSDK
                 AccessToken = accessToken,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? dnsServer.Name != null ? dnsServer : null : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? dnsServer?.Name != null ? dnsServer : null : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns,
                 Profile = profile?.Name
             });
