@@ -236,15 +236,15 @@ namespace UnifiedSDK
         public async Task<GetCredentialsResponse> GetCredentialsAsync(Protocol protocol, string accessToken, VpnNode vpnNode, bool withCertificate, string? userDns, DnsServer dnsServer)
         {
             // When userDns is non-empty it goes in UserDns and CustomDns stays null; otherwise
-            // CustomDns is dnsServer only if it has a Name. So at most one of the two is set.
-            // dnsServer is dereferenced even when userDns is set, so it must not be null.
+            // CustomDns is dnsServer only if it is non-null and has a Name. So at most one of the
+            // two is set.
             return await GetCredentialsAsync(new GetCredentialsRequest
             {
                 Protocol = protocol,
                 AccessToken = accessToken,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer.Name != null ? dnsServer : null) : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer?.Name != null ? dnsServer : null) : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns
             }).ConfigureAwait(false);
         }
@@ -263,7 +263,7 @@ namespace UnifiedSDK
                 AccessToken = accessToken,
                 VpnNode = vpnNode,
                 WithCertificate = withCertificate,
-                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer.Name != null ? dnsServer : null) : null,
+                CustomDns = string.IsNullOrEmpty(userDns) ? (dnsServer?.Name != null ? dnsServer : null) : null,
                 UserDns = string.IsNullOrEmpty(userDns) ? null : userDns,
                 CustomProfile = profile,
             }).ConfigureAwait(false);
