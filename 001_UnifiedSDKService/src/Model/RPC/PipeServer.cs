@@ -171,7 +171,7 @@ namespace UnifiedSDK.Service.Model.RPC
                                         break;
                                     default:
                                         var rawSid = new SecurityIdentifier(knownType, null);
-                                        if (!rawSid.IsEqualDomainSid(defaultOwner))
+                                        if (!rawSid.Equals(defaultOwner))
                                         {
                                             var rawAccessRule = new PipeAccessRule(rawSid, PipeAccessRights.ReadWrite, AccessControlType.Allow);
                                             pipeSecurity.AddAccessRule(rawAccessRule);
