@@ -67,6 +67,22 @@ public class PipeProtocolTests
     }
 
     [Fact]
+    public async Task GetCredentialsWithoutDnsServer_SendsNoCustomDns()
+    {
+        string name = NewPipeName();
+        Task<string> server = ServeOnce(name, _ =>
+            new RootResponse { Vpn = new VpnResponse { GetCredentials = new GetCredentialsResponse(MethodResponse.OK) } }.ToJSON());
+
+        using var sdk = new SDK(PipeOptions.CreateWithFixedNaming(name, NewPipeName()), MessageFormat.JSON, startEventListener: false);
+        GetCredentialsResponse credentials = sdk.GetCredentials("token", new OptimalLocationNode(), false, Protocol.ChameleonTcp, null, null);
+
+        Assert.Equal(ResponseResult.Ok, credentials.Result);
+        GetCredentialsRequest sent = JsonHelper.DeserializeObject<RootRequest>(await server).Vpn.GetCredentials;
+        Assert.Null(sent.CustomDns);
+        Assert.Null(sent.UserDns);
+    }
+
+    [Fact]
     public async Task ErrorInResponse_RaisesSdkException()
     {
         string name = NewPipeName();
