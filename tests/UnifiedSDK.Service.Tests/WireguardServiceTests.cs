@@ -74,4 +74,25 @@ public class WireguardServiceTests(InProcessService service)
             await Task.Delay(100);
         Assert.Single(backend.Disconnected);
     }
+
+    /// <summary>
+    /// A start that waits and fails leaves no attempt behind: the next StopVpn answers that the VPN
+    /// is already disconnected instead of cancelling a connect.
+    /// </summary>
+    [Fact]
+    public async Task StartVpn_WaitConnectedThatFails_LeavesNoAttemptToCancel()
+    {
+        var port = SdkSetup.FreePort();
+        await using var backend = await BackendStub.StartAsync(port, Path.Combine(AppContext.BaseDirectory, "backend-data.json"));
+        using var sdk = service.CreateSdk();
+        service.Initialize(sdk, new Uri($"http://127.0.0.1:{port}/"));
+        var credentials = new Credentials { Protocol = Protocol.Wireguard, UserName = "u", UserPassword = "p" };
+
+        Assert.Equal("No server provided", Assert.Throws<SdkException>(() => sdk.StartVpn(new StartVpnRequest { AccessToken = "token", Credentials = credentials, WaitConnected = true })).Message);
+        var stop = sdk.StopVpn(new StopVpnRequest());
+
+        Assert.Equal(ResponseResult.VPNInProcessOrAlreadyConnected, stop.Result);
+        Assert.Equal("VPN is already disconnected.", stop.Message);
+        InProcessService.Deinitialize();
+    }
 }
