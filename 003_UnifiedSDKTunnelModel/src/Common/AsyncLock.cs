@@ -49,7 +49,10 @@ namespace UnifiedSDK.Tunnel.Model.Common
 
         public Releaser Lock(TimeSpan timeout, CancellationToken token)
         {
-            semaphore.Wait(timeout, token);
+            if (!semaphore.Wait(timeout, token))
+            {
+                throw new TimeoutException();
+            }
             return new Releaser(this);
         }
 
@@ -73,7 +76,7 @@ namespace UnifiedSDK.Tunnel.Model.Common
 
         public ValueTask<Releaser> LockAsync(TimeSpan timeout, CancellationToken token)
         {
-            return LockWaitingHelper(semaphore.WaitAsync(timeout, token));
+            return TimedLockWaitingHelper(semaphore.WaitAsync(timeout, token));
         }
 
         /// <summary>
