@@ -40,6 +40,25 @@ public sealed class DnsParsingTests
         Assert.Single(combined.Answers);
     }
 
+    [Theory]
+    [InlineData(false)] // the A record's name is labels followed by a pointer
+    [InlineData(true)]  // the A record's name points at the CNAME's target, itself labels and a pointer
+    public void CnameChainNamesAreReadWhole(bool nameIsPointer)
+    {
+        // Two answers: www.example.test CNAME cdn.example.test (at offset 46), then its A record.
+        var packet = Packet(0x8180, "www.example.test", 1, IPAddress.Parse("192.0.2.1"))[..44];
+        packet[7] = 2;
+        packet[37] = 5;
+        byte[] cdn = [3, (byte)'c', (byte)'d', (byte)'n', 0xC0, 16];
+        packet = [.. packet, 0, (byte)cdn.Length, .. cdn, .. nameIsPointer ? [0xC0, 46] : cdn,
+            0, 1, 0, 1, 0, 0, 0, 60, 0, 4, 192, 0, 2, 10];
+
+        var message = new DnsMessage(packet);
+
+        Assert.Equal(["www.example.test", "cdn.example.test"], message.Answers.Select(a => a.Name));
+        Assert.Equal([IPAddress.Parse("192.0.2.10")], message.ToEntry().AllResolvedAddressList);
+    }
+
     // One question and one answer whose name points back at the question (name compression).
     internal static byte[] Packet(ushort flags, string name, ushort type, IPAddress address)
     {
