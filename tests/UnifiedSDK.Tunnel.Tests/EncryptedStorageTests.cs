@@ -22,4 +22,19 @@ public sealed class EncryptedStorageTests
         using var reread = new EncryptedStorage<Dictionary<string, string>>(path, NullLogger.Instance).Load(readKey);
         Assert.Equal(expected, reread.Data.GetValueOrDefault("token"));
     }
+
+    [Fact]
+    public void StorageDisposedBeforeLoadLeavesTheSavedDataAlone()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "store.bin");
+        using (var storage = new EncryptedStorage<Dictionary<string, string>>(path, NullLogger.Instance).Load("storage key"))
+        {
+            storage.Data["token"] = "secret value";
+        }
+
+        new EncryptedStorage<Dictionary<string, string>>(path, NullLogger.Instance).Dispose();
+
+        using var reread = new EncryptedStorage<Dictionary<string, string>>(path, NullLogger.Instance).Load("storage key");
+        Assert.Equal("secret value", reread.Data.GetValueOrDefault("token"));
+    }
 }
