@@ -52,4 +52,43 @@ public sealed class BypassRouteTests
             SdkProvider.NetFilterSdkProvider.DisableNetFilter();
         }
     }
+
+    [Fact]
+    public void RouteViaVpnDomainGoesThroughTheGatewayOfTheTunnelsNewInterface()
+    {
+        var firewall = SdkSetup.EnableFirewallAndNetFilter();
+
+        var routeVia = firewall.RouteViaVpnDomains;
+        routeVia.Enable();
+        routeVia.UpdateDomains(["via.example"]);
+
+        // The tunnel comes up on the loopback adapter, then reconnects on the primary adapter.
+        var tunnelProvider = SdkProvider.GetRequiredService<TunnelProvider>();
+        var tunnelInterface = typeof(TunnelProvider).GetProperty(nameof(TunnelProvider.TunnelNetworkInterface), BindingFlags.Instance | BindingFlags.NonPublic)!;
+        tunnelInterface.SetValue(tunnelProvider, NetworkInterfaceIndex.Loopback);
+        firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelConnected, null!, false);
+        var primary = tunnelProvider.PrimaryNetworkInterface;
+
+        var answer = IPAddress.Parse("198.51.100.8");
+        try
+        {
+            Assert.True(NFAPI.UdpCreate(54, (uint)Environment.ProcessId, new IPEndPoint(IPAddress.Any, 50054)));
+            NFAPI.UdpData(54, false, new IPEndPoint(IPAddress.Parse("192.0.2.53"), 53), DnsParsingTests.Packet(0x8180, "via.example", 1, IPAddress.Parse("198.51.100.9")));
+            tunnelInterface.SetValue(tunnelProvider, primary);
+            NFAPI.UdpData(54, false, new IPEndPoint(IPAddress.Parse("192.0.2.53"), 53), DnsParsingTests.Packet(0x8180, "via.example", 1, answer));
+
+            var gateway = RoutingTable.GetDefaultGatewayAddress(primary, AddressFamily.InterNetwork);
+            Assert.Contains(UnsafeNativeMethods.EnumIpForwardTable(AddressFamily.InterNetwork), route =>
+                route.DestinationPrefix.Prefix.ToIpAddress().Equals(answer)
+                && route.InterfaceIndex == (uint)primary.Index
+                && route.NextHop.ToIpAddress().Equals(gateway));
+        }
+        finally
+        {
+            NFAPI.UdpClose(54);
+            firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelDisconnected, null!, false);
+            routeVia.Disable();
+            SdkProvider.NetFilterSdkProvider.DisableNetFilter();
+        }
+    }
 }
