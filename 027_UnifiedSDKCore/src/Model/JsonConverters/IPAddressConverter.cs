@@ -14,9 +14,9 @@ namespace UnifiedSDK.Core.Model.JsonConverters
 
         public override IPAddress ReadJson(JsonReader reader, Type objectType, IPAddress existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
-            // A JSON null throws ArgumentNullException, and text that is not an address throws
+            // A JSON null reads back as null, and text that is not an address throws
             // FormatException.
-            return IPAddress.Parse((string)reader.Value);
+            return reader.TokenType == JsonToken.Null ? null : IPAddress.Parse((string)reader.Value);
         }
     }
 }
