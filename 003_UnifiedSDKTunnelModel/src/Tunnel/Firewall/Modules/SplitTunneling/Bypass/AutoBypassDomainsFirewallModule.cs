@@ -171,9 +171,11 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
                 dnsEvents = null;
             }
 
-            // Routes and permits are removed, but the address entries stay, so the emptied filter
-            // lists cause rules to be rebuilt on the next answer.
+            // Rules, routes and permits are removed, but the address entries stay, so the emptied
+            // filter lists cause rules to be rebuilt on the next answer.
+            FilteringRules.Clear();
             CleanRoutes(bypassDomains.Values.SelectMany(p => p.RulesByIPAddresses.Values));
+            OnRulesChanged();
         }
 
         protected override void Dispose(bool disposing)
@@ -436,19 +438,22 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
             // Any() below; the snapshot keeps that result stable.
             var removeDomains = previousDomainKeys.Except(newDomainsToBypass);
 
-            foreach (var removeDomain in removeDomains)
+            lock (resolvedDomainsLock)
             {
-                // The rule is read before TryRemove so that its filters and routes can still be
-                // released after the domain is gone from the map.
-                var rule = bypassDomains[removeDomain];
-                bypassDomains.TryRemove(removeDomain, out _);
-
-                foreach (var filteringRule in rule.RulesByIPAddresses.Values.SelectMany(p => p.Filters))
+                foreach (var removeDomain in removeDomains)
                 {
-                    FilteringRules.Remove(filteringRule);
-                }
+                    // The rule is read before TryRemove so that its filters and routes can still be
+                    // released after the domain is gone from the map.
+                    var rule = bypassDomains[removeDomain];
+                    bypassDomains.TryRemove(removeDomain, out _);
 
-                CleanRoutes(rule.RulesByIPAddresses.Values);
+                    foreach (var filteringRule in rule.RulesByIPAddresses.Values.SelectMany(p => p.Filters))
+                    {
+                        FilteringRules.Remove(filteringRule);
+                    }
+
+                    CleanRoutes(rule.RulesByIPAddresses.Values);
+                }
             }
 
             foreach (var addDomain in newDomainsToBypass.Except(previousDomainKeys))
@@ -475,10 +480,13 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
                     //changed. We can't control this behaviour
                     try
                     {
-                        guard.RemoveRemoteAddressPermit(remove.Address);
-                        staticRouteService.DeleteRoute(remove.Address);
+                        if (!IsAddressStillUsed(remove))
+                        {
+                            guard.RemoveRemoteAddressPermit(remove.Address);
+                            staticRouteService.DeleteRoute(remove.Address);
 
-                        addedRouteDestinations.Remove(remove.Address);
+                            addedRouteDestinations.Remove(remove.Address);
+                        }
                         // Clearing the filters is what allows the address to be rebuilt later,
                         // because rules are recreated only when the filter list is empty.
                         remove.Filters.Clear();
@@ -486,6 +494,11 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
                     catch {}
                 }
             }
+        }
+
+        private bool IsAddressStillUsed(AddressRules remove)
+        {
+            return bypassDomains.Values.Any(d => d.RulesByIPAddresses.TryGetValue(remove.Address, out var other) && other != remove && other.Filters.Count > 0);
         }
     }
 }
