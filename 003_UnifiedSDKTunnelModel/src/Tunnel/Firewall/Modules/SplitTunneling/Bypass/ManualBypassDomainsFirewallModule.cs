@@ -116,6 +116,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules.SplitTunneling.Bypass
             this.IsRequired = false;
             UnsubscribeUdpEvents();
             CleanRoutes(this.bypassDomains.Values.SelectMany(p => p.RulesByIPAddresses.Values));
+            this.FilteringRules.Clear();
+            OnRulesChanged();
         }
 
         protected override void Dispose(bool disposing)
