@@ -472,6 +472,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                         processesLimitList.Remove(item, out var entry);
                         this.FilteringRules.Remove(entry.rule);
                     }
+                    speedLimitList[limit].Clear();
                     OnRulesChanged();
                 }
             }
