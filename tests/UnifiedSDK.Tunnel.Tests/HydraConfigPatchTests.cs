@@ -40,4 +40,21 @@ public sealed class HydraConfigPatchTests
         Assert.Equal("c2VjcmV0", (string?)pool["proxy"]!["auth"]);
         Assert.Equal(8080, (int?)pool["proxy"]!["port"]);
     }
+
+    [Fact]
+    public void MultiHopOverAConfigThatHasAProxyTakesTheNewProxy()
+    {
+        var source = JObject.Parse(Resources.hydra);
+        source.SelectToken("sd.routes.default")!["sections"] = new JArray(new JObject { ["name"] = "default" });
+        var config = new HydraConfiguration(source.ToString());
+        var first = new ProxyServer { Ipv4 = "192.0.2.7", Port = "8080", Sni = "proxy.test", Headers = new ProxyServerHeaders { ProxyAuthorization = "Basic c2VjcmV0" } };
+        var second = new ProxyServer { Ipv4 = "192.0.2.8", Port = "8081", Sni = "proxy2.test", Headers = new ProxyServerHeaders { ProxyAuthorization = "Basic b3RoZXI=" } };
+        config = ConfigPatcher.PatchMultiHopConfig(config, [first], null);
+
+        config = ConfigPatcher.PatchMultiHopConfig(config, [second], null);
+
+        var pool = config.Source.SelectToken("modules.tranceport.backend.pools[0]")!;
+        Assert.Equal("192.0.2.8", (string?)pool["proxy"]!["addr"]);
+        Assert.Equal(["192.0.2.8"], config.Source.SelectTokens("sd.routes.default.sections[*].proxies[*].addr").Select(p => (string?)p).Distinct());
+    }
 }
