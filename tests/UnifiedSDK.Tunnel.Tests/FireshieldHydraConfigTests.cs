@@ -31,6 +31,23 @@ public sealed class FireshieldHydraConfigTests
         Assert.Equal("bad.example", File.ReadAllText(rulesFile));
     }
 
+    [Fact]
+    public void RemoteConfigurationWithDomainsInAFileWritesRemoteRuleFiles()
+    {
+        var config = SdkProvider.Configuration;
+        config.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        Directory.CreateDirectory(config.FireshieldDataPath);
+        File.WriteAllText(Path.Combine(config.FireshieldDataPath, "slices.json"), new JObject { ["ads"] = new JArray("ads.example") }.ToString());
+        var remote = JObject.Parse(Fireshield("remote.example", "ads"));
+        remote["domains"] = "##slices.json##";
+        var fireshield = SdkProvider.GetRequiredService<FireshieldService>();
+
+        fireshield.ApplyFireshieldConfig(remote.ToString(), FireshieldConfigurationType.Remote);
+
+        Assert.Equal("ads.example", File.ReadAllText(Path.Combine(config.FireshieldDataPath, "remote_ads")));
+        Assert.False(File.Exists(Path.Combine(config.FireshieldDataPath, "client_ads")));
+    }
+
     private static string Fireshield(string alertDomain, string category) => new JObject
     {
         ["enabled"] = true,
