@@ -1,5 +1,7 @@
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using UnifiedSDK.Tunnel;
+using UnifiedSDK.Tunnel.Model.Tunnel.Firewall;
 using UnifiedSDK.Tunnel.Model.WfpInterop;
 using Xunit;
 
@@ -11,6 +13,7 @@ namespace UnifiedSDK.Tunnel.Tests;
 public sealed class KillSwitchTests
 {
     private const uint FwpActionBlock = 0x1001;
+    private const uint FwpActionPermit = 0x1002;
 
     [Fact]
     public void KillSwitchInstallsBlockingFiltersAndDisablingRemovesThem()
@@ -31,8 +34,34 @@ public sealed class KillSwitchTests
         Assert.Equal(before, CountBlockFilters());
     }
 
+    [Fact]
+    public void PortPermitIsInstalledAgainInTheNextFirewallSession()
+    {
+        SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        SdkProvider.BackendProvider.Initialize(new Uri("http://127.0.0.1/"));
+        var firewall = SdkProvider.GetRequiredService<Firewall>();
+        firewall.Enable();
+        // As IPsecTunnel permits its ports on each start.
+        firewall.KillswitchModule.PermitPort(4500, ProtocolType.Udp);
+        firewall.Disable();
+        firewall.Enable();
+        int before = CountFilters(FwpActionPermit);
+        try
+        {
+            firewall.KillswitchModule.PermitPort(4500, ProtocolType.Udp);
+
+            Assert.True(CountFilters(FwpActionPermit) > before);
+        }
+        finally
+        {
+            firewall.KillswitchModule.RemovePortPermit(4500, ProtocolType.Udp);
+        }
+    }
+
+    private static int CountBlockFilters() => CountFilters(FwpActionBlock);
+
     // Reads the filters back through the engine's own enumeration calls.
-    private static int CountBlockFilters()
+    private static int CountFilters(uint action)
     {
         var session = new UnsafeNativeMethods.FwpmSession0();
         UnsafeNativeMethods.FwpmEngineOpen0(null, 0, null, ref session, out var engine);
@@ -44,7 +73,7 @@ public sealed class KillSwitchTests
             for (int i = 0; i < count; i++)
             {
                 var filter = Marshal.PtrToStructure<UnsafeNativeMethods.FwpmFilter0>(Marshal.ReadIntPtr(entries, i * IntPtr.Size));
-                if (filter.action.type == FwpActionBlock)
+                if (filter.action.type == action)
                 {
                     blocks++;
                 }
