@@ -81,6 +81,28 @@ public sealed class FirewallStateTests
     }
 
     [Fact]
+    public void LocalNetworkRuleChangedWhileConnectedStaysInForce()
+    {
+        SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        var firewall = SdkProvider.GetRequiredService<Firewall>();
+        firewall.Enable();
+        firewall.LocalNetworkFirewallModule.Action = RuleAction.Block;
+        firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelConnected, null!, false);
+        try
+        {
+            firewall.LocalNetworkDefence.Action = RuleAction.Permit;
+
+            Assert.True(firewall.LocalNetworkDefence.IsEnabled);
+        }
+        finally
+        {
+            firewall.DisableDefenceModules();
+            firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelDisconnected, null!, false);
+            firewall.LocalNetworkFirewallModule.Action = RuleAction.Nothing;
+        }
+    }
+
+    [Fact]
     public void DnsMonitorReportsTheDomainOfADnsAnswerWhileDisconnected()
     {
         var firewall = SdkSetup.EnableFirewallAndNetFilter();
