@@ -91,4 +91,40 @@ public sealed class BypassRouteTests
             SdkProvider.NetFilterSdkProvider.DisableNetFilter();
         }
     }
+
+    [Fact]
+    public void RouteSharedByTwoBypassDomainsStaysWhenOneIsRemoved()
+    {
+        var firewall = SdkSetup.EnableFirewallAndNetFilter();
+
+        var bypass = firewall.ManualBypassDomains;
+        bypass.Enable();
+        bypass.UpdateDomains(["a.example", "b.example"]);
+        var tunnelProvider = SdkProvider.GetRequiredService<TunnelProvider>();
+        typeof(TunnelProvider).GetProperty(nameof(TunnelProvider.TunnelNetworkInterface), BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(tunnelProvider, NetworkInterfaceIndex.Loopback);
+        firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelConnected, null!, false);
+
+        // Both names are served from the same address.
+        var answer = IPAddress.Parse("198.51.100.8");
+        try
+        {
+            Assert.True(NFAPI.UdpCreate(56, (uint)Environment.ProcessId, new IPEndPoint(IPAddress.Any, 50056)));
+            NFAPI.UdpData(56, false, new IPEndPoint(IPAddress.Parse("192.0.2.53"), 53), DnsParsingTests.Packet(0x8180, "a.example", 1, answer));
+            NFAPI.UdpData(56, false, new IPEndPoint(IPAddress.Parse("192.0.2.53"), 53), DnsParsingTests.Packet(0x8180, "b.example", 1, answer));
+
+            bypass.UpdateDomains(["b.example"]);
+
+            Assert.Contains(UnsafeNativeMethods.EnumIpForwardTable(AddressFamily.InterNetwork), route =>
+                route.DestinationPrefix.PrefixLength == 32
+                && route.DestinationPrefix.Prefix.ToIpAddress().Equals(answer));
+        }
+        finally
+        {
+            NFAPI.UdpClose(56);
+            firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelDisconnected, null!, false);
+            bypass.Disable();
+            SdkProvider.NetFilterSdkProvider.DisableNetFilter();
+        }
+    }
 }
