@@ -219,12 +219,15 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.IPsec.Ras.Interop
                 }
             }, e);
 
-            // The stored handle is cleared whichever dial completed. The lock is re-entrant, so
-            // calls from CancelDial do not deadlock.
+            // Only the stored handle of this same dial is cleared; a newer dial stays stored. The
+            // lock is re-entrant, so calls from CancelDial do not deadlock.
             lock (currentConnectionLock)
             {
-                currentConnectionHandle?.Dispose();
-                currentConnectionHandle = null;
+                if (currentConnectionHandle == handle)
+                {
+                    currentConnectionHandle.Dispose();
+                    currentConnectionHandle = null;
+                }
             }
         }
 
