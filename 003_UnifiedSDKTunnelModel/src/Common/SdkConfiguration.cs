@@ -33,8 +33,9 @@ namespace UnifiedSDK.Tunnel.Model.Common
         internal const string Arm64Subdirectory = "arm64";
 
         /// <summary>
-        /// Read once per process; every architecture switch below uses this value, so changing the
-        /// architecture reported at runtime has no effect after the type is initialized.
+        /// Read once per process; every architecture switch below uses this value, save the two
+        /// WireGuard libraries, which load into this process and so follow its own architecture.
+        /// Changing the architecture reported at runtime has no effect after the type is initialized.
         /// </summary>
         private static readonly Architecture OSArchitecture
             = SdkEnvironment.GetOsArchitecture();
@@ -103,19 +104,19 @@ namespace UnifiedSDK.Tunnel.Model.Common
         /// other than X86, X64 or Arm64, so the throw happens when the path is read, not at
         /// construction.
         /// </summary>
-        internal string WireguardLibraryPath => OSArchitecture switch
+        internal string WireguardLibraryPath => RuntimeInformation.ProcessArchitecture switch
         {
             Architecture.X86 => IOPath.Combine(WireguardTools32Directory, WireguardLibraryName),
             Architecture.X64 => IOPath.Combine(WireguardTools64Directory, WireguardLibraryName),
             Architecture.Arm64 => IOPath.Combine(WireguardToolsArm64Directory, WireguardLibraryName),
-            _ => throw new PlatformNotSupportedException($"Wireguard protocol is not supported on a {OSArchitecture} architecture.")
+            _ => throw new PlatformNotSupportedException($"Wireguard protocol is not supported on a {RuntimeInformation.ProcessArchitecture} architecture.")
         };
-        internal string WireguardTunnelLibraryPath => OSArchitecture switch
+        internal string WireguardTunnelLibraryPath => RuntimeInformation.ProcessArchitecture switch
         {
             Architecture.X86 => IOPath.Combine(WireguardTools32Directory, WireguardTunnelLibraryName),
             Architecture.X64 => IOPath.Combine(WireguardTools64Directory, WireguardTunnelLibraryName),
             Architecture.Arm64 => IOPath.Combine(WireguardToolsArm64Directory, WireguardTunnelLibraryName),
-            _ => throw new PlatformNotSupportedException($"Wireguard protocol is not supported on a {OSArchitecture} architecture.")
+            _ => throw new PlatformNotSupportedException($"Wireguard protocol is not supported on a {RuntimeInformation.ProcessArchitecture} architecture.")
         };
         internal string WireguardExecutablePath => OSArchitecture switch
         {
