@@ -65,6 +65,33 @@ public sealed class IPsecTunnelTests
         firewall.KillswitchModule.IsRequired = false;
     }
 
+    /// <summary>
+    /// The same tunnel started again after a stop connects again and reports its traffic again.
+    /// </summary>
+    [Fact]
+    public async Task IPsecStartsAgainAfterAStop()
+    {
+        var scm = Scm.OpenSCManager(null, null, Win32.ScmAccessRights.AllAccess);
+        foreach (var name in IPsecTunnel.RequiredServiceNames())
+            Scm.CloseServiceHandle(Scm.CreateService(scm, name, name, Win32.ServiceAccessRights.AllAccess,
+                Win32.ServiceType.Win32OwnProcess, Win32.ServiceStartType.Demand, Win32.ServiceError.Normal, name, null, IntPtr.Zero, null, null, null));
+        Scm.CloseServiceHandle(scm);
+        SdkProvider.BackendProvider.Initialize(new Uri("http://127.0.0.1/"));
+        SdkProvider.GetRequiredService<Firewall>().Enable();
+
+        var loopback = NetworkInterface.GetAllNetworkInterfaces().First(i => i.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+        using var tunnel = SdkProvider.GetRequiredService<IPsecTunnel>();
+        await tunnel.StartVpn(new Parameters(loopback.Name), CancellationToken.None);
+        await tunnel.StopVpn();
+
+        var counted = new TaskCompletionSource();
+        tunnel.TrafficChanged += (_, _) => counted.TrySetResult();
+        await tunnel.StartVpn(new Parameters(loopback.Name), CancellationToken.None);
+        Assert.Equal(OperationalState.TunnelConnected, tunnel.TunnelState);
+        await counted.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await tunnel.StopVpn();
+    }
+
     private sealed class Parameters(string adapterName) : IStartIPsecTunnelParameters
     {
         public Protocol Protocol => Protocol.IPsec;
