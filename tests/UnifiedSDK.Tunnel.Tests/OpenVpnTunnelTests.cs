@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security;
+using System.Text;
 using Microsoft.Extensions.Logging;
 using UnifiedSDK.Core.Model;
 using UnifiedSDK.Core.Model.Enums;
@@ -9,6 +10,7 @@ using UnifiedSDK.Tunnel.Model.Common;
 using UnifiedSDK.Tunnel.Model.Exceptions;
 using UnifiedSDK.Tunnel.Model.Tunnel;
 using UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn;
+using UnifiedSDK.Tunnel.Model.Tunnel.OpenVpn.DataHandlers;
 using Xunit;
 
 namespace UnifiedSDK.Tunnel.Tests;
@@ -36,6 +38,37 @@ public sealed class OpenVpnTunnelTests
         {
             config.WorkingFolder = workingFolder;
             config.SetBinaryToolsDirectoryLayout(null!);
+        }
+    }
+
+    /// <summary>
+    /// A management line that reaches the tunnel in two reads is handled once, whole.
+    /// </summary>
+    [Fact]
+    public async Task AManagementLineSplitOverTwoReadsIsHandledWhole()
+    {
+        var loggerFactory = SdkProvider.GetRequiredService<ILoggerFactory>();
+        using var dataHandler = new ManagementDataHandler(loggerFactory, SdkProvider.Quirk);
+        var counted = new TaskCompletionSource<TrafficCountersEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        dataHandler.TrafficChanged += (_, e) => counted.TrySetResult(e);
+        var listener = new TcpListener(IPAddress.Loopback, 40742);
+        listener.Start();
+        try
+        {
+            using var client = new ManagementTcpClient(loggerFactory.CreateLogger<ManagementTcpClient>(), dataHandler);
+            await client.ConnectAsync();
+            using var management = await listener.AcceptTcpClientAsync();
+            var stream = management.GetStream();
+            await stream.WriteAsync(Encoding.ASCII.GetBytes(">BYTECOUNT:12"));
+            await Task.Delay(500);
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("34,5678\r\n"));
+
+            var traffic = await counted.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal((1234L, 5678L), (traffic.Rx, traffic.Tx));
+        }
+        finally
+        {
+            listener.Stop();
         }
     }
 
