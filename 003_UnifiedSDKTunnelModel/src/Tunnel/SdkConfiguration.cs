@@ -57,14 +57,14 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         internal string WireguardTools64Directory => Path.Combine(WorkingFolder, BinaryToolsDirectoryLayout.WireguardSubdirectory, X64Subdirectory);
 
         /// <summary>
-        /// The WireGuard paths follow the OS bitness alone and do not check whether the x64 folder
-        /// exists.
+        /// The WireGuard libraries, loaded into this process, follow its bitness and wg.exe the OS
+        /// bitness; none checks whether the x64 folder exists.
         /// </summary>
         internal string WireguardLibraryPath
         {
             get
             {
-                if (Environment.Is64BitOperatingSystem)
+                if (Environment.Is64BitProcess)
                 {
                     return Path.Combine(WireguardTools64Directory, WireguardLibraryName);
                 }
@@ -77,7 +77,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
         {
             get
             {
-                if (Environment.Is64BitOperatingSystem)
+                if (Environment.Is64BitProcess)
                 {
                     return Path.Combine(WireguardTools64Directory, WireguardTunnelLibraryName);
                 }
