@@ -82,10 +82,10 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
 		{
 			get
 			{
-				// Wireguard picks 32- or 64-bit only from the OS bitness and never checks that the
-				// folder exists. Hydra and OpenVpn below fall back to the 32-bit folder when the
-				// 64-bit one is missing.
-				if (!Environment.Is64BitOperatingSystem)
+				// Wireguard picks 32- or 64-bit from the bitness of this process, which loads its
+				// libraries, and never checks that the folder exists. Hydra and OpenVpn below fall
+				// back to the 32-bit folder when the 64-bit one is missing.
+				if (!Environment.Is64BitProcess)
 				{
 					return Path.Combine(WireguardTools32Directory, WireguardLibraryName);
 				}
@@ -97,7 +97,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
 		{
 			get
 			{
-				if (!Environment.Is64BitOperatingSystem)
+				if (!Environment.Is64BitProcess)
 				{
 					return Path.Combine(WireguardTools32Directory, WireguardTunnelLibraryName);
 				}
