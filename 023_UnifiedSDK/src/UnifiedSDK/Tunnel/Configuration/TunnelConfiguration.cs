@@ -55,9 +55,9 @@ namespace UnifiedSDK.Tunnel.Configuration
 		{
 			get
 			{
-				// This follows the operating system's bitness, not the process's, and does not
+				// This follows the process's bitness, as the library loads into it, and does not
 				// check that the 64-bit folder exists.
-				if (Environment.Is64BitOperatingSystem)
+				if (Environment.Is64BitProcess)
 				{
 					return Path.Combine(WireguardTools64Directory, WireguardLibraryName);
 				}
@@ -68,7 +68,7 @@ namespace UnifiedSDK.Tunnel.Configuration
 		{
 			get
 			{
-				if (Environment.Is64BitOperatingSystem)
+				if (Environment.Is64BitProcess)
 				{
 					return Path.Combine(WireguardTools64Directory, WireguardTunnelLibraryName);
 				}
