@@ -121,7 +121,7 @@ namespace Foundation.NotificationChannel.Unified
 
         #region Methods
 
-        private static bool WhyIsThisMethodHere(NotificationChannelDriverState state) => state.ConnectedToVpn && state.HaveAtLeastOneListener;
+        private static bool ShouldChannelRun(NotificationChannelDriverState state) => state.ConnectedToVpn && state.HaveAtLeastOneListener;
 
         private void MessageReceivedEventSubscribed(
             RefCountEventSubscriber<MessageReceivedEventArgs> obj)
@@ -197,7 +197,7 @@ namespace Foundation.NotificationChannel.Unified
             {
                 // The channel should run only when both flags are true; for example, VPN up with
                 // no listeners gives false and stops a running client.
-                var newState = WhyIsThisMethodHere(CurrentState);
+                var newState = ShouldChannelRun(CurrentState);
                 var oldState = _messageChannelClient.IsStarted;
                 // Comparing against the client's real IsStarted, not the previous state, keeps a
                 // failed or skipped start from being mistaken for a running channel.
