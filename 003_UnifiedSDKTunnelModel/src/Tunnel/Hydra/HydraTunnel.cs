@@ -226,8 +226,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
                 {
                     // wait a short time for a more detailed error to arrive.
                     var tcs = new TaskCompletionSource<ErrorOccurredEventArgs>();
-                    void Android_ErrorOccurred(object sender, ErrorOccurredEventArgs e) => tcs.TrySetResult(e);
-                    ErrorOccurred += Android_ErrorOccurred;
+                    void DetailedErrorOccurred(object sender, ErrorOccurredEventArgs e) => tcs.TrySetResult(e);
+                    ErrorOccurred += DetailedErrorOccurred;
                     if (tcs.Task.Wait(3000))
                     {
                         error = tcs.Task.Result.Error;
@@ -235,7 +235,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Hydra
                     }
                     // The temporary handler is always removed, whether a detailed error arrived or
                     // the wait timed out.
-                    ErrorOccurred -= Android_ErrorOccurred;
+                    ErrorOccurred -= DetailedErrorOccurred;
                 }
 
                 // The error enum value is passed to the engine as its integer stop code.
