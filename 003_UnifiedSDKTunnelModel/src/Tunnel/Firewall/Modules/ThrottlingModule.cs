@@ -756,16 +756,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                 // No name was resolved, so the cached method goes back to its earlier value and
                 // the connection can get only the global "*" limit, if one is registered.
                 this.useProcess = previousProcess;
-                (SpeedLimit speedLimit, FilteringRule rule) anyEntry;
-                readWriteLock.AcquireReaderLock(DeadLockSafeTimeout);
-                try
-                {
-                    processesLimitList.TryGetValue("*", out anyEntry);
-                }
-                finally
-                {
-                    readWriteLock.ReleaseReaderLock();
-                }
+                var anyEntry = FindLimit("*");
                 if (anyEntry.speedLimit != null && anyEntry.speedLimit.IsRegistered)
                 {
                     var status = NFAPI.nf_setUDPFlowCtl(e.Value.ConnectionId, anyEntry.speedLimit.ControlHandlerId);
@@ -782,21 +773,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
             // The lookup goes from the full image path to the file name to the name without
             // extension, then falls back to "*". For example, "C:\APPS\FOO.EXE" tries that path,
             // then "FOO.EXE", then "FOO".
-            (SpeedLimit speedLimit, FilteringRule rule) entry;
-            readWriteLock.AcquireReaderLock(DeadLockSafeTimeout);
-            try
-            {
-                if (!processesLimitList.TryGetValue(processName, out entry) &&
-                    !processesLimitList.TryGetValue(Path.GetFileName(processName), out entry) &&
-                    !processesLimitList.TryGetValue(Path.GetFileNameWithoutExtension(processName), out entry))
-                {
-                    processesLimitList.TryGetValue("*", out entry);
-                }
-            }
-            finally
-            {
-                readWriteLock.ReleaseReaderLock();
-            }
+            var entry = FindLimit(processName, Path.GetFileName(processName), Path.GetFileNameWithoutExtension(processName), "*");
             if (entry.speedLimit != null && entry.speedLimit.IsRegistered)
             {
                 var status = NFAPI.nf_setUDPFlowCtl(e.Value.ConnectionId, entry.speedLimit.ControlHandlerId);
@@ -868,16 +845,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
             if (string.IsNullOrEmpty(processName))
             {
                 this.useProcess = previousProcess;
-                (SpeedLimit speedLimit, FilteringRule rule) anyEntry;
-                readWriteLock.AcquireReaderLock(DeadLockSafeTimeout);
-                try
-                {
-                    processesLimitList.TryGetValue("*", out anyEntry);
-                }
-                finally
-                {
-                    readWriteLock.ReleaseReaderLock();
-                }
+                var anyEntry = FindLimit("*");
                 if (anyEntry.speedLimit != null && anyEntry.speedLimit.IsRegistered)
                 {
                     var status = NFAPI.nf_setTCPFlowCtl(e.Value.ConnectionId, anyEntry.speedLimit.ControlHandlerId);
@@ -891,28 +859,38 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
             {
                 return;
             }
-            (SpeedLimit speedLimit, FilteringRule rule) entry;
-            readWriteLock.AcquireReaderLock(DeadLockSafeTimeout);
-            try
-            {
-                if (!processesLimitList.TryGetValue(processName, out entry) &&
-                    !processesLimitList.TryGetValue(Path.GetFileName(processName), out entry) &&
-                    !processesLimitList.TryGetValue(Path.GetFileNameWithoutExtension(processName), out entry))
-                {
-                    // Any process without its own rule falls back to the global "*" limit. With no "*"
-                    // entry, entry stays default and the connection is not limited.
-                    processesLimitList.TryGetValue("*", out entry);
-                }
-            }
-            finally
-            {
-                readWriteLock.ReleaseReaderLock();
-            }
+            // Any process without its own rule falls back to the global "*" limit. With no "*"
+            // entry, entry stays default and the connection is not limited.
+            var entry = FindLimit(processName, Path.GetFileName(processName), Path.GetFileNameWithoutExtension(processName), "*");
             // A limit without a driver handler id (not registered) is skipped, so no connection is
             // tied to an unused handler.
             if (entry.speedLimit != null && entry.speedLimit.IsRegistered)
             {
                 var status = NFAPI.nf_setTCPFlowCtl(e.Value.ConnectionId, entry.speedLimit.ControlHandlerId);
+            }
+        }
+
+        /// <summary>
+        /// The entry of the first of the names that has one, read under the reader lock, since the
+        /// driver's connection events come on its own threads; default when none has one.
+        /// </summary>
+        private (SpeedLimit speedLimit, FilteringRule rule) FindLimit(params string[] names)
+        {
+            readWriteLock.AcquireReaderLock(DeadLockSafeTimeout);
+            try
+            {
+                foreach (var name in names)
+                {
+                    if (processesLimitList.TryGetValue(name, out var entry))
+                    {
+                        return entry;
+                    }
+                }
+                return default;
+            }
+            finally
+            {
+                readWriteLock.ReleaseReaderLock();
             }
         }
 
