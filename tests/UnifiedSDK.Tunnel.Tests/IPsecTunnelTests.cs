@@ -25,12 +25,7 @@ public sealed class IPsecTunnelTests
     [Fact]
     public async Task IPsecConnectsOnTheAdapterNamedAfterItsEntryReportsTrafficAndStops()
     {
-        // The Windows services the tunnel makes sure run (installed with Windows).
-        var scm = Scm.OpenSCManager(null, null, Win32.ScmAccessRights.AllAccess);
-        foreach (var name in IPsecTunnel.RequiredServiceNames())
-            Scm.CloseServiceHandle(Scm.CreateService(scm, name, name, Win32.ServiceAccessRights.AllAccess,
-                Win32.ServiceType.Win32OwnProcess, Win32.ServiceStartType.Demand, Win32.ServiceError.Normal, name, null, IntPtr.Zero, null, null, null));
-        Scm.CloseServiceHandle(scm);
+        InstallRequiredServices();
         // What SdkProvider.Initialize sets up after its code-signing check, which cannot pass here.
         SdkProvider.BackendProvider.Initialize(new Uri("http://127.0.0.1/"));
         var firewall = SdkProvider.GetRequiredService<Firewall>();
@@ -71,11 +66,7 @@ public sealed class IPsecTunnelTests
     [Fact]
     public async Task IPsecStartsAgainAfterAStop()
     {
-        var scm = Scm.OpenSCManager(null, null, Win32.ScmAccessRights.AllAccess);
-        foreach (var name in IPsecTunnel.RequiredServiceNames())
-            Scm.CloseServiceHandle(Scm.CreateService(scm, name, name, Win32.ServiceAccessRights.AllAccess,
-                Win32.ServiceType.Win32OwnProcess, Win32.ServiceStartType.Demand, Win32.ServiceError.Normal, name, null, IntPtr.Zero, null, null, null));
-        Scm.CloseServiceHandle(scm);
+        InstallRequiredServices();
         SdkProvider.BackendProvider.Initialize(new Uri("http://127.0.0.1/"));
         SdkProvider.GetRequiredService<Firewall>().Enable();
 
@@ -90,6 +81,18 @@ public sealed class IPsecTunnelTests
         Assert.Equal(OperationalState.TunnelConnected, tunnel.TunnelState);
         await counted.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await tunnel.StopVpn();
+    }
+
+    /// <summary>
+    /// The Windows services the tunnel makes sure run (installed with Windows).
+    /// </summary>
+    private static void InstallRequiredServices()
+    {
+        var scm = Scm.OpenSCManager(null, null, Win32.ScmAccessRights.AllAccess);
+        foreach (var name in IPsecTunnel.RequiredServiceNames())
+            Scm.CloseServiceHandle(Scm.CreateService(scm, name, name, Win32.ServiceAccessRights.AllAccess,
+                Win32.ServiceType.Win32OwnProcess, Win32.ServiceStartType.Demand, Win32.ServiceError.Normal, name, null, IntPtr.Zero, null, null, null));
+        Scm.CloseServiceHandle(scm);
     }
 
     private sealed class Parameters(string adapterName) : IStartIPsecTunnelParameters

@@ -13,12 +13,7 @@ public class ThrottlingTests
     [Fact]
     public void SpeedLimitOfAProcessBecomesTheFlowLimitOfItsConnections()
     {
-        var configuration = SdkProvider.Configuration;
-        configuration.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(configuration.NetFilterApi64Directory);
-        File.WriteAllBytes(configuration.NFApiPath, []);
-        NetFilterDriver.Register("netfilter2");
-        SdkProvider.NetFilterSdkProvider.EnableNetFilter("netfilter2");
+        EnableNetFilter();
 
         var throttling = SdkProvider.Firewall.Throttling;
         throttling.RegisterSpeedLimit(new CoreSpeedLimit(7, 1000, 2000));
@@ -44,12 +39,7 @@ public class ThrottlingTests
     [Fact]
     public void DeletingALimitOrItsLastProcessDeletesItsFlowControl()
     {
-        var configuration = SdkProvider.Configuration;
-        configuration.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(configuration.NetFilterApi64Directory);
-        File.WriteAllBytes(configuration.NFApiPath, []);
-        NetFilterDriver.Register("netfilter2");
-        SdkProvider.NetFilterSdkProvider.EnableNetFilter("netfilter2");
+        EnableNetFilter();
 
         var throttling = SdkProvider.Firewall.Throttling;
         var before = NFAPI.FlowControls.Count;
@@ -77,5 +67,18 @@ public class ThrottlingTests
             throttling.DeleteAll();
             SdkProvider.NetFilterSdkProvider.DisableNetFilter();
         }
+    }
+
+    /// <summary>
+    /// The NetFilter driver, registered and enabled, as SdkProvider.Initialize sets it up.
+    /// </summary>
+    private static void EnableNetFilter()
+    {
+        var configuration = SdkProvider.Configuration;
+        configuration.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(configuration.NetFilterApi64Directory);
+        File.WriteAllBytes(configuration.NFApiPath, []);
+        NetFilterDriver.Register("netfilter2");
+        SdkProvider.NetFilterSdkProvider.EnableNetFilter("netfilter2");
     }
 }
