@@ -65,5 +65,5 @@ public sealed class BypassProcessesTests
         }
     }
 
-    private static IPAddress LocalAddress(ulong id) => new(NFAPI.GetConnection(id)!.LocalAddress.AsSpan(4, 4));
+    internal static IPAddress LocalAddress(ulong id) => new(NFAPI.GetConnection(id)!.LocalAddress.AsSpan(4, 4));
 }

@@ -53,6 +53,40 @@ public sealed class FirewallStateTests
     }
 
     [Fact]
+    public void RouteViaVpnProcessesTakeTheTunnelOnlyWhileTheModuleIsOn()
+    {
+        var firewall = SdkSetup.EnableFirewallAndNetFilter();
+        var tunnelProvider = SdkProvider.GetRequiredService<TunnelProvider>();
+        typeof(TunnelProvider).GetProperty(nameof(TunnelProvider.TunnelNetworkInterface), BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(tunnelProvider, NetworkInterfaceIndex.Loopback);
+        firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelDisconnected, null!, false);
+        var own = Path.GetFileName(Environment.ProcessPath)!;
+        try
+        {
+            // Chosen before the tunnel comes up without route via VPN, then switched on.
+            firewall.RouteViaVpnProcesses.UpdateProcesses([own]);
+            firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelConnected, null!, false);
+            firewall.RouteViaVpnProcessesModule.Enable();
+            Assert.True(NFAPI.TcpConnect(56, (uint)Environment.ProcessId, new IPEndPoint(IPAddress.Any, 0), new IPEndPoint(IPAddress.Parse("198.51.100.9"), 443)));
+            Assert.Equal(IPAddress.Loopback, BypassProcessesTests.LocalAddress(56));
+
+            // Switched off, a new selection gets no permit.
+            firewall.RouteViaVpnProcessesModule.Disable();
+            int permits = KillSwitchTests.CountFilters(KillSwitchTests.FwpActionPermit);
+            firewall.RouteViaVpnProcesses.UpdateProcesses([own, "sleep"]);
+            Assert.Equal(permits, KillSwitchTests.CountFilters(KillSwitchTests.FwpActionPermit));
+        }
+        finally
+        {
+            NFAPI.TcpClose(56);
+            firewall.DisableFeatureModules();
+            firewall.UpdateRulesOnTunnelStateChange(OperationalState.TunnelDisconnected, null!, false);
+            firewall.RouteViaVpnProcesses.UpdateProcesses([]);
+            SdkProvider.NetFilterSdkProvider.DisableNetFilter();
+        }
+    }
+
+    [Fact]
     public void DefenceModulesStartVpnMarksRequiredComeOnWhenConnected()
     {
         SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);

@@ -13,7 +13,7 @@ namespace UnifiedSDK.Tunnel.Tests;
 public sealed class KillSwitchTests
 {
     private const uint FwpActionBlock = 0x1001;
-    private const uint FwpActionPermit = 0x1002;
+    internal const uint FwpActionPermit = 0x1002;
 
     [Fact]
     public void KillSwitchInstallsBlockingFiltersAndDisablingRemovesThem()
@@ -61,7 +61,7 @@ public sealed class KillSwitchTests
     private static int CountBlockFilters() => CountFilters(FwpActionBlock);
 
     // Reads the filters back through the engine's own enumeration calls.
-    private static int CountFilters(uint action)
+    internal static int CountFilters(uint action)
     {
         var session = new UnsafeNativeMethods.FwpmSession0();
         UnsafeNativeMethods.FwpmEngineOpen0(null, 0, null, ref session, out var engine);

@@ -65,7 +65,7 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
 
             processes = processes.Where(p => !string.IsNullOrEmpty(p));
 
-            if (lastState == OperationalState.TunnelConnected)
+            if (IsEnabled && lastState == OperationalState.TunnelConnected)
             {
                 NetworkInterfaceIndex tunnelIf = serviceProvider.GetRequiredService<TunnelProvider>().TunnelNetworkInterface;
 
@@ -82,8 +82,8 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                 guard.PermitRouteViaVpnProcesses(permit, (int)tunnelIf);
             }
 
-            // The list is replaced even when the VPN is off, so the next Update or OnEnable grants
-            // permits for the latest selection.
+            // The list is replaced even when the VPN or the module is off, so the next Update or
+            // OnEnable grants permits for the latest selection.
             routeViaVpnProcesses.Clear();
             routeViaVpnProcesses.AddRange(processes);
             UpdateFilteringRules();
@@ -98,7 +98,9 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Firewall.Modules
                 NetworkInterfaceIndex tunnelIf = serviceProvider.GetRequiredService<TunnelProvider>().TunnelNetworkInterface;
 
                 guard.PermitRouteViaVpnProcesses(routeViaVpnProcesses, (int)tunnelIf);
-                
+
+                UpdateFilteringRules();
+                UpdateBindingRules();
                 OnRulesChanged();
             }
         }
