@@ -1,7 +1,9 @@
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using Backend.Stub;
 using UnifiedSDK.Core.Model;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Core.RPC.Vpn;
@@ -10,6 +12,7 @@ using UnifiedSDK.Tunnel.Model.Exceptions;
 using UnifiedSDK.Tunnel.Model.Extensions;
 using UnifiedSDK.Tunnel.Model.Tunnel;
 using UnifiedSDK.Tunnel.Model.Tunnel.Firewall;
+using UnifiedSDK.Tunnel.Model.Tunnel.Wireguard;
 using Xunit;
 
 namespace UnifiedSDK.Tunnel.Tests;
@@ -101,7 +104,57 @@ public sealed class WireguardTunnelTests
         typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, false);
     }
 
-    private sealed class Parameters(Credentials credentials, string accessToken, string endpoint = "Endpoint = 127.0.0.1:51820") : IStartWireguardTunnelParameters
+    /// <summary>
+    /// A tunnel that is not up in 30 seconds (its node gives an internal IP that no interface here
+    /// carries) stops with the connect error and ends its session on the node.
+    /// </summary>
+    [Fact]
+    public async Task ATunnelNotUpIn30SecondsReportsTheConnectErrorAndEndsItsSession()
+    {
+        SdkProvider.Configuration.SetApplicationCommonDataPath(Directory.CreateTempSubdirectory().FullName);
+        int port = SdkSetup.FreePort(), nodePort = SdkSetup.FreePort();
+        var dataFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "backend-data.json");
+        File.WriteAllText(dataFile, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "backend-data.json"))
+            .Replace(":5443", $":{nodePort}").Replace("\"internal_ip\": \"127.0.0.1\"", "\"internal_ip\": \"198.51.100.7\""));
+        await using var backend = await BackendStub.StartAsync(port, dataFile, nodePort);
+        SdkSetup.Initialize(new Uri($"http://127.0.0.1:{port}/"));
+        var login = await SdkProvider.BackendProvider.LoginAsync(new LoginRequest { Method = "firebase", Token = "alice-password" });
+        var credentials = await SdkProvider.BackendProvider.GetCredentialsAsync("sample_carrier", login.AccessToken, null, Protocol.Wireguard, "1.0", false);
+        using var tunnel = SdkProvider.GetRequiredService<WireguardTunnel>();
+        var failed = new TaskCompletionSource<OperationalError>();
+        tunnel.ErrorOccurred += (_, e) => { if (e.Error != OperationalError.None) failed.TrySetResult(e.Error); };
+
+        // No configuration text: the node's answer makes it.
+        await tunnel.StartVpn(new Parameters(credentials.Credentials, login.AccessToken, endpoint: null), CancellationToken.None);
+
+        Assert.Equal(OperationalError.Connect, await failed.Task.WaitAsync(TimeSpan.FromSeconds(40)));
+        for (var deadline = DateTime.Now.AddSeconds(10); backend.Disconnected.IsEmpty && DateTime.Now < deadline;)
+            await Task.Delay(100);
+        Assert.Single(backend.Disconnected);
+        SdkProvider.NetFilterSdkProvider.DisableNetFilter();
+        typeof(SdkProvider).GetProperty("IsInitialized")!.SetValue(null, false);
+    }
+
+    /// <summary>
+    /// ForceStop kills the running tunnel program, found by its process name.
+    /// </summary>
+    [Fact]
+    public void ForceStopKillsTheRunningTunnelProgram()
+    {
+        SdkProvider.Configuration.WorkingFolder = Directory.CreateTempSubdirectory().FullName;
+        var tunnel = SdkProvider.GetRequiredService<WireguardTunnel>();
+        // Here a program's process name is its file name as it stands, so the copy has no extension.
+        var program = Path.Combine(Path.GetDirectoryName(tunnel.ProcessPath)!, Path.GetFileNameWithoutExtension(tunnel.ProcessPath));
+        Directory.CreateDirectory(Path.GetDirectoryName(program)!);
+        File.Copy("/bin/sleep", program);
+        using var running = Process.Start(program, "30");
+
+        tunnel.ForceStop();
+
+        Assert.True(running.WaitForExit(5000));
+    }
+
+    private sealed class Parameters(Credentials credentials, string accessToken, string? endpoint = "Endpoint = 127.0.0.1:51820") : IStartWireguardTunnelParameters
     {
         public Protocol Protocol => Protocol.Wireguard;
 
@@ -117,7 +170,7 @@ public sealed class WireguardTunnelTests
 
         public string AccessToken => accessToken;
 
-        public string Config => $"""
+        public string Config => endpoint == null ? null! : $"""
             [Interface]
             PrivateKey = yAnz5TF+lXXJte14tji3zlMNq+hd2rYUIgJBgB3fBmk=
             Address = 127.0.0.1/32

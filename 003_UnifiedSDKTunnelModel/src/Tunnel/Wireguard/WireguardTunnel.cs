@@ -333,20 +333,21 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
                     ringLogger?.Dispose();
                     ringLogger = null;
 
-                    // Disconnect, route removal and error reporting happen only after
-                    // CheckTunnelConnected has marked the tunnel connected. Before that, stop
-                    // always reports Stopped with None, even when an error was passed in.
+                    // The backend session is ended and the error reported whether or not
+                    // CheckTunnelConnected has marked the tunnel connected; the route removal
+                    // happens only after that.
+                    if (session != null)
+                    {
+                        this.logger.LogDebug("[StopVpn] Send disconnect request.");
+                        // Fire-and-forget (async void). Clearing session right away also ends
+                        // the watch loop and makes any pending UpdateRequest return early.
+                        Disconnect(session);
+                        session = null;
+                        accessToken = null;
+                    }
+
                     if (this.isConnected)
                     {
-                        if (session != null)
-                        {
-                            this.logger.LogDebug("[StopVpn] Send disconnect request.");
-                            // Fire-and-forget (async void). Clearing session right away also ends
-                            // the watch loop and makes any pending UpdateRequest return early.
-                            Disconnect(session);
-                            session = null;
-                            accessToken = null;
-                        }
                         isConnected = false;
                         internalIp = null;
                         netInterfaceId = -1;
@@ -357,24 +358,19 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
                             bypassStaticRouteService.DeleteRoute(IPAddress.Parse(remoteEndpointIp!));
                         }
                         remoteEndpointIp = null;
-
-                        if (error == OperationalError.None)
-                        {
-                            InvokeStateChanged(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown,
-                                OperationalError.None, null);
-                            logger.LogDebug("[StopVpn] Tunnel disconnected");
-                        }
-                        else
-                        {
-                            InvokeErrorOccurred(error, errorMessage);
-                            InvokeStateChanged(OperationalState.Error, (int)NetworkInterfaceIndex.Unknown, error, errorMessage);
-                            logger.LogError($"[StopVpn] Tunnel disconnected with error: {error}");
-                        }
                     }
-                    else
+
+                    if (error == OperationalError.None)
                     {
                         InvokeStateChanged(OperationalState.TunnelDisconnected, (int)NetworkInterfaceIndex.Unknown,
                             OperationalError.None, null);
+                        logger.LogDebug("[StopVpn] Tunnel disconnected");
+                    }
+                    else
+                    {
+                        InvokeErrorOccurred(error, errorMessage);
+                        InvokeStateChanged(OperationalState.Error, (int)NetworkInterfaceIndex.Unknown, error, errorMessage);
+                        logger.LogError($"[StopVpn] Tunnel disconnected with error: {error}");
                     }
                 }
                 catch (Exception ex)
@@ -416,8 +412,9 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel.Wireguard
             string? processName = null;
             try
             {
-                processName = Path.GetFileName(this.ProcessPath);
-                // Kills only the first process whose name matches the executable's file name.
+                processName = Path.GetFileNameWithoutExtension(this.ProcessPath);
+                // Kills only the first process whose name matches the executable's file name, which
+                // a process name gives without its extension.
                 Process? proc = Process.GetProcesses().FirstOrDefault(p => p.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase));
                 
                 proc?.Kill();
