@@ -1,8 +1,10 @@
 using System.Reflection;
 using Backend.Stub;
+using Backend.UserApi.Responses;
 using UnifiedSDK.Core.Model;
 using UnifiedSDK.Core.Model.Enums;
 using UnifiedSDK.Core.RPC.Vpn;
+using UnifiedSDK.Tunnel.Model.Extensions;
 using Xunit;
 
 namespace UnifiedSDK.Tunnel.Tests;
@@ -29,11 +31,22 @@ public sealed class CredentialsTests
 
             Assert.Equal(Protocol.HydraTcp, response.Credentials.Protocol);
             Assert.Equal("us-1", Assert.Single(response.Credentials.Servers).Name);
+
+            // Hydra is Hydra over dtls, which the backend names hydra.
+            var hydra = SdkProvider.BackendProvider.GetCredentials(
+                new GetCredentialsRequest { AccessToken = login.AccessToken, Protocol = Protocol.Hydra, VpnNode = new OptimalLocationNode() }, "1.0");
+            Assert.Equal(Protocol.Hydra, hydra.Credentials.Protocol);
         }
         finally
         {
             SetInitialized(null, null, false);
         }
+    }
+
+    [Fact]
+    public void CurrentUserAnswerWithoutSubscriberConvertsWithNone()
+    {
+        Assert.Null(new CurrentResponse().ToCore().Subscriber);
     }
 
     private static void SetInitialized(string? carrierId, string? deviceId, bool initialized)

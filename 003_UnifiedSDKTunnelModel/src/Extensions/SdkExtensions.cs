@@ -129,7 +129,7 @@ public static class SdkExtensions
                 throw new ArgumentException("Unknown protocol", nameof(protocol)),
 
             CoreProtocol.Hydra =>
-                ProtocolType.HydraTcp,
+                ProtocolType.Hydra,
             CoreProtocol.HydraTcp =>
                 ProtocolType.HydraTcp,
 
@@ -206,11 +206,9 @@ public static class SdkExtensions
     internal static GetCurrentUserResponse ToCore(this CurrentResponse response)
     {
         // The subscriber is round-tripped through JSON so its serialized property names, such as
-        // "bundle" and "activated_devices", can be read directly. When Subscriber is null the
-        // serialized JSON is "null" and JObject.Parse throws, so this line assumes a subscriber is
-        // present.
-        var json = JObject.Parse(JsonConvert.SerializeObject(response.Subscriber, Formatting.Indented));
-        var bundle = json["bundle"];
+        // "bundle" and "activated_devices", can be read directly; with no subscriber there is none.
+        var json = response.Subscriber == null ? null : JObject.Parse(JsonConvert.SerializeObject(response.Subscriber, Formatting.Indented));
+        var bundle = json?["bundle"];
 
         var coreResponse = new GetCurrentUserResponse
         {
@@ -557,26 +555,25 @@ public static class SdkExtensions
             case TypeCode.Int32:
             case TypeCode.UInt32:
             case TypeCode.Int64:
-                // Every target is ANDed into one mask, so the result is true when at least one bit
-                // is common to the item and all targets. It does not check that every bit of every
-                // target is set. With no targets it is true whenever the item is non-zero.
-                var mask = Convert.ToInt64(item);
+                // Every target is ORed into one mask, so the result is true when every bit of
+                // every target is set in the item. With no targets it is true.
+                var mask = 0L;
                 foreach (var target in targets)
                 {
-                    mask &= Convert.ToInt64(target);
+                    mask |= Convert.ToInt64(target);
                 }
 
-                return mask != 0;
+                return (Convert.ToInt64(item) & mask) == mask;
             // UInt64 gets its own branch because Convert.ToInt64 throws OverflowException for
             // values above long.MaxValue.
             case TypeCode.UInt64:
-                var unsignedMask = Convert.ToUInt64(item);
+                var unsignedMask = 0UL;
                 foreach (var target in targets)
                 {
-                    unsignedMask &= Convert.ToUInt64(target);
+                    unsignedMask |= Convert.ToUInt64(target);
                 }
 
-                return unsignedMask != 0;
+                return (Convert.ToUInt64(item) & unsignedMask) == unsignedMask;
             // Enum underlying types are integral, so this branch is reached only for other type
             // codes and falls back to plain equality.
             default:
