@@ -298,6 +298,8 @@ internal static partial class UnsafeNativeMethods
         };
         Marshal.StructureToPtr(output, replyBuffer, false);
         Marshal.Copy(echoed, 0, replyBuffer + headerSize, output.DataSize);
+        if (reply.Status != IPStatus.Success)
+            Marshal.SetLastPInvokeError((int)reply.Status);
         return reply.Status == IPStatus.Success ? 1u : 0u;
     }
 

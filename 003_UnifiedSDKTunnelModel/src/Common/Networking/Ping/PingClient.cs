@@ -355,11 +355,11 @@ internal sealed class PingClient : IDisposable
                 Marshal.Copy(replyBuffer + ReplyStructLength, replyBodyData, 0, sendBuffer.Length);
             }
 
-            // A count of 0 means no reply, so only the status and the measured duration are
-            // reported.
+            // A count of 0 means no reply, so only the status, which the call leaves as its last
+            // error, and the measured duration are reported.
             return
                 count == 0
-                ? new PingReply(count, reply.Status, new IPAddress(reply.Address), duration)
+                ? new PingReply(count, Marshal.GetLastPInvokeError(), new IPAddress(reply.Address), duration)
                 : new PingReply(count, reply.Status, new IPAddress(reply.Address), reply.RoundTripTime, replyBodyData);
 
         }
