@@ -169,9 +169,12 @@ namespace UnifiedSDK.Tunnel.Model.Tunnel
             this.LastState = e;
 
             // A quiet return to Idle without an error is not announced, so subscribers are not
-            // told about a normal stop through this path.
+            // told about a normal stop through this path; the state is still taken.
             if (this.TunnelState != OperationalState.TunnelIdle && e.State == OperationalState.TunnelIdle && this.TunnelError == OperationalError.None)
+            {
+                this.TunnelState = e.State;
                 return;
+            }
 
             // Subscribers see the new state through TunnelState because the internal handler runs
             // first.
