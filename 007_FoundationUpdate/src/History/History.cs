@@ -148,8 +148,7 @@ namespace Foundation.Update.History
 		}
 
 		/// <summary>
-		/// Switching to a new version resets both counters to zero rather than counting this first
-		/// attempt, so a new version gets one extra attempt before the limit applies.
+		/// Switching to a new version starts both counters over from this first attempt.
 		/// </summary>
 		private void RecordAttempt(Version updateVersion, int installIncrement, int downloadIncrement)
 		{
@@ -167,7 +166,9 @@ namespace Foundation.Update.History
 			{
 				this._updateHistorian.SaveAttempt(new UpdateAttempt
 				{
-					UpdateVersion = updateVersion
+					UpdateVersion = updateVersion,
+					InstallAttempts = installIncrement,
+					DownloadAttempts = downloadIncrement
 				});
 			}
 		}

@@ -18,7 +18,7 @@ namespace UnifiedSDK.Tunnel.Model.Common
             _remoteConfig = new List<RemoteConfigData>();
         }
 
-        internal List<RemoteConfigData> RemoteConfig => _remoteConfig;
+        public List<RemoteConfigData> RemoteConfig => _remoteConfig;
         
         /// <summary>
         /// Returns null when no entry matches both the backend server and the carrier id.
